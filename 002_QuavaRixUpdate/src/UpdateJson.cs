@@ -1,0 +1,26 @@
+using System.Text.Json.Serialization;
+using QuavaRix.Update.Signing;
+namespace QuavaRix.Update;
+[JsonSourceGenerationOptions(WriteIndented = false, DefaultIgnoreCondition = JsonIgnoreCondition.Never)]
+[JsonSerializable(typeof(SignedRelease))]
+[JsonSerializable(typeof(UpdateState))]
+[JsonSerializable(typeof(InstalledRelease))]
+[JsonSerializable(typeof(LastInstall))]
+[JsonSerializable(typeof(CheckRequest))]
+[JsonSerializable(typeof(CheckAnswer))]
+[JsonSerializable(typeof(ReportRequest))]
+[JsonSerializable(typeof(UpdateCredentials))]
+[JsonSerializable(typeof(Pipe.PipeRequest))]
+[JsonSerializable(typeof(Pipe.PipeResponse))]
+[JsonSerializable(typeof(UpdateServiceConfig))]
+[JsonSerializable(typeof(WhatsApp.WhatsAppSettings))]
+[JsonSerializable(typeof(WhatsApp.WhatsAppQueueFile))]
+[JsonSerializable(typeof(WhatsApp.AgentView))]
+[JsonSerializable(typeof(WhatsApp.AgentSent))]
+[JsonSerializable(typeof(WhatsApp.AgentError))]
+[JsonSerializable(typeof(WhatsApp.AgentCode))]
+[JsonSerializable(typeof(WhatsApp.AgentPairRequest))]
+[JsonSerializable(typeof(WhatsApp.AgentNumberCheck))]
+[JsonSerializable(typeof(WhatsApp.AgentEvents))]
+[JsonSerializable(typeof(WhatsApp.AgentMessage))]
+public sealed partial class UpdateJson : JsonSerializerContext;

@@ -1,0 +1,11 @@
+using QuavaRix.Core;
+using QuavaRix.Data;
+using QuavaRix.Data.Migrations;
+
+namespace QuavaRix.Sync;
+
+/// <summary>
+/// RetryAt and Problem are null unless the outcome sets them.
+/// </summary>
+public sealed record SnapshotResult(SnapshotOutcome Outcome,
+    DateTimeOffset? RetryAt = null, SyncProblem? Problem = null);

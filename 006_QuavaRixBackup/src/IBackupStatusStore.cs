@@ -1,0 +1,10 @@
+namespace QuavaRix.Backup;
+
+/// <summary>
+/// Loads and saves the BackupStatus.
+/// </summary>
+public interface IBackupStatusStore
+{
+    BackupStatus Load();
+    void Save(BackupStatus status);
+}

@@ -1,0 +1,11 @@
+namespace QuavaRix.Interop.Xlsx;
+
+/// <summary>
+/// Horizontal cell alignment used in sheet styles.
+/// </summary>
+public enum XlsxAlign
+{
+    Left,
+    Center,
+    Right,
+}

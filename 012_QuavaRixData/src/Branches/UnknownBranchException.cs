@@ -1,0 +1,8 @@
+namespace QuavaRix.Data.Branches;
+
+/// <summary>Thrown when a scope names a branch that is not stored.</summary>
+public sealed class UnknownBranchException : InvalidOperationException
+{
+    /// <summary>The branch number that was asked for.</summary>
+    public long Branch { get; }
+}

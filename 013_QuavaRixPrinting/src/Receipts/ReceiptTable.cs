@@ -1,0 +1,11 @@
+namespace QuavaRix.Printing.Receipts;
+
+/// <summary>
+/// Width is nullable, so a column can be declared without one.
+/// </summary>
+public sealed record ReceiptColumn(string Header, ReceiptAlign Align, double? Width);
+
+/// <summary>
+/// Bold and MaxLines default to false and 0 when omitted.
+/// </summary>
+public sealed record ReceiptCell(string Text, double Size, bool Bold = false, int MaxLines = 0);
