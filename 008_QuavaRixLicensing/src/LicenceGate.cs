@@ -82,17 +82,17 @@ public sealed class LicenceGate
         {
             // A kept key, or a seat transferred away from this machine, outranks a
             // local unlock.
-            case LicenceStatus.Unlocked:
+            case LicenceStatus.Activated:
                 // A transferred seat locks only when the state is also not activated. Once an
                 // activation is present, it decides the outcome instead.
                 return state.HasKeptKey
                     || state is { IsActivated: false, KeptLock: LockReason.MachineTransferred }
                     ? new LicenceGateResult(LaunchDecision.Locked, check,
                         OnlineOutcome.NotAttempted, state.KeptLock)
-                    : new LicenceGateResult(LaunchDecision.Pending, check,
+                    : new LicenceGateResult(LaunchDecision.Unlocked, check,
                         OnlineOutcome.NotAttempted);
 
-            case LicenceStatus.NeverActivated:
+            case LicenceStatus.NotActivated:
             case LicenceStatus.TrialExpired:
             {
                 var reason = LocalLockReason(check.Status);
@@ -106,7 +106,7 @@ public sealed class LicenceGate
             default:
                 // Nothing is persisted here, so a clock swing alone can neither burn nor
                 // commit anything.
-                return new LicenceGateResult(LaunchDecision.Unlocked, check,
+                return new LicenceGateResult(LaunchDecision.Locked, check,
                     OnlineOutcome.NotAttempted);
         }
     }
@@ -121,7 +121,7 @@ public sealed class LicenceGate
         var (state, local) = await LoadAndCheckAsync(ct).ConfigureAwait(false);
         if (!state.IsActivated)
         {
-            return new LicenceGateResult(LaunchDecision.Pending, local,
+            return new LicenceGateResult(LaunchDecision.NotActivated, local,
                 OnlineOutcome.NotAttempted);
         }
 
@@ -156,8 +156,8 @@ public sealed class LicenceGate
         {
             case PingOutcome.Ok:
                 return new LicenceGateResult(LaunchDecision.Unlocked, local,
-                    OnlineOutcome.Verified, Ping: ping, ServerNowDelta: serverNowDelta,
-                    ClockWarning: clockWarning);
+                    OnlineOutcome.Verified, Ping: ping, ClockDrift: serverNowDelta,
+                    ClockDriftWarning: clockWarning);
 
             // A lock without a reason is saved as LicenceExpired, so the saved state always
             // carries some reason.
@@ -177,8 +177,8 @@ public sealed class LicenceGate
             // cannot be reached.
             default: // Unreachable — the local decision stands.
                 return new LicenceGateResult(LaunchDecision.Unlocked, local,
-                    OnlineOutcome.Unreachable, Ping: ping, ServerNowDelta: serverNowDelta,
-                    ClockWarning: clockWarning);
+                    OnlineOutcome.Offline, Ping: ping, ClockDrift: serverNowDelta,
+                    ClockDriftWarning: clockWarning);
         }
     }
 
@@ -211,7 +211,7 @@ public sealed class LicenceGate
         if (result.IsSuccess && check.IsActivated)
         {
             return new LicenceGateResult(LaunchDecision.Unlocked, check,
-                OnlineOutcome.Reactivated, Activation: result);
+                OnlineOutcome.Reactivated, Reactivation: result);
         }
 
         if (result.Outcome == ActivationOutcome.MachineTransferred)
@@ -220,20 +220,20 @@ public sealed class LicenceGate
             // next CheckLocalAsync names MachineTransferred.
             await _store.SaveAsync(current.WithActivationTransferred(), ct).ConfigureAwait(false);
             return new LicenceGateResult(LaunchDecision.Locked, check,
-                OnlineOutcome.ReactivationFailed, OfflineUntilKept: LockReason.MachineTransferred,
-                Message: result.Message, Activation: result);
+                OnlineOutcome.ReactivationFailed, Lock: LockReason.MachineTransferred,
+                Message: result.Message, Reactivation: result);
         }
 
         // A transport failure or an unreadable answer counts as unreachable, and its message is
         // dropped because it is not a server verdict.
-        var offline = result.Outcome is ActivationOutcome.ServerUnreachable
-            or ActivationOutcome.ResponseInvalid;
+        var offline = result.Outcome is ActivationOutcome.NoInternet
+            or ActivationOutcome.ServerError;
         return new LicenceGateResult(LaunchDecision.Locked, check,
-            offline ? OnlineOutcome.Unreachable : OnlineOutcome.ReactivationFailed,
-            OfflineUntilKept: (await _store.LoadAsync(ct).ConfigureAwait(false)).KeptLock
+            offline ? OnlineOutcome.Offline : OnlineOutcome.ReactivationFailed,
+            Lock: (await _store.LoadAsync(ct).ConfigureAwait(false)).KeptLock
                 ?? state.KeptLock,
             Message: offline ? null : result.Message,
-            Activation: result);
+            Reactivation: result);
     }
 
     /// <summary>
@@ -337,8 +337,7 @@ public sealed class LicenceGate
         // These outcomes each mean the server matched the serial to a product, so that product is
         // remembered for later calls in this process.
         if (product is not null && result.Outcome
-            is ActivationOutcome.Success or ActivationOutcome.AlreadyActivated
-            or ActivationOutcome.TransferRequired or ActivationOutcome.MachineLimit)
+            is ActivationOutcome.Success or ActivationOutcome.MachineLimitReached)
         {
             _confirmedProducts[key] = product;
         }
@@ -450,7 +449,7 @@ public sealed class LicenceGate
             if (reactivation.IsSuccess)
             {
                 return new LicenceGateResult(LaunchDecision.Unlocked, local,
-                    OnlineOutcome.Reactivated, Ping: ping, Activation: reactivation);
+                    OnlineOutcome.Reactivated, Ping: ping, Reactivation: reactivation);
             }
         }
 
@@ -461,8 +460,8 @@ public sealed class LicenceGate
             return new LicenceGateResult(LaunchDecision.Locked,
                 LicenceRules.Check(current.WithActivationTransferred(), recheck.TrustedNow),
                 OnlineOutcome.ReactivationFailed,
-                OfflineUntilKept: LockReason.MachineTransferred,
-                Message: reactivation.Message, Ping: ping, Activation: reactivation);
+                Lock: LockReason.MachineTransferred,
+                Message: reactivation.Message, Ping: ping, Reactivation: reactivation);
         }
         // The saved activation still stands here, so a failed re-activation does not lock the
         // shop.
@@ -470,7 +469,7 @@ public sealed class LicenceGate
         {
             return new LicenceGateResult(LaunchDecision.Unlocked, recheck,
                 OnlineOutcome.ReactivationFailed,
-                Activation: reactivation,
+                Reactivation: reactivation,
                 Message: reactivation?.Message,
                 Ping: ping);
         }
@@ -480,10 +479,10 @@ public sealed class LicenceGate
         await _store.SaveAsync(current.WithActivationLocked(lockReason), ct).ConfigureAwait(false);
         return new LicenceGateResult(LaunchDecision.Locked, recheck,
             OnlineOutcome.ReactivationFailed,
-            OfflineUntilKept: lockReason,
+            Lock: lockReason,
             Message: reactivation?.Message,
             Ping: ping,
-            Activation: reactivation);
+            Reactivation: reactivation);
     }
 
     /// <summary>
