@@ -20,23 +20,18 @@ namespace QuavaRix.Data
     }
 
     /// <summary>Which database engine a session is speaking.</summary>
-    public enum DbEngineKind { Sqlite, PostgreSql }
+    public enum DbEngineKind
+    {
+        Sqlite,
+        PostgreSql,
+
+        /// <summary>No engine named: a till that has not heard which engine the main counter runs.</summary>
+        None
+    }
 
 }
 namespace QuavaRix.Data.Legacy
 {
-    /// <summary>
-    /// Which kind of legacy database a file is.
-    /// </summary>
-    public enum LegacyLineage
-    {
-        /// <summary>A single-till branch.</summary>
-        SingleCounter,
-
-        /// <summary>A multi-counter branch.</summary>
-        MultiCounter
-    }
-
     /// <summary>How the legacy-schema upgrade turned out.</summary>
     public enum LegacySchemaOutcome
     {
@@ -53,7 +48,13 @@ namespace QuavaRix.Data.Legacy
         NewerThanLegacy,
 
         /// <summary>Not a legacy database.</summary>
-        NotLegacy
+        NotLegacy,
+
+        /// <summary>Opened as legacy opens it: at the baseline, with legacy's open repairs to run.</summary>
+        UndefeatedOpen,
+
+        /// <summary>Written by a newer build: the same outcome as <see cref="NewerThanLegacy"/>.</summary>
+        FutureDatabase = NewerThanLegacy
     }
 
 }
@@ -189,7 +190,16 @@ namespace QuavaRix.Data.Replication
     }
 
     /// <summary>The role a device takes when going back.</summary>
-    public enum GoingBackRole { None, Main, Till, Stopped }
+    public enum GoingBackRole
+    {
+        None, Main, Till, Stopped,
+
+        /// <summary>A PC that only mirrors the shop and never writes to it.</summary>
+        Mirror,
+
+        /// <summary>A PC taken out of the shop.</summary>
+        Removed
+    }
 
     /// <summary>
     /// Receives the changes an import produced.
@@ -219,7 +229,25 @@ namespace QuavaRix.Data.Replication
     public enum RowOp { Insert, Update, Delete }
 
     /// <summary>A seat's state.</summary>
-    public enum SeatState { None, Seated, Freed, Moving }
+    public enum SeatState
+    {
+        None, Seated, Freed, Moving,
+
+        /// <summary>The seat is gone and no live seat of this device is there to switch to.</summary>
+        NotSeated,
+
+        /// <summary>The seat is gone; another live seat of this device can be switched to.</summary>
+        Removed,
+
+        /// <summary>The seat is sending its last changes before it is given up.</summary>
+        Drain,
+
+        /// <summary>The seat is frozen: nothing can be saved on this PC.</summary>
+        Locked,
+
+        /// <summary>The seat this PC holds: the same state as <see cref="Seated"/>.</summary>
+        Held = Seated
+    }
 
     /// <summary>
     /// A feed issue's state.
@@ -382,5 +410,23 @@ namespace QuavaRix.Data.Server
     public enum ServiceStartResult { Started, AccessDenied, Disabled, Missing, Failed }
 
     /// <summary>How an elevated run ended.</summary>
-    public enum ElevatedRunResult { Completed, Failed, Declined, ScriptMissing }
+    public enum ElevatedRunResult
+    {
+        Completed, Failed, Declined, ScriptMissing,
+
+        /// <summary>The account lost its administrator rights; nothing was changed.</summary>
+        AdminRightsRemoved,
+
+        /// <summary>The same outcome as <see cref="Completed"/>.</summary>
+        Succeeded = Completed,
+
+        /// <summary>Windows asked and was told No; the same outcome as <see cref="Declined"/>.</summary>
+        RejectedByUser = Declined,
+        NoConsent = Declined,
+        Cancelled = Declined,
+
+        /// <summary>The repair step is not on this PC; the same outcome as <see cref="ScriptMissing"/>.</summary>
+        NotInstalled = ScriptMissing,
+        CouldNotStart = ScriptMissing
+    }
 }

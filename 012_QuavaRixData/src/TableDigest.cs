@@ -87,7 +87,7 @@ public static class TableDigest
         // SQLite has an implicit rowid; Postgres does not and needs a key.
         string order = keyColumns.Count > 0
             ? string.Join(", ", keyColumns)
-            : session.Engine == DbEngine.Sqlite
+            : session.Engine == DbEngineKind.Sqlite
                 ? "rowid"
                 : string.Join(", ", names.Select(Quote));
         return ComputeRows(

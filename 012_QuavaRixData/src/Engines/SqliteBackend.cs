@@ -11,7 +11,7 @@ internal sealed class SqliteBackend : DbBackend
     private readonly SqliteConnection _connection;
     private readonly SqliteTransaction? _transaction;
 
-    public SqliteBackend(SqliteConnection connection, SqliteTransaction? transaction)
+    public SqliteBackend(SqliteConnection connection, SqliteTransaction? transaction = null)
     {
         this._connection = connection;
         this._transaction = transaction;

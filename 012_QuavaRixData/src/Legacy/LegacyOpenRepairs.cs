@@ -1,6 +1,4 @@
 using System.Data.Common;
-using QuavaRix.Data.Repositories;
-using QuavaRix.Data.Schema;
 using Microsoft.Data.Sqlite;
 
 namespace QuavaRix.Data.Legacy;

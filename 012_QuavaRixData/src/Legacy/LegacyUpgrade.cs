@@ -67,7 +67,7 @@ public static class LegacyUpgrade
                 {
                     // The session is transactional so statements run inside the BEGIN above rather
                     // than opening their own.
-                    var session = new DbSession(database, new Engines.SqliteBackend(connection), transactional: true);
+                    var session = new DbSession(database, new Engines.SqliteBackend(connection), isWrite: true);
                     // Legacy reads the version once; a drift here would mean the
                     // file changed between open and upgrade, which exclusive
                     // transaction access rules out. The equality is a backstop.

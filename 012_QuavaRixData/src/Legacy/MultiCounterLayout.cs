@@ -1,5 +1,4 @@
 using System.Globalization;
-using QuavaRix.Data.Schema;
 using Microsoft.Data.Sqlite;
 
 namespace QuavaRix.Data.Legacy;

@@ -37,10 +37,10 @@ internal sealed class PgRowCapture : RowCapture
         // Set before the catalog read so the schema is read for the path this write will take.
         schema.TwoWay = sink is not null;
         // Install triggers first; the catalog read happens inside that same transaction.
-        var version = PgCapture.Begin(backend, collect: sink is not null);
+        var version = PgCapture.Begin(backend, beforeImages: sink is not null);
         try
         {
-            var tables = schema.Current(session, version, initializing: false);
+            var tables = schema.Current(session, version, reload: false);
             return new PgRowCapture(backend, tables, schema) { Sink = sink };
         }
         catch
@@ -70,7 +70,7 @@ internal sealed class PgRowCapture : RowCapture
         {
             // Only a changed signature rejects the write; a version bump that leaves the shape the
             // same lets it through.
-            schema.Current(session, sealedVersion, initializing: false);
+            schema.Current(session, sealedVersion, reload: false);
             if (schema.Signature != StartSignature) throw new InvalidOperationException(
                 "This write changed the shape of a synced table, which two-way sync cannot carry; nothing was saved.");
         }
@@ -178,7 +178,7 @@ internal sealed class PgRowCapture : RowCapture
             {
                 // A missing table triggers one schema reread allowing renames; a second miss means
                 // the change cannot be imaged.
-                tables = schema.Current(session, allowRenames: true); // renamed mid-write
+                tables = schema.Current(session, reload: true); // renamed mid-write
                 if (!tables.TryGetValue(byTable.Key, out table)) throw new InvalidOperationException($"Table '{byTable.Key}' changed rows but is not in the schema.");
             }
             currentByRowId[byTable.Key] = PgCapture.RowsById(_backend, table, byTable.Select(t => t.RowId).Distinct().ToList());
@@ -187,7 +187,7 @@ internal sealed class PgRowCapture : RowCapture
         {
             if (!tables.TryGetValue(touch.Table, out var table))
             {
-                tables = schema.Current(session, allowRenames: true);
+                tables = schema.Current(session, reload: true);
                 if (!tables.TryGetValue(touch.Table, out table)) throw new InvalidOperationException($"Table '{touch.Table}' changed rows but is not in the schema.");
             }
             if (table.HasIdentity)

@@ -121,7 +121,7 @@ internal abstract class RowCapture : IDisposable
         // The schema check runs regardless of whether rows were captured.
         if (schemaVersion is not null && schemaVersion != _schemaVersion)
         {
-            schema.Current(session, schemaVersion, initializing: false);
+            schema.Current(session, schemaVersion, reload: false);
             if (schema.Signature != _schemaSignature && Failure is null) Failure = SchemaChanged;
         }
 

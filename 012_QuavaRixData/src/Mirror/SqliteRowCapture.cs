@@ -121,7 +121,7 @@ internal sealed class SqliteRowCapture : RowCapture
         }
     }
 
-    protected override (IReadOnlyList<Touched> Touched, string ResultingVersion) Collect(DbSession session)
+    protected override (IReadOnlyList<Touched> Touched, string? Version) Collect(DbSession session)
     {
         // The hook is removed before the lists are read, so no callback can add to them while they
         // are copied.
@@ -149,7 +149,7 @@ internal sealed class SqliteRowCapture : RowCapture
                 if (!tables.TryGetValue(name, out var table))
                 {
                     // The table may have come into scope after the capture started; reload the schema.
-                    tables = schema.Current(session, forServing: true);
+                    tables = schema.Current(session, reload: true);
                     if (!tables.TryGetValue(name, out table))
                     {
                         throw new InvalidOperationException($"Table '{name}' changed rows but is not in the schema.");
@@ -228,7 +228,7 @@ internal sealed class SqliteRowCapture : RowCapture
         {
             // Cleared first so callbacks racing with removal are treated as stray.
             _hooked = false;
-            raw.sqlite3_update_hook(_handle, null, null);
+            raw.sqlite3_update_hook(_handle, (delegate_update?)null, null);
         }
     }
 

@@ -7,7 +7,6 @@ using System.Linq;
 using System.Text;
 using System.Text.Json;
 using QuavaRix.Data.Mirror;
-using QuavaRix.Data.Storage;
 
 namespace QuavaRix.Data.Replication;
 

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text.Json;
 using QuavaRix.Core;
 using QuavaRix.Data.Postgres;
-using QuavaRix.Data.Storage;
 
 namespace QuavaRix.Data.Replication;
 
@@ -78,7 +77,7 @@ internal static class ChangeSetBuilder
             {
                 keyValues = KeyValues(table, change.Key);
                 // A keyed row is read one at a time; only id tables get the batched read.
-                now = RowStore.Read(pg, table, null, keyValues, includeSync: false);
+                now = RowStore.Read(pg, table, null, keyValues, forUpdate: false);
             }
 
             Dictionary<string, object?>? before = Before(table, change, keyValues);

@@ -46,9 +46,9 @@ public static partial class MasterApplier
         // feed entry it first drew.
         var outcome = master.Write(session => ApplyIn(session, change, device, rules));
         return outcome.Replay is { } replayed
-            ? ApplyResult.From(replayed, duplicate: true)
+            ? ApplyResult.From(replayed, replayed: true)
             : new ApplyResult(change.Txn, outcome.Note.Seq, outcome.Note.Status,
-                outcome.Note.Refusals, outcome.Note.Issues, Duplicate: false);
+                outcome.Note.Refusals, outcome.Note.Issues, Replayed: false);
     }
 
     /// <summary>What one apply produced: the feed note, and — only when it was a repeat — the
@@ -540,7 +540,7 @@ public static partial class MasterApplier
         note.Refusals.Add(new FeedRefusal("sync.field_changed",
             $"{shape.Name} #{row.Ident}: {column} was changed elsewhere first; " +
             $"it stays {SyncValues.Show(kept)} (this PC set {SyncValues.Show(wanted)}).",
-            table: shape.Name, ident: row.Ident, column: column));
+            Table: shape.Name, Ident: row.Ident, Column: column));
         // The key is table, ident and column, so a second refusal of the same field in one change
         // overwrites the first and yields one message.
         note.Wanted[(shape.Name, row.Ident, column)] = (wanted, kept);
@@ -585,7 +585,7 @@ public static partial class MasterApplier
         if (json is null) return string.Empty;
         using var doc = System.Text.Json.JsonDocument.Parse(json);
         var parts = doc.RootElement.EnumerateArray()
-            .Select(e => SyncSchema.FromJsonb(e)).ToList();
+            .Select(e => SyncSchema.FromJsonb(e, null)).ToList();
         return RowKey.Of(null, parts);
     }
 

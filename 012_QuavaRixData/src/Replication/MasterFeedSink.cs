@@ -55,7 +55,7 @@ public sealed class MasterFeedSink : IChangeSink
                     && SyncTables.IsDeviceSetting(r.Values.GetValueOrDefault("key") as string)) continue;
                 // Values are read back after the apply, so the feed carries the row as the master
                 // now stores it, not as the device sent it.
-                rows.Add(new FeedRow(shape.Name, r.Id, r.Key, RowStore.Read(pg, shape, r.Id, r.Key, rowids: false)));
+                rows.Add(new FeedRow(shape.Name, r.Id, r.Key, RowStore.Read(pg, shape, r.Id, r.Key, forUpdate: false)));
             }
         }
         // The seq is left 0 here and set only by Append; a note supplies the device's writer and

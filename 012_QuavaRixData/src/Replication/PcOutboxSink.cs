@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using QuavaRix.Core;
 using QuavaRix.Data.Mirror;
-using QuavaRix.Data.Storage;
 
 namespace QuavaRix.Data.Replication;
 
