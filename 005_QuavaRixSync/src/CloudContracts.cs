@@ -11,22 +11,6 @@ public enum CloudPlanBanner
     BackToOffline,
 }
 
-public enum EnrolmentOutcome
-{
-    Enrolled,
-    NotMigrated,
-    NotActivated,
-    LicenceUnknown,
-    LicenceNotValid,
-    MachineNotActivated,
-    LegacyTokenMismatch,
-    LegacyTokenExpired,
-    InvalidRequest,
-    RateLimited,
-    Unavailable,
-    Refused,
-}
-
 public enum SubscriptionReadOutcome
 {
     Read,
@@ -73,19 +57,6 @@ public interface ICloudMoveApi
     Task<CloudSeatResult<string>> SendCredentialsAsync(AgroDatabase db, DeviceCredential credential, CancellationToken ct = default);
 
     Task<CloudSeatResult<MasterCopy>> DownloadAsync(DeviceCredential credential, CancellationToken ct = default);
-}
-
-/// <summary>
-/// Load returns null when no credential is stored; Clear drops it so the device counts as not
-/// enrolled.
-/// </summary>
-public interface IDeviceCredentialStore
-{
-    DeviceCredential? Load();
-
-    void Save(DeviceCredential credential);
-
-    void Clear();
 }
 
 public interface IGoingBackHost

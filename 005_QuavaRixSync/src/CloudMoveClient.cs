@@ -47,20 +47,25 @@ public sealed class CloudMoveClient : ICloudMoveApi
             return new CloudSeatResult<MoveTicket>(null, response.Error, null);
         }
 
+        return new CloudSeatResult<MoveTicket>(Ticket(response.Body), null, null);
+    }
+
+    /// <summary>The ticket in an answer of <c>pc/move</c>; also read by <see cref="SyncApiClient.SignInForSeatAsync"/>.</summary>
+    internal static MoveTicket Ticket(JsonElement body)
+    {
         // "move" must be present, while "shop" and "plan" may be absent. A default element has
         // kind Undefined, so Str and Long return null for it.
-        var move = response.Body.GetProperty("move");
-        var shop = response.Body.TryGetProperty("shop", out var s) ? s : default;
-        var plan = response.Body.TryGetProperty("plan", out var p) ? p : default;
+        var move = body.GetProperty("move");
+        var shop = body.TryGetProperty("shop", out var s) ? s : default;
+        var plan = body.TryGetProperty("plan", out var p) ? p : default;
         // A missing id or token becomes an empty string, and a missing state reads as "open".
-        var ticket = new MoveTicket(
+        return new MoveTicket(
             Str(move, "id") ?? string.Empty,
             Str(move, "token") ?? string.Empty,
             Str(shop, "name") ?? string.Empty,
             Str(move, "state") ?? "open",
             Str(plan, "name"),
             (int?)Long(plan, "pcs"));
-        return new CloudSeatResult<MoveTicket>(ticket, null, null);
     }
 
     public async Task<CloudSeatResult<MoveCloudState>> StatusAsync(MoveTicket ticket, CancellationToken ct = default) =>

@@ -178,7 +178,7 @@ public sealed class CloudSubscriptionClient
             ["legacy_token"] = activation.LegacyToken,
         });
 
-        var response = await _api.PostAsync("subscription", request, cancellationToken: ct).ConfigureAwait(false);
+        var response = await _api.PostAsync("subscription", request, ct: ct).ConfigureAwait(false);
         if (!response.IsSuccess) return Failure(response);
 
         // The till reads its own clock once and stamps the answer with it — “5 days left”

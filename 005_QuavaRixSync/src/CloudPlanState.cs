@@ -2,15 +2,6 @@ using System;
 
 namespace QuavaRix.Sync;
 
-/// <summary>Selo a mostrar no cabeçalho do programa.</summary>
-public enum CloudPlanBanner
-{
-    None,
-    DueSoon,
-    StoreNumber,
-    CloudOff,
-}
-
 /// <summary>Estado da subscrição conhecido do último contacto com a cloud, com os selos para a UI.</summary>
 public sealed record CloudPlanState(
     /// <summary>O PC já ouviu a cloud pelo menos uma vez. Sem isto, nada é afirmado.</summary>

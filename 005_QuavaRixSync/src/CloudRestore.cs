@@ -62,10 +62,10 @@ public sealed record RestoreDownload(
 public sealed class CloudRestoreException(
     string code,
     string message,
-    bool transient = false,
+    bool Transient = false,
     int status = 0) : Exception(message)
 {
     public string Code { get; } = code;
-    public bool Transient { get; } = transient;
+    public bool Transient { get; } = Transient;
     public int Status { get; } = status;
 }

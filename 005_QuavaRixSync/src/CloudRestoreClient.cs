@@ -73,20 +73,20 @@ public sealed class CloudRestoreClient
             ErrorCode: mirrorError?.GetProperty("code").GetString(),
             ErrorMessage: mirrorError?.GetProperty("message").GetString(),
             ShopName: body.GetProperty("shop").GetProperty("name").GetString() ?? string.Empty,
-            Status: mirror.GetProperty("status").GetString() ?? string.Empty,
-            BuildableRows: mirror.GetProperty("rows").GetInt64(),
+            MirrorStatus: mirror.GetProperty("status").GetString() ?? string.Empty,
+            Rows: mirror.GetProperty("rows").GetInt64(),
             Tables: mirror.GetProperty("tables").GetInt32(),
             LastChangeAt: SyncState.ParseTime(mirror.TryGetProperty("last_change_at", out var at) && at.ValueKind == JsonValueKind.String ? at.GetString() : null),
             UserVersion: body.TryGetProperty("user_version", out var uv) && uv.ValueKind == JsonValueKind.Number ? uv.GetInt32() : null,
             Lineage: body.TryGetProperty("lineage", out var lin) && lin.ValueKind == JsonValueKind.String ? lin.GetString() : null,
             ThisDeviceIsFollowed: body.TryGetProperty("this_device_is_followed", out var fol) && fol.ValueKind == JsonValueKind.True,
-            Allowed: latest is { } allowedSource && allowedSource.TryGetProperty("allowed", out var allowed)
+            SnapshotAllowed: latest is { } allowedSource && allowedSource.TryGetProperty("allowed", out var allowed)
                 && allowed.ValueKind is JsonValueKind.True or JsonValueKind.False
                     ? allowed.GetBoolean()
                     : null,
-            RefusalCode: latestError is { } codeSource && codeSource.TryGetProperty("code", out var refusalCode) ? refusalCode.GetString() : null,
-            RefusalMessage: latestError is { } messageSource && messageSource.TryGetProperty("message", out var refusalMessage) ? refusalMessage.GetString() : null,
-            RefusalReason: latestError is { } reasonSource && reasonSource.TryGetProperty("reason", out var refusalReason) ? refusalReason.GetString() : null);
+            SnapshotRefusalCode: latestError is { } codeSource && codeSource.TryGetProperty("code", out var refusalCode) ? refusalCode.GetString() : null,
+            SnapshotRefusalMessage: latestError is { } messageSource && messageSource.TryGetProperty("message", out var refusalMessage) ? refusalMessage.GetString() : null,
+            SnapshotRefusalReason: latestError is { } reasonSource && reasonSource.TryGetProperty("reason", out var refusalReason) ? refusalReason.GetString() : null);
     }
 
     /// <summary>

@@ -2,7 +2,6 @@ using System.Text.Json;
 using QuavaRix.Core;
 using QuavaRix.Data;
 using QuavaRix.Data.Replication;
-using QuavaRix.Move;
 
 namespace QuavaRix.Sync;
 
@@ -64,13 +63,13 @@ public sealed class CloudSeatClient
         var device = root.TryGetProperty("seat", out var d) ? d : default;
         var seats = root.TryGetProperty("seats", out var k) ? k : default;
         return new CloudSeatResult<CloudSignInAnswer>(new CloudSignInAnswer(
-            SignInToken: signInToken,
+            Token: signInToken,
             ShopName: shopName ?? string.Empty,
             ActorKind: actorKind ?? "owner",
             ActorName: actorName ?? string.Empty,
             AdminUsername: actor.ValueKind == JsonValueKind.Object ? Str(actor, "admin_username") : null,
             Branches: Branches(root),
-            Existing: device.ValueKind == JsonValueKind.Object
+            HasSeat: device.ValueKind == JsonValueKind.Object
                                 && device.TryGetProperty("existing", out var ex)
                                 && ex.ValueKind == JsonValueKind.True,
             SeatsLimit: seats.ValueKind == JsonValueKind.Object ? (int)(Long(seats, "limit") ?? 0) : 0,
@@ -115,12 +114,12 @@ public sealed class CloudSeatClient
                 Token: Str(lic, "token") ?? string.Empty,
                 CustomerId: Long(lic, "customer_id") ?? 0,
                 CustomerName: Str(lic, "customer_name"),
-                LicenseKey: Str(lic, "license_key") ?? string.Empty,
+                LicenceKey: Str(lic, "license_key") ?? string.Empty,
                 ShopName: Str(lic, "shop_name"),
                 Product: Str(lic, "product"),
                 ExpiresAt: Str(lic, "expires_at") ?? string.Empty,
                 TokenExpiresAt: Str(lic, "token_expires_at"),
-                Trial: lic.TryGetProperty("is_trial", out var tr) && tr.ValueKind == JsonValueKind.True,
+                IsTrial: lic.TryGetProperty("is_trial", out var tr) && tr.ValueKind == JsonValueKind.True,
                 SeatLimit: Long(lic, "seat_limit") is { } sl ? (int)sl : null);
             var device = new DeviceCredential(
                 Token: Str(dev, "token") ?? string.Empty,
@@ -400,8 +399,8 @@ public sealed class CloudSeatClient
             return new SeatsFull(
                 Message: error.Message,
                 Seats: seats,
-                SeatLimit: info.ValueKind == JsonValueKind.Object ? (int)(Long(info, "limit") ?? seats.Count) : seats.Count,
-                SeatsUsed: info.ValueKind == JsonValueKind.Object ? (int)(Long(info, "used") ?? seats.Count) : seats.Count,
+                Limit: info.ValueKind == JsonValueKind.Object ? (int)(Long(info, "limit") ?? seats.Count) : seats.Count,
+                Used: info.ValueKind == JsonValueKind.Object ? (int)(Long(info, "used") ?? seats.Count) : seats.Count,
                 BuyUrl: info.ValueKind == JsonValueKind.Object ? Https(Str(info, "buy_url")) : null,
                 UpgradeUrl: info.ValueKind == JsonValueKind.Object ? Https(Str(info, "upgrade_url")) : null);
     }

@@ -1,6 +1,5 @@
 using System;
 using System.Text.Json;
-using QuavaRix.Core.Services;
 
 namespace QuavaRix.Sync;
 

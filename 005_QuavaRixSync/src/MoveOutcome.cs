@@ -1,5 +1,3 @@
-using QuavaRix.Move;
-
 namespace QuavaRix.Sync;
 
 /// <summary>

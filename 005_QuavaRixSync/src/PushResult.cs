@@ -1,5 +1,3 @@
-using QuavaRix.Sync.Protocol;
-
 namespace QuavaRix.Sync;
 
 /// <summary>Resultado de un paso de push.</summary>

@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using QuavaRix.Data;
-using QuavaRix.Sync.Move;
 
 namespace QuavaRix.Sync;
 

@@ -8,7 +8,6 @@ using QuavaRix.Data;
 using QuavaRix.Data.Mirror;
 using QuavaRix.Data.Replication;
 using QuavaRix.Migration.Reconciliation;
-using QuavaRix.Move;
 
 namespace QuavaRix.Sync;
 
@@ -467,7 +466,7 @@ public sealed class ShopMove
                 var id = user.Long("id");
                 // Users without a current strong hash are skipped; they are not queued.
                 if (Current(s, id, user.TextOrEmpty("password")) is null) continue; // no strong hash to send
-                if (!CredentialChannel.IsQueued(s, id)) CredentialChannel.Queue(s, id);
+                if (!CredentialChannel.IsQueued(s, id)) CredentialChannel.Queue(s, id, null);
             }
             return true;
         });

@@ -78,11 +78,11 @@ public sealed class SyncCenter
         SyncStatus s = Current;
         // Turning on while enabled shows Syncing; turning off drops Syncing back to Active, and
         // any other phase is left as it was.
-        Publish(s with { IsRunning = running, Phase = running && s.Enabled ? SyncPhase.Syncing : s.Phase == SyncPhase.Syncing ? SyncPhase.Active : s.Phase });
+        Publish(s with { IsRunning = running, Phase = running && s.Enabled ? SyncPhase.Syncing : s.Phase == SyncPhase.Syncing ? SyncPhase.Idle : s.Phase });
     }
 
     /// <summary>The worker reporting the top-level failure a round hit (bad credential, unreachable...).</summary>
-    internal void Record(SyncProblem problem, bool pause = false)
+    internal void Record(SyncProblem problem, bool committed = false)
     {
         try
         {
@@ -91,7 +91,7 @@ public sealed class SyncCenter
             _db.Write(s =>
             {
                 SyncState.SetProblem(s, "sync.last_error", problem);
-                if (pause) SyncState.SetProblem(s, "sync.paused", problem);
+                if (committed) SyncState.SetProblem(s, "sync.paused", problem);
             });
         }
         catch (Exception)
@@ -145,40 +145,40 @@ public sealed class SyncCenter
         SyncPhase phase;
         // The order sets precedence: disabled beats running, running beats paused, paused beats
         // unpaired, and a pending retry only matters once the device is paired.
-        if (!_options.Enabled) phase = SyncPhase.Disabled;
+        if (!_options.Enabled) phase = SyncPhase.Off;
         else if (_running) phase = SyncPhase.Syncing;
         else if (pausedUntil is not null) phase = SyncPhase.Paused;
-        else if (cred is null) phase = SyncPhase.NeedsSetup;
+        else if (cred is null) phase = SyncPhase.NotEnrolled;
         else if (nextAt is not null) phase = SyncPhase.Waiting;
-        else phase = SyncPhase.Active;
+        else phase = SyncPhase.Idle;
 
         return new SyncStatus(
             phase,
             Enabled: _options.Enabled,
-            Paired: cred is not null,
+            Enrolled: cred is not null,
             DeviceId: cred?.DeviceId ?? SyncState.Get(s, "sync.device_id"),
             TenantName: cred?.TenantName ?? SyncState.Get(s, "sync.tenant_name"),
-            PendingEvents: pending,
-            OldestPending: oldestOccurred,
+            QueueLength: pending,
+            OldestPendingAt: oldestOccurred,
             OldestPendingAge: oldestOccurred is null ? null : now - oldestOccurred.Value is { } age && age > TimeSpan.Zero ? age : TimeSpan.Zero,
-            LastSuccessAtUtc: lastUp,
-            LastPushAtUtc: lastPush,
-            LastPullAtUtc: lastPull,
+            LastSuccessAt: lastUp,
+            LastPushAt: lastPush,
+            LastPullAt: lastPull,
             LastError: SyncState.GetProblem(s, "sync.last_error"),
-            PausedUntil: pausedUntil,
-            LastWarning: SyncState.GetProblem(s, "sync.warning"),
-            NextRetryAt: nextAt,
+            Paused: pausedUntil,
+            Warning: SyncState.GetProblem(s, "sync.warning"),
+            NextAttemptAt: nextAt,
             RejectedCount: rejectedCount,
-            RecentRejected: rejected,
-            PushSeq: SyncState.GetLong(s, "sync.push.last_seq", 0L),
+            Rejected: rejected,
+            PushedSeq: SyncState.GetLong(s, "sync.push.last_seq", 0L),
             PullCursor: SyncState.GetLong(s, "sync.pull.cursor", 0L),
             IsRunning: _running,
             AsOf: now,
-            Mirror: _options.Enabled ? MirrorSnapshots.Progress(s) : null,
-            MirrorRefused: _options.Enabled ? null : SyncState.GetProblem(s, "sync.mirror.refused"),
+            Snapshot: _options.Enabled ? MirrorSnapshots.Progress(s) : null,
+            CloudCopyRefused: _options.Enabled ? null : SyncState.GetProblem(s, "sync.mirror.refused"),
             TwoWay: onTwoWay,
-            OpenIssueCount: onTwoWay ? SyncIssues.OpenCount(s) : 0L,
-            CloudChangesPending: onTwoWay ? Convert.ToInt64(s.Scalar("SELECT COUNT(*) FROM v2_sync_changes WHERE matched_seq IS NULL") ?? 0L) : 0L);
+            OpenIssues: onTwoWay ? SyncIssues.OpenCount(s) : 0L,
+            Unanswered: onTwoWay ? Convert.ToInt64(s.Scalar("SELECT COUNT(*) FROM v2_sync_changes WHERE matched_seq IS NULL") ?? 0L) : 0L);
     }
 
     private static RejectedEvent ToRejected(DbRow r)

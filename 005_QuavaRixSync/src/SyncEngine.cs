@@ -74,6 +74,7 @@ public enum ApplyOutcome
 public enum SyncPhase
 {
     Off,
+    Starting,
     Syncing,
     NotEnrolled,
     Paused,
@@ -98,6 +99,9 @@ public enum SyncRoundOutcome
 
     /// <summary>The round ran to its own per-phase stopping condition.</summary>
     Completed,
+
+    /// <summary>The push could not get through; the queue waits for its retry time.</summary>
+    BackingOff,
 
     /// <summary>The token was signalled; the round is unwinding at a safe point.</summary>
     Cancelled,
@@ -124,7 +128,7 @@ public interface IFeedSource
     /// <summary>
     /// The tuple carries both a page and an error; callers decide which one counts from the error.
     /// </summary>
-    Task<(FeedPage, ApiError)> ReadAsync(long cursor, int limit, CancellationToken ct);
+    Task<(FeedPage? Page, ApiError? Error)> ReadAsync(long cursor, int limit, CancellationToken ct);
 }
 
 /// <summary>

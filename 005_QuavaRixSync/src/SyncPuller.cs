@@ -308,7 +308,7 @@ public sealed class SyncPuller
                     ServerSeq: el.GetProperty("server_seq").GetInt64(),
                     EventId: (el.GetProperty("event_id").GetString() ?? throw new FormatException("event_id")).ToLowerInvariant(),
                     DeviceId: el.GetProperty("device_id").GetString() ?? string.Empty,
-                    DeviceSeq: el.GetProperty("seq").GetInt64(),
+                    Seq: el.GetProperty("seq").GetInt64(),
                     Type: el.GetProperty("type").GetString() ?? string.Empty,
                     AggregateType: el.GetProperty("aggregate_type").GetString() ?? string.Empty,
                     AggregateUuid: el.GetProperty("aggregate_uuid").GetString() ?? string.Empty,

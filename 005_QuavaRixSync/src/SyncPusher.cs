@@ -70,7 +70,7 @@ public sealed class SyncPusher
 
             var credential = _store.Load();
             if (credential is null)
-                return new PushResult(PushOutcome.Unpaired, batches, acked, rejected);
+                return new PushResult(PushOutcome.NeedsEnrolment, batches, acked, rejected);
 
             // Device ids are compared case-insensitively, the same way as in Prepare.
             bool confirmed = string.Equals(_confirmedDevice, credential.DeviceId, StringComparison.OrdinalIgnoreCase);
@@ -130,7 +130,7 @@ public sealed class SyncPusher
                 // is paired again.
                 _store.Clear();
                 await SyncState.WriteAsync(_db, s => SyncState.SetProblem(s, "sync.last_error", ToProblem(error))).ConfigureAwait(false);
-                return new PushResult(PushOutcome.Unpaired, batches, acked, rejected, null, ToProblem(error));
+                return new PushResult(PushOutcome.NeedsEnrolment, batches, acked, rejected, null, ToProblem(error));
             }
 
             if (response.Status == 403)
@@ -173,7 +173,7 @@ public sealed class SyncPusher
             var retryUntil = await _db.WriteAsync(s => RecordFailure(s, batch, error, response.RetryAfter)).ConfigureAwait(false);
             return new PushResult(PushOutcome.BackingOff, batches, acked, rejected, retryUntil, ToProblem(error));
         }
-        return new PushResult(PushOutcome.BatchLimit, batches, acked, rejected);
+        return new PushResult(PushOutcome.More, batches, acked, rejected);
     }
 
     // ---- batch building ------------------------------------------------

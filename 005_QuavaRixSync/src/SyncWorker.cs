@@ -433,7 +433,7 @@ public sealed class SyncWorker : IAsyncDisposable
             var credential = _store.Load();
             // Credentials go out only after a push that actually ran, so not after a Paused or
             // BackingOff push. Those two outcomes have already returned above anyway.
-            if (_seats is not null && credential is not null && push.Outcome is PushOutcome.None or PushOutcome.More)
+            if (_seats is not null && credential is not null && push.Outcome is PushOutcome.Idle or PushOutcome.Drained or PushOutcome.More)
             {
                 await _seats.SendCredentialsAsync(_db, credential, ct).ConfigureAwait(false);
             }
@@ -468,7 +468,7 @@ public sealed class SyncWorker : IAsyncDisposable
         }
 
         SnapshotResult? scan = null;
-        if (_snapshots is not null && push.Outcome is PushOutcome.None or PushOutcome.More)
+        if (_snapshots is not null && push.Outcome is PushOutcome.Idle or PushOutcome.Drained or PushOutcome.More)
         {
             // Before anything is pulled: a refused snapshot switches sync off.
             scan = await _snapshots.RunAsync(() => Center.Refresh(), ct).ConfigureAwait(false);
@@ -513,8 +513,7 @@ public sealed class SyncWorker : IAsyncDisposable
     {
         // Zero here means "run again now". WaitAsync skips sleeping on a zero wait.
         if (push.Outcome == PushOutcome.More || pull.Outcome == PullOutcome.More
-            || scan?.Outcome is SnapshotOutcome.Complete or SnapshotOutcome.Applied
-                or SnapshotOutcome.NeedsEnrolment)
+            || scan?.Outcome is SnapshotOutcome.Uploading or SnapshotOutcome.NeedsEnrolment)
         {
             return TimeSpan.Zero;
         }
@@ -552,8 +551,8 @@ public sealed class SyncWorker : IAsyncDisposable
     private static TimeSpan Clamp(TimeSpan wait) => wait < TimeSpan.Zero ? TimeSpan.Zero : wait;
 
     private static SyncRoundOutcome PausedOrNotEnrolled(EnrolmentResult? result)
-        => result is null || result.Outcome is EnrolmentOutcome.NotConfigured or EnrolmentOutcome.NotActivated
-                or EnrolmentOutcome.Failed or EnrolmentOutcome.Unreachable
+        => result is null || result.Outcome is EnrolmentOutcome.NotMigrated or EnrolmentOutcome.NotActivated
+                or EnrolmentOutcome.Unavailable or EnrolmentOutcome.RateLimited
             ? SyncRoundOutcome.NotEnrolled : SyncRoundOutcome.Paused;
 
     /// <summary>Enrol, honouring the enrolment backoff — shared by the round's own
@@ -589,7 +588,7 @@ public sealed class SyncWorker : IAsyncDisposable
         }
 
         TimeSpan wait;
-        if (result.Outcome is EnrolmentOutcome.Failed or EnrolmentOutcome.Unreachable)
+        if (result.Outcome is EnrolmentOutcome.Unavailable or EnrolmentOutcome.RateLimited)
         {
             // The enrolment backoff's own value, or the server's hint when longer.
             wait = _backoff.Delay(++_enrolFailures);
@@ -606,7 +605,7 @@ public sealed class SyncWorker : IAsyncDisposable
         {
             wait = _options.PausedRecheckInterval;
             Center.Record(new SyncProblem(result.Code, result.Message, now, now + wait),
-                committed: result.Outcome is not (EnrolmentOutcome.NotConfigured or EnrolmentOutcome.NotActivated));
+                committed: result.Outcome is not (EnrolmentOutcome.NotMigrated or EnrolmentOutcome.NotActivated));
         }
 
         // Every non-success outcome from the enrolment call sets the retry time, so failed and

@@ -1,5 +1,3 @@
-using QuavaRix.Migration.Planning;
-
 namespace QuavaRix.Migration.Move;
 
 /// <summary>Evento de progreso emitido por el copiador.</summary>

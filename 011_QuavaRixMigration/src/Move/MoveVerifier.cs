@@ -38,7 +38,7 @@ public static class MoveVerifier
         using (var db = MoveSource.OpenReadOnly(sourcePath))
             schema = MoveSource.Read(db);
 
-        using var pg = Open(target, route: false);
+        using var pg = Open(target, asyncCommit: false);
         using var snapshot = pg.BeginTransaction(IsolationLevel.RepeatableRead);
         Exec(pg, snapshot, "SET TRANSACTION READ ONLY");
         // The exported snapshot lives only as long as this transaction. Nothing may commit or
@@ -71,7 +71,7 @@ public static class MoveVerifier
                 try
                 {
                     using var db = MoveSource.OpenReadOnly(sourcePath);
-                    using var val = Open(target, route: false);
+                    using var val = Open(target, asyncCommit: false);
                     using var tx = val.BeginTransaction(IsolationLevel.RepeatableRead);
                     // Read-only first, then the shared snapshot.
                     Exec(val, tx, "SET TRANSACTION READ ONLY");

@@ -1,6 +1,5 @@
 using System.Data;
 using System.Text;
-using QuavaRix.Core.Infrastructure;
 using QuavaRix.Data;
 using Dapper;
 using Npgsql;

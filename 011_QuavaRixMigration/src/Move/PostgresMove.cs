@@ -423,7 +423,7 @@ public sealed class PostgresMove(string sourcePath, PostgreSqlTarget target)
                 writer.WriteNull();
                 break;
             // BIGINT, not int4: a rowid may exceed 2147483647.
-            case long i when column.Type == PgType.Int64:
+            case long i when column.Type == PgType.Bigint:
                 writer.Write(i, NpgsqlDbType.Bigint);
                 break;
             case double number when column.Type == PgType.Double:
@@ -442,7 +442,7 @@ public sealed class PostgresMove(string sourcePath, PostgreSqlTarget target)
             case byte[] bytes when column.Type == PgType.Bytea:
                 writer.Write(bytes, NpgsqlDbType.Bytea);
                 break;
-            case string text when column.Type is PgType.Int64 or PgType.Double:
+            case string text when column.Type is PgType.Bigint or PgType.Double:
                 exceptions.Add(new ValueException(
                     PkText(pkIndex.Select(k => row[k])), column.Source.Name, "text",
                     Encoding.UTF8.GetBytes(text), column.Source.NotNull ? "X1-notnull" : "X1"));
@@ -450,7 +450,7 @@ public sealed class PostgresMove(string sourcePath, PostgreSqlTarget target)
                 // violate its constraint.
                 if (!column.Source.NotNull)
                     writer.WriteNull();
-                else if (column.Type == PgType.Int64)
+                else if (column.Type == PgType.Bigint)
                     writer.Write(0L, NpgsqlDbType.Bigint);
                 else
                     writer.Write(0d, NpgsqlDbType.Double);
