@@ -1,5 +1,8 @@
 namespace QuavaRix.Update;
 
+/// <summary>What the install policy decided.</summary>
+public enum InstallDecision { InstallNow, Wait, AskAppToClose }
+
 public sealed record PolicyAnswer(InstallDecision Decision, string Reason);
 
 /// <summary>

@@ -183,7 +183,7 @@ public sealed partial class UpdateEngine
     {
         var release = request.Release;
         if (ReleaseVerifier.Check(release, _env.Keys, "quavarix") is { } verdict
-            and not SignatureCheck.Ok)
+            and not SignatureCheck.Valid)
         {
             Enqueue("signature_failed", null, release.Version, "from the main counter: " + ReleaseVerifier.Describe(verdict));
             return new PipeResponse
@@ -394,7 +394,7 @@ public sealed partial class UpdateEngine
             };
             return;
         }
-        if (verdict != SignatureCheck.Ok)
+        if (verdict != SignatureCheck.Valid)
         {
             // The only thing worth doing with a bad offer is to say so — once, not every check.
             var mark = $"{offer.Version}|{signed.KeyId}|{signed.Signature}";
@@ -462,7 +462,7 @@ public sealed partial class UpdateEngine
         var result = await _downloader.DownloadAsync(
             pending.Release, pending.DownloadUrl,
             busy: () => InstallPolicy.IsBusy(Now, CurrentApp(), _env.Presence.IsQuavaRixRunning(), Options),
-            onBytes: received => SetReceived(pending.Version, received),
+            progress: received => SetReceived(pending.Version, received),
             cancellationToken).ConfigureAwait(false);
 
         lock (_gate)

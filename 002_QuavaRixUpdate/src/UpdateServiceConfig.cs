@@ -16,6 +16,11 @@ public sealed record UpdateServiceConfig
     [JsonPropertyName("print_helper_port")] public int? PrintHelperPort { get; init; }
     [JsonPropertyName("print_helper_origins")] public List<string>? PrintHelperOrigins { get; init; }
     [JsonPropertyName("whatsapp_port")] public int? WhatsAppPort { get; init; }
+    /// <summary>The Node runtime and script of the WhatsApp agent, when not the installed component's.</summary>
+    [JsonPropertyName("whatsapp_node")] public string? WhatsAppNode { get; init; }
+    [JsonPropertyName("whatsapp_script")] public string? WhatsAppScript { get; init; }
+    /// <summary>Use the plain stand-ins of stubs/windows-host for the parts only Windows has.</summary>
+    [JsonPropertyName("stand_ins")] public bool? StandIns { get; init; }
 
     public static UpdateServiceConfig? Read(string path)
     {

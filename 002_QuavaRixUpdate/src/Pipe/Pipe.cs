@@ -1,30 +1,42 @@
 using System.Text.Json.Serialization;
+using QuavaRix.Update.PrintHelper;
+using QuavaRix.Update.WhatsApp;
 
 namespace QuavaRix.Update.Pipe;
 
 /// <summary>
-/// Token is sent with every request; Culture is optional and null when the caller gives none.
+/// One request on the pipe: <see cref="Op"/> names it, the other members carry what that op needs
+/// and are null (or 0) otherwise.
 /// </summary>
 public sealed class PipeRequest
 {
-    public string Token   { get; set; } = "";
-    public string Command { get; set; } = "";
-
-    public string? Culture { get; set; }
+    [JsonPropertyName("op")]               public string Op { get; init; } = "";
+    [JsonPropertyName("protocol")]         public int Protocol { get; init; } = 1;
+    [JsonPropertyName("hello")]            public AppHello? Hello { get; init; }
+    [JsonPropertyName("by")]               public string? By { get; init; }
+    [JsonPropertyName("stage")]            public StageFromMainRequest? Stage { get; init; }
+    [JsonPropertyName("whatsapp_message")] public WhatsAppHandOver? WhatsAppMessage { get; init; }
+    [JsonPropertyName("whatsapp_policy")]  public WhatsAppPolicy? WhatsAppPolicy { get; init; }
+    [JsonPropertyName("after")]            public long After { get; init; }
+    [JsonPropertyName("id")]               public string? Id { get; init; }
 }
 
 /// <summary>
-/// Status, Action and Update stay null unless the command fills them; with
+/// Status, PrintHelper, WhatsApp and WhatsAppResults stay null unless the op fills them; with
 /// DefaultIgnoreCondition.Never the nulls are still written.
 /// </summary>
 public sealed class PipeResponse
 {
-    public bool Ok { get; set; }
-    public string? Error { get; set; }
-    public UpdateServiceStatus? Status { get; set; }
-    public UpdateServiceAction? Action { get; set; }
-    public AvailableUpdate? Update { get; set; }
-    public LogLevel LogLevel { get; set; } = LogLevel.Info;
+    [JsonPropertyName("ok")]               public bool Ok { get; init; }
+    [JsonPropertyName("error")]            public string? Error { get; init; }
+    [JsonPropertyName("status")]           public UpdateStatus? Status { get; init; }
+    [JsonPropertyName("close_for_update")] public bool CloseForUpdate { get; init; }
+    [JsonPropertyName("accepted")]         public bool Accepted { get; init; }
+    [JsonPropertyName("reason")]           public string? Reason { get; init; }
+    [JsonPropertyName("print_helper")]     public PrintHelperPairing? PrintHelper { get; init; }
+    [JsonPropertyName("whatsapp")]         public WhatsAppStatus? WhatsApp { get; init; }
+    [JsonPropertyName("whatsapp_results")] public List<WhatsAppResult>? WhatsAppResults { get; init; }
+    [JsonPropertyName("last")]             public long Last { get; init; }
 }
 
 public sealed class AvailableUpdate
