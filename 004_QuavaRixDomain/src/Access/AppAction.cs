@@ -1,9 +1,7 @@
 using QuavaRix.Core;
 using QuavaRix.Data;
-using QuavaRix.Data.Access;
 using QuavaRix.Data.Replication;
 using QuavaRix.Domain.Audit;
-using static QuavaRix.Data.Access.SettingsTable;
 namespace QuavaRix.Domain.Access;
 
 /// <summary>
@@ -139,4 +137,20 @@ public enum AppAction
     /// financial variable role.
     /// </summary>
     ViewFinancials,
+
+    // The same actions under the names other screens and parts ask for them by; they carry no
+    // stored code of their own (see AppActionCodes).
+    PosSale = Sell,
+    CreatePosCustomer = Sell,
+    EditPrice = GiveDiscount,
+    ReceivePayment = CollectRecovery,
+    RecordExpense = ManageExpenses,
+    CustomerEdit = ManageCustomers,
+    SupplierEdit = ManageSuppliers,
+    StockAdjust = AdjustStock,
+    ExportReports = ExportData,
+    UploadCloudBackup = ManageBackup,
+
+    /// <summary>No action: what an unknown code stands for. Nothing but an Admin is allowed it.</summary>
+    None = -1,
 }

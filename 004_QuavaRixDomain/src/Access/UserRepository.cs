@@ -1,9 +1,7 @@
 using QuavaRix.Core;
 using QuavaRix.Data;
-using QuavaRix.Data.Access;
 using QuavaRix.Data.Replication;
 using QuavaRix.Domain.Audit;
-using static QuavaRix.Data.Access.SettingsTable;
 
 namespace QuavaRix.Domain.Access;
 

@@ -1,8 +1,6 @@
 using QuavaRix.Core;
 using QuavaRix.Data;
 using QuavaRix.Domain.Audit;
-using QuavaRix.Domain.Inventory;
-using QuavaRix.Domain.Retail;
 using QuavaRix.Domain.Sales;
 
 namespace QuavaRix.Domain.Adjustments;

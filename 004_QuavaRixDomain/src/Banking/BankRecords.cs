@@ -1,14 +1,7 @@
 #nullable enable
 using System;
 using System.Collections.Generic;
-using QuavaRix.Core.Contracts;
-using QuavaRix.Core.Ids;
-using QuavaRix.Core.Numbering;
-using QuavaRix.Core.Pricing;
-using QuavaRix.Core.Settlement;
-using QuavaRix.Core.Transactions;
 using QuavaRix.Data;
-using QuavaRix.Data.Events;
 
 namespace QuavaRix.Domain.Banking;
 

@@ -1,6 +1,5 @@
 using QuavaRix.Core;
 using QuavaRix.Data;
-using QuavaRix.Domain.Finance;
 
 namespace QuavaRix.Domain.Banking;
 

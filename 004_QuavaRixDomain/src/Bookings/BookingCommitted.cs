@@ -50,7 +50,7 @@ public sealed record BookingCancelled(
 public sealed record LiftingReversed(
     long BookingId,
     string BookingNumber,
-    Dictionary<string, object?> Lifting,
+    IReadOnlyDictionary<string, object?> Lifting,
     IReadOnlyDictionary<long, decimal> QuantityBack,
     decimal AdvanceBack,
     string StatusAfter,

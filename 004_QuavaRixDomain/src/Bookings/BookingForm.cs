@@ -9,6 +9,7 @@ public sealed record BookingForm(
     long? ChosenAccountId = null,
     string? Notes = null,
     ChequeDetailsInput? Cheque = null);
+#if SECOND_COPY // second copy of BookingTaken, built from Bookings/BookingService.cs
 /// <summary>
 /// The outcome of taking a booking: the booking itself, the advance entry,
 /// and - when the sale was 'cheque' - the filed cheque.
@@ -17,3 +18,4 @@ public sealed record BookingTaken(
     Booking Booking,
     Recovery.RecoveryRecorded Advance,
     Cheques.ChequeFiled? Cheque = null);
+#endif

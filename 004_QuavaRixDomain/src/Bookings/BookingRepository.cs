@@ -4,7 +4,6 @@ using QuavaRix.Data.Branches;
 using QuavaRix.Data.Replication;
 using QuavaRix.Domain.Ledger;
 using QuavaRix.Domain.Parties;
-using QuavaRix.Domain.Products;
 using QuavaRix.Domain.Sales;
 using QuavaRix.Domain.Sync;
 
@@ -400,7 +399,7 @@ public sealed class BookingRepository(AgroDatabase database)
                     fromAdvanceUsed, after, LedgerDescriptions.BookingAdvanceUsed(
                         booking.TextOrEmpty("booking_number"), posted.Invoice.Number),
                     LedgerPosting.DatedOn(session, saleDate), now,
-                    CreatedBy: userId, Mode: "Advance"));
+                    CreatedBy: userId, PaymentMode: "Advance"));
             }
         }
 
@@ -526,7 +525,7 @@ public sealed class BookingRepository(AgroDatabase database)
                     "customer", customer, "Advance",
                     -advanceUsed, after, LedgerDescriptions.BookingAdvanceGivenBack(
                         bookingNumber, sale.InvoiceNumber), now, now,
-                    CreatedBy: userId, Mode: "Advance"));
+                    CreatedBy: userId, PaymentMode: "Advance"));
             }
         }
 
@@ -569,6 +568,7 @@ public sealed class BookingRepository(AgroDatabase database)
 /// <summary>What <see cref="BookingRepository.Pending"/> reports.</summary>
 public sealed record PendingBookings(long Count, decimal Quantity, int AgeDays);
 
+#if SECOND_COPY // second copy of BookingCreated, BookingLifted, LiftingReversed, BookingCancelled, built from Bookings/BookingCommitted.cs
 /// <summary>What <see cref="BookingRepository.Create"/> wrote.</summary>
 public sealed record BookingCreated(
     long Id, string Handle, string Number, decimal Total, IReadOnlyList<long> ItemIds);
@@ -610,3 +610,4 @@ public sealed record BookingCancelled(
     decimal AdvanceReturned,
     decimal? NewAdvance,
     WrittenLedgerRow? AdvanceRefund);
+#endif

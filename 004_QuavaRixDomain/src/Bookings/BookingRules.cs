@@ -76,12 +76,12 @@ public static class BookingRules
     public static string? PendingBanner(PendingBookings pending)
     {
         ArgumentNullException.ThrowIfNull(pending);
-        if (pending.Bookings == 0) return null;
+        if (pending.Count == 0) return null;
         // With exactly one booking the noun stays singular: "1 booking waiting", otherwise "3
         // bookings waiting".
-        var line = $"{pending.Bookings} booking{(pending.Bookings == 1 ? string.Empty : "s")} waiting · {LegacyFormatters.Qty(pending.Quantity)} still to be collected";
+        var line = $"{pending.Count} booking{(pending.Count == 1 ? string.Empty : "s")} waiting · {LegacyFormatters.Qty(pending.Quantity)} still to be collected";
         // The age is left off at 0 days, so a backlog from today reads without "oldest 0 days".
-        return pending.OldestDays > 0 ? $"{line} · oldest {pending.OldestDays} days" : line;
+        return pending.AgeDays > 0 ? $"{line} · oldest {pending.AgeDays} days" : line;
     }
 
     /// <summary>

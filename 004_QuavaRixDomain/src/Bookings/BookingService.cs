@@ -340,9 +340,11 @@ public sealed class BookingService
 public sealed record BookingTaken(Booking Booking, RecoveryRecorded? Advance,
     ChequeFiled? Cheque = null);
 
+#if SECOND_COPY // second copy of LiftResult, built from Bookings/LiftResult.cs
 /// <summary>What a lifting produced, for the shell (Dart <c>checkoutBooking</c>):
 /// the gate's <see cref="CheckoutDecision"/>, the sale, the lifting and the booking as now
 /// standing. <see cref="Cheque"/> is the cheque to file once saved; <see cref="CounterPromise"/> is
 /// the fixed-date promise of a credit lifting.</summary>
 public sealed record LiftResult(CheckoutDecision Decision, Sale? Sale, BookingLifting? Lifting,
     Booking? Booking, Sales.PromiseRequest? CounterPromise, ChequeToFile? Cheque);
+#endif

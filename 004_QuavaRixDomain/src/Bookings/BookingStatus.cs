@@ -1,6 +1,5 @@
 using QuavaRix.Core;
 using QuavaRix.Data;
-using QuavaRix.Data.Access;
 
 namespace QuavaRix.Domain.Bookings;
 

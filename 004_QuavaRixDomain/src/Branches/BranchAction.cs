@@ -4,8 +4,6 @@ using QuavaRix.Data.Branches;
 using QuavaRix.Data.Replication;
 using QuavaRix.Domain.Access;
 using QuavaRix.Domain.Audit;
-using QuavaRix.Domain.Inventory;
-using static QuavaRix.Data.Access.SettingsTable;
 
 namespace QuavaRix.Domain.Branches;
 

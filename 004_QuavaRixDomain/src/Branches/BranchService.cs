@@ -45,7 +45,7 @@ public sealed class BranchService(AgroDatabase database)
             // The two-way sync check comes before the engine check, so a synced shop is told to
             // use the cloud, not that it needs Postgres.
             RequireCloud(session);
-            if (session.Engine != DbEngineKind.Postgres)
+            if (session.Engine != DbEngineKind.PostgreSql)
             {
                 throw new DomainException("branch_needs_cloud", NeedsPostgres);
             }

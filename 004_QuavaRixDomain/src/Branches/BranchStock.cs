@@ -88,7 +88,7 @@ public static class BranchStock
 
     /// <summary><see cref="WithBranchStock(DbSession, IReadOnlyList{Product})"/> for one product.</summary>
     public static Product? WithBranchStock(DbSession session, Product? product) =>
-        product is null || Scope(session).IsAll ? product : product.Value with { Quantity = Total(session, product.Value.Id) };
+        product is null || Scope(session).IsAll ? product : product with { Quantity = Total(session, product.Id) };
 
     /// <summary>
     /// The SQL expression for a product's quantity in the session's scope: the product's own column

@@ -84,7 +84,7 @@ public static class GoingBackDesk
         }
         // One timestamp for the plan and every retirement, so they all carry the same moment.
         var now = LegacyDates.ToIso(master.Database.Clock.LocalNow);
-        var plan = new GoingBackPlan(mainWriter, branch, now);
+        var plan = new GoingBackPlan(mainWriter, branch, now, null);
         // The plan is saved before the writers are retired, so a repeated Start sees it and
         // returns early instead of retiring twice.
         Save(master, plan);
@@ -96,7 +96,7 @@ public static class GoingBackDesk
             WriterRegistry.Register(master, writer with { RetiredAt = now });
             if (writer.Kind == "pc")
             {
-                WriterDrains.Start(master, writer.Writer, DrainReason);
+                WriterDrains.Start(master, writer.Writer, DrainReason, null);
             }
         }
         return plan;

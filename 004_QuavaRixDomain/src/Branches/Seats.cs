@@ -80,7 +80,7 @@ public static class Seats
             && !registry.All.Any(w => string.Equals(w.InvoicePrefix?.Trim(), prefix, StringComparison.OrdinalIgnoreCase)) ? prefix : null;
         var label = Label(request.Label, null) ?? "PC " + number.ToString(CultureInfo.InvariantCulture);
         WriterRegistry.Register(session, new WriterInfo(number, "pc", branch.Id, request.DeviceId,
-            label, chosen ?? SeriesOf(registry, branch, number), Label(request.DrawerName, null) ?? label));
+            label, chosen ?? SeriesOf(registry, branch, number), Label(request.DrawerName, null) ?? label, null));
         WriterRegistry.SetDevice(session, number, machineId: request.MachineId, installId: request.InstallId);
         return Find(session, number)!;
     }
@@ -96,7 +96,7 @@ public static class Seats
         if (!seat.Seated) return seat;
         var registry = WriterRegistry.Read(session);
         WriterRegistry.Register(session, registry.Find(writer) with { RetiredAt = LegacyDates.ToIso(session.Database.Clock.LocalNow) });
-        WriterDrains.Start(session, writer, "freed");
+        WriterDrains.Start(session, writer, "freed", null);
         return Find(session, writer)!;
     }
 
@@ -125,7 +125,7 @@ public static class Seats
         WriterRegistry.Register(session, moving with { RetiredAt = LegacyDates.ToIso(session.Database.Clock.LocalNow) });
         WriterDrains.Start(session, writer, "moved", newNumber);
         WriterRegistry.Register(session, new WriterInfo(newNumber, "pc", branchInfo.Id, moving.DeviceId,
-            moving.Label, SeriesOf(registry, branchInfo, newNumber), moving.DrawerName ?? moving.Label));
+            moving.Label, SeriesOf(registry, branchInfo, newNumber), moving.DrawerName ?? moving.Label, null));
         // The new seat keeps the machine and install of the old one, so that machine signing in
         // later comes back to the new number and not the retired one.
         WriterRegistry.SetDevice(session, newNumber, machineId: seat.MachineId, installId: seat.InstallId);

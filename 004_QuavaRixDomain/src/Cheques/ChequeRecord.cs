@@ -1,6 +1,5 @@
 using QuavaRix.Core;
 using QuavaRix.Data;
-using QuavaRix.Data.Access;
 using QuavaRix.Data.Replication;
 using QuavaRix.Domain.Audit;
 using static QuavaRix.Domain.Access.UserAccount;

@@ -83,15 +83,15 @@ public sealed class ChequeService(AgroDatabase database)
                     PartyType: "customer",
                     PartyId: cheque.CustomerId,
                     PartyName: cheque.PartyName,
-                    Source: "sale",
+                    SourceType: "sale",
                     SourceId: cheque.SaleId,
-                    ReceivedAt: s.Database.Clock.LocalNow,
+                    ReceivedDate: s.Database.Clock.LocalNow,
                     Notes: cheque.Notes),
-                receivedBy: cheque.UserId ?? user.Id);
+                userId: cheque.UserId ?? user.Id);
 
             // The outbox event is appended in the same write as the cheque, so both are committed
             // together or neither is.
-            ChequeEvents.AppendRegistered(s, change, source: "sale");
+            ChequeEvents.AppendRegistered(s, change, via: "sale");
             return change;
         });
     }
@@ -134,13 +134,13 @@ public sealed class ChequeService(AgroDatabase database)
                     PartyType: "customer",
                     PartyId: customer.Id,
                     PartyName: customer.Name,
-                    Source: "recovery",
+                    SourceType: "recovery",
                     SourceId: null,
-                    ReceivedAt: s.Database.Clock.LocalNow,
+                    ReceivedDate: s.Database.Clock.LocalNow,
                     Notes: JoinNotes(desc, details.Note)),
-                receivedBy: user.Id);
+                userId: user.Id);
 
-            ChequeEvents.AppendRegistered(s, change, source: "recovery");
+            ChequeEvents.AppendRegistered(s, change, via: "recovery");
             return change;
         });
     }
@@ -192,13 +192,13 @@ public sealed class ChequeService(AgroDatabase database)
                     PartyType: input.PartyType,
                     PartyId: party,
                     PartyName: name,
-                    Source: "payment",
+                    SourceType: "payment",
                     SourceId: null,
-                    ReceivedAt: input.Date,
+                    ReceivedDate: input.Date,
                     Notes: JoinNotes(desc, details.Note)),
-                receivedBy: user.Id);
+                userId: user.Id);
 
-            ChequeEvents.AppendRegistered(s, change, source: "payment");
+            ChequeEvents.AppendRegistered(s, change, via: "payment");
             return change;
         });
     }

@@ -48,9 +48,9 @@ internal static class ShopRecoveryEquivalent
                 -amount,
                 "Recovery",
                 description ?? "Recovery received",
-                UserId: userId,
+                CreatedBy: userId,
                 PaymentMode: paymentMode,
-                Date: date));
+                TransactionDate: date));
 
         // The allocations are always empty because a shop recovery is never matched against
         // particular bills.

@@ -645,8 +645,8 @@ ORDER BY cheque_id NULLS FIRST", Range(from, to));
         From:         from,
         To:           to,
         CreditSales:  CreditSales(session, from, to),
-        Receipts:     Receipts(session, from, to),
-        Payments:     Payments(session, from, to),
+        Received:     Receipts(session, from, to),
+        PaidOut:      Payments(session, from, to),
         Settlements:  Settlements(session, from, to),
         Cheques:      ChequesFor(session, from, to));
 

@@ -1,5 +1,5 @@
 using QuavaRix.Core;
-using static QuavaRix.Domain.Retail.SaleTypes;
+using static QuavaRix.Domain.Sales.SaleTypes;
 
 namespace QuavaRix.Domain.DailyRegister;
 

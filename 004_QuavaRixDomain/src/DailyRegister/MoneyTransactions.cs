@@ -157,7 +157,7 @@ public static class MoneyTransactions
             .Concat(MoneyMovements.SupplierNoteLines(session, from, to).Select(e => (e, MoneyDirection.Khata)))
             .Concat(MoneyMovements.OpeningBalances(session, from, to).Select(e => (e, MoneyDirection.Khata)))
             .Concat(MoneyMovements.AccountEntries(session, from, to)
-                .Select(t => (t.Entry, t.Credit ? MoneyDirection.In : MoneyDirection.Out)))
+                .Select(t => (t.Entry, t.In ? MoneyDirection.In : MoneyDirection.Out)))
             .Concat(MoneyMovements.CashToBankDeposits(session, from, to)
                 .SelectMany<DailyEntry, (DailyEntry Entry, MoneyDirection Direction)>(e =>
                 [

@@ -5,4 +5,4 @@ namespace QuavaRix.Domain.DailyRegister;
 /// <param name="Label">The row's caption, e.g. "Sale Amount".</param>
 /// <param name="Amount">The sum, where the tab shows one.</param>
 /// <param name="Count">The document total, where the tab shows one.</param>
-public sealed record RegisterStat(string Label, decimal? Amount, int? Count);
+public sealed record RegisterStat(string Label, decimal? Amount = null, int? Count = null);

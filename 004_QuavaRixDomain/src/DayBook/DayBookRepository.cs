@@ -119,7 +119,7 @@ public sealed class DayBookRepository
         var totals = Totals(session, key, scope);
 
         return new DayBookDay(
-            Day: day,
+            Date: day,
             OpeningCash: opening,
             CashSales: totals.CashSales,
             CashRecovery: totals.CashRecovery,

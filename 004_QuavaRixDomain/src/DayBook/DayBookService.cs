@@ -86,7 +86,7 @@ public sealed class DayBookService
 
         return database.Write(s =>
         {
-            var written = DayBookRepository.SetBankDeposit(s, day, amount, user.Id, accountId, pendingAdd: null);
+            var written = DayBookRepository.SetBankDeposit(s, day, amount, user.Id, accountId, entry: null);
             var book = DayBookRepository.ForDate(s, day);
             DayBookEvents.Append(s, "day.bank_deposit_set",
                 RowIdentity.For(s, written.Table, written.RowId),
@@ -163,7 +163,7 @@ public sealed class DayBookService
             var total = BelowZero(before, entry, "That takes the cash banked today below 0. Take back at most what was entered.");
             // The entry is passed alongside the new total, which is the one difference from
             // SetBankDeposit's call with a null entry.
-            var written = DayBookRepository.SetBankDeposit(s, day, total, user.Id, accountId, pendingAdd: entry);
+            var written = DayBookRepository.SetBankDeposit(s, day, total, user.Id, accountId, entry: entry);
             var book = DayBookRepository.ForDate(s, day);
             // The audit field names what the entry is about, so opening cash and banked cash
             // corrections can be told apart in the log.

@@ -45,7 +45,7 @@ public sealed class ExpenseRepository
     /// <paramref name="accountId"/> overrides that with an exact pick (the Expenses screen sends
     /// one). The statement entry carries this expense's <c>expense_date</c>.
     /// </summary>
-    public static ExpenseWritten Record(DbSession session, Expense e, DateTime expenseDate, long? accountId, long? userId)
+    public static ExpenseWritten Record(DbSession session, Expense e, DateTime expenseDate, long? accountId = null, long? userId = null)
     {
         ArgumentNullException.ThrowIfNull(e);
         // CreatedAt is always replaced with the clock's local now, so any value on the input is

@@ -55,7 +55,7 @@ public static class LedgerStatements
         List<StatementLine> lines = Lines(session, entries, "purchase", items, StatementTags.Supplier);
 
         PurchaseTotals totals = StatementQueries.SupplierPurchaseTotals(session, supplierId);
-        TwoWayTotals sales = StatementQueries.SupplierSaleTotals(session, supplierId);
+        SupplierSaleTotals sales = StatementQueries.SupplierSaleTotals(session, supplierId);
         return new SupplierStatement(supplier, lines, totals, sales);
     }
 

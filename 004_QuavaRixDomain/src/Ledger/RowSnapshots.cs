@@ -43,7 +43,7 @@ internal static class RowSnapshots
     }
 
     /// <summary>Snapshots of the given <c>ledgers</c> rows; missing rows are skipped.</summary>
-    public static List<Dictionary<string, object?>> Ledger(DbSession session, IEnumerable<long> ids)
+    public static List<Dictionary<string, object?>> Ledger(DbSession session, params IEnumerable<long> ids)
         => ids.Select(id => Of(session, "ledgers", id))
               .OfType<Dictionary<string, object?>>()
               .ToList();

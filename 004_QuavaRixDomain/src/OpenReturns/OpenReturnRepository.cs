@@ -1,9 +1,7 @@
 using QuavaRix.Core;
 using QuavaRix.Data;
-using QuavaRix.Domain.Accounting;
 using QuavaRix.Domain.Branches;
 using QuavaRix.Domain.Catalog;
-using QuavaRix.Domain.Identity;
 using QuavaRix.Domain.Ledger;
 using QuavaRix.Domain.Parties;
 using QuavaRix.Domain.Returns;

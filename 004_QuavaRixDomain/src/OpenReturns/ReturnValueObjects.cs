@@ -35,6 +35,8 @@ public sealed record OpenReturnDraft(long? CustomerId, IReadOnlyList<OpenReturnL
     public decimal Total => Lines.Sum(l => l.Total);
 }
 
+#if SECOND_COPY // second copy of OpenReturnLine, built from OpenReturns/OpenReturnLine.cs
 // A line of a pending new-invoice open-return, carrying the display
 // fields (name / unit / cost / batch number) needed for printing.
 public sealed record OpenReturnLine(long ProductId, string? ProductName, string? UnitType, decimal Quantity, decimal Rate, decimal Total, long? BatchId, string? BatchNumber, decimal Cost, bool CreatedBatch);
+#endif

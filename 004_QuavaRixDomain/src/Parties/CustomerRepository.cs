@@ -124,13 +124,13 @@ VALUES (@Name, @FatherName, @Phone, @Phone2, @Cnic, @Address, @Village, @City, @
             if (form.OpeningBalance != 0)
             {
                 ledgerIds.Add(LedgerPosting.Insert(s, new LedgerRow(
-                    OwnerType: "customer",
-                    OwnerId: id,
-                    EntryType: "OpeningBalance",
-                    Debit: form.OpeningBalance,
-                    Balance: form.OpeningBalance,
-                    Particulars: "Opening balance",
-                    EntryDate: now,
+                    EntityType: "customer",
+                    EntityId: id,
+                    TransactionType: "OpeningBalance",
+                    Amount: form.OpeningBalance,
+                    BalanceAfter: form.OpeningBalance,
+                    Description: "Opening balance",
+                    TransactionDate: now,
                     CreatedAt: now)).Id);
             }
 
@@ -176,13 +176,13 @@ WHERE id = @id", new
             if (openingChange != 0)
             {
                 ledgerIds.Add(LedgerPosting.Insert(s, new LedgerRow(
-                    OwnerType: "customer",
-                    OwnerId: id,
-                    EntryType: "OpeningBalance",
-                    Debit: openingChange,
-                    Balance: liveBalance,
-                    Particulars: "Opening balance adjusted",
-                    EntryDate: now,
+                    EntityType: "customer",
+                    EntityId: id,
+                    TransactionType: "OpeningBalance",
+                    Amount: openingChange,
+                    BalanceAfter: liveBalance,
+                    Description: "Opening balance adjusted",
+                    TransactionDate: now,
                     CreatedAt: now)).Id);
             }
 

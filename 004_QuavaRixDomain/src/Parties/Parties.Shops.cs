@@ -123,7 +123,7 @@ public sealed class ShopRepository(AgroDatabase database)
                     EntityType: "shop", EntityId: id, TransactionType: "OpeningBalance",
                     Amount: form.OpeningBalance, BalanceAfter: form.OpeningBalance,
                     Description: "Opening balance", TransactionDate: today, CreatedAt: today,
-                    CreatedBy: null, PaymentMethod: null, SaleId: null, Platform: null));
+                    CreatedBy: null, PaymentMode: null));
                 txnIds.Add(entry.Id);
             }
 
@@ -178,8 +178,7 @@ public sealed class ShopRepository(AgroDatabase database)
                 var entry = LedgerPosting.Insert(session, new LedgerRow(
                     EntityType: "shop", EntityId: id, TransactionType: "OpeningBalance",
                     Amount: delta, BalanceAfter: newBalance, Description: "Opening balance adjusted",
-                    TransactionDate: today, CreatedAt: today, CreatedBy: null, PaymentMethod: null,
-                    SaleId: null, Platform: null));
+                    TransactionDate: today, CreatedAt: today, CreatedBy: null, PaymentMode: null));
                 txnIds.Add(entry.Id);
             }
 
@@ -342,7 +341,7 @@ public sealed class ShopRepository(AgroDatabase database)
                 EntityType: "shop", EntityId: shopId, TransactionType: "Converted",
                 Amount: 0m, BalanceAfter: balance, Description: LedgerDescriptions.ConvertedFromCustomer(customerId),
                 TransactionDate: today, CreatedAt: today,
-                CreatedBy: actor.UserId, PaymentMethod: null, SaleId: null, Platform: null));
+                CreatedBy: actor.UserId, PaymentMode: null));
 
             // One event records the whole conversion: the moved ledger ids, the supplier link and
             // the closing row.

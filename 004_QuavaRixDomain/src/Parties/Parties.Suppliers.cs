@@ -86,7 +86,7 @@ public sealed class SupplierRepository(AgroDatabase database)
                     EntityType: "supplier", EntityId: id, TransactionType: "OpeningBalance",
                     Amount: form.OpeningBalance, BalanceAfter: form.OpeningBalance,
                     Description: "Opening balance", TransactionDate: today, CreatedAt: today,
-                    CreatedBy: null, PaymentMethod: null, SaleId: null, Platform: null));
+                    CreatedBy: null, PaymentMode: null));
                 txnIds.Add(entry.Id);
             }
 
@@ -130,7 +130,7 @@ public sealed class SupplierRepository(AgroDatabase database)
             if (delta != 0m)
             {
                 var ledgerId = LedgerPosting.Post(session, new PostingRequest(
-                    EntityType: "supplier", EntityId: id, Amount: delta,
+                    SourceSide: "supplier", SourceId: id, Delta: delta,
                     TransactionType: "OpeningBalance", Description: "Opening balance adjusted")).LedgerId;
                 txnIds.Add(ledgerId);
             }

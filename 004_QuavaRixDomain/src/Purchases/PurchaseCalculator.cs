@@ -64,7 +64,7 @@ public static class PurchaseCalculator
             Paid: typedPaid,
             Balance: balance,
             AnyAdjustments: costs.Any(c => c.HasAdjustments),
-            PickedRowCount: lines.Count(l => l.PickedProductId is not null),
+            PickedRowCount: lines.Count(l => l.ProductId is not null),
             AdvanceHeld: heldBefore,
             AdvanceUsedHere: absorbed,
             AdvanceLeftAfter: advance - absorbed,

@@ -241,8 +241,8 @@ public static class PurchaseFormRules
             Discount: summary.Discount,
             Tax: summary.Tax,
             Total: summary.Total,
-            Paid: paidNow,
-            Outstanding: outstanding,
+            PaidAmount: paidNow,
+            Balance: outstanding,
             PaymentMode: form.PaymentMode,
             Notes: form.Notes.BlankToNull(),
             Status: form.Type == PurchaseType.AdvanceBooking
@@ -255,14 +255,14 @@ public static class PurchaseFormRules
                 Quantity: l.Quantity,
                 UnitType: l.UnitType,
                 PackSize: l.PackSize,
-                Price: l.Price,
-                TotalPrice: l.Quantity * l.Price,
-                Discount: l.Discount,
-                DiscountIsPercent: l.DiscountIsPercent,
-                SaleTax: l.SaleTax,
-                SaleTaxIsPercent: l.SaleTaxIsPercent,
-                IncomeTax: l.IncomeTax,
-                IncomeTaxIsPercent: l.IncomeTaxIsPercent)).ToList());
+                PurchasePrice: l.Price,
+                Total: l.Quantity * l.Price,
+                ItemDiscount: l.Discount,
+                ItemDiscountIsPercent: l.DiscountIsPercent,
+                ItemSaleTax: l.SaleTax,
+                ItemSaleTaxIsPercent: l.SaleTaxIsPercent,
+                ItemIncomeTax: l.IncomeTax,
+                ItemIncomeTaxIsPercent: l.IncomeTaxIsPercent)).ToList());
     }
 
     /// <summary>

@@ -212,7 +212,7 @@ public sealed class PurchaseRepository
                 var receipt = StockReceiver.Receive(session,
                     new ReceiptLine(item.ProductId, item.BatchNumber, item.ExpiryDate, item.Quantity,
                         item.Cost.EffectivePricePerUnit, item.UnitType, item.PackSize),
-                    supplierId: purchase.SupplierId, referenceId: id, userId: userId, now: now);
+                    supplierId: purchase.SupplierId, purchaseId: id, userId: userId, now: now);
                 receipts.Add(receipt);
                 batchId = receipt.BatchId;
             }
@@ -239,7 +239,7 @@ public sealed class PurchaseRepository
                 "Purchase",
                 LedgerDescriptions.Purchase(purchase.InvoiceNumber, purchase.SupplierInvoiceNo),
                 id, "purchase", userId,
-                occurredAt: LedgerPosting.DatedOn(session, purchase.PurchaseDate))));
+                TransactionDate: LedgerPosting.DatedOn(session, purchase.PurchaseDate))));
             // The 0.001 tolerance keeps rounding residue from posting a near-zero payment row; a
             // fully credit purchase (Balance equal to Total) posts only the debit.
             if (purchaseAmount > 0.001m)
@@ -250,7 +250,7 @@ public sealed class PurchaseRepository
                     LedgerDescriptions.PaidOnPurchase(purchase.InvoiceNumber, purchase.PaymentMode,
                         purchase.Balance, purchase.PaidAmount - purchase.Total),
                     id, "purchase", userId,
-                    occurredAt: LedgerPosting.DatedOn(session, purchase.PurchaseDate))));
+                    TransactionDate: LedgerPosting.DatedOn(session, purchase.PurchaseDate))));
             }
         }
 
@@ -293,8 +293,8 @@ public sealed class PurchaseRepository
             var receipt = StockReceiver.Receive(session,
                 new ReceiptLine(item.ProductId, item.BatchNumber, item.ExpiryDate, item.Quantity,
                     item.EffectivePricePerUnit, item.UnitType, item.PackSize),
-                supplierId: purchase.SupplierId, referenceId: purchaseId, userId: userId,
-                now: now, receiveUnchecked: true);
+                supplierId: purchase.SupplierId, purchaseId: purchaseId, userId: userId,
+                now: now, advanceBookingDelivered: true);
             receipts.Add(receipt);
 
             // Link the placeholder item to the batch the goods now sit in.

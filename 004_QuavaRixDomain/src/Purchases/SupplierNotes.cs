@@ -93,16 +93,16 @@ public static class SupplierNotes
         // The matching ledger entry, in the same session, so one note row carries both
         // effects atomically.
         var posted = LedgerPosting.Post(session, new PostingRequest(
-            Party: IssuedBySupplier,
-            PartyId: form.SupplierId,
-            BalanceDelta: form.IsCredit ? -form.Amount : form.Amount,
-            EntryType: form.IsCredit ? "Credit Note" : "Debit Note",
-            Details: LedgerDescriptions.SupplierNote(form.IsCredit, form.IssuedBy, form.NoteNumber, form.Reason),
+            SourceSide: IssuedBySupplier,
+            SourceId: form.SupplierId,
+            Delta: form.IsCredit ? -form.Amount : form.Amount,
+            TransactionType: form.IsCredit ? "Credit Note" : "Debit Note",
+            Description: LedgerDescriptions.SupplierNote(form.IsCredit, form.IssuedBy, form.NoteNumber, form.Reason),
             ReferenceId: id,
             ReferenceType: "supplier_note",
-            UserId: userId,
+            CreatedBy: userId,
             TransactionDate: date,
-            ValueDate: date));
+            BalanceStamp: date));
 
         return (id, posted);
     }
@@ -126,14 +126,14 @@ public static class SupplierNotes
         SupplierNote note = SupplierNote.FromRow(row);
 
         var posted = LedgerPosting.Post(session, new PostingRequest(
-            Party: IssuedBySupplier,
-            PartyId: note.SupplierId,
-            BalanceDelta: note.IsCredit ? note.Amount : -note.Amount,
-            EntryType: note.IsCredit ? "Credit Note Cancelled" : "Debit Note Cancelled",
-            Details: LedgerDescriptions.SupplierNoteCancelled(note.IsCredit, note.NoteNumber),
+            SourceSide: IssuedBySupplier,
+            SourceId: note.SupplierId,
+            Delta: note.IsCredit ? note.Amount : -note.Amount,
+            TransactionType: note.IsCredit ? "Credit Note Cancelled" : "Debit Note Cancelled",
+            Description: LedgerDescriptions.SupplierNoteCancelled(note.IsCredit, note.NoteNumber),
             ReferenceId: noteId,
             ReferenceType: "supplier_note",
-            UserId: userId));
+            CreatedBy: userId));
 
         // The delete runs after the reversing posting so both happen in the caller's session and
         // commit or roll back together.

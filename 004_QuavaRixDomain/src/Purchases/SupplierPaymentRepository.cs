@@ -46,7 +46,7 @@ public static class SupplierPaymentRepository
         // A payment lowers the amount owed, so it is posted to the supplier account as a negative
         // signed delta; a negative (advance) payment therefore raises it.
         var posted = LedgerPosting.Post(session, new PostingRequest(
-            "supplier", supplierId, -amount, "Payment", description, BilledOn: on, CreatedBy: userId));
+            "supplier", supplierId, -amount, "Payment", description, TransactionDate: on, CreatedBy: userId));
         // No purchase allocations are made here, so the result always carries an empty list.
         var allocations = Array.Empty<PurchaseAllocation>();
 

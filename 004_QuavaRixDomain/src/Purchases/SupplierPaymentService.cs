@@ -141,8 +141,8 @@ public sealed class SupplierPaymentService(AgroDatabase database)
     {
         decimal advance = supplierBalance < 0 ? -supplierBalance : 0m;
         return advance > 0.01m
-            ? new SupplierStanding("Advance already with them:", advance, IsHeldCredit: true)
-            : new SupplierStanding("Outstanding Balance:", supplierBalance, IsHeldCredit: false);
+            ? new SupplierStanding("Advance already with them:", advance, IsAdvance: true)
+            : new SupplierStanding("Outstanding Balance:", supplierBalance, IsAdvance: false);
     }
 
     /// <summary>
@@ -182,8 +182,8 @@ public sealed class SupplierPaymentService(AgroDatabase database)
         ArgumentNullException.ThrowIfNull(supplier);
         // The branch depends on supplier.HasAdvance, not on the sign of any amount computed here.
         return !supplier.HasAdvance
-            ? new SupplierStanding("You owe", supplier.Payable, IsHeldCredit: false)
-            : new SupplierStanding("Advance with them", supplier.AdvanceHeld, IsHeldCredit: true);
+            ? new SupplierStanding("You owe", supplier.Payable, IsAdvance: false)
+            : new SupplierStanding("Advance with them", supplier.AdvanceHeld, IsAdvance: true);
     }
 
     /// <summary>
@@ -212,9 +212,9 @@ public sealed class SupplierPaymentService(AgroDatabase database)
 
         return new AdvanceConfirmation(
             Title: fullyExcess ? "Advance payment" : "More than is outstanding",
-            Detail: detail,
-            ConfirmCaption: fullyExcess ? "Pay advance" : "Pay",
-            ChangeCaption: "Change amount");
+            Message: detail,
+            ConfirmLabel: fullyExcess ? "Pay advance" : "Pay",
+            CancelLabel: "Change amount");
     }
 
     // ---------------------------------------------------------------- data ---------------------------------------------------------------

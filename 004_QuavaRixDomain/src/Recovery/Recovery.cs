@@ -14,3 +14,17 @@ public sealed record CollectResult(RecoveryRecorded Recovery, WriteOffRecorded W
 public sealed record LoanInput(long CustomerId, decimal Amount, string Note, string PaymentMode = "Cash", long? AccountId = null, DateTime? LentOn = null);
 /// <summary>A promise to pay by a date.</summary>
 public sealed record PromiseInput(long CustomerId, DateOnly DueDate, decimal Amount = 0m, string? Note = null);
+
+/// <summary>
+/// A payment taken from a customer. <see cref="PreviousDue"/> is the balance the screen showed,
+/// when it sent one; <see cref="AtDate"/> the day it was received (the screen's date field).
+/// </summary>
+public sealed record CollectInput(long CustomerId, decimal Amount, string? Description, string PaymentMode = "Cash",
+    long? AccountId = null, bool WriteOffRest = false, decimal? PreviousDue = null, DateTime? AtDate = null)
+{
+    /// <summary>The day the money was received; null for now.</summary>
+    public DateTime? ReceivedOn => AtDate;
+}
+
+/// <summary>One customer's recovery figures: credit given, money recovered, how often and when last.</summary>
+public sealed record CustomerRecoveryStats(decimal TotalCredit, decimal TotalRecovered, int RecoveryCount, string? LastRecovery);

@@ -111,7 +111,7 @@ public static class RecoveryPosting
             new LedgerRow("customer", customerId, "Recovery", -request.Amount,
                 BalanceAfter: balanceAfter, Description: request.Description,
                 TransactionDate: transactionDate,
-                CreatedAt: createdAt, UserId: request.UserId,
+                CreatedAt: createdAt, CreatedBy: request.UserId,
                 PaymentMode: paymentMode));
 
         // The payment is credited to the customer's promise only when the caller asks.
@@ -185,7 +185,7 @@ public static class RecoveryPosting
             new LedgerRow("customer", customerId, "Loan", request.Amount,
                 BalanceAfter: balanceAfter, Description: request.Description,
                 TransactionDate: transactionDate, CreatedAt: createdAt,
-                UserId: request.UserId, PaymentMode: paymentMode));
+                CreatedBy: request.UserId, PaymentMode: paymentMode));
 
         // The account posting gets the raw lend date rather than the ISO string, and "out" because
         // the money leaves the shop.
@@ -266,23 +266,23 @@ public static class RecoveryPosting
                 BalanceAfter: balanceAfter,
                 Description: LedgerDescriptions.WriteOff(request.Reason),
                 TransactionDate: transactionDate, CreatedAt: createdAt,
-                UserId: request.UserId));
+                CreatedBy: request.UserId));
 
         // THE EXPENSE IS THE LOSS, holding the actual forgiven amount (never the request's,
         // never the pre-cap debt) under the party's own name.
         var expenseId = Expenses.ExpenseRepository.InsertRow(session,
             new Expenses.Expense(
                 Id: 0L,
-                Name: "Write-off",
+                Category: "Write-off",
                 Description: WriteOffExpenseDescription(customerName),
                 Amount: amount,
-                Category: "Other",
+                PaymentMode: "Other",
                 ExpenseDate: transactionDate,
-                ReferenceNumber: DartText.IsBlank(request.Reason) ? null : DartText.Trim(request.Reason),
-                UserId: request.UserId,
+                Notes: DartText.IsBlank(request.Reason) ? null : DartText.Trim(request.Reason),
+                CreatedBy: request.UserId,
                 CreatedAt: createdAt,
-                SourceId: customerId,
-                SourceType: WriteOffReferenceType));
+                ReferenceId: customerId,
+                ReferenceType: WriteOffReferenceType));
         // The insert returns only the numeric id, so the uuid is read back to go into the result.
         var expenseUuid = RowIdentity.For(session, "expenses", expenseId);
 

@@ -482,8 +482,8 @@ public sealed class RecoveryPromiseRepository
             score,
             broken,
             balance,
-            PromisedAt: promise?.DueDate.ToDateTime(TimeOnly.MinValue),
-            DaysLate: daysLate is > 0 ? daysLate : null);
+            OpenPromise: promise?.DueDate.ToDateTime(TimeOnly.MinValue),
+            PromiseDaysLate: daysLate is > 0 ? daysLate : null);
     }
 
     // MARK: - Instance surface over a read session

@@ -98,11 +98,11 @@ public sealed record DashboardView(
 		// dashboard hides all amounts the same way. A tile is clickable only when it names an
 		// action and can approves it; a tile without an action is never clickable.
 		KpiTile Kpi(string title, decimal value, string subtitle, string tone, AppAction? need = null, string? route = null)
-			=> new(title, ReportText.CurrencyOr(value, mask, symbol), subtitle, tone, HasMoney: true, need, route, need is { } a && can(a));
+			=> new(title, ReportText.CurrencyOr(value, mask, symbol), subtitle, tone, IsMoney: true, need, route, need is { } a && can(a));
 
 		// ZOOM-14 in one place: the count is the card's, not the label's.
 		KpiTile Count(string title, string value, string subtitle, string tone, AppAction? need = null, string? route = null)
-			=> new(title, value, subtitle, tone, HasMoney: false, need, route, need is { } a && can(a));
+			=> new(title, value, subtitle, tone, IsMoney: false, need, route, need is { } a && can(a));
 	}
 
 	/// <summary>The low-stock list &mdash; empty-stateful (there is always news to tell).</summary>

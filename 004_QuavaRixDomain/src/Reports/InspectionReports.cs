@@ -144,7 +144,7 @@ public sealed class InspectionReports
     {
         RequirePrint(user, permissions);
         return CompaniesIn(
-            new ProductBatchRepository(_db).GetAll(stockOnly: true));
+            new ProductBatchRepository(_db).GetAll(activeOnly: true));
     }
 
     public RegisterDocument? CompanyStock(
@@ -165,7 +165,7 @@ public sealed class InspectionReports
         var keep = chosen;
         // The "— Unknown —" fallback must match the name the company list gives a batch with no
         // company, or those batches can never be picked.
-        var kept = filter.Apply(batches.GetAll(stockOnly: true), passing).Where(b =>
+        var kept = filter.Apply(batches.GetAll(activeOnly: true), passing).Where(b =>
             keep.Contains(b.Company ?? "— Unknown —")).ToList();
         return Narrowed(Registers.CompanyStock(kept, _db.Clock.LocalNow, ExpiryDays()), filter);
     }
@@ -201,7 +201,7 @@ public sealed class InspectionReports
     {
         RequirePrint(user, permissions);
         return RegisterFilterOptions.From(
-            new ProductRepository(_db).GetAll(stockOnly: false));
+            new ProductRepository(_db).GetAll(activeOnly: false));
     }
 
     /// <summary>One row per company, in ordinal name order.</summary>

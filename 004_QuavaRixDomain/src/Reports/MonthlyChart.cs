@@ -28,7 +28,7 @@ public sealed record MonthlyChart(
     public static MonthlyChart From(
         IReadOnlyList<MonthTotal> rows,
         int                        year,
-        int?                       highlightMonth)
+        int?                       highlightMonth = null)
     {
         // Months with no row stay at zero, so the chart always has twelve bars.
         var totals = new double[12];

@@ -1,5 +1,3 @@
-using QuavaRix.Core.Csv;
-using QuavaRix.Core.Money;
 
 namespace QuavaRix.Domain.Reports;
 

@@ -1,3 +1,4 @@
+using QuavaRix.Core;
 using static QuavaRix.Core.Dec;
 
 namespace QuavaRix.Domain.Reports;
@@ -45,8 +46,8 @@ public sealed record PlStatementView(
     /// <summary>Builds every line of the statement from one run of the report.</summary>
     public static PlStatementView For(PlResult p, CostCoverage? coverage, DateTime from, DateTime to)
     {
-        double sales = ToReal(p.Sales);
-        double returns = ToReal(p.SalesReturns);
+        double sales = Dec.ToReal(p.Sales);
+        double returns = Dec.ToReal(p.SalesReturns);
         double expenses = p.DoubleExpenses();
         // A period counts as empty only when there are no sales and no expenses. Returns alone, or
         // a nonzero expense total, keep the statement showing.
@@ -54,7 +55,7 @@ public sealed record PlStatementView(
 
         var trading = new List<PlLine>
         {
-            PlLine.Row("Sales", sales, count: false, muted: false, caveat: null),
+            PlLine.Row("Sales", sales, bold: false, detail: false, note: null),
         };
         // The returns and net sales rows appear only when there are returns. Without them, the
         // sales row stands as the net figure.
@@ -62,27 +63,27 @@ public sealed record PlStatementView(
         {
             // Deductions are stored as negative amounts. Cost of goods, each expense and the
             // expense total are all negated in the same way, so they print as subtractions.
-            trading.Add(PlLine.Row("Less: returns", -returns, count: false, muted: true, caveat: null));
+            trading.Add(PlLine.Row("Less: returns", -returns, bold: false, detail: true, note: null));
             trading.Add(PlLine.Rule);
-            trading.Add(PlLine.Row("Net sales", p.DoubleNetSales(), count: true, muted: false, caveat: null));
+            trading.Add(PlLine.Row("Net sales", p.DoubleNetSales(), bold: true, detail: false, note: null));
         }
         trading.Add(PlLine.Gap);
-        trading.Add(PlLine.Row("Cost of goods sold", -p.DoubleNetCost(), count: false, muted: false, caveat: null));
+        trading.Add(PlLine.Row("Cost of goods sold", -p.DoubleNetCost(), bold: false, detail: false, note: null));
         trading.Add(PlLine.Rule);
-        trading.Add(PlLine.Row("Gross profit", p.DoubleGross(), count: true, muted: false,
-            caveat: ReportText.Fixed(p.GrossMarginReal, 1) + "% of sales"));
+        trading.Add(PlLine.Row("Gross profit", p.DoubleGross(), bold: true, detail: false,
+            note: ReportText.Fixed(p.GrossMarginReal, 1) + "% of sales"));
 
         var expenseLines = new List<PlLine>();
         foreach (var expense in p.Expenses)
         {
-            expenseLines.Add(PlLine.Row(expense.Category, -ToReal(expense.Amount), count: false, muted: true, caveat: null));
+            expenseLines.Add(PlLine.Row(expense.Category, -Dec.ToReal(expense.Amount), bold: false, detail: true, note: null));
         }
         // The rule and the total are added only when there is at least one category. An empty
         // period shows NoExpensesText instead.
         if (p.Expenses.Count > 0)
         {
             expenseLines.Add(PlLine.Rule);
-            expenseLines.Add(PlLine.Row("Total expenses", -expenses, count: true, muted: false, caveat: null));
+            expenseLines.Add(PlLine.Row("Total expenses", -expenses, bold: true, detail: false, note: null));
         }
 
         double profit = p.DoubleNetProfit();

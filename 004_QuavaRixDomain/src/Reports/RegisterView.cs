@@ -41,4 +41,4 @@ public sealed record RegisterSection(
     string? HeadingTone,
     IReadOnlyList<string> Columns,
     IReadOnlyList<RegisterRow> Rows,
-    IReadOnlyList<string> Total);
+    IReadOnlyList<string>? Total = null);

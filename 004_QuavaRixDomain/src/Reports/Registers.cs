@@ -86,7 +86,7 @@ public static class Registers
         return new RegisterDocument(
             Title: "STOCK REGISTER",
             Subtitle: null,
-            Info: $"{products.Count} products  ·  {tally2} in stock",
+            Period: $"{products.Count} products  ·  {tally2} in stock",
             Summary:
             [
                 new SummaryBox("Total Products", Num(products.Count)),
@@ -98,13 +98,13 @@ public static class Registers
             [
                 new RegisterSection(
                     Heading: null,
-                    Meta: null,
-                    Tone: null,
+                    HeadingDetail: null,
+                    HeadingTone: null,
                     Columns: ["#", "Product Name", "Technical Name", "Company", "Reg. No.", "Batch No.", "Qty", "Expiry", "Status"],
                     Rows: rows,
                     Total: [string.Empty, "TOTAL", string.Empty, string.Empty, string.Empty, string.Empty, tally2, string.Empty, string.Empty]),
             ],
-            Landscape: true);
+            HasDeclaration: true);
     }
 
     // ---- BatchStockRegister --------------------------------------------------
@@ -205,7 +205,7 @@ public static class Registers
         return new RegisterDocument(
             Title: "BATCH-WISE STOCK REGISTER",
             Subtitle: null,
-            Info: $"{batches.Count} batches  ·  {grouped.Count} products  ·  {stockText} in stock",
+            Period: $"{batches.Count} batches  ·  {grouped.Count} products  ·  {stockText} in stock",
             Summary:
             [
                 new SummaryBox("Products", Num(grouped.Count)),
@@ -218,13 +218,13 @@ public static class Registers
             [
                 new RegisterSection(
                     Heading: null,
-                    Meta: null,
-                    Tone: null,
+                    HeadingDetail: null,
+                    HeadingTone: null,
                     Columns: ["#", "Product Name", "Technical Name", "Company", "Reg. No.", "Batch No.", "Expiry", "Qty", "Status"],
                     Rows: rows,
                     Total: [string.Empty, "TOTAL", string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, stockText, string.Empty]),
             ],
-            Landscape: true);
+            HasDeclaration: true);
     }
 
     // ---- ExpiryReport --------------------------------------------------------
@@ -256,19 +256,19 @@ public static class Registers
         return new RegisterDocument(
             Title: "EXPIRY REPORT",
             Subtitle: null,
-            Info: $"{expired.Count} expired · {expiring.Count} expiring ({Num(ExpiryRule.Days(expiryDays))} days)",
+            Period: $"{expired.Count} expired · {expiring.Count} expiring ({Num(ExpiryRule.Days(expiryDays))} days)",
             Summary: [],
             Sections: sections,
-            Landscape: false,
-            EmptyMessage: expired.Count == 0 && expiring.Count == 0 ? "No expired or expiring products found." : null);
+            HasDeclaration: false,
+            EmptyText: expired.Count == 0 && expiring.Count == 0 ? "No expired or expiring products found." : null);
     }
 
     private static RegisterSection ExpirySection(string heading, string tone, IReadOnlyList<ProductBatch> batches)
     {
         return new RegisterSection(
             Heading: heading,
-            Meta: null,
-            Tone: tone,
+            HeadingDetail: null,
+            HeadingTone: tone,
             Columns: ["#", "Product", "Technical Name", "Company", "Reg. No.", "Batch No.", "Expiry Date", "Unit", "Qty"],
             Rows: batches.Select((b, i) =>
             {
@@ -352,7 +352,7 @@ public static class Registers
         return new RegisterDocument(
             Title: "SALES REGISTER",
             Subtitle: ReportText.Date(from) + " — " + ReportText.Date(to),
-            Info: $"{sales.Count} invoices{(withWholesale ? " (retail and wholesale)" : string.Empty)}  ·  {tally} sold",
+            Period: $"{sales.Count} invoices{(withWholesale ? " (retail and wholesale)" : string.Empty)}  ·  {tally} sold",
             Summary:
             [
                 .. summary,
@@ -364,13 +364,13 @@ public static class Registers
             [
                 new RegisterSection(
                     Heading: null,
-                    Meta: null,
-                    Tone: null,
+                    HeadingDetail: null,
+                    HeadingTone: null,
                     Columns: ["#", "Invoice #", "Date & Time", "Customer", "Phone", "Products Sold", "Qty", "Type"],
                     Rows: rows,
                     Total: [string.Empty, "TOTAL", string.Empty, $"{sales.Count} invoices", string.Empty, string.Empty, tally, string.Empty]),
             ],
-            Landscape: true);
+            HasDeclaration: true);
     }
 
     // ---- PurchaseRegister ----------------------------------------------------
@@ -455,7 +455,7 @@ public static class Registers
         return new RegisterDocument(
             Title: "PURCHASE REGISTER",
             Subtitle: ReportText.Date(from) + " — " + ReportText.Date(to),
-            Info: $"{purchases.Count} consignments  ·  {items} items received",
+            Period: $"{purchases.Count} consignments  ·  {items} items received",
             Summary:
             [
                 new SummaryBox("Consignments", Num(purchases.Count)),
@@ -466,13 +466,13 @@ public static class Registers
             [
                 new RegisterSection(
                     Heading: null,
-                    Meta: null,
-                    Tone: null,
+                    HeadingDetail: null,
+                    HeadingTone: null,
                     Columns: ["#", "Date", "Supplier", "Bill No.", "Product", "Pack Size", "Batch No.", "Expiry", "Qty"],
                     Rows: rows,
                     Total: [string.Empty, "TOTAL", string.Empty, string.Empty, $"{items} items", string.Empty, string.Empty, string.Empty, tally.Text]),
             ],
-            Landscape: true);
+            HasDeclaration: true);
     }
 
     // ---- CompanyStock --------------------------------------------------------
@@ -510,8 +510,8 @@ public static class Registers
         {
             new(
                 Heading: null,
-                Meta: null,
-                Tone: null,
+                HeadingDetail: null,
+                HeadingTone: null,
                 Columns: ["#", "Company / Manufacturer", "Products", "Batches", "Total Qty"],
                 Rows: companyRows,
                 Total: [string.Empty, "GRAND TOTAL", Num(batches.Select(b => b.ProductName).Distinct().Count()), Num(batches.Count), StockTally(batches)])
@@ -522,8 +522,8 @@ public static class Registers
             var compBatches = byCompany[name];
             sections.Add(new RegisterSection(
                 Heading: name,
-                Meta: $"{compBatches.Count} batches · {StockTally(compBatches)}",
-                Tone: "blue",
+                HeadingDetail: $"{compBatches.Count} batches · {StockTally(compBatches)}",
+                HeadingTone: "blue",
                 Columns: ["#", "Product", "Technical Name", "Reg. No.", "Batch No.", "Unit", "Qty", "Expiry"],
                 Rows: compBatches.Select((b, i) =>
                 {
@@ -546,8 +546,8 @@ public static class Registers
 
         return new RegisterDocument(
             Title: "COMPANY-WISE STOCK REPORT", Subtitle: null,
-            Info: $"{orderedNames.Count} companies · {batches.Count} batches",
-            Summary: [], Sections: sections, Landscape: false);
+            Period: $"{orderedNames.Count} companies · {batches.Count} batches",
+            Summary: [], Sections: sections, HasDeclaration: false);
     }
 
     internal static string StockTally(IEnumerable<ProductBatch> batches)
@@ -647,8 +647,8 @@ public static class Registers
         {
             new(
                 Heading: "INVOICE LIST",
-                Meta: null,
-                Tone: "green",
+                HeadingDetail: null,
+                HeadingTone: "green",
                 Columns: ["#", "Invoice #", "Time", "Customer", "Phone", "Type", "Total", "Paid", "Balance"],
                 Rows: mainRows,
                 Total: [string.Empty, "TOTAL", string.Empty, string.Empty, string.Empty, string.Empty,
@@ -660,8 +660,8 @@ public static class Registers
         {
             sections.Add(new RegisterSection(
                 Heading: "PRODUCT-WISE SALES BREAKDOWN",
-                Meta: null,
-                Tone: "green",
+                HeadingDetail: null,
+                HeadingTone: "green",
                 Columns: ["#", "Product Name", "Qty Sold", "Amount"],
                 Rows: topProducts.Select((n, i) => new RegisterRow(
                 [
@@ -696,10 +696,10 @@ public static class Registers
         return new RegisterDocument(
             Title: "DAILY SALES REPORT",
             Subtitle: label,
-            Info: sub,
+            Period: sub,
             Summary: summary,
             Sections: sections,
-            Landscape: false);
+            HasDeclaration: false);
     }
 
     private static IEnumerable<SummaryBox> WholesaleBox(IReadOnlyList<Sale> sales, string symbol, bool withWholesale)

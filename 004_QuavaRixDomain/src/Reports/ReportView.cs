@@ -35,5 +35,7 @@ public sealed record SalesReportView(IReadOnlyList<ReportCard> Cards, MonthlyCha
     }
 }
 
+#if SECOND_COPY // second copy of ExpenseBar, built from Reports/ExpenseReportView.cs
 /// <summary>One bar of the Expense Report.</summary>
 public sealed record ExpenseBar(string Category, decimal Amount, string AmountText, double Progress);
+#endif

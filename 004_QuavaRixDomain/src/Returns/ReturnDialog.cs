@@ -108,6 +108,9 @@ public sealed partial class ReturnDialog
 
     public bool CashEnabled => CashRefundable > 0m;
 
+    /// <summary>Adjusting in balance needs a party account to adjust: a walk-in sale has none.</summary>
+    public bool BalanceEnabled => Sale.CustomerId is not null;
+
     public string BalanceSubtitle =>
         Sale.CustomerId is null
             ? "Walk-in sale — no customer account"

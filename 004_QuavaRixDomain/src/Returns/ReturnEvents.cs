@@ -92,7 +92,7 @@ public static class ReturnEvents
             ["bill"] = RowPayload.Snapshot(session, book.BillsTable, posted.SaleId),
             ["ledger"] = posted.Ledger is not { } ledger
                 ? (object)new System.Collections.Generic.List<System.Collections.Generic.Dictionary<System.String,object?>>()
-                : RowSnapshots.Ledger(session, new { ledger.Id }),
+                : RowSnapshots.Ledger(session, [ledger.Id]),
             ["party"] = posted.PartyId is not long partyId
                 ? null
                 : Party(session, book, partyId, posted.SupplierParty),
@@ -139,7 +139,7 @@ public static class ReturnEvents
             ["bill"] = RowPayload.Snapshot(session, book.BillsTable, cancelled.SaleId),
             ["ledger"] = cancelled.Ledger is not { } w
                 ? (object)new System.Collections.Generic.List<System.Collections.Generic.Dictionary<System.String,object?>>()
-                : RowSnapshots.Ledger(session, new { w.Id }),
+                : RowSnapshots.Ledger(session, [w.Id]),
             ["party"] = cancelled.PartyId is not long partyId
                 ? null
                 : Party(session, book, partyId, cancelled.SupplierParty),

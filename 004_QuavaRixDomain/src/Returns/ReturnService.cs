@@ -235,6 +235,10 @@ public static class RefundModes
     public const string Cash = "Cash";
     /// <summary>The balance adjustment mode's stored name.</summary>
     public const string Balance = "Balance";
+    /// <summary>How a balance refund settled when it left the party in credit.</summary>
+    public const string Advance = "Advance";
+    /// <summary>How a balance refund settled when it came off what the party owed.</summary>
+    public const string Khata = "Khata";
 
     /// <summary>A stored refund mode's canonical name. Only "Cash" is Cash; every other value, null included, lands on Balance.</summary>
     public static string FromDb(string? value)

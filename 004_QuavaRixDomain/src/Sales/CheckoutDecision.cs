@@ -1,5 +1,4 @@
 using System.Diagnostics.CodeAnalysis;
-using QuavaRix.Data.Repositories;
 using QuavaRix.Domain.Parties;
 
 namespace QuavaRix.Domain.Sales;

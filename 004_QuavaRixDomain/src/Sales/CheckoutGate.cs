@@ -117,14 +117,14 @@ public static class CheckoutGate
         // Credit and partial sales leave a balance, and the balance needs a customer to go to.
         if (till.CustomerId is null && till.SaleType != "Cash")
         {
-            // AskCustomer tells the caller to offer a customer picker rather than only showing the
+            // opensCustomerPicker tells the caller to offer a customer picker rather than only showing the
             // message.
             throw new CheckoutRefusedException(
                 "customer_required",
                 till.SaleType == "Credit"
                     ? "A credit sale needs a customer — who is it billed to?"
                     : "A partial payment needs a customer — whose account does the balance go to?",
-                AskCustomer: true);
+                opensCustomerPicker: true);
         }
 
         // A named customer's credit limit is checked against the bill's balance.
@@ -157,7 +157,7 @@ public static class CheckoutGate
                 throw new CheckoutRefusedException(
                     "cheque_needs_customer",
                     "A cheque needs a customer — whose khata does it settle when it clears?",
-                    AskCustomer: true);
+                    opensCustomerPicker: true);
             }
 
             // Without the cheque's details, the bill pauses to ask for them.

@@ -1,5 +1,4 @@
 using System.Diagnostics.CodeAnalysis;
-using QuavaRix.Data.ReadModel;
 
 namespace QuavaRix.Domain.Sales;
 

@@ -516,29 +516,29 @@ VALUES (@saleId, @ProductId, @ProductName, @quantity, @UnitType, @salePrice, @pu
 
             var noteItems = sale.Items.Select(i => new SaleNoteItem(i.ProductName, i.DisplayQuantity, i.UnitType));
             ledgerRows.Add(LedgerPosting.Insert(session, new LedgerRow(
-                entityType: "customer",
-                entityId: customerId,
-                transactionType: "Sale",
-                amount: paid ? sale.Total : sale.Balance,
-                balanceAfter: paid ? prior + sale.Total : balanceAfter,
-                description: LedgerDescriptions.SaleInvoice(
+                EntityType: "customer",
+                EntityId: customerId,
+                TransactionType: "Sale",
+                Amount: paid ? sale.Total : sale.Balance,
+                BalanceAfter: paid ? prior + sale.Total : balanceAfter,
+                Description: LedgerDescriptions.SaleInvoice(
                     invoice.Number, noteItems, sale.Balance, sale.Notes,
                     Sale.AdvanceKept(sale.Total, sale.PaidAmount)),
-                date: saleDay,
-                createdAt: now, referenceType: "sale",
-                referenceId: saleId, createdBy: userId)));
+                TransactionDate: saleDay,
+                CreatedAt: now, ReferenceType: "sale",
+                ReferenceId: saleId, CreatedBy: userId)));
 
             if (paid)
                 ledgerRows.Add(LedgerPosting.Insert(session, new LedgerRow(
-                    entityType: "customer",
-                    entityId: customerId,
-                    transactionType: "Payment",
-                    amount: -sale.PaidAmount,
-                    balanceAfter: balanceAfter,
-                    description: LedgerDescriptions.PaidWithBill(invoice.Number, sale.PaymentMode),
-                    date: saleDay,
-                    createdAt: now, referenceType: "sale",
-                    referenceId: saleId, createdBy: userId)));
+                    EntityType: "customer",
+                    EntityId: customerId,
+                    TransactionType: "Payment",
+                    Amount: -sale.PaidAmount,
+                    BalanceAfter: balanceAfter,
+                    Description: LedgerDescriptions.PaidWithBill(invoice.Number, sale.PaymentMode),
+                    TransactionDate: saleDay,
+                    CreatedAt: now, ReferenceType: "sale",
+                    ReferenceId: saleId, CreatedBy: userId)));
         }
 
         return new PostedSale(saleId, saleRow, invoice, now, lines, ledgerRows, entry, sale.CustomerId);
@@ -628,17 +628,17 @@ VALUES (@saleId, @ProductId, @ProductName, @quantity, @UnitType, @salePrice, @pu
             // The reversal row is written even when delta is 0, so the khata always shows the
             // deletion.
             reversalRow = LedgerPosting.Insert(session, new LedgerRow(
-                entityType: "customer",
-                entityId: customerId,
-                transactionType: "Sale Deleted",
-                amount: -delta,
-                balanceAfter: balanceAfter,
-                description: LedgerDescriptions.SaleDeleted(sale.InvoiceNumber),
-                date: now,
-                createdAt: now,
-                referenceType: "sale",
-                referenceId: saleId,
-                createdBy: userId));
+                EntityType: "customer",
+                EntityId: customerId,
+                TransactionType: "Sale Deleted",
+                Amount: -delta,
+                BalanceAfter: balanceAfter,
+                Description: LedgerDescriptions.SaleDeleted(sale.InvoiceNumber),
+                TransactionDate: now,
+                CreatedAt: now,
+                ReferenceType: "sale",
+                ReferenceId: saleId,
+                CreatedBy: userId));
         }
 
         // Lifting work charged for this bill is reversed with it.

@@ -47,10 +47,10 @@ public sealed class SaleService
         // without knowing about users.
         var decision = CheckoutGate.Evaluate(
             till: till,
-            allowDiscount: permissions.Can(user, AppAction.GiveDiscount),
-            chequeEnabled: settings.ChequeEnabled,
+            mayGiveDiscount: permissions.Can(user, AppAction.GiveDiscount),
+            chequeModule: settings.ChequeEnabled,
             answers: answers ?? CheckoutAnswers.None,
-            currencySymbol: settings.CurrencySymbol);
+            symbol: settings.CurrencySymbol);
 
         // Any non-Ready decision returns with nothing written and the cart untouched, so the clerk
         // can answer the gate and retry.

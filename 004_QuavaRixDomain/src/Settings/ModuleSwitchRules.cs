@@ -39,7 +39,7 @@ public static class ModuleSwitchRules
                         $"{counts.OpenBookings} booking(s) are still open — money is held against goods the customer has not collected yet.",
                         "Nothing is deleted. The bookings and their advances stay exactly as they are, and come back the moment this is switched on again. But while it is off, nobody can lift against them at the till.",
                     ],
-                    Accept: "Hide anyway",
+                    Confirm: "Hide anyway",
                     Cancel: "Keep it on");
 
             // No shop on the books means turning wholesale off hides nothing in use, so no
@@ -52,7 +52,7 @@ public static class ModuleSwitchRules
                         "Nothing is deleted. Their bills and khatas stay exactly as they are, and come back the moment this is switched on again.",
                         "But while it is off, nobody can bill a shop, take a shop's payment or see Wholesale Bills.",
                     ],
-                    Accept: "Turn off",
+                    Confirm: "Turn off",
                     Cancel: "Keep it on");
 
             // Asked only while at least one party is linked both ways; otherwise the switch goes
@@ -67,7 +67,7 @@ public static class ModuleSwitchRules
                         "Their khatas stay exactly as they are — one netted balance, visible on both the customer and supplier screens. Nothing is split, hidden or lost.",
                         "What goes away is the ability to sell to a supplier or buy from a shop customer.",
                     ],
-                    Accept: "Turn off",
+                    Confirm: "Turn off",
                     Cancel: "Cancel");
 
             // Asked only once a settlement has been recorded.
@@ -78,7 +78,7 @@ public static class ModuleSwitchRules
                         ? "You have recorded 1 settlement."
                         : $"You have recorded {counts.Settlements} settlements.",
                     ["Every khata stays exactly as it is. Those settlements already moved both balances when you recorded them, and they remain on the ledgers. Only the screen goes away."],
-                    Accept: "Turn off",
+                    Confirm: "Turn off",
                     Cancel: "Cancel");
 
             // The delete permissions are confirmed every time they are switched on, whatever the
@@ -91,7 +91,7 @@ public static class ModuleSwitchRules
                         "Deleting a sale:\n• puts the stock back into the exact batches it came from\n• reverses whatever the customer still owed on that bill\n• records both in the ledger and stock history\n• removes the sale from every report and total",
                         "If you only need the bill again, use Reprint instead — it changes nothing.",
                     ],
-                    Accept: "Allow",
+                    Confirm: "Allow",
                     Cancel: "Cancel");
 
             case ("permanent_delete_enabled", true):
@@ -103,7 +103,7 @@ public static class ModuleSwitchRules
                         "Stock from those bills goes back onto the shelf so your inventory stays correct. The money does not come back — those sales simply never happened.",
                         "To stop a party appearing in the pickers without losing their record, mark them inactive instead.",
                     ],
-                    Accept: "Allow",
+                    Confirm: "Allow",
                     Cancel: "Cancel");
 
             case ("delete_bank_entry_enabled", true):
@@ -114,7 +114,7 @@ public static class ModuleSwitchRules
                         "Removing an entry:\n• changes the account balance\n• does NOT undo the sale, payment or expense behind it\n• leaves nothing to show the line was ever there",
                         "Your statement is meant to agree with the real account. If an entry is wrong, a correcting entry is usually the better answer — it keeps both figures and shows what happened.",
                     ],
-                    Accept: "Allow",
+                    Confirm: "Allow",
                     Cancel: "Cancel");
 
             // Any other key, or a safe direction, returns null, which callers read as nothing to

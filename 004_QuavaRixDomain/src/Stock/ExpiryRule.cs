@@ -1,3 +1,5 @@
+using QuavaRix.Core;
+
 namespace QuavaRix.Domain.Stock;
 
 /// <summary>

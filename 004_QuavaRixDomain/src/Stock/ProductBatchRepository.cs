@@ -42,7 +42,7 @@ public sealed class ProductBatchRepository
 
     public static IReadOnlyList<ProductBatch> GetAll(DbSession session, bool activeOnly = true)
     {
-        var branchFilter = BranchStock.Filter(session, columnExpression: "pb.id");
+        var branchFilter = BranchStock.Filter(session, idColumn: "pb.id");
         var where = activeOnly
             ? $"WHERE pb.is_active = 1 AND pb.quantity > 0 {ActiveProduct}{branchFilter}"
             : $"WHERE pb.is_active = 1 {ActiveProduct}{branchFilter}";
@@ -64,7 +64,7 @@ public sealed class ProductBatchRepository
         // last for FIFO.
         return session.Query($"""
                 {JoinQuery}
-                WHERE pb.product_id = @productId AND pb.is_active = 1 {stockFilter} {ActiveProduct}{BranchStock.Filter(session, columnExpression: "pb.id")}
+                WHERE pb.product_id = @productId AND pb.is_active = 1 {stockFilter} {ActiveProduct}{BranchStock.Filter(session, idColumn: "pb.id")}
                 ORDER BY CASE WHEN pb.expiry_date IS NULL THEN '9999-12-31'
                               ELSE pb.expiry_date END ASC NULLS FIRST, pb.id ASC
                 """, new { productId })
@@ -75,7 +75,7 @@ public sealed class ProductBatchRepository
     public ProductBatch? FindByBatchNumber(long productId, string batchNumber)
         => database.Read(session => session.QuerySingleOrDefault(
                 JoinQuery +
-                $" WHERE pb.product_id = @productId AND pb.batch_number = @batchNumber AND pb.is_active = 1 {ActiveProduct}{BranchStock.Filter(session, columnExpression: "pb.id")} ORDER BY pb.id",
+                $" WHERE pb.product_id = @productId AND pb.batch_number = @batchNumber AND pb.is_active = 1 {ActiveProduct}{BranchStock.Filter(session, idColumn: "pb.id")} ORDER BY pb.id",
                 new { productId, batchNumber })
             is { } row
                 ? ProductBatch.FromRow(row)
@@ -88,7 +88,7 @@ public sealed class ProductBatchRepository
         var threshold = ExpiryRule.WarningBelow(now, days);
         return database.Read(session => session.Query($"""
                 {JoinQuery}
-                WHERE pb.is_active = 1 AND pb.quantity > 0 {ActiveProduct}{BranchStock.Filter(session, columnExpression: "pb.id")}
+                WHERE pb.is_active = 1 AND pb.quantity > 0 {ActiveProduct}{BranchStock.Filter(session, idColumn: "pb.id")}
                   AND pb.expiry_date IS NOT NULL
                   AND pb.expiry_date >= @today AND pb.expiry_date < @threshold
                 ORDER BY pb.expiry_date ASC NULLS FIRST, pb.id
@@ -102,7 +102,7 @@ public sealed class ProductBatchRepository
         var today = ExpiryRule.ExpiredBelow(database.Clock.LocalNow);
         return database.Read(session => session.Query($"""
                 {JoinQuery}
-                WHERE pb.is_active = 1 AND pb.quantity > 0 {ActiveProduct}{BranchStock.Filter(session, columnExpression: "pb.id")}
+                WHERE pb.is_active = 1 AND pb.quantity > 0 {ActiveProduct}{BranchStock.Filter(session, idColumn: "pb.id")}
                   AND pb.expiry_date IS NOT NULL AND pb.expiry_date < @today
                 ORDER BY pb.expiry_date ASC NULLS FIRST, pb.id
                 """, new { today })
@@ -166,7 +166,7 @@ public sealed class ProductBatchRepository
         var catFilter = categoryId is null ? string.Empty : "AND p.category_id = @categoryId";
         return database.Read(session => session.Query($"""
                 {JoinQuery}
-                WHERE pb.is_active = 1 {catFilter}{BranchStock.Filter(session, columnExpression: "pb.id")}
+                WHERE pb.is_active = 1 {catFilter}{BranchStock.Filter(session, idColumn: "pb.id")}
                 ORDER BY p.name, pb.expiry_date ASC NULLS FIRST, pb.id
                 """, new { categoryId })
             .Select(ProductBatch.FromRow)

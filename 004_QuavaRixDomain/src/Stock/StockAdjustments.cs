@@ -101,14 +101,14 @@ public static class StockAdjustments
             movement = StockMovements.Record(session, new NewStockMovement(
                 ProductId: productId,
                 BatchId: createdBatchId,
-                TransactionType: "Adjustment",
-                QuantityChange: delta,
-                QuantityAfter: previousTotal + delta,
-                UnitPrice: null,
+                MovementType: "Adjustment",
+                Quantity: delta,
+                BalanceAfter: previousTotal + delta,
+                ReferenceId: null,
                 ReferenceType: "manual_adjustment",
                 Notes: request.Notes ?? DefaultAddNotes,
-                UserId: userId,
-                MovementDateIso: nowIso));
+                CreatedBy: userId,
+                CreatedAt: nowIso));
         }
         else
         {
@@ -155,14 +155,14 @@ public static class StockAdjustments
             movement = StockMovements.Record(session, new NewStockMovement(
                 ProductId: productId,
                 BatchId: firstBatchId,
-                TransactionType: "Adjustment",
-                QuantityChange: delta,
-                QuantityAfter: previousTotal + delta,
-                UnitPrice: null,
+                MovementType: "Adjustment",
+                Quantity: delta,
+                BalanceAfter: previousTotal + delta,
+                ReferenceId: null,
                 ReferenceType: "manual_adjustment",
                 Notes: request.Notes ?? DefaultRemoveNotes,
-                UserId: userId,
-                MovementDateIso: nowIso));
+                CreatedBy: userId,
+                CreatedAt: nowIso));
         }
 
         // The cached total is recomputed; in 'All' it is the new visible total.

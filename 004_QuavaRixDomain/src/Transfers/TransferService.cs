@@ -273,7 +273,7 @@ public sealed class TransferService
             Deduction deduction = StockAllocator.Deduct(s, item.ProductId, name, item.QtySent, item.FromBatchId, now);
             // One 'Transfer Out' movement per item covers all the batches it was taken from,
             // booked against the batch the deduction reports.
-            StockMovements.Record(s, new NewStockMovement(item.ProductId, deduction.BatchId, "Transfer Out", -item.QtySent, deduction.NewTotal, ReferenceId: transferId, ReferenceType: "transfer", Notes: "Transfer " + number + " to " + transfer.ToBranchName, CreatedBy: userId, At: now));
+            StockMovements.Record(s, new NewStockMovement(item.ProductId, deduction.BatchId, "Transfer Out", -item.QtySent, deduction.NewTotal, ReferenceId: transferId, ReferenceType: "transfer", Notes: "Transfer " + number + " to " + transfer.ToBranchName, CreatedBy: userId, CreatedAt: now));
 
             // The first batch taken fills the existing line; each further batch gets a line of its own.
             bool first = true;
@@ -353,7 +353,7 @@ public sealed class TransferService
             {
                 batchId = TransferService.IntoBatch(s, item, received, "Transfer " + transfer.Number, now);
                 decimal cached = StockCache.Recompute(s, item.ProductId, now);
-                StockMovements.Record(s, new NewStockMovement(item.ProductId, batchId, "Transfer In", received, cached, ReferenceId: transferId, ReferenceType: "transfer", Notes: "Transfer " + transfer.Number + " from " + transfer.FromBranchName, CreatedBy: userId, At: now));
+                StockMovements.Record(s, new NewStockMovement(item.ProductId, batchId, "Transfer In", received, cached, ReferenceId: transferId, ReferenceType: "transfer", Notes: "Transfer " + transfer.Number + " from " + transfer.FromBranchName, CreatedBy: userId, CreatedAt: now));
             }
             s.Execute("UPDATE v2_transfer_items SET qty_received = @q, to_batch_id = @toBatch, discrepancy_note = @note WHERE id = @id", new { q = Dec.ToReal(received), toBatch = batchId, note = TransferService.Clean(counted?.Note), id = item.Id });
         }
@@ -379,7 +379,7 @@ public sealed class TransferService
                 ? origin
                 : TransferService.IntoBatch(s, item, item.QtySent, "Returned from transfer " + transfer.Number, now);
             decimal cachedQty = StockCache.Recompute(s, item.ProductId, now);
-            StockMovements.Record(s, new NewStockMovement(item.ProductId, batchId, "Transfer In", item.QtySent, cachedQty, ReferenceId: transferId, ReferenceType: "transfer", Notes: "Cancelled — returned to source (transfer " + transfer.Number + ")", CreatedBy: userId, At: now));
+            StockMovements.Record(s, new NewStockMovement(item.ProductId, batchId, "Transfer In", item.QtySent, cachedQty, ReferenceId: transferId, ReferenceType: "transfer", Notes: "Cancelled — returned to source (transfer " + transfer.Number + ")", CreatedBy: userId, CreatedAt: now));
         }
 
         TransferService.Close(s, transferId, userId, note);

@@ -22,7 +22,7 @@ public static class UrduReceipts
 /// namespaces apart: a customer and a product may share a spelling and
 /// both translations are saved.
 /// </summary>
-public sealed record UrduName(string Kind, string English, string Urdu, string Source, string UpdatedAt)
+public sealed record UrduName(string Kind, string English, string Urdu = "", string Source = "", string UpdatedAt = "")
 {
     /// <summary>
     /// Saved translations are keyed by kind and English together, so one spelling can hold a

@@ -193,18 +193,18 @@ public sealed class WholesaleService
                 filed = ChequeRegister.Receive(
                     s,
                     new NewCheque(
-                        Number: cheque.Number,
-                        Bank: DartText.IsBlank(cheque.Bank) ? null : DartText.Trim(cheque.Bank),
+                        ChequeNumber: cheque.Number,
+                        BankName: DartText.IsBlank(cheque.Bank) ? null : DartText.Trim(cheque.Bank),
                         ChequeDate: cheque.ChequeDate == default
                             ? (DateTime?)null
                             : cheque.ChequeDate.ToDateTime(TimeOnly.MinValue),
                         Amount: chequeAmount,
-                        AccountType: "shop",
+                        PartyType: "shop",
                         PartyId: bill.PartyId!.Value,
                         PartyName: bill.PartyName,
-                        Source: "wholesale_sale",
+                        SourceType: "wholesale_sale",
                         SourceId: posted.BillId,
-                        LocalNow: s.Database.Clock.LocalNow,
+                        ReceivedDate: s.Database.Clock.LocalNow,
                         Notes: ChequeService.JoinNotes("Invoice " + sale.InvoiceNumber, cheque.Notes)),
                     user!.Id);
                 ChequeEvents.AppendRegistered(s, filed, "wholesale_sale");

@@ -346,7 +346,7 @@ public static class PartyDeleteRepository
             // A voided bill has no stock left to take out — only its returns
             // and rows go.
             var items = bill.Voided
-                ? System.Array.Empty<DbRow>()
+                ? new List<DbRow>()
                 : session.Query("SELECT * FROM purchase_items WHERE purchase_id = @purchaseId ORDER BY id", new { purchaseId });
 
             foreach (var item in items)
