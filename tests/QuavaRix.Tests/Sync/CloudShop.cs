@@ -1,6 +1,6 @@
-using Microsoft.Data.Sqlite;
+using QuavaRix.Core;
 using QuavaRix.Data;
-using QuavaRix.Data.Legacy;
+using QuavaRix.Tests.Data;
 using QuavaRix.Stubs.Cloud;
 using QuavaRix.Sync;
 
@@ -14,16 +14,18 @@ internal sealed class CloudShop : IDisposable
 {
     public const string LicenceKey = "QRX-TEST-0001";
 
-    private CloudShop(string folder, AgroDatabase db, SyncOptions options, string machineId)
+    private readonly TestShop _shop;
+
+    private CloudShop(TestShop shop, AgroDatabase db, SyncOptions options, string machineId)
     {
-        Folder = folder;
+        _shop = shop;
         Db = db;
         Options = options;
         Activation = new FixedActivationSource(new LegacyActivation(LicenceKey, "legacy-token", machineId));
         Http = SyncApiClient.CreateHttpClient(options);
     }
 
-    public string Folder { get; }
+    public string Folder => _shop.Folder;
     public AgroDatabase Db { get; }
     public SyncOptions Options { get; }
     public FixedActivationSource Activation { get; }
@@ -31,20 +33,13 @@ internal sealed class CloudShop : IDisposable
     public HttpClient Http { get; }
     public SyncApiClient Api => new(Http, Options);
 
-    /// <summary>A new shop file (the 1.x baseline and the V2 schema, with its install identity) under a fresh folder.</summary>
+    /// <summary>A new shop (the Data tests' TestShop, on the wall clock) with this PC's install identity.</summary>
     public static CloudShop Open(CloudStandIn cloud, string machineId)
     {
-        var folder = Path.Combine(Path.GetTempPath(), "quavarix-sync-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(folder);
-        var db = new AgroDatabase(Path.Combine(folder, "shop.db"));
-        db.WriteSchemaMigration(s =>
-        {
-            LegacyBaseline.Create(s);
-            V2Schema.Apply(s, "2.0.0");
-            s.Execute("INSERT INTO v2_device (install_id, machine_id, created_at, app_version) VALUES (@id, @machineId, @at, '2.0.0')",
-                new { id = Guid.NewGuid().ToString(), machineId, at = "2026-01-01 09:00:00" });
-            return true;
-        });
+        var shop = TestShop.Create(SystemClock.Instance);
+        var db = shop.Open();
+        db.Write(s => s.Execute("INSERT INTO v2_device (install_id, machine_id, created_at, app_version) VALUES (@id, @machineId, @at, @version)",
+            new { id = Guid.NewGuid().ToString(), machineId, at = "2026-01-01 09:00:00", version = TestShop.AppVersion }));
         var options = new SyncOptions
         {
             BaseUrl = cloud.ApiV2,
@@ -53,7 +48,7 @@ internal sealed class CloudShop : IDisposable
             BackoffCap = TimeSpan.FromMilliseconds(5),
             RequestTimeout = TimeSpan.FromSeconds(20),
         };
-        return new CloudShop(folder, db, options, machineId);
+        return new CloudShop(shop, db, options, machineId);
     }
 
     /// <summary>The worker the desktop starts over this shop (SyncWorker.Create, no applier).</summary>
@@ -71,8 +66,6 @@ internal sealed class CloudShop : IDisposable
     {
         Http.Dispose();
         Db.ReleaseFileHandles();
-        SqliteConnection.ClearAllPools();
-        try { Directory.Delete(Folder, recursive: true); }
-        catch (IOException) { }
+        _shop.Dispose();
     }
 }
