@@ -14,6 +14,23 @@ public sealed class ShopDatabaseTests
         // What every later start does first: the file is at the baseline already.
         Assert.Equal(LegacySchemaOutcome.AlreadyCurrent, LegacySchemaService.BringToBaseline(database).Outcome);
 
+        SavesARowWithItsOutboxEventAndReadsItBack(database);
+    }
+
+    [Fact]
+    public void The_same_shop_hosted_on_PostgreSQL_saves_a_row_with_its_outbox_event_and_reads_it_back()
+    {
+        using var shop = TestShop.Create();
+        using var hosted = TestPostgresShop.MoveFrom(shop);
+        var database = hosted.Open();
+        Assert.Equal(DbEngineKind.PostgreSql, database.Engine);
+        TestShop.Extend(database);
+
+        SavesARowWithItsOutboxEventAndReadsItBack(database);
+    }
+
+    private static void SavesARowWithItsOutboxEventAndReadsItBack(AgroDatabase database)
+    {
         string uuid = database.Write(session =>
         {
             long id = session.Insert(
