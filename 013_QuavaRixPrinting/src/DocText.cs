@@ -49,14 +49,14 @@ public static class DocText
     /// <paramref name="value"/> with a fixed number of <paramref name="digits"/>,
     /// via <see cref="QuavaRix.Core.DartText"/>'s <c>ToStringAsFixed</c>.
     /// </summary>
-    public static string Fixed(decimal value, int digits)
+    public static string Fixed(decimal value, int digits = 2)
         => QuavaRix.Core.DartText.ToStringAsFixed(value, digits);
 
     /// <summary>
     /// A quantity without a fractional part when it is whole; otherwise its
     /// plain number text.
     /// </summary>
-    public static string TrimmedQuantity(decimal value)
+    public static string Fqty(decimal value)
     {
         // Comparing with the truncated value decides the layout. For example, 5.00 prints as "5",
         // while 2.5 prints in its plain number form.

@@ -67,7 +67,7 @@ public static class A4Invoice
         body.Add(new Pad(EdgeInsets.Only(left: 22, top: 0, right: 22, bottom: 14),
             new Row(new[]
             {
-                new Flex(NotesAndSignatures(sale), 1.0, fill: true),
+                new Flex(NotesAndSignatures(sale), 1.0, tight: true),
                 new Gap(width: 16),
                 Totals(sale, balances, money, returns),
             }, MainAlign.Start, CrossAlign.Start)));
@@ -172,7 +172,7 @@ public static class A4Invoice
                 {
                     PdfTheme.LogoMark(logo, size: 44, initial: PdfTheme.Initial(shop.Name)),
                     new Gap(width: 12),
-                    new Flex(new Column(shopCol), fill: true),
+                    new Flex(new Column(shopCol), tight: true),
                     right,
                 }, cross: CrossAlign.Center),
             },
@@ -264,7 +264,7 @@ public static class A4Invoice
         };
         // The info card has a fixed width of 185 pt, and the billed-to card takes whatever width
         // is left.
-        return new Row(new Widget[] { new Flex(leftCard, fill: true), new Gap(width: 14), rightCard },
+        return new Row(new Widget[] { new Flex(leftCard, tight: true), new Gap(width: 14), rightCard },
             MainAlign.Start, CrossAlign.Start);
     }
 
@@ -332,7 +332,7 @@ public static class A4Invoice
             cells.Add(Cell(sym + " " + DocText.Fixed(it.Total, 2), TextAlign.Right, bold: true));
             // Rows alternate white and grey starting with white. The totals row that follows uses
             // a darker grey so it stands apart from both.
-            rows.Add(new TableRow(cells, background: i % 2 == 0 ? Rgba.White : PdfTheme.Grey50));
+            rows.Add(new TableRow(cells, Background: i % 2 == 0 ? Rgba.White : PdfTheme.Grey50));
         }
 
         // This footer row needs one cell per column in widths, in the same order as the item rows.
@@ -351,7 +351,7 @@ public static class A4Invoice
             totals.Add(Cell(string.Empty));
         }
         totals.Add(Cell(sym + " " + DocText.Fixed(sale.Total, 2), TextAlign.Right, bold: true));
-        rows.Add(new TableRow(totals, background: PdfTheme.Grey200));
+        rows.Add(new TableRow(totals, Background: PdfTheme.Grey200));
 
         return new Table(widths, rows, TableBorder.All, borderColor: PdfTheme.Hairline, borderWidth: 0.5);
     }
@@ -418,7 +418,7 @@ public static class A4Invoice
                     TextAlign.Right, it.Discount > 0m ? PdfTheme.Warning : PdfTheme.InkMuted));
             }
             cells.Add(Cell(sym + " " + DocText.Fixed(l.NetAmount, 2), TextAlign.Right, bold: true));
-            rows.Add(new TableRow(cells, background: i % 2 == 0 ? Rgba.White : PdfTheme.Grey50));
+            rows.Add(new TableRow(cells, Background: i % 2 == 0 ? Rgba.White : PdfTheme.Grey50));
         }
 
         // If any item on the sale is loose, all three quantity totals show a dash, even when only
@@ -442,7 +442,7 @@ public static class A4Invoice
         // The footer shows the net amount after returns, not sale.Total, so it matches the NET
         // TOTAL figure in the totals box.
         totals.Add(Cell(sym + " " + DocText.Fixed(returns.NetTotal(sale), 2), TextAlign.Right, bold: true));
-        rows.Add(new TableRow(totals, background: PdfTheme.Grey200));
+        rows.Add(new TableRow(totals, Background: PdfTheme.Grey200));
 
         return new Table(widths, rows, TableBorder.All, borderColor: PdfTheme.Hairline, borderWidth: 0.5);
     }
@@ -475,13 +475,13 @@ public static class A4Invoice
                 Cell(r.ReturnDateValue is DateTime rd ? DocText.Date(rd) : r.ReturnDate),
                 Cell(r.Settled),
                 Cell("− " + money(r.Total), TextAlign.Right, PdfTheme.Danger, bold: true),
-            }, background: i % 2 == 0 ? Rgba.White : PdfTheme.Grey50));
+            }, Background: i % 2 == 0 ? Rgba.White : PdfTheme.Grey50));
         }
         rows.Add(new TableRow(new Widget[]
         {
             Cell("RETURNED", bold: true), Cell(string.Empty), Cell(string.Empty),
             Cell("− " + money(returns.Returned), TextAlign.Right, PdfTheme.Danger, bold: true),
-        }, background: PdfTheme.Grey200));
+        }, Background: PdfTheme.Grey200));
 
         return new Column(new Widget[]
         {
@@ -522,9 +522,9 @@ public static class A4Invoice
         left.Add(new Gap(height: 32));
         left.Add(new Row(new Widget[]
         {
-            new Flex(Signature("Customer Signature"), fill: true),
+            new Flex(Signature("Customer Signature"), tight: true),
             new Gap(width: 20),
-            new Flex(Signature("Authorized Signature"), fill: true),
+            new Flex(Signature("Authorized Signature"), tight: true),
         }, MainAlign.Start, CrossAlign.Center));
         return new Column(left, CrossAlign.Start);
     }

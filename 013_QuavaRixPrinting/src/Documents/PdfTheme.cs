@@ -200,7 +200,7 @@ public static class PdfTheme
             new Row(
             [
                 GoldRule(width: 22, thickness: 2),
-                new Gap(Width: 8),
+                new Gap(width: 8),
                 new Text(
                     documentTitle.ToUpperInvariant(),
                     Style(9.5, FontFace.SemiBold, GoldLight, letterSpacing: 1.2)),
@@ -222,14 +222,14 @@ public static class PdfTheme
         var children = new List<Widget>
         {
             LogoMark(logo, 46, Initial(shopName)),
-            new Gap(Width: 14),
-            new Flex(new Column(left, CrossAlign.Start), 1, fill: true),
+            new Gap(width: 14),
+            new Flex(new Column(left, CrossAlign.Start), 1, tight: true),
         };
         // The trailing column and its 12pt gap appear only when trailing is non-null. An empty
         // list still adds the gap and an empty column.
         if (trailing != null)
         {
-            children.Add(new Gap(Width: 12));
+            children.Add(new Gap(width: 12));
             children.Add(new Column(trailing, CrossAlign.End));
         }
 
@@ -254,13 +254,13 @@ public static class PdfTheme
         => new Column(
         [
             new Box { Height = 0.8, Color = Hairline },
-            new Gap(Height: 8),
+            new Gap(height: 8),
             new Row(
             [
                 new Row(
                 [
                     GoldRule(width: 14, thickness: 2),
-                    new Gap(Width: 6),
+                    new Gap(width: 6),
                     new Text(
                         "QuavaRix",
                         Style(7.5, FontFace.Medium, InkMuted)),
@@ -290,7 +290,7 @@ public static class PdfTheme
                 new Text(
                     label.ToUpperInvariant(),
                     Style(7, FontFace.SemiBold, color, letterSpacing: 0.6)),
-                new Gap(Height: 4),
+                new Gap(height: 4),
                 new Text(value, Style(13.5, FontFace.Bold, Ink)),
             ], CrossAlign.Start),
         };
@@ -300,9 +300,9 @@ public static class PdfTheme
         => new Column(
         [
             new Text(text, Style(11.5, FontFace.Bold, color ?? Ink)),
-            new Gap(Height: 4),
+            new Gap(height: 4),
             GoldRule(),
-            new Gap(Height: 10),
+            new Gap(height: 10),
         ], CrossAlign.Start);
 
     /// <summary>

@@ -86,8 +86,8 @@ public static class RegisterPdf
         var size = document.Title == "DAILY SALES REPORT" ? 16.0 : 12.0;
         var template = new PageTemplate
         {
-            Width = Units.A4.Width,
-            Height = Units.A4.Height,
+            Width = Units.A4Width,
+            Height = Units.A4Height,
             Margin = EdgeInsets.All(Units.Mm(size)),
             Header = _ => Chrome(document, header, logo),
             Footer = Footer,

@@ -37,7 +37,7 @@ public static class ReportPdfs
 
         List<TableRow> rows =
         [
-            PdfTheme.TableHeaderRow("#", "Product Name", "Category", "Unit", "Qty", "Buy Price", "Sale Price", "Expiry", "Status"),
+            PdfTheme.TableHeaderRow(["#", "Product Name", "Category", "Unit", "Qty", "Buy Price", "Sale Price", "Expiry", "Status"]),
         ];
         for (var i = 0; i < products.Count; i++)
         {
@@ -51,19 +51,19 @@ public static class ReportPdfs
             rows.Add(new TableRow(
                 Cells:
                 [
-                    ReportParts.Cell(Num(i + 1), padding: 9, align: TextAlign.Center),
-                    ReportParts.Cell(p.Name, bold: true, padding: 9),
-                    ReportParts.Cell(p.CategoryName ?? "—", padding: 9),
-                    ReportParts.Cell(p.UnitType, padding: 9, align: TextAlign.Center),
+                    ReportParts.Cell(Num(i + 1), size: 9, align: TextAlign.Center),
+                    ReportParts.Cell(p.Name, bold: true, size: 9),
+                    ReportParts.Cell(p.CategoryName ?? "—", size: 9),
+                    ReportParts.Cell(p.UnitType, size: 9, align: TextAlign.Center),
                     ReportParts.Cell(StockText.Stock(p.Quantity, p.UnitType, p.PackSize, p.BagWeightKg).TrimEnd(),
-                        color: alert ? PdfTheme.Danger : null, bold: alert, align: TextAlign.Right, padding: 9),
-                    ReportParts.Cell(cur + " " + DocText.Fixed(p.PurchasePrice, 0), padding: 9, align: TextAlign.Right),
-                    ReportParts.Cell(cur + " " + DocText.Fixed(p.SalePrice, 0), padding: 9, align: TextAlign.Right),
-                    ReportParts.Cell(exp is { } d ? $"{d.Month}/{d.Year}" : "—", padding: 9, align: TextAlign.Center),
+                        color: alert ? PdfTheme.Danger : null, bold: alert, align: TextAlign.Right, size: 9),
+                    ReportParts.Cell(cur + " " + DocText.Fixed(p.PurchasePrice, 0), size: 9, align: TextAlign.Right),
+                    ReportParts.Cell(cur + " " + DocText.Fixed(p.SalePrice, 0), size: 9, align: TextAlign.Right),
+                    ReportParts.Cell(exp is { } d ? $"{d.Month}/{d.Year}" : "—", size: 9, align: TextAlign.Center),
                     ReportParts.Cell(p.IsOutOfStock ? "OUT" : alert ? "LOW" : "OK",
-                        color: alert ? PdfTheme.Danger : PdfTheme.Success, bold: true, padding: 9, align: TextAlign.Center),
+                        color: alert ? PdfTheme.Danger : PdfTheme.Success, bold: true, size: 9, align: TextAlign.Center),
                 ],
-                background: alert ? PdfTheme.WarningSoft : i % 2 == 0 ? Rgba.White : PdfTheme.Grey50));
+                Background: alert ? PdfTheme.WarningSoft : i % 2 == 0 ? Rgba.White : PdfTheme.Grey50));
         }
 
         // The footer must have the same nine cells as the header and the nine column widths below.
@@ -71,24 +71,24 @@ public static class ReportPdfs
         rows.Add(new TableRow(
             Cells:
             [
-                ReportParts.Cell(string.Empty, padding: 9),
-                ReportParts.Cell("TOTAL", bold: true, padding: 9),
-                ReportParts.Cell(string.Empty, padding: 9),
-                ReportParts.Cell(string.Empty, padding: 9),
-                ReportParts.Cell(tally.Text.Replace(" + ", "\n+ ", StringComparison.Ordinal), bold: true, padding: 9, align: TextAlign.Right),
-                ReportParts.Cell(string.Empty, padding: 9),
-                ReportParts.Cell(string.Empty, padding: 9),
-                ReportParts.Cell(string.Empty, padding: 9),
-                ReportParts.Cell(string.Empty, padding: 9),
+                ReportParts.Cell(string.Empty, size: 9),
+                ReportParts.Cell("TOTAL", bold: true, size: 9),
+                ReportParts.Cell(string.Empty, size: 9),
+                ReportParts.Cell(string.Empty, size: 9),
+                ReportParts.Cell(tally.Text.Replace(" + ", "\n+ ", StringComparison.Ordinal), bold: true, size: 9, align: TextAlign.Right),
+                ReportParts.Cell(string.Empty, size: 9),
+                ReportParts.Cell(string.Empty, size: 9),
+                ReportParts.Cell(string.Empty, size: 9),
+                ReportParts.Cell(string.Empty, size: 9),
             ],
-            background: PdfTheme.GreenSoft));
+            Background: PdfTheme.GreenSoft));
 
         List<Widget> content =
         [
             ReportParts.CardRow([
-                ReportParts.SummaryCell("Total Products", Num(products.Count), highlighted: false),
-                ReportParts.SummaryCell("Low Stock", Num(low), highlighted: low > 0),
-                ReportParts.SummaryCell("Out of Stock", Num(outOf), highlighted: outOf > 0),
+                ReportParts.SummaryCell("Total Products", Num(products.Count), red: false),
+                ReportParts.SummaryCell("Low Stock", Num(low), red: low > 0),
+                ReportParts.SummaryCell("Out of Stock", Num(outOf), red: outOf > 0),
             ], 8),
             new Gap(14),
             new Table(
@@ -142,7 +142,7 @@ public static class ReportPdfs
 
         List<TableRow> rows =
         [
-            PdfTheme.TableHeaderRow("Invoice #", "Date", "Customer", "Type", "Total", "Paid", "Balance"),
+            PdfTheme.TableHeaderRow(["Invoice #", "Date", "Customer", "Type", "Total", "Paid", "Balance"]),
         ];
         for (var i = 0; i < sales.Count; i++)
         {
@@ -152,41 +152,41 @@ public static class ReportPdfs
             rows.Add(new TableRow(
                 Cells:
                 [
-                    ReportParts.Cell(e.InvoiceNumber, padding: 8f),
-                    ReportParts.Cell(DocText.Date(e.SaleDateValue ?? now), padding: 8f),
-                    ReportParts.Cell(e.CustomerName ?? "Walk-in", padding: 8f),
-                    ReportParts.Cell(e.SaleType, padding: 8f),
-                    ReportParts.Cell(cur + " " + DocText.Fixed(e.Total, 0), padding: 9, align: TextAlign.Right),
-                    ReportParts.Cell(cur + " " + DocText.Fixed(e.PaidAmount, 0), color: PdfTheme.Success, padding: 9, align: TextAlign.Right),
+                    ReportParts.Cell(e.InvoiceNumber, size: 8f),
+                    ReportParts.Cell(DocText.Date(e.SaleDateValue ?? now), size: 8f),
+                    ReportParts.Cell(e.CustomerName ?? "Walk-in", size: 8f),
+                    ReportParts.Cell(e.SaleType, size: 8f),
+                    ReportParts.Cell(cur + " " + DocText.Fixed(e.Total, 0), size: 9, align: TextAlign.Right),
+                    ReportParts.Cell(cur + " " + DocText.Fixed(e.PaidAmount, 0), color: PdfTheme.Success, size: 9, align: TextAlign.Right),
                     ReportParts.Cell(pend ? cur + " " + DocText.Fixed(e.Balance, 0) : "—",
-                        color: pend ? PdfTheme.Danger : PdfTheme.InkMuted, bold: pend, padding: 9, align: TextAlign.Right),
+                        color: pend ? PdfTheme.Danger : PdfTheme.InkMuted, bold: pend, size: 9, align: TextAlign.Right),
                 ],
-                background: pend ? PdfTheme.WarningSoft : i % 2 == 0 ? Rgba.White : PdfTheme.Grey50));
+                Background: pend ? PdfTheme.WarningSoft : i % 2 == 0 ? Rgba.White : PdfTheme.Grey50));
         }
 
         // The seven footer cells line up with the seven-column header and the width list.
         rows.Add(new TableRow(
             Cells:
             [
-                ReportParts.Cell("TOTAL", bold: true, padding: 9f),
-                ReportParts.Cell(string.Empty, padding: 9f),
-                ReportParts.Cell($"{sales.Count} records", bold: true, padding: 9f),
-                ReportParts.Cell(string.Empty, padding: 9f),
-                ReportParts.Cell(cur + " " + total.ToStringAsFixed(0), bold: true, padding: 9, align: TextAlign.Right),
-                ReportParts.Cell(cur + " " + paid.ToStringAsFixed(0), bold: true, padding: 9, align: TextAlign.Right),
-                ReportParts.Cell(cur + " " + pending.ToStringAsFixed(0), color: pending > 0 ? PdfTheme.Danger : null, bold: true, padding: 9, align: TextAlign.Right),
+                ReportParts.Cell("TOTAL", bold: true, size: 9f),
+                ReportParts.Cell(string.Empty, size: 9f),
+                ReportParts.Cell($"{sales.Count} records", bold: true, size: 9f),
+                ReportParts.Cell(string.Empty, size: 9f),
+                ReportParts.Cell(cur + " " + total.ToStringAsFixed(0), bold: true, size: 9, align: TextAlign.Right),
+                ReportParts.Cell(cur + " " + paid.ToStringAsFixed(0), bold: true, size: 9, align: TextAlign.Right),
+                ReportParts.Cell(cur + " " + pending.ToStringAsFixed(0), color: pending > 0 ? PdfTheme.Danger : null, bold: true, size: 9, align: TextAlign.Right),
             ],
-            background: PdfTheme.GreenSoft));
+            Background: PdfTheme.GreenSoft));
 
         List<Widget> content =
         [
             ReportParts.CardRow([
-                ReportParts.SummaryCell("Total Sales", Num(sales.Count), highlighted: false),
-                ReportParts.SummaryCell("Cash", Num(cash), highlighted: false),
-                ReportParts.SummaryCell("Credit/Partial", Num(credit), highlighted: false),
-                ReportParts.SummaryCell("Total Amount", cur + " " + ReportText.ShortAmount(total), highlighted: false),
-                ReportParts.SummaryCell("Collected", cur + " " + ReportText.ShortAmount(paid), highlighted: false),
-                ReportParts.SummaryCell("Pending", cur + " " + ReportText.ShortAmount(pending), highlighted: pending > 0),
+                ReportParts.SummaryCell("Total Sales", Num(sales.Count), red: false),
+                ReportParts.SummaryCell("Cash", Num(cash), red: false),
+                ReportParts.SummaryCell("Credit/Partial", Num(credit), red: false),
+                ReportParts.SummaryCell("Total Amount", cur + " " + ReportText.ShortAmount(total), red: false),
+                ReportParts.SummaryCell("Collected", cur + " " + ReportText.ShortAmount(paid), red: false),
+                ReportParts.SummaryCell("Pending", cur + " " + ReportText.ShortAmount(pending), red: pending > 0),
             ], 7),
             new Gap(14),
             new Table(
@@ -246,7 +246,7 @@ public static class ReportPdfs
 
         List<TableRow> rows =
         [
-            PdfTheme.TableHeaderRow("Time", "Ref", "Party", "Detail", "How paid", "Amount"),
+            PdfTheme.TableHeaderRow(["Time", "Ref", "Party", "Detail", "How paid", "Amount"]),
         ];
         for (var i = 0; i < entries.Count; i++)
         {
@@ -285,14 +285,14 @@ public static class ReportPdfs
             rows.Add(new TableRow(
                 Cells:
                 [
-                    ReportParts.Cell(DocText.Time(e.At ?? now), padding: 7f),
-                    ReportParts.Cell(e.Ref ?? "—", padding: 7f),
-                    ReportParts.Cell(party, padding: 7f),
-                    ReportParts.Cell(detail.Length == 0 ? e.Kind : e.Kind + " · " + detail, padding: 6.5),
-                    ReportParts.Cell(how, padding: 6.5),
-                    ReportParts.Cell(DocText.Num(e.Amount), bold: true, padding: 7.5, align: TextAlign.Right),
+                    ReportParts.Cell(DocText.Time(e.At ?? now), size: 7f),
+                    ReportParts.Cell(e.Ref ?? "—", size: 7f),
+                    ReportParts.Cell(party, size: 7f),
+                    ReportParts.Cell(detail.Length == 0 ? e.Kind : e.Kind + " · " + detail, size: 6.5),
+                    ReportParts.Cell(how, size: 6.5),
+                    ReportParts.Cell(DocText.Num(e.Amount), bold: true, size: 7.5, align: TextAlign.Right),
                 ],
-                background: i % 2 == 0 ? Rgba.White : PdfTheme.Grey50));
+                Background: i % 2 == 0 ? Rgba.White : PdfTheme.Grey50));
         }
 
         List<Widget> content =

@@ -204,7 +204,7 @@ public static class StatementPdf
     private static PrintDocument Document(
         string title, string subtitle, ShopProfile shop, byte[]? logo, DateTime now,
         IReadOnlyList<Widget> body) => ReportParts.Document(
-            title, subtitle, shop, logo, now, margin: 18, body: body);
+            title, subtitle, shop, logo, now, marginMm: 18, body: body);
 
     /// <summary>
     /// This is the header card, with the party name and detail lines on the left and the caption,

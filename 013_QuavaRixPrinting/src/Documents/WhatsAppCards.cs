@@ -328,7 +328,7 @@ public static class WhatsAppCards
         return new Pad(
             EdgeInsets.Symmetric(5.0, 5.0),
             new Text(text, PdfTheme.Style(8.5, bold ? FontFace.SemiBold : FontFace.Regular, color ?? PdfTheme.Ink),
-                textAlign: align));
+                align: align));
     }
 
     /// <summary>
@@ -412,10 +412,10 @@ public static class WhatsAppCards
                     new Column(new Widget[]
                     {
                         new Text(sym + " " + DocText.Fixed(item.SalePrice - item.Discount, 2),
-                            PdfTheme.Style(8.5, FontFace.Regular, PdfTheme.Ink), textAlign: TextAlign.Right),
+                            PdfTheme.Style(8.5, FontFace.Regular, PdfTheme.Ink), align: TextAlign.Right),
                     }.Concat(code.Length > 0
                         ? new Widget[] { new Text("per " + code, PdfTheme.Style(7.0, FontFace.Regular,
-                            PdfTheme.InkMuted), textAlign: TextAlign.Right) }
+                            PdfTheme.InkMuted), align: TextAlign.Right) }
                         : Array.Empty<Widget>()).ToArray(), CrossAlign.Stretch)));
             }
 
@@ -425,7 +425,7 @@ public static class WhatsAppCards
                 bold: true));
 
             // Alternating shades start white on the first item.
-            rows.Add(new TableRow(cells, Shade: index % 2 == 0 ? Rgba.White : PdfTheme.Grey50));
+            rows.Add(new TableRow(cells, Background: index % 2 == 0 ? Rgba.White : PdfTheme.Grey50));
         }
 
         if (show.Shows("totals_row"))
@@ -456,7 +456,7 @@ public static class WhatsAppCards
             }
 
             totals.Add(Cell(sym + " " + DocText.Fixed(net, 2), TextAlign.Right, bold: true));
-            rows.Add(new TableRow(totals, Shade: PdfTheme.Grey200));
+            rows.Add(new TableRow(totals, Background: PdfTheme.Grey200));
         }
 
         return new Table(widths, rows, TableBorder.All, PdfTheme.Hairline, 0.5);
@@ -481,7 +481,7 @@ public static class WhatsAppCards
                     Cell(r.ReturnDateValue is { } day ? DocText.Date(day) : r.ReturnDate),
                     Cell("− " + money(r.Total), TextAlign.Right, PdfTheme.Danger, bold: true),
                 },
-                Shade: index % 2 == 0 ? Rgba.White : PdfTheme.Grey50));
+                Background: index % 2 == 0 ? Rgba.White : PdfTheme.Grey50));
         }
 
         return new Column(

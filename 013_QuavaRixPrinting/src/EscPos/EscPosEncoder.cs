@@ -180,7 +180,7 @@ public static class EscPosEncoder
 
         foreach (var row in t.Rows)
         {
-            var cells = t.Columns.Select((_, c) => c < row.Cells.Count ? row.Cells[c] : new ReceiptCell(string.Empty)).ToList();
+            var cells = t.Columns.Select((_, c) => c < row.Cells.Count ? row.Cells[c] : new ReceiptCell(string.Empty, 0)).ToList();
             // Only the first auto column wraps onto extra lines. The other cells print on the
             // first line only and are blank on the lines after it.
             var flex = Array.FindIndex(t.Columns.ToArray(), c => c.Width is null);

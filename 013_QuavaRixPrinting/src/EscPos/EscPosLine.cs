@@ -6,7 +6,7 @@ namespace QuavaRix.Printing.EscPos;
 /// <summary>A run of text with one style.</summary>
 /// <param name="Text">Text to print.</param>
 /// <param name="Bold">Whether to print it bold.</param>
-public sealed record EscPosSegment(string Text, bool Bold);
+public sealed record EscPosSegment(string Text, bool Bold = false);
 
 /// <summary>One line of an ESC/POS document: an alignment, a size and styled
 /// text runs.</summary>

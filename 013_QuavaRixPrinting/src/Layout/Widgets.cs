@@ -103,7 +103,7 @@ public sealed class Pad(EdgeInsets padding, Widget child) : Widget, ISplittable
     }
 }
 
-public sealed class Gap(double height, double width = 0) : Widget
+public sealed class Gap(double height = 0, double width = 0) : Widget
 {
     public override Laid Layout(Constraints constraints) => new(constraints.Constrain(width), height, null);
 }

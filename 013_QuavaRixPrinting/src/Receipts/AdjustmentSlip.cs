@@ -43,7 +43,7 @@ public static class AdjustmentSlip
         }
 
         b.Add(Rule(0.8));
-        b.Add(new BannerBlock(note.Title.ToUpperInvariant(), 9.5, false, inset: 1.2, invert: true));
+        b.Add(new BannerBlock(note.Title.ToUpperInvariant(), 9.5, false, 1.2, true));
         b.Add(new SpaceBlock(2));
         b.Add(new TextBlock(note.IsReduction ? "The bill was too high" : "The bill was too low",
             8.5, Align: ReceiptAlign.Center));

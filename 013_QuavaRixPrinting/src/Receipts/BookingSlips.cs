@@ -48,7 +48,7 @@ public static class BookingSlips
         var blocks = ShopHead(shop);
         blocks.Add(new SpaceBlock(6));
         // Visually distinct, framed banner.
-        blocks.Add(new BannerBlock("GATE PASS", 10.5, bold: false, strokePt: 1.2, invert: false));
+        blocks.Add(new BannerBlock("GATE PASS", 10.5, false, 1.2, false));
         blocks.Add(new SpaceBlock(6));
         blocks.Add(Kv("Booking", booking.BookingNumber, bold: true));
         blocks.Add(Kv("Collection", $"#{liftingNumber}"));
@@ -64,16 +64,16 @@ public static class BookingSlips
         blocks.Add(new TableBlock(
             [
                 new ReceiptColumn("ITEM", ReceiptAlign.Left),
-                new ReceiptColumn("OUT", ReceiptAlign.Right, Fixed: 40),
-                new ReceiptColumn("LEFT", ReceiptAlign.Right, Fixed: 40),
+                new ReceiptColumn("OUT", ReceiptAlign.Right, Width: 40),
+                new ReceiptColumn("LEFT", ReceiptAlign.Right, Width: 40),
             ],
-            size: 8.5,
-            rows: lines.Select(line => new ReceiptRow(
+            HeaderSize: 8.5,
+            Rows: lines.Select(line => new ReceiptRow(
             [
                 new ReceiptCell(line.Name, 8.5, false, 2),
-                new ReceiptCell(line.OutText, 8.5, bold: true),
+                new ReceiptCell(line.OutText, 8.5, Bold: true),
                 new ReceiptCell(DocText.Qty(line.Remaining), 8.5),
-            ])).ToList())
+            ], [])).ToList())
         {
             // Rows are centred vertically because an item name may wrap, while the fixed 40-wide
             // OUT and LEFT cells stay on one line.
@@ -81,7 +81,7 @@ public static class BookingSlips
         });
         blocks.Add(Dash());
         blocks.Add(new TextBlock(
-            "Already paid for. This is not a bill.", 8.5, bold: true,
+            "Already paid for. This is not a bill.", 8.5, Bold: true,
             ReceiptAlign.Center));
         blocks.Add(new SpaceBlock(10));
         blocks.Add(new SignatureBlock(
@@ -114,7 +114,7 @@ public static class BookingSlips
 
         var blocks = ShopHead(shop);
         blocks.Add(new SpaceBlock(6));
-        blocks.Add(new BannerBlock("ADVANCE RECEIPT", 10.5, bold: false, strokePt: 1.2, invert: false));
+        blocks.Add(new BannerBlock("ADVANCE RECEIPT", 10.5, false, 1.2, false));
         blocks.Add(new SpaceBlock(6));
         blocks.Add(Kv("Booking", booking.BookingNumber, bold: true));
         // If the stored booking date cannot be parsed, it prints exactly as stored instead of

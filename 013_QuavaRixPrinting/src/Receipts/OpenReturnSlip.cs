@@ -42,7 +42,7 @@ public static class OpenReturnSlip
         }
 
         b.Add(Rule(0.8));
-        b.Add(new BannerBlock(Heading.ToUpperInvariant(), 9.5, false, inset: 1.2, invert: true));
+        b.Add(new BannerBlock(Heading.ToUpperInvariant(), 9.5, false, 1.2, true));
         b.Add(Rule(0.6));
         b.Add(Row("Return #", ret.Number, size: 9));
         b.Add(Row("Date", ret.DateValue is { } d ? DocText.DateTime(d) : ret.Date, size: 9));

@@ -1,5 +1,3 @@
-using QuavaRix.Domain.Printing;
-
 namespace QuavaRix.Printing.Receipts;
 
 /// <summary>One table row: its cells, plus any sub-lines printed beneath it.</summary>

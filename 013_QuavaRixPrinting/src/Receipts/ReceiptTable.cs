@@ -3,7 +3,7 @@ namespace QuavaRix.Printing.Receipts;
 /// <summary>
 /// Width is nullable, so a column can be declared without one.
 /// </summary>
-public sealed record ReceiptColumn(string Header, ReceiptAlign Align, double? Width);
+public sealed record ReceiptColumn(string Header, ReceiptAlign Align = ReceiptAlign.Left, double? Width = null);
 
 /// <summary>
 /// Bold and MaxLines default to false and 0 when omitted.

@@ -1,5 +1,3 @@
-using QuavaRix.Domain.Printing;
-
 namespace QuavaRix.Printing.Receipts;
 
 /// <summary>

@@ -29,10 +29,10 @@ public static class ThermalLayout
     }
 
     /// <summary>
-    /// Text is black unless a color is given. Bold only switches between the two Helvetica faces.
+    /// Text is black unless a color is given. Bold only switches between the regular and bold faces.
     /// </summary>
     private static TextStyle Style(double size, bool bold, double letterSpacing = 0, Rgba? color = null) =>
-        new(size, bold ? FontFace.HelveticaBold : FontFace.Helvetica, color ?? Rgba.Black, letterSpacing);
+        new(size, bold ? FontFace.Bold : FontFace.Regular, color ?? Rgba.Black, letterSpacing);
 
     /// <summary>
     /// The default arm covers Left and any other value.
@@ -88,15 +88,15 @@ public static class ThermalLayout
         Widget row = p.Layout switch
         {
             PairLayout.ExpandLabel => new Row(Ordered(rtl,
-                new Flex(label, 1, loose: true),
+                new Flex(label, 1, tight: false),
                 new Text(p.Value, Style(p.ValueSize, p.ValueBold), TextAlign.Left, p.ValueMaxLines)), MainAlign.Start, cross),
             PairLayout.LabelColumn => new Row(Ordered(rtl,
                 new Box { Width = p.LabelWidth, Child = label },
-                new Flex(new Text(p.Value, Style(p.ValueSize, p.ValueBold), startAlign, p.ValueMaxLines), 1, loose: true)), MainAlign.Start, cross),
+                new Flex(new Text(p.Value, Style(p.ValueSize, p.ValueBold), startAlign, p.ValueMaxLines), 1, tight: false)), MainAlign.Start, cross),
             _ => new Row(Ordered(rtl,
                 label,
                 new Gap(width: 6),
-                new Flex(new Text(p.Value, Style(p.ValueSize, p.ValueBold), endAlign, p.ValueMaxLines), 1, loose: false)), MainAlign.SpaceBetween, cross),
+                new Flex(new Text(p.Value, Style(p.ValueSize, p.ValueBold), endAlign, p.ValueMaxLines), 1, tight: true)), MainAlign.SpaceBetween, cross),
         };
         // The row is wrapped only when there is padding, so padding-free pairs skip an extra
         // widget.
@@ -110,7 +110,7 @@ public static class ThermalLayout
         var headerCells = t.Columns.Select(c => ColumnFor(c, new Text(c.Header, Style(t.HeaderSize, true), Align(c.Align, rtl)))).ToList();
         // The header is reversed in the same way as the body rows, so header and data columns line
         // up.
-        var header = new List<Widget> { new Row(rtl ? headerCells.Reverse().ToList() : headerCells, MainAlign.Start, CrossAlign.Center) };
+        var header = new List<Widget> { new Row(rtl ? Enumerable.Reverse(headerCells).ToList() : headerCells, MainAlign.Start, CrossAlign.Center) };
         // The header rule is any receipt block and goes through Widget, so it follows the same RTL
         // handling as top-level blocks.
         if (t.HeaderRule is { } headerRule) header.Add(Widget(headerRule, rtl));
@@ -148,7 +148,7 @@ public static class ThermalLayout
     /// naming that width; a column with no width claims a flexible share of whatever is left.</summary>
     internal static Widget ColumnFor(ReceiptColumn column, Widget content) => column.Width is { } width
         ? new Box { Width = width, Child = content }
-        : new Flex(content, 1, loose: true);
+        : new Flex(content, 1, tight: false);
 
     private static Widget Signatures(SignatureBlock s)
     {
@@ -169,7 +169,7 @@ public static class ThermalLayout
         // SignatureStyle.Wide splits the row into two equal flexible lines with a 10-point gutter.
         // Any other style uses two fixed 70-point rules pushed to opposite edges.
         return s.Style == SignatureStyle.Wide
-            ? new Row(new List<Widget> { new Flex(Line(s.Left), 1, loose: true), new Gap(width: 10), new Flex(Line(s.Right), 1, loose: true) }, MainAlign.Start, CrossAlign.Center)
+            ? new Row(new List<Widget> { new Flex(Line(s.Left), 1, tight: false), new Gap(width: 10), new Flex(Line(s.Right), 1, tight: false) }, MainAlign.Start, CrossAlign.Center)
             : new Row(new List<Widget> { Short(s.Left, CrossAlign.Start), Short(s.Right, CrossAlign.End) }, MainAlign.SpaceBetween, CrossAlign.Center);
     }
 

@@ -18,7 +18,7 @@ public sealed record DevicePrintSettings
     /// Written and read as the enum member name, not its number.
     /// </summary>
     [JsonConverter(typeof(JsonStringEnumConverter))]
-    public ThermalPrintMode Mode { get; init; } = ThermalPrintMode.Auto;
+    public ThermalPrintMode Mode { get; init; } = ThermalPrintMode.Driver;
     public int EscPosColumns { get; init; } = 48;
     public bool EscPosCut { get; init; } = true;
 }
