@@ -136,7 +136,7 @@ public sealed class DocumentPrinter
             var device = _deviceSettings();
             // Plain ESC/POS text only goes out left to right; a right-to-left receipt always takes
             // the laid-out page route, whatever the device mode.
-            if (device.Mode == ThermalPrintMode.EscPosText && !receipt.RightToLeft)
+            if (device.Mode == ThermalPrintMode.EscPos && !receipt.RightToLeft)
             {
                 // The text document; a right-to-left document goes out as the
                 // laid-out page instead.
@@ -150,7 +150,7 @@ public sealed class DocumentPrinter
             // Cleared again after success, so the only message left behind is from an attempt that
             // failed.
             LastAutoPrintProblem = null;
-            return new PrintOutcome(PrintRoute.Direct, Printed: true, FallbackReason: null);
+            return new PrintOutcome(PrintRoute.Direct, Printed: true, AutoPrintProblem: null);
         }
         catch (Exception e) when (e is not OutOfMemoryException)
         {
@@ -166,7 +166,7 @@ public sealed class DocumentPrinter
     public PrintOutcome PrintWithDialog(PrintDocument document, string jobName)
     {
         ArgumentNullException.ThrowIfNull(document);
-        return new PrintOutcome(PrintRoute.Dialog, _dialog.ShowAndPrint(document, jobName), FallbackReason: null);
+        return new PrintOutcome(PrintRoute.Dialog, _dialog.ShowAndPrint(document, jobName), AutoPrintProblem: null);
     }
 
     /// <summary>The ordinary route, laid out as one ~80 mm page for the dialog's preview.</summary>

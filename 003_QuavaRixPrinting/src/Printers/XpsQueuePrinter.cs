@@ -54,7 +54,7 @@ public sealed class XpsQueuePrinter : IQueuePrinter
             // For 80 mm thermal paper the media keeps the ISO A4 name but carries the page's real
             // size in 1/96-inch units. For example, 226.77 pt × 96 / 72 = 302.36 units, which is
             // 80 mm.
-            ticket.PageMediaSize = document.Paper == PaperKind.Thermal80mm
+            ticket.PageMediaSize = document.Paper == PaperKind.Roll80
                 ? new PageMediaSize(PageMediaSizeName.ISOA4, page.Width * 96 / 72, page.Height * 96 / 72)
                 : new PageMediaSize(page.Width * 96 / 72, page.Height * 96 / 72);
         }

@@ -53,7 +53,7 @@ public sealed class WpfComplexText : IComplexText
     private static FontWeight Weight(FontFace face) => face switch
     {
         FontFace.Bold => FontWeights.Bold,
-        FontFace.Semibold => FontWeights.SemiBold,
+        FontFace.SemiBold => FontWeights.SemiBold,
         FontFace.Medium => FontWeights.Medium,
         _ => FontWeights.Normal,
     };

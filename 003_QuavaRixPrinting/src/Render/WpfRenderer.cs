@@ -228,12 +228,12 @@ public static class WpfRenderer
             }
         }
 
-        // A face that cannot be loaded from any source falls back to Latin, and the returned face
-        // tells the caller which glyph-index map to use; only Latin itself failing throws.
-        if (face != FontFace.Latin)
+        // A face that cannot be loaded from any source falls back to the regular face, and the returned face
+        // tells the caller which glyph-index map to use; only the regular face failing throws.
+        if (face != FontFace.Regular)
         {
-            var fallback = Typeface(FontFace.Latin);
-            return (fallback.Typeface, FontFace.Latin);
+            var fallback = Typeface(FontFace.Regular);
+            return (fallback.Typeface, FontFace.Regular);
         }
         throw new InvalidOperationException("WPF could not load the embedded Poppins font.");
     }
