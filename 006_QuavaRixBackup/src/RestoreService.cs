@@ -104,7 +104,7 @@ public sealed class RestoreService(
             if (Extract(zipPath, extracted) is { } error) return error;
 
             // Integrity only; the required tables are checked on the prepared scratch copy below.
-            var verification = DatabaseVerifier.Verify(extracted, requireMarker: false, Array.Empty<string>());
+            var verification = DatabaseVerifier.Verify(extracted, skipDigestPrefixes: Array.Empty<string>());
             // Only the exact string "ok" passes. Any list of problems, even one line, is treated
             // as damage.
             if (verification.IntegrityResult != "ok") return Damaged;
@@ -264,7 +264,7 @@ public sealed class RestoreService(
         {
             // Never skipped: a file that cannot be brought to the baseline is refused here,
             // before V2Schema.Apply.
-            var schema = LegacySchemaService.BringToBaseline(database, Lineage);
+            var schema = LegacySchemaService.BringToBaseline(database, Lineage ?? LegacyLineage.SingleCounter);
             if (!schema.IsAtBaseline)
                 throw new RestoreRefusedException(schema.Outcome == LegacySchemaOutcome.FutureDatabase
                     ? "this backup was saved by a newer edition of QuavaRix than this one understands"
@@ -366,7 +366,7 @@ public sealed class RestoreService(
         connection.Open();
         // v2_ tables are left out because Prepare rebuilds them. Including them would make every
         // restore look like a mismatch.
-        return TableDigest.ComputeAll(connection, prefixesToIgnore: ["v2_"]);
+        return TableDigest.ComputeAll(connection, excludePrefixes: ["v2_"]);
     }
 
     /// <summary>

@@ -20,7 +20,7 @@ public static class TableDigest
 {
     public static IReadOnlyList<Result> ComputeAll(
         SqliteConnection connection,
-        SqliteTransaction transaction,
+        SqliteTransaction? transaction = null,
         params string[] excludePrefixes) =>
         [.. SchemaInfo.Tables(connection, transaction)
             .Where(t => !excludePrefixes.Any(p =>
