@@ -23,6 +23,9 @@ public sealed record FoundMainCounter(string Address, string ShopName, int Legac
 
 public static class Discovery
 {
+    /// <summary>Where the beacon goes by default: every PC on the shop's network, on the discovery port.</summary>
+    public static readonly IPEndPoint Broadcast = new(IPAddress.Broadcast, LanProtocol.DiscoveryPort);
+
     /// <summary>
     /// The legacy port and a v2 block share one packet, so older tills that only read "port" still
     /// find the counter.

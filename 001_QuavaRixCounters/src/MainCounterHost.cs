@@ -47,6 +47,8 @@ public sealed class MainCounterHost : IAsyncDisposable
     public CounterHub Hub { get; }
     public int Port => _v2.Port;
     public int? LegacyPort { get { lock (_legacyGate) return _legacy?.Port; } }
+    /// <summary>Whether the legacy listener is on.</summary>
+    public bool LegacyEnabled => LegacyPort is not null;
     public string Fingerprint => _v2.Fingerprint;
 
     /// <summary>A till dialled the legacy port. The UI lights a pill.</summary>

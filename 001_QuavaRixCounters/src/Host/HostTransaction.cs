@@ -71,7 +71,7 @@ internal sealed class HostTransaction
     public Task<object?> RunAsync(Func<DbSession, object?> statement)
         => Enqueue(new Statement(statement));
 
-    public Task<object?> CommitAsync(bool appendedOutbox, string? key, Action<DbSession>? beforeCommit = null)
+    public Task<object?> CommitAsync(bool appendedOutbox = false, string? key = null, Action<DbSession>? beforeCommit = null)
         => Enqueue(new Commit(appendedOutbox, key, beforeCommit));
     public Task<object?> RollbackAsync() => Enqueue(new Rollback());
 

@@ -63,16 +63,8 @@ internal sealed class LegacyListener : IAsyncDisposable
 
     private async Task ServeAsync(TcpClient client)
     {
-        var remote = (client.Client.RemoteEndPoint as IPEndPoint)?.Address ?? IPAddress.None;
-        if (_hub.Options.ShopNetworkOnly && !CounterHub.IsShopNetwork(remote))
-        {
-            client.Dispose();
-            return;
-        }
-
-        client.NoDelay = true;
+        if (_hub.Admit(client) is not { } address) return;
         var stream = client.GetStream();
-        var address = remote.IsIPv4MappedToIPv6 ? remote.MapToIPv4().ToString() : remote.ToString();
         var link = new LegacyLink(client, stream, address, _hub.Now);
         _hub.Add(link);
 
@@ -256,7 +248,7 @@ internal sealed class LegacyListener : IAsyncDisposable
         }
 
         var counterId = link.Counter.CounterId;
-        var run = op switch
+        Func<DbSession, ICollection<(string, long)>, Func<Utf8JsonWriter, bool>?> run = op switch
         {
             "rawQuery" => (DbSession s, ICollection<(string, long)> _)
                 => Rows(Query(s, LegacySqlBuilder.Raw(req))),

@@ -250,7 +250,7 @@ internal sealed partial class V2Listener : IAsyncDisposable
                     // Every refusal is recorded with the till's address and stated name before
                     // being rethrown as the answer.
                     _hub.RecordRefusal(link.Address, Text(root, "name"), machineId, Text(root, "app_version"),
-                        refused.Code, refused.Message, pairing: false);
+                        refused.Code, refused.Message, legacy: false);
                     throw;
                 }
                 var (token, seat) = _hub.Grant(protocol: "v2", machineId, Text(root, "name"));
@@ -288,7 +288,7 @@ internal sealed partial class V2Listener : IAsyncDisposable
                 catch (MainCounterRefusedException refused)
                 {
                     _hub.RecordRefusal(link.Address, seat?.Name ?? Text(root, "name"), machineId, Text(root, "app_version"),
-                        refused.Code, refused.Message, pairing: false);
+                        refused.Code, refused.Message, legacy: false);
                     throw;
                 }
                 // Setting Counter is what lets this link use the database operations; it happens

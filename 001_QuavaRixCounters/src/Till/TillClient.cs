@@ -2,8 +2,9 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using QuavaRix.Data;
 using QuavaRix.Data.Remote;
-using QuavaRix.Data.SchemaInfo;
 using QuavaRix.Counters.Wire;
+using Column = QuavaRix.Data.SchemaInfo.Column;
+using ForeignKey = QuavaRix.Data.SchemaInfo.ForeignKey;
 using Index = QuavaRix.Data.SchemaInfo.Index;
 
 namespace QuavaRix.Counters.Till;
@@ -386,16 +387,16 @@ public sealed class TillClient : IRemoteDatabase
         public IReadOnlyList<Column> Columns(string table) =>
             Ask("columns", table, null).GetProperty("columns").EnumerateArray().Select(c => new Column(
                 Name: c.GetProperty("name").GetString()!,
-                Type: c.GetProperty("type").GetString() ?? string.Empty,
+                DeclaredType: c.GetProperty("type").GetString() ?? string.Empty,
                 NotNull: c.GetProperty("notnull").GetBoolean(),
-                Default: c.GetProperty("default").ValueKind == JsonValueKind.String
+                DefaultValue: c.GetProperty("default").ValueKind == JsonValueKind.String
                     ? c.GetProperty("default").GetString() : null,
-                PrimaryKeyOrdinal: c.GetProperty("pk").GetInt32())).ToList();
+                PrimaryKeyIndex: c.GetProperty("pk").GetInt32())).ToList();
         public IReadOnlyList<ForeignKey> ForeignKeys(string table) =>
             Ask("foreign_keys", table, null).GetProperty("keys").EnumerateArray().Select(k => new ForeignKey(
-                PeerTable: k.GetProperty("table").GetString()!,
-                FromColumns: Strings(k.GetProperty("from")),
-                ToColumns: k.GetProperty("to").EnumerateArray()
+                Table: k.GetProperty("table").GetString()!,
+                From: Strings(k.GetProperty("from")),
+                To: k.GetProperty("to").EnumerateArray()
                     .Select(t => t.ValueKind == JsonValueKind.String ? t.GetString() : null).ToList()!,
                 OnUpdate: k.GetProperty("on_update").GetString()!,
                 OnDelete: k.GetProperty("on_delete").GetString()!)).ToList();
@@ -456,6 +457,35 @@ public sealed class TillClient : IRemoteDatabase
         {
             ["txn"] = _txn, ["key"] = _client.NextKey(_txn), ["statements"] = WireValues.Statements(statements),
         };
+
+        /// <summary>
+        /// Commit, on the connection the write ran on. If that connection is lost before the
+        /// answer, the same commit is asked again over a fresh one until CommitRecovery runs out:
+        /// the main counter answers it from its record of the commit, so nothing is saved twice.
+        /// </summary>
+        public void Commit(bool appendedOutbox)
+        {
+            _done = true;
+            JsonObject Body() => new() { ["txn"] = _txn, ["key"] = "commit-" + _txn, ["outbox"] = appendedOutbox };
+            try
+            {
+                Wait(_client.RequestAsync("commit", Body(), _channel));
+                return;
+            }
+            catch (MainCounterUnavailableException) { }
+
+            var until = DateTime.UtcNow + _client._options.CommitRecovery;
+            while (DateTime.UtcNow < until)
+            {
+                try
+                {
+                    Wait(_client.RequestAsync("commit", Body()));
+                    return;
+                }
+                catch (MainCounterUnavailableException) { Thread.Sleep(_client._options.ReconnectInterval); }
+            }
+            throw new RemoteOutcomeUnknownException();
+        }
 
         /// <summary>
         /// Undo the write, on the connection it ran on — asking the main counter from

@@ -30,7 +30,7 @@ public static class TillPairing
         {
             // No fingerprint is passed here, because a till that has not joined yet has nothing to
             // compare the certificate with.
-            await using var channel = await TillChannel.OpenAsync(host, port, connectTimeout: timeout ?? LanProtocol.ConnectTimeout, ct: ct).ConfigureAwait(false);
+            await using var channel = await TillChannel.OpenAsync(host, port, pinnedFingerprint: null, connectTimeout: timeout ?? LanProtocol.ConnectTimeout, ct: ct).ConfigureAwait(false);
             var shape = await channel.RequestAsync("hello", new JsonObject(), timeout ?? LanProtocol.ConnectTimeout, ct).ConfigureAwait(false);
             // Missing or wrongly typed fields fall back: the shop name becomes "QuavaRix", the
             // version empty, compat 0, and pairing counts as open only on a literal true.
@@ -46,10 +46,10 @@ public static class TillPairing
 
     /// <summary>Offer the code. Raises `MainCounterRefusedException` when the counter's answer does not hold a matching pairing.</summary>
     public static async Task<PairingResult> PairAsync(
-        string host, int port, string code, string machineId, string name, string appVersion, int compatLevel,
+        string host, int port, string pairingCode, string machineId, string tillName, string appVersion, int schemaVersion,
         TimeSpan? timeout = null, CancellationToken ct = default)
     {
-        await using var channel = await TillChannel.OpenAsync(host, port, connectTimeout: timeout ?? LanProtocol.ConnectTimeout, ct: ct).ConfigureAwait(false);
+        await using var channel = await TillChannel.OpenAsync(host, port, pinnedFingerprint: null, connectTimeout: timeout ?? LanProtocol.ConnectTimeout, ct: ct).ConfigureAwait(false);
         // A fresh 16-byte nonce, written as 32 lowercase hex characters, means a proof cannot be
         // sent again to pass a later pairing.
         var nonce = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(16));
@@ -57,11 +57,11 @@ public static class TillPairing
         {
             ["protocol"] = 1,
             ["app_version"] = appVersion,
-            ["compat"] = compatLevel,
+            ["compat"] = schemaVersion,
             ["machine_id"] = machineId,
-            ["name"] = name,
+            ["name"] = tillName,
             ["nonce"] = nonce,
-            ["proof"] = PairingWindow.Proof(code, channel.Fingerprint, nonce),
+            ["proof"] = PairingWindow.Proof(pairingCode, channel.Fingerprint, nonce),
         }, timeout ?? LanProtocol.RequestTimeout, ct).ConfigureAwait(false);
 
         // The proof already tied the code to this certificate; this says the person holding it read the fingerprint on the same screen.
