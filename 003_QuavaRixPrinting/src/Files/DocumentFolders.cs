@@ -1,3 +1,4 @@
+using System.IO;
 using QuavaRix.Domain.Banking;
 using QuavaRix.Legacy;
 
