@@ -335,7 +335,8 @@ public sealed class CounterHub : IDisposable
             if (kind == SqlTargets.Kind.Insert && changed == 1 && SqlTargets.IsBusiness(table))
                 origins.Add((table!, StatementRunner.LastInsertRowId(session)));
         }
-        return insert ? StatementRunner.LastInsertRowId(session) : changes;
+        // Boxed as the answer reads it back: a long row id, an int count.
+        return insert ? StatementRunner.LastInsertRowId(session) : (object)changes;
     }
 
     // ------------------------------------------------------------------ changes and upkeep
