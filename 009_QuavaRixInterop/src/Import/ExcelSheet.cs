@@ -142,7 +142,7 @@ public static partial class ExcelSheet
     /// <summary>
     /// The cell’s value as trimmed text, or null when there is none.
     /// </summary>
-    public static string? AsText(ExcelValue? value)
+    public static string? AsText(this ExcelValue? value)
     {
         if (value is null) return null;
         var text = DartText.Trim(value.ToString());
@@ -153,7 +153,7 @@ public static partial class ExcelSheet
     /// The cell's value as a number: an integer or a double as it is, TRUE/FALSE as 1 or 0,
     /// and text with any “Rs”, thousands separators and “/-” stripped before it is parsed.
     /// </summary>
-    public static double? AsNumber(ExcelValue? value) => value switch
+    public static double? AsNumber(this ExcelValue? value) => value switch
     {
         null => null,
         IntValue { Value: var v } => v,
@@ -185,7 +185,7 @@ public static partial class ExcelSheet
     /// Excel serial date (null outside 1..200000), and text as an ISO date or as
     /// day-month-year.
     /// </summary>
-    public static DateOnly? AsDate(ExcelValue? value) => value switch
+    public static DateOnly? AsDate(this ExcelValue? value) => value switch
     {
         null => null,
         DateValue { Year: var y, Month: var m, Day: var d } => new DateOnly(y, m, d),

@@ -81,7 +81,7 @@ public static partial class ImportParser
             if (name is null)
             {
                 results.Add(new(at, null, RowStatus.Error,
-                    [new ImportIssue("Product Name", "Product Name is empty", blocking: true)]));
+                    [new ImportIssue("Product Name", "Product Name is empty", Fatal: true)]));
                 continue;
             }
 
@@ -182,7 +182,7 @@ public static partial class ImportParser
                 {
                     results.Add(new(at, candidate, RowStatus.Error, [
                         .. issues,
-                        new ImportIssue("Barcode", $"Barcode {barcode} is already used by row {first} of this file", blocking: true),
+                        new ImportIssue("Barcode", $"Barcode {barcode} is already used by row {first} of this file", Fatal: true),
                     ]));
                     continue;
                 }
@@ -200,7 +200,7 @@ public static partial class ImportParser
                 results.Add(new(at, candidate, RowStatus.Error, [
                     .. issues,
                     new ImportIssue("Product Name", $"The same product appears on row {firstByName} of this file",
-                        blocking: true),
+                        Fatal: true),
                 ]));
                 continue;
             }
@@ -240,7 +240,7 @@ public static partial class ImportParser
             // An update carries the existing product's Id, and a new row carries null. The status
             // depends only on whether a match was found.
             results.Add(new ParsedRow<ProductImport>(at, candidate,
-                match is null ? RowStatus.New : RowStatus.Update, issues, match?.Id, reason));
+                match is null ? RowStatus.NewRecord : RowStatus.Duplicate, issues, match?.Id, reason));
         }
 
         return new ImportPreview<ProductImport>(ImportEntity.Product, fileName, results, []);
@@ -278,7 +278,7 @@ public static partial class ImportParser
             if (name is null)
             {
                 results.Add(new(at, null, RowStatus.Error,
-                    [new ImportIssue("Name", "Name is empty", blocking: true)]));
+                    [new ImportIssue("Name", "Name is empty", Fatal: true)]));
                 continue;
             }
 
@@ -288,7 +288,7 @@ public static partial class ImportParser
             // Those fields are text; only the money genuinely must be one.
             var opening = Money(Number(Cell(row, "openingbalance"), "Opening Balance", issues) ?? 0);
 
-            // DerivedBalance starts equal to the opening balance.
+            // Balance starts equal to the opening balance.
             var candidate = new CustomerForm(
                 Name: name,
                 FatherName: Cell(row, "fathername")?.AsText(),
@@ -301,7 +301,7 @@ public static partial class ImportParser
                 OpeningBalance: opening,
                 CreditLimit: Money(Number(Cell(row, "creditlimit"), "Credit Limit", issues) ?? 0),
                 Notes: Cell(row, "notes")?.AsText(),
-                DerivedBalance: opening);
+                Balance: opening);
 
             var nameKey = name.ToLowerInvariant();
             var phoneKey = Digits(phone);
@@ -312,7 +312,7 @@ public static partial class ImportParser
             {
                 results.Add(new(at, candidate, RowStatus.Error, [
                     .. issues,
-                    new ImportIssue("Name", $"The same customer appears on row {first} of this file", blocking: true),
+                    new ImportIssue("Name", $"The same customer appears on row {first} of this file", Fatal: true),
                 ]));
                 continue;
             }
@@ -342,11 +342,11 @@ public static partial class ImportParser
             {
                 issues.Add(new ImportIssue("Opening Balance",
                     "Opening balance is ignored when updating — it would change the live udhaar balance",
-                    blocking: false));
+                    Fatal: false));
             }
 
             results.Add(new ParsedRow<CustomerForm>(at, candidate,
-                match is null ? RowStatus.New : RowStatus.Update, issues, match?.Id, reason));
+                match is null ? RowStatus.NewRecord : RowStatus.Duplicate, issues, match?.Id, reason));
         }
 
         return new ImportPreview<CustomerForm>(ImportEntity.Customer, fileName, results, []);
@@ -382,7 +382,7 @@ public static partial class ImportParser
             if (name is null)
             {
                 results.Add(new(at, null, RowStatus.Error,
-                    [new ImportIssue("Company Name", "Company Name is empty", blocking: true)]));
+                    [new ImportIssue("Company Name", "Company Name is empty", Fatal: true)]));
                 continue;
             }
 
@@ -400,11 +400,11 @@ public static partial class ImportParser
                 Address: Cell(row, "address")?.AsText(),
                 City: Cell(row, "city")?.AsText(),
                 BankName: Cell(row, "bankname")?.AsText(),
-                AccountNo: Cell(row, "bankaccount")?.AsText(),
+                BankAccount: Cell(row, "bankaccount")?.AsText(),
                 Ntn: Cell(row, "ntn")?.AsText(),
                 OpeningBalance: opening,
                 Notes: Cell(row, "notes")?.AsText(),
-                DerivedBalance: opening);
+                Balance: opening);
 
             var nameKey = name.ToLowerInvariant();
             var phoneKey = Digits(phone);
@@ -412,7 +412,7 @@ public static partial class ImportParser
             {
                 results.Add(new(at, candidate, RowStatus.Error, [
                     .. issues,
-                    new ImportIssue("Company Name", $"The same supplier appears on row {first} of this file", blocking: true),
+                    new ImportIssue("Company Name", $"The same supplier appears on row {first} of this file", Fatal: true),
                 ]));
                 continue;
             }
@@ -437,11 +437,11 @@ public static partial class ImportParser
             {
                 issues.Add(new ImportIssue("Opening Balance",
                     "Opening balance is ignored when updating — it would change the live payable",
-                    blocking: false));
+                    Fatal: false));
             }
 
             results.Add(new ParsedRow<SupplierForm>(at, candidate,
-                match is null ? RowStatus.New : RowStatus.Update, issues, match?.Id, reason));
+                match is null ? RowStatus.NewRecord : RowStatus.Duplicate, issues, match?.Id, reason));
         }
 
         return new ImportPreview<SupplierForm>(ImportEntity.Supplier, fileName, results, []);

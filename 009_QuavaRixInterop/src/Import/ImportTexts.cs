@@ -30,7 +30,7 @@ public static class ImportTexts
     /// Any entity other than Products gets the second list, whose wording speaks of balances owed
     /// rather than stock.
     /// </summary>
-    public static IReadOnlyList<string> Notes(ImportEntity entity) => entity == ImportEntity.Products
+    public static IReadOnlyList<string> Notes(ImportEntity entity) => entity == ImportEntity.Product
     ? [
         "Nothing is saved until you have seen the list and pressed Import.",
         "Column order does not matter, and spare columns are ignored — an exported stock " +
