@@ -78,3 +78,24 @@ public sealed class ShopDatabaseRefusalTests
         Assert.Equal(V2Schema.CompatLevel + 1, newer.Recorded);
     }
 }
+
+public sealed class SavepointTests
+{
+    [Fact]
+    public void On_PostgreSQL_a_failed_savepoint_takes_back_only_itself_and_the_write_commits()
+    {
+        using var shop = TestShop.Create();
+        using var hosted = TestPostgresShop.MoveFrom(shop);
+        var database = hosted.Open();
+
+        database.Write(session =>
+        {
+            Assert.Throws<Microsoft.Data.Sqlite.SqliteException>(() => session.Savepoint("duplicate_setting", () =>
+                session.Execute("INSERT INTO settings (key, value) VALUES ('shop_name', 'Again')")));
+            Assert.False(session.IsAborted);
+            session.Execute("UPDATE settings SET value = 'Still saved' WHERE key = 'shop_name'");
+        });
+
+        Assert.Equal("Still saved", database.Read(session => session.Scalar("SELECT value FROM settings WHERE key = 'shop_name'")));
+    }
+}
