@@ -54,7 +54,7 @@ public static class AgentCli
             return;
         }
         if (verb is "check-now" or "install-now")
-            Console.WriteLine(answer.Accepted ? "Accepted." : "Not accepted: " + (answer.Reason ?? "no reason given") + ".");
+            Console.WriteLine(answer.Accepted ? "Accepted." : "Not accepted: " + (answer.Reason ?? "no reason given"));
         if (answer.Status is { } status) StatusPrinter.Print(status, Console.Out);
         if (answer.PrintHelper is { } pairing) StatusPrinter.Print(pairing, Console.Out);
     }

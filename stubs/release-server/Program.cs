@@ -10,7 +10,5 @@ var port = args.Length > 1 && int.TryParse(args[1], out var given) ? given : 0;
 await using var server = await ReleaseServerStandIn.StartAsync(Path.GetFullPath(args[0]), port);
 Console.WriteLine($"Release server stand-in on {server.BaseUrl}, serving {server.Folder}");
 Console.WriteLine($"Agent config.json: \"endpoint\": \"{server.Endpoint}\". Press Ctrl+C to stop.");
-var stop = new TaskCompletionSource();
-Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.TrySetResult(); };
-await stop.Task;
+await server.WaitForShutdownAsync();
 return 0;

@@ -126,6 +126,9 @@ public sealed class ReleaseServerStandIn : IAsyncDisposable
     private static IResult Refuse(int status, string code, string message) =>
         Results.Json(new JsonObject { ["error"] = new JsonObject { ["code"] = code, ["message"] = message } }, statusCode: status);
 
+    /// <summary>Until Ctrl+C or the process is told to end.</summary>
+    public Task WaitForShutdownAsync() => _app.WaitForShutdownAsync();
+
     public async ValueTask DisposeAsync()
     {
         await _app.StopAsync();

@@ -12,8 +12,5 @@ var state = Setting("QUAVARIX_AGENT_STATE") ?? Path.Combine(Path.GetTempPath(), 
 await using var agent = await WhatsAppAgentStandIn.StartAsync(int.Parse(port), token,
     Setting("QUAVARIX_AGENT_OUTGOING") ?? state, state, args.FirstOrDefault() ?? "923001234567");
 Console.WriteLine($"WhatsApp agent stand-in on {agent.BaseUrl}, linked as {agent.Me}; messages are written to {agent.SentFile}.");
-var stop = new TaskCompletionSource();
-Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.TrySetResult(); };
-AppDomain.CurrentDomain.ProcessExit += (_, _) => stop.TrySetResult();
-await stop.Task;
+await agent.WaitForShutdownAsync();
 return 0;

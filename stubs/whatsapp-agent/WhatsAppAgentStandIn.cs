@@ -118,6 +118,9 @@ public sealed class WhatsAppAgentStandIn : IAsyncDisposable
 
     private static JsonObject Error(string code, string message) => new() { ["error"] = code, ["message"] = message };
 
+    /// <summary>Until Ctrl+C or the process is told to end.</summary>
+    public Task WaitForShutdownAsync() => _app.WaitForShutdownAsync();
+
     public async ValueTask DisposeAsync()
     {
         await _app.StopAsync();
