@@ -167,10 +167,45 @@ public sealed class MainCounterTests
         Assert.Equal(LanErrors.UpdateThisPc, Assert.Single(host.Hub.Refused).Code);
     }
 
+    [Fact]
+    public async Task Tills_keep_to_the_seats_the_licence_includes()
+    {
+        using var shop = TestShop.Create();
+        var database = shop.Open();
+        var licence = new CounterHostLicence("Test Shop", true, "quavarix", 2);
+        await using var host = Start(database, licence: () => licence);
+        var first = await Paired(host, "m-1");
+
+        var full = await Assert.ThrowsAsync<MainCounterRefusedException>(() => Paired(host, "m-2"));
+        licence = licence with { Product = CounterHostLicence.SingleCounterProduct };
+        await using var till = new TillClient(first);
+        var single = await Assert.ThrowsAsync<MainCounterRefusedException>(() => till.ConnectAsync());
+
+        Assert.Equal(LanErrors.SeatLimitReached, full.Code);
+        Assert.Equal(LanErrors.SingleCounterLicence, single.Code);
+    }
+
+    [Fact]
+    public async Task A_till_cannot_attach_a_file_on_the_main_counter()
+    {
+        using var shop = TestShop.Create();
+        var database = shop.Open();
+        await using var host = Start(database);
+        await using var till = new TillClient(await Paired(host, "m-1"));
+        var session = await till.ConnectAsync();
+        var tillDatabase = new AgroDatabase(till, new CounterIdentity(session.CounterId, session.Tag, session.Name));
+
+        var refused = await Assert.ThrowsAsync<MainCounterRefusedException>(() => Task.Run(() =>
+            tillDatabase.Write(s => s.Execute("ATTACH DATABASE 'elsewhere.db' AS elsewhere"))));
+
+        Assert.Equal(LanErrors.MainCounterOnly, refused.Code);
+    }
+
     // ------------------------------------------------------------------ the rig
 
     private static MainCounterHost Start(AgroDatabase database,
-        Func<MainCounterHostOptions, MainCounterHostOptions>? adjust = null, IMainCounterUpdates? updates = null)
+        Func<MainCounterHostOptions, MainCounterHostOptions>? adjust = null, IMainCounterUpdates? updates = null,
+        Func<CounterHostLicence?>? licence = null)
     {
         var options = new MainCounterHostOptions
         {
@@ -181,7 +216,7 @@ public sealed class MainCounterTests
             Beacon = false,
         };
         return MainCounterHost.Start(database, Certificate(), adjust?.Invoke(options) ?? options,
-            () => new CounterHostLicence("Test Shop", true, "quavarix", 5));
+            licence ?? (() => new CounterHostLicence("Test Shop", true, "quavarix", 5)));
     }
 
     /// <summary>The counter's identity, as its caller hands it over: a self-signed certificate.</summary>
