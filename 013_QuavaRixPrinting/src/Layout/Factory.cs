@@ -19,12 +19,4 @@ public static class Factory
     /// <summary>Two children side by side, spread and aligned as given.</summary>
     public static Row Row(Widget first, Widget second, MainAlign main, CrossAlign cross = CrossAlign.Center)
         => new([first, second], main, cross);
-
-    /// <summary>A child that takes its share of a row's free width.</summary>
-    public static Flex Flex(Widget child, double flex = 1, bool tight = true) => new(child, flex, tight);
-
-    /// <summary>Rows of cells under column widths.</summary>
-    public static Table Table(IReadOnlyList<ColumnWidth> columns, IReadOnlyList<TableRow> rows,
-        TableBorder border = TableBorder.None, Rgba? borderColor = null, double borderWidth = .5)
-        => new(columns, rows, border, borderColor, borderWidth);
 }
