@@ -97,10 +97,10 @@ public sealed partial class LegacyBridge
             progress?.Report(new MigrationProgress(step, state, MigrationProgress.TitleOf(step), detail, null, null));
         }
 
-        Report(MigrationStep.Detect, StepState.Running);
+        Report(MigrationStep.M0Detect, StepState.Running);
         if (_probe.IsLegacyRunning())
         {
-            Report(MigrationStep.Detect, StepState.Failed, "The old QuavaRix is still open.");
+            Report(MigrationStep.M0Detect, StepState.Failed, "The old QuavaRix is still open.");
             return new MigrationOutcome(MigrationOutcomeKind.Blocked,
                 "The old QuavaRix is still open. Close it (check the taskbar), then press Retry. Nothing has been changed.",
                 null, null, null, null, null);
@@ -121,7 +121,7 @@ public sealed partial class LegacyBridge
             var blockedNotice = StaleTillCopy();
             if (blockedNotice is not null)
             {
-                Report(MigrationStep.Detect, StepState.Failed, blockedNotice);
+                Report(MigrationStep.M0Detect, StepState.Failed, blockedNotice);
                 return new MigrationOutcome(MigrationOutcomeKind.Blocked,
                     "This PC was a till (another counter) of QuavaRix Multi-Counter. " +
                     "Its old copy of the data is out of date, so QuavaRix does not use it. Choose \"Set up this PC\" in the Start menu and make it a till, or call Fenrelia support to make it the main counter. " +
@@ -137,13 +137,13 @@ public sealed partial class LegacyBridge
             return RegularOpen(Report);
         }
 
-        Report(MigrationStep.Detect, StepState.Done, $"user_version {userVersion}");
+        Report(MigrationStep.M0Detect, StepState.Done, $"user_version {userVersion}");
         return Adopt(Report);
     }
 
     private MigrationOutcome FreshInstall(Action<MigrationStep, StepState, string?> report)
     {
-        report(MigrationStep.Detect, StepState.Done, "no existing data: new database");
+        report(MigrationStep.M0Detect, StepState.Done, "no existing data: new database");
         Directory.CreateDirectory(_paths.DataFolder);
         var database = new AgroDatabase(_paths.DatabaseFile, _clock);
         _upgrader.CreateFresh(database);
@@ -154,7 +154,7 @@ public sealed partial class LegacyBridge
 
     private MigrationOutcome RegularOpen(Action<MigrationStep, StepState, string?> report)
     {
-        report(MigrationStep.Detect, StepState.Done, "already adopted by QuavaRix V2");
+        report(MigrationStep.M0Detect, StepState.Done, "already adopted by QuavaRix V2");
         var database = new AgroDatabase(_paths.DatabaseFile, _clock);
         // While a cloud move freeze is set, the upgrade and V2 migrations wait, and the open still
         // reports the data as ready.
@@ -180,7 +180,7 @@ public sealed partial class LegacyBridge
     {
         var startedAt = LegacyDates.ToIso(_clock.LocalNow);
         var dbPath = _paths.DatabaseFile;
-        report(MigrationStep.Preflight, StepState.Running, null);
+        report(MigrationStep.M1Preflight, StepState.Running, null);
 
         var size = new FileInfo(dbPath).Length;
         // The in-place adopt needs three times the file size free in the data folder and twice the
@@ -188,7 +188,7 @@ public sealed partial class LegacyBridge
         // otherwise the run stops before anything is written.
         if (FreeSpace(_paths.DataFolder) < size * 3 || FreeSpace(_paths.Documents) < size * 2)
         {
-            report(MigrationStep.Preflight, StepState.Failed, "not enough free disk space");
+            report(MigrationStep.M1Preflight, StepState.Failed, "not enough free disk space");
             return new MigrationOutcome(MigrationOutcomeKind.Blocked,
                 "This computer is almost out of disk space. Free some space, then press Retry. Nothing has been changed.",
                 null, null, null, null, null);
@@ -196,20 +196,20 @@ public sealed partial class LegacyBridge
 
         if (!CanWrite(_paths.DataFolder, out var writeReason))
         {
-            report(MigrationStep.Preflight, StepState.Failed, writeReason);
+            report(MigrationStep.M1Preflight, StepState.Failed, writeReason);
             return new MigrationOutcome(MigrationOutcomeKind.Blocked,
                 "QuavaRix cannot write to its data folder. Sign in to Windows as the usual shop user, then try again. Nothing has been changed.",
                 null, null, null, null, null);
         }
 
         RecoverHotJournal(dbPath);
-        report(MigrationStep.Preflight, StepState.Done, null);
+        report(MigrationStep.M1Preflight, StepState.Done, null);
 
-        report(MigrationStep.Integrity, StepState.Running, null);
-        var integrity = DatabaseVerifier.Verify(dbPath, full: size < FullIntegrityLimitBytes);
+        report(MigrationStep.M2Integrity, StepState.Running, null);
+        var integrity = DatabaseVerifier.Verify(dbPath, fullIntegrityCheck: size < FullIntegrityLimitBytes);
         if (!integrity.IsHealthy)
         {
-            report(MigrationStep.Integrity, StepState.Failed, integrity.IntegrityResult);
+            report(MigrationStep.M2Integrity, StepState.Failed, integrity.IntegrityResult);
             return new MigrationOutcome(MigrationOutcomeKind.Failed,
                 "Your data file looks damaged, so QuavaRix did not touch it. Please contact Fenrelia support — your data has not been changed.",
                 null, null, null, null, null);
@@ -220,14 +220,14 @@ public sealed partial class LegacyBridge
             _warnings.Add($"{integrity.ForeignKeyViolations} foreign-key violation(s) found (legacy tolerates them; reported only).");
         }
 
-        report(MigrationStep.Integrity, StepState.Done, integrity.IntegrityResult);
+        report(MigrationStep.M2Integrity, StepState.Done, integrity.IntegrityResult);
         if (IsMultiCounter)
         {
             _layoutBefore = MultiCounterLayout.Read(dbPath);
             _log.Add("Multi-Counter layout: " + Describe(_layoutBefore));
         }
 
-        report(MigrationStep.Backup, StepState.Running, null);
+        report(MigrationStep.M3Backup, StepState.Running, null);
         string copyPath;
         string zipPath;
         string copySha;
@@ -237,27 +237,27 @@ public sealed partial class LegacyBridge
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or BackupVerificationException)
         {
-            report(MigrationStep.Backup, StepState.Failed, ex.Message);
+            report(MigrationStep.M3Backup, StepState.Failed, ex.Message);
             return new MigrationOutcome(MigrationOutcomeKind.Failed,
                 "QuavaRix could not make a safe backup of your data, so it changed nothing. Free some disk space or contact support.",
                 null, null, null, null, null);
         }
 
-        report(MigrationStep.Backup, StepState.Done, zipPath);
-        report(MigrationStep.Fingerprint, StepState.Running, null);
+        report(MigrationStep.M3Backup, StepState.Done, zipPath);
+        report(MigrationStep.M4Fingerprint, StepState.Running, null);
         var before = Reconciler.Capture(dbPath);
-        report(MigrationStep.Fingerprint, StepState.Done, $"{before.Digests.Count} tables");
+        report(MigrationStep.M4Fingerprint, StepState.Done, $"{before.Digests.Count} tables");
 
         // A newer schema is refused before any write, so restore is false: the file has not been
         // touched.
         if (before.UserVersion > Baseline)
         {
-            report(MigrationStep.LegacyUpgrade, StepState.Failed, $"user_version {before.UserVersion}");
+            report(MigrationStep.M5LegacyUpgrade, StepState.Failed, $"user_version {before.UserVersion}");
             return Fail("This data was saved by a newer edition of QuavaRix than this one understands. Nothing has been changed; please contact support.",
                 before, null, copyPath, zipPath, copySha, startedAt, restore: false);
         }
 
-        report(MigrationStep.LegacyUpgrade, StepState.Running, null);
+        report(MigrationStep.M5LegacyUpgrade, StepState.Running, null);
         // The rehearsal and the real upgrade share one fixed clock, so any timestamps they write
         // are equal and the two captures can be compared digest for digest.
         var clock = new FixedClock(_clock.Now);
@@ -276,7 +276,7 @@ public sealed partial class LegacyBridge
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
-            report(MigrationStep.LegacyUpgrade, StepState.Failed, ex.Message);
+            report(MigrationStep.M5LegacyUpgrade, StepState.Failed, ex.Message);
             return Fail("QuavaRix could not bring your older data up to date. Your data has been put back exactly as it was.",
                 before, null, copyPath, zipPath, copySha, startedAt, restore: true);
         }
@@ -286,7 +286,7 @@ public sealed partial class LegacyBridge
             TryDelete(rehearsal);
         }
 
-        report(MigrationStep.LegacyUpgrade, upgrade.FromVersion == upgrade.ToVersion ? StepState.Skipped : StepState.Done,
+        report(MigrationStep.M5LegacyUpgrade, upgrade.FromVersion == upgrade.ToVersion ? StepState.Skipped : StepState.Done,
             $"{upgrade.FromVersion} → {upgrade.ToVersion}");
 
         var v2 = new AgroDatabase(dbPath, _clock);
@@ -296,7 +296,7 @@ public sealed partial class LegacyBridge
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
-            report(MigrationStep.Extend, StepState.Failed, ex.Message);
+            report(MigrationStep.M6Extension, StepState.Failed, ex.Message);
             v2.ReleaseFileHandles();
             return Fail("QuavaRix could not prepare your data. It has been put back exactly as it was.",
                 before, upgrade, copyPath, zipPath, copySha, startedAt, restore: true);
@@ -304,14 +304,14 @@ public sealed partial class LegacyBridge
 
         v2.ReleaseFileHandles();
 
-        report(MigrationStep.Verify, StepState.Running, null);
+        report(MigrationStep.M7Verify, StepState.Running, null);
         var after = Reconciler.Capture(dbPath);
         // The real file is compared with the rehearsal result, not with the pre-upgrade state,
         // since the upgrade is expected to change the schema.
         var comparison = Reconciler.Compare(expected, after);
         if (!comparison.Preserved)
         {
-            report(MigrationStep.Verify, StepState.Failed,
+            report(MigrationStep.M7Verify, StepState.Failed,
                 string.Join("; ", comparison.DigestDifferences.Concat(comparison.FinancialDifferences).Take(5)));
             return Fail("QuavaRix found a difference after preparing your data, so it has put everything back exactly as it was. Please contact support.",
                 before, upgrade, copyPath, zipPath, copySha, startedAt, restore: true,
@@ -323,25 +323,25 @@ public sealed partial class LegacyBridge
             var kept = CheckMultiCounterKept(dbPath);
             if (kept is not null)
             {
-                report(MigrationStep.Verify, StepState.Failed, kept);
+                report(MigrationStep.M7Verify, StepState.Failed, kept);
                 return Fail("QuavaRix found a difference in the counters' settings after preparing your data, so it has put everything back exactly as it was. Please contact support.",
                     before, upgrade, copyPath, zipPath, copySha, startedAt, restore: true, [kept]);
             }
         }
 
-        report(MigrationStep.Verify, StepState.Done, "legacy tables and totals unchanged");
+        report(MigrationStep.M7Verify, StepState.Done, "legacy tables and totals unchanged");
         if (IsMultiCounter)
         {
             ArchiveCounterOrders(dbPath, zipPath);
         }
 
-        report(MigrationStep.Licence, StepState.Running, null);
+        report(MigrationStep.M8LicenceImport, StepState.Running, null);
         var licence = ReadLicence();
-        report(MigrationStep.Licence, licence.Warnings.Count == 0 ? StepState.Done : StepState.Failed,
+        report(MigrationStep.M8LicenceImport, licence.Warnings.Count == 0 ? StepState.Done : StepState.Failed,
             licence.Warnings.FirstOrDefault());
         _warnings.AddRange(licence.Warnings);
 
-        report(MigrationStep.Record, StepState.Running, null);
+        report(MigrationStep.M9Record, StepState.Running, null);
         var migrationReport = BuildReport("migrated", startedAt, before, upgrade, copyPath, zipPath, copySha, []);
         var reportFile = WriteReport(zipPath, migrationReport);
         new AgroDatabase(dbPath, _clock).Write(session => session.Execute(
@@ -353,7 +353,7 @@ public sealed partial class LegacyBridge
                 version = before.UserVersion,
                 json = JsonSerializer.Serialize(migrationReport, ReportJson),
             }));
-        report(MigrationStep.Record, StepState.Done, reportFile);
+        report(MigrationStep.M9Record, StepState.Done, reportFile);
         return new MigrationOutcome(MigrationOutcomeKind.Migrated,
             "Your data has moved to the new QuavaRix. Everything was checked and nothing changed.",
             zipPath, copyPath, reportFile, licence, migrationReport);
@@ -379,7 +379,7 @@ public sealed partial class LegacyBridge
             return true;
         }
 
-        report(MigrationStep.Extend, StepState.Running, null);
+        report(MigrationStep.M6Extension, StepState.Running, null);
         // Two-way databases take the schema-migration write path; all others use a plain write.
         if (database.TwoWay)
         {
@@ -390,7 +390,7 @@ public sealed partial class LegacyBridge
             database.Write<bool>(Work);
         }
 
-        report(MigrationStep.Extend, StepState.Done, null);
+        report(MigrationStep.M6Extension, StepState.Done, null);
     }
 
     /// <summary>True while the move still needs to write to PostgreSQL: there is a marker mid-move, the
@@ -452,7 +452,7 @@ public sealed partial class LegacyBridge
         }
         catch (Exception ex) when (ex is NpgsqlException or PostgresDatabaseException)
         {
-            Note(MigrationStep.Detect, StepState.Failed, ex.Message);
+            Note(MigrationStep.M0Detect, StepState.Failed, ex.Message);
             return new MigrationOutcome(MigrationOutcomeKind.Failed, DatabaseUnreachable, null, null, null, null, null);
         }
 
@@ -493,7 +493,7 @@ public sealed partial class LegacyBridge
             var blockedNotice = StaleTillCopy();
             if (blockedNotice is not null)
             {
-                Note(MigrationStep.Detect, StepState.Failed, blockedNotice);
+                Note(MigrationStep.M0Detect, StepState.Failed, blockedNotice);
                 return new MigrationOutcome(MigrationOutcomeKind.Blocked,
                     "This PC was a till (another counter) of QuavaRix Multi-Counter. " +
                     "Its old copy of the data is out of date, so QuavaRix does not use it. Choose \"Set up this PC\" in the Start menu and make it a till, or call Fenrelia support to make it the main counter. " +
@@ -503,7 +503,7 @@ public sealed partial class LegacyBridge
         }
 
         var isV2 = IsAlreadyAdopted(out var userVersion) && userVersion == Baseline;
-        Note(MigrationStep.Detect, StepState.Done, isV2 ? "QuavaRix V2 data on SQLite" : $"user_version {userVersion}");
+        Note(MigrationStep.M0Detect, StepState.Done, isV2 ? "QuavaRix V2 data on SQLite" : $"user_version {userVersion}");
         return AdoptToPostgres(isV2 ? "v2-sqlite" : "adopt");
     }
 
@@ -517,7 +517,7 @@ public sealed partial class LegacyBridge
         var startedAt = LegacyDates.ToIso(_clock.LocalNow);
         var dbPath = _paths.DatabaseFile;
         var timing = Stopwatch.StartNew();
-        Note(MigrationStep.Preflight, StepState.Running);
+        Note(MigrationStep.M1Preflight, StepState.Running);
 
         var size = new FileInfo(dbPath).Length;
         // The move path asks for five times the file size in the data folder, more than the
@@ -525,7 +525,7 @@ public sealed partial class LegacyBridge
         // needs 500 MB and 200 MB free.
         if (FreeSpace(_paths.DataFolder) < size * 5 || FreeSpace(_paths.Documents) < size * 2)
         {
-            Note(MigrationStep.Preflight, StepState.Failed, "not enough free disk space");
+            Note(MigrationStep.M1Preflight, StepState.Failed, "not enough free disk space");
             return new MigrationOutcome(MigrationOutcomeKind.Blocked,
                 "This computer is almost out of disk space. Free some space, then press Retry. Nothing has been changed.",
                 null, null, null, null, null);
@@ -533,7 +533,7 @@ public sealed partial class LegacyBridge
 
         if (!CanWrite(_paths.DataFolder, out var writeReason))
         {
-            Note(MigrationStep.Preflight, StepState.Failed, writeReason);
+            Note(MigrationStep.M1Preflight, StepState.Failed, writeReason);
             return new MigrationOutcome(MigrationOutcomeKind.Blocked,
                 "QuavaRix cannot write to its data folder. Sign in to Windows as the usual shop user, then try again. Nothing has been changed.",
                 null, null, null, null, null);
@@ -545,14 +545,14 @@ public sealed partial class LegacyBridge
         // With a hot journal the work runs on a rolled-back copy, so the legacy file and its
         // journal stay as they were found.
         var sourceFile = HotJournalRolledBackCopy(dbPath) ?? dbPath;
-        Note(MigrationStep.Preflight, StepState.Done);
+        Note(MigrationStep.M1Preflight, StepState.Done);
         Lap("M1", timing);
 
-        Note(MigrationStep.Integrity, StepState.Running);
-        var integrity = DatabaseVerifier.Verify(sourceFile, full: size < FullIntegrityLimitBytes);
+        Note(MigrationStep.M2Integrity, StepState.Running);
+        var integrity = DatabaseVerifier.Verify(sourceFile, fullIntegrityCheck: size < FullIntegrityLimitBytes);
         if (!integrity.IsHealthy)
         {
-            Note(MigrationStep.Integrity, StepState.Failed, integrity.IntegrityResult);
+            Note(MigrationStep.M2Integrity, StepState.Failed, integrity.IntegrityResult);
             return new MigrationOutcome(MigrationOutcomeKind.Failed,
                 "Your data file looks damaged, so QuavaRix did not touch it. Please contact Fenrelia support — your data has not been changed.",
                 null, null, null, null, null);
@@ -563,7 +563,7 @@ public sealed partial class LegacyBridge
             _warnings.Add($"{integrity.ForeignKeyViolations} foreign-key violation(s) found (legacy tolerates them; reported only).");
         }
 
-        Note(MigrationStep.Integrity, StepState.Done, integrity.IntegrityResult);
+        Note(MigrationStep.M2Integrity, StepState.Done, integrity.IntegrityResult);
         if (IsMultiCounter)
         {
             _layoutBefore = MultiCounterLayout.Read(sourceFile);
@@ -572,7 +572,7 @@ public sealed partial class LegacyBridge
 
         Lap("M2", timing);
 
-        Note(MigrationStep.Backup, StepState.Running);
+        Note(MigrationStep.M3Backup, StepState.Running);
         string copyPath;
         string zipPath;
         string copySha;
@@ -582,23 +582,23 @@ public sealed partial class LegacyBridge
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or BackupVerificationException)
         {
-            Note(MigrationStep.Backup, StepState.Failed, ex.Message);
+            Note(MigrationStep.M3Backup, StepState.Failed, ex.Message);
             return new MigrationOutcome(MigrationOutcomeKind.Failed,
                 "QuavaRix could not make a safe backup of your data, so it changed nothing. Free some disk space or contact support.",
                 null, null, null, null, null);
         }
 
-        Note(MigrationStep.Backup, StepState.Done, zipPath);
+        Note(MigrationStep.M3Backup, StepState.Done, zipPath);
         Lap("M3", timing);
-        Note(MigrationStep.Fingerprint, StepState.Running);
+        Note(MigrationStep.M4Fingerprint, StepState.Running);
         var before = Reconciler.Capture(sourceFile);
         var lastNumbersBefore = LastNumbersOf(sourceFile);
-        Note(MigrationStep.Fingerprint, StepState.Done, $"{before.Digests.Count} tables");
+        Note(MigrationStep.M4Fingerprint, StepState.Done, $"{before.Digests.Count} tables");
         Lap("M4", timing);
 
         if (before.UserVersion > Baseline)
         {
-            Note(MigrationStep.LegacyUpgrade, StepState.Failed, $"user_version {before.UserVersion}");
+            Note(MigrationStep.M5LegacyUpgrade, StepState.Failed, $"user_version {before.UserVersion}");
             var newer = BuildReport("failed", startedAt, before, null, copyPath, zipPath, copySha, []);
             return new MigrationOutcome(MigrationOutcomeKind.Failed,
                 "This data was saved by a newer edition of QuavaRix than this one understands. Nothing has been changed; please contact support.",
@@ -624,7 +624,7 @@ public sealed partial class LegacyBridge
     private MigrationOutcome PrepareAndMove(MoveMarker marker)
     {
         var timing = Stopwatch.StartNew();
-        Note(MigrationStep.LegacyUpgrade, StepState.Running);
+        Note(MigrationStep.M5LegacyUpgrade, StepState.Running);
         // A scratch file left by an earlier attempt, and its companions, is removed before the
         // image is rebuilt from the safety copy.
         DeleteScratch(marker.Scratch);
@@ -634,7 +634,7 @@ public sealed partial class LegacyBridge
         // from the verified source.
         if (marker.BackupCopy is null || !File.Exists(marker.BackupCopy) || Sha256(marker.BackupCopy) != marker.BackupSha256)
         {
-            Note(MigrationStep.LegacyUpgrade, StepState.Failed, "the safety copy is missing or changed");
+            Note(MigrationStep.M5LegacyUpgrade, StepState.Failed, "the safety copy is missing or changed");
             return AbandonMove(marker, "QuavaRix could not find its safety copy of your data, so it changed nothing. Press Retry to start again.",
                 ["the safety copy is missing or changed"]);
         }
@@ -654,11 +654,11 @@ public sealed partial class LegacyBridge
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
-            Note(MigrationStep.LegacyUpgrade, StepState.Failed, ex.Message);
+            Note(MigrationStep.M5LegacyUpgrade, StepState.Failed, ex.Message);
             return AbandonMove(marker, "QuavaRix could not bring your older data up to date. Your data has not been changed.", [ex.Message]);
         }
 
-        Note(MigrationStep.LegacyUpgrade, upgrade.FromVersion == upgrade.ToVersion ? StepState.Skipped : StepState.Done,
+        Note(MigrationStep.M5LegacyUpgrade, upgrade.FromVersion == upgrade.ToVersion ? StepState.Skipped : StepState.Done,
             $"{upgrade.FromVersion} → {upgrade.ToVersion}");
         Lap("M5", timing);
         Checkpoint?.Invoke("bridge:chain");
@@ -672,7 +672,7 @@ public sealed partial class LegacyBridge
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
-            Note(MigrationStep.Extend, StepState.Failed, ex.Message);
+            Note(MigrationStep.M6Extension, StepState.Failed, ex.Message);
             v2.ReleaseFileHandles();
             return AbandonMove(marker, "QuavaRix could not prepare your data. Your data has not been changed.", [ex.Message]);
         }
@@ -691,7 +691,7 @@ public sealed partial class LegacyBridge
             var kept = CheckMultiCounterKept(marker.Scratch);
             if (kept is not null)
             {
-                Note(MigrationStep.Extend, StepState.Failed, kept);
+                Note(MigrationStep.M6Extension, StepState.Failed, kept);
                 return AbandonMove(marker,
                     "QuavaRix found a difference in the counters' settings while preparing your data, so it changed nothing. Please contact support.",
                     [kept]);
@@ -719,7 +719,7 @@ public sealed partial class LegacyBridge
     private MigrationOutcome MoveAndFinish(MoveMarker marker)
     {
         var timing = Stopwatch.StartNew();
-        Note(MigrationStep.MoveToDatabase, StepState.Running);
+        Note(MigrationStep.MVMoveToDatabase, StepState.Running);
 
         MoveResult move;
         MoveVerifier.Verdict verdict;
@@ -732,7 +732,7 @@ public sealed partial class LegacyBridge
             {
                 Parallelism = MoveParallelism,
                 Checkpoint = Checkpoint,
-                Progress = new Relay(p => Note(MigrationStep.MoveToDatabase, StepState.Running, $"Records {p.RowsDone:N0} of {p.RowsTotal:N0}", p.RowsDone, p.RowsTotal)),
+                Progress = new Relay(p => Note(MigrationStep.MVMoveToDatabase, StepState.Running, $"Records {p.RowsDone:N0} of {p.RowsTotal:N0}", p.RowsDone, p.RowsTotal)),
                 Origin = new Dictionary<string, string>
                 {
                     ["legacy_path"] = marker.LegacyPath,
@@ -745,13 +745,13 @@ public sealed partial class LegacyBridge
         }
         catch (MoveRefusedException ex)
         {
-            Note(MigrationStep.MoveToDatabase, StepState.Failed, ex.Message);
+            Note(MigrationStep.MVMoveToDatabase, StepState.Failed, ex.Message);
             return AbandonMove(marker, "QuavaRix cannot move this data to the new database without changing it, so it changed nothing. Please contact Fenrelia support.", [ex.Message]);
         }
         catch (Exception ex) when (ex is NpgsqlException or PostgresDatabaseException or IOException or SqliteException)
         {
             // The source is not consumed in this run, so the next run repeats from the same sources.
-            Note(MigrationStep.MoveToDatabase, StepState.Failed, ex.Message);
+            Note(MigrationStep.MVMoveToDatabase, StepState.Failed, ex.Message);
             // The marker is kept and nothing is reset, unlike AbandonMove, so Retry resumes from
             // the same prepared sources.
             return new MigrationOutcome(MigrationOutcomeKind.Failed,
@@ -764,7 +764,7 @@ public sealed partial class LegacyBridge
         // so the move is abandoned rather than trusted.
         if (move.Fingerprint.Key != marker.ScratchKey)
         {
-            Note(MigrationStep.MoveToDatabase, StepState.Failed, "the scratch copy changed");
+            Note(MigrationStep.MVMoveToDatabase, StepState.Failed, "the scratch copy changed");
             return AbandonMove(marker, "QuavaRix found its working copy changed while moving your data, so it changed nothing. Press Retry to start again.", ["the scratch copy changed"]);
         }
 
@@ -773,11 +773,11 @@ public sealed partial class LegacyBridge
             _seconds["move " + phase] = Math.Round(elapsed.TotalSeconds, 2);
         }
 
-        Note(MigrationStep.MoveToDatabase, StepState.Done, $"{move.Source.Rows:N0} records");
+        Note(MigrationStep.MVMoveToDatabase, StepState.Done, $"{move.Source.Rows:N0} records");
         Lap("move", timing);
 
         // Re-read both sides from committed state and compare everything.
-        Note(MigrationStep.Verify, StepState.Running);
+        Note(MigrationStep.M7Verify, StepState.Running);
         try
         {
             verdict = MoveVerifier.Verify(marker.Scratch, Target!, move.Fingerprint,
@@ -787,12 +787,12 @@ public sealed partial class LegacyBridge
                         : new FinancialSnapshot(marker.ExpectedFigures.ToDictionary(f => f.Key, f => decimal.Parse(f.Value, CultureInfo.InvariantCulture), StringComparer.Ordinal))),
                 true,
                 MoveParallelism,
-                new Relay(p => Note(MigrationStep.Verify, StepState.Running,
+                new Relay(p => Note(MigrationStep.M7Verify, StepState.Running,
                     $"Checking {p.TablesDone} of {p.TablesTotal} tables", p.TablesDone, p.TablesTotal)));
         }
         catch (Exception ex) when (ex is NpgsqlException or InvalidOperationException or IOException or SqliteException)
         {
-            Note(MigrationStep.Verify, StepState.Failed, ex.Message);
+            Note(MigrationStep.M7Verify, StepState.Failed, ex.Message);
             // A verify that could not complete leaves the marker in place; the next run can check
             // again.
             return new MigrationOutcome(MigrationOutcomeKind.Failed,
@@ -811,16 +811,16 @@ public sealed partial class LegacyBridge
 
         if (differences.Count > 0)
         {
-            Note(MigrationStep.Verify, StepState.Failed, string.Join("; ", differences.Take(5)));
+            Note(MigrationStep.M7Verify, StepState.Failed, string.Join("; ", differences.Take(5)));
             return AbandonMove(marker, "QuavaRix found a difference between your data and the new database, so it does not use the new database. Your old data is untouched and stays in use. Please contact Fenrelia support.",
                 differences, verdict, move);
         }
 
-        Note(MigrationStep.Verify, StepState.Done, "every record, total and number matches");
+        Note(MigrationStep.M7Verify, StepState.Done, "every record, total and number matches");
         Lap("M7", timing);
         Checkpoint?.Invoke("bridge:verified");
 
-        Note(MigrationStep.Licence, StepState.Running);
+        Note(MigrationStep.M8LicenceImport, StepState.Running);
         licence = null;
         // Only an adopt of old-format data imports the licence; V2 data on SQLite already carries
         // its licence state.
@@ -828,17 +828,17 @@ public sealed partial class LegacyBridge
         {
             licence = ReadLicence();
             _warnings.AddRange(licence.Warnings);
-            Note(MigrationStep.Licence, licence.Warnings.Count == 0 ? StepState.Done : StepState.Failed,
+            Note(MigrationStep.M8LicenceImport, licence.Warnings.Count == 0 ? StepState.Done : StepState.Failed,
                 licence.Warnings.FirstOrDefault());
         }
         else
         {
             // V2 already holds its licence state; nothing is re-imported.
-            Note(MigrationStep.Licence, StepState.Skipped, "kept from QuavaRix V2");
+            Note(MigrationStep.M8LicenceImport, StepState.Skipped, "kept from QuavaRix V2");
         }
 
         Checkpoint?.Invoke("bridge:licence");
-        Note(MigrationStep.Record, StepState.Running);
+        Note(MigrationStep.M9Record, StepState.Running);
         if (IsMultiCounter && marker.LayoutBefore is { } recordedLayout)
         {
             _layoutBefore = recordedLayout;
@@ -897,7 +897,7 @@ public sealed partial class LegacyBridge
         Checkpoint?.Invoke("bridge:recorded");
 
         FinishTail(marker);
-        Note(MigrationStep.Record, StepState.Done, reportFile);
+        Note(MigrationStep.M9Record, StepState.Done, reportFile);
         Lap("M9", timing);
         return new MigrationOutcome(MigrationOutcomeKind.Migrated,
             "Your data has moved to the new QuavaRix database. Everything was checked and nothing changed.",
@@ -906,7 +906,7 @@ public sealed partial class LegacyBridge
 
     private MigrationOutcome FreshInstallOnPostgres()
     {
-        Note(MigrationStep.Detect, StepState.Done, "no existing data: new database");
+        Note(MigrationStep.M0Detect, StepState.Done, "no existing data: new database");
         Directory.CreateDirectory(MoveMarker.Folder(_paths));
         var scratch = Path.Combine(MoveMarker.Folder(_paths), "fresh.moving.db");
         DeleteScratch(scratch);
@@ -949,7 +949,7 @@ public sealed partial class LegacyBridge
     /// <summary>The every-open path once the data lives in PostgreSQL.</summary>
     private MigrationOutcome RegularOpenOnPostgres(IReadOnlyDictionary<string, string> state)
     {
-        Note(MigrationStep.Detect, StepState.Done, "already moved to the new database");
+        Note(MigrationStep.M0Detect, StepState.Done, "already moved to the new database");
         if (DatabaseRecord.Read(_paths) is null)
         {
             // The record is rebuilt from the kind and legacy path stored in the move state when a
@@ -1243,7 +1243,7 @@ public sealed partial class LegacyBridge
         string? tokenProblem = null;
         // The token is only read when the preferences say a key exists. A failed read is a warning
         // and does not stop the migration.
-        if (facts.HasLicenseKey && !LegacySecureStorage.At(_paths).TryReadToken(ref token, ref tokenProblem))
+        if (facts.HasLicenseKey && !LegacySecureStorage.At(_paths).TryReadToken(out token, out tokenProblem))
         {
             warnings.Add("The licence token could not be read (" + tokenProblem + "). QuavaRix will re-activate with the saved key when online.");
         }

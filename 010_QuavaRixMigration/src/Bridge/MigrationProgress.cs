@@ -20,17 +20,17 @@ public sealed record MigrationProgress(
     /// <summary>The operator-facing title of a step — what the window's checklist row says.</summary>
     public static string TitleOf(MigrationStep step) => step switch
     {
-        MigrationStep.Detect => "Finding your QuavaRix data",
-        MigrationStep.Preflight => "Checking this computer",
-        MigrationStep.Integrity => "Checking your data is healthy",
-        MigrationStep.Backup => "Making a safety backup",
-        MigrationStep.Fingerprint => "Recording your totals",
-        MigrationStep.LegacyUpgrade => "Bringing older data up to date",
-        MigrationStep.Extend => "Preparing the new QuavaRix",
-        MigrationStep.MoveToDatabase => "Moving your data to the new database",
-        MigrationStep.Verify => "Confirming nothing changed",
-        MigrationStep.Licence => "Keeping your licence",
-        MigrationStep.Record => "Finishing",
+        MigrationStep.M0Detect => "Finding your QuavaRix data",
+        MigrationStep.M1Preflight => "Checking this computer",
+        MigrationStep.M2Integrity => "Checking your data is healthy",
+        MigrationStep.M3Backup => "Making a safety backup",
+        MigrationStep.M4Fingerprint => "Recording your totals",
+        MigrationStep.M5LegacyUpgrade => "Bringing older data up to date",
+        MigrationStep.M6Extension => "Preparing the new QuavaRix",
+        MigrationStep.MVMoveToDatabase => "Moving your data to the new database",
+        MigrationStep.M7Verify => "Confirming nothing changed",
+        MigrationStep.M8LicenceImport => "Keeping your licence",
+        MigrationStep.M9Record => "Finishing",
         _ => step.ToString(),
     };
 }

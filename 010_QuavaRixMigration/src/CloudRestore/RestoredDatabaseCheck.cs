@@ -42,7 +42,7 @@ public static class RestoredDatabaseCheck
         // The integrity result is only looked at once the file is known to be SQLite; anything
         // other than "ok" ends the check here, with no rows, no tables and no figures counted.
         DatabaseVerifier.Report report = DatabaseVerifier.Verify(
-            path, checkIntegrity: true, reservedPrefixes: ["v2_", "sqlite_"]);
+            path, fullIntegrityCheck: true, skipDigestPrefixes: ["v2_", "sqlite_"]);
         // The verifier reports the data version but does not compare it:
         // the lineage's one expected number is checked here.
         if (!report.IsSqlite || report.IntegrityResult != "ok")
@@ -129,11 +129,11 @@ public static class RestoredDatabaseCheck
             // When the manifest text does not parse as a number, the Cloud column shows it exactly
             // as written, and Match stays false.
             figures.Add(new RestoreFigureLine(
-                Name: name,
+                Key: name,
                 Cloud: !cloud ? "(none)" : decimal.TryParse(fromManifest, NumberStyles.Number, CultureInfo.InvariantCulture, out var e)
                     ? Dec.ToInvariant(e) : fromManifest,
-                This: measuredText,
-                Match: match));
+                Restored: measuredText,
+                Matches: match));
 
             if (!match)
                 problems.Add($"{name}: {(cloud ? fromManifest : "(none)")} in the cloud, {measuredText} in the file");

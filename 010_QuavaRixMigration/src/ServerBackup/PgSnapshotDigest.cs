@@ -66,8 +66,8 @@ public static class PgSnapshotDigest
             "SELECT " + string.Join(", ", columnOrder.Select(TableDigest.Quote)) +
             " FROM " + TableDigest.Quote(schema) + "." + TableDigest.Quote(table) +
             " ORDER BY " + string.Join(", ", keyOrder), pg, tx);
-        using var reader = command.ExecuteReader();
-        return TableDigest.ComputeRows(table, columnOrder, Rows(reader, columnOrder.Count));
+        using var rows = command.ExecuteReader();
+        return TableDigest.ComputeRows(table, columnOrder, Rows(rows, columnOrder.Count));
     }
 
     private static IEnumerable<object?[]> Rows(NpgsqlDataReader reader, int count)

@@ -9,6 +9,12 @@ public enum LegacyLineage
     /// <summary>QuavaRixSoftware — a named set of cash counters, each with its own drawer and its own
     /// daily cash reconciliation, and one cheque counter per counter.</summary>
     MultiCounter,
+
+    /// <summary>The v1 single-counter upgrade chain, the default.</summary>
+    Classic = SingleCounter,
+
+    /// <summary>A Multi-Counter shop as V2 names it.</summary>
+    V2MultiCounter = MultiCounter,
 }
 
 /// <summary>
