@@ -84,7 +84,10 @@ public sealed class DpapiCredentialStore(string file) : ICredentialStore
     public UpdateCredentials? Load()
     {
         if (!File.Exists(file)) return null;
-        var clear = ProtectedData.Unprotect(Convert.FromBase64String(File.ReadAllText(file)), Entropy, DataProtectionScope.LocalMachine);
+        byte[] sealedBytes;
+        try { sealedBytes = Convert.FromBase64String(File.ReadAllText(file)); }
+        catch (FormatException ex) { throw new CryptographicException("credential.dat is damaged.", ex); }
+        var clear = ProtectedData.Unprotect(sealedBytes, Entropy, DataProtectionScope.LocalMachine);
         return JsonSerializer.Deserialize(clear, UpdateJson.Default.UpdateCredentials);
     }
 

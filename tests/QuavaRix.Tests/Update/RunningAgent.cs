@@ -70,14 +70,16 @@ internal sealed class RunningAgent : IAsyncDisposable
     public Task<PipeResponse?> AskAsync(PipeRequest request) => Pipe.SendAsync(request);
 
     /// <summary>Puts a release in the stand-in's folder: the installer and its statement, signed with
-    /// <paramref name="seed"/>; <paramref name="tamper"/> breaks the signature.</summary>
-    public void Publish(string version, byte[] seed, bool tamper = false)
+    /// <paramref name="seed"/>; <paramref name="badSignature"/> breaks the signature, <paramref name="badBytes"/>
+    /// swaps the installer for other bytes after signing.</summary>
+    public void Publish(string version, byte[] seed, bool badSignature = false, bool badBytes = false)
     {
         var installer = Path.Combine(Releases.Folder, $"QuavaRix_Setup_v{version}.exe");
         File.WriteAllBytes(installer, System.Security.Cryptography.RandomNumberGenerator.GetBytes(4096));
         var statement = ReleaseStatement.ForFile(installer, version);
         var signature = Ed25519.Sign(seed, statement.ToSignedBytes());
-        if (tamper) signature[0] ^= 0xFF;
+        if (badSignature) signature[0] ^= 0xFF;
+        if (badBytes) File.WriteAllBytes(installer, new byte[4096]);
         var key = TrustedKey.IdOf(Ed25519.PublicKeyFromSeed(seed));
         File.WriteAllText(Path.Combine(Releases.Folder, version + ".signed"), SignedRelease.Create(statement, key, signature).ToJson());
     }

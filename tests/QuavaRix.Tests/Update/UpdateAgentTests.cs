@@ -21,12 +21,18 @@ public sealed class UpdateAgentTests
         Assert.Null(none.Status!.Available);
 
         // A release whose signature does not verify is refused, and nothing is fetched.
-        agent.Publish("2.1.0", seed, tamper: true);
+        agent.Publish("2.1.0", seed, badSignature: true);
         agent.Clock.Now += TimeSpan.FromMinutes(2);
         Assert.True((await agent.AskAsync(new PipeRequest { Op = "check-now" }))!.Accepted);
         var refused = await agent.UntilAsync(new PipeRequest { Op = "status" }, r => r.Status!.Problem?.Contains("refused") == true);
         Assert.Contains("does not verify", refused.Status!.Problem);
         Assert.Null(refused.Status.Available);
+
+        // One whose installer is not the one signed is downloaded and refused.
+        agent.Publish("2.1.5", seed, badBytes: true);
+        agent.Clock.Now += TimeSpan.FromMinutes(2);
+        Assert.True((await agent.AskAsync(new PipeRequest { Op = "check-now" }))!.Accepted);
+        await agent.UntilAsync(new PipeRequest { Op = "status" }, r => r.Status!.Problem?.Contains("does not match the signed SHA-256") == true);
 
         // One signed with the test's key is downloaded, verified and staged; QuavaRix is open, so it waits.
         agent.Publish("2.2.0", seed);
