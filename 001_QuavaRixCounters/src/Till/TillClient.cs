@@ -482,7 +482,12 @@ public sealed class TillClient : IRemoteDatabase
                     Wait(_client.RequestAsync("commit", Body()));
                     return;
                 }
-                catch (MainCounterUnavailableException) { Thread.Sleep(_client._options.ReconnectInterval); }
+                catch (Exception ex) when (ex is MainCounterUnavailableException
+                    || (ex is MainCounterRefusedException refused && refused.Code == LanErrors.RetryInFlight))
+                {
+                    // Not back yet, or the first attempt is still being saved there: ask again shortly.
+                    Thread.Sleep(_client._options.ReconnectInterval);
+                }
             }
             throw new RemoteOutcomeUnknownException();
         }

@@ -168,6 +168,26 @@ public sealed class MainCounterTests
     }
 
     [Fact]
+    public async Task A_sale_whose_answer_was_lost_is_asked_for_again_and_saved_once()
+    {
+        using var shop = TestShop.Create();
+        var database = shop.Open();
+        await using var host = Start(database);
+        using var line = new CuttableLine(host.Port);
+        var cut = 0;
+        host.Hub.RemoteCommitted += (_, _) => { if (Interlocked.Exchange(ref cut, 1) == 0) line.Cut(); };
+        await using var till = new TillClient(await Paired(host, "m-1") with { Port = line.Port });
+        var session = await till.ConnectAsync();
+        var tillDatabase = new AgroDatabase(till, new CounterIdentity(session.CounterId, session.Tag, session.Name));
+
+        await Task.Run(() => tillDatabase.Write(s => s.Execute(
+            "INSERT INTO sales (invoice_number, sale_date, total, created_at) VALUES ('INV-C1-9', '2025-01-02', 80, '2025-01-02')")));
+
+        Assert.Equal(1, cut);
+        Assert.Equal(1L, database.Read(s => s.Scalar("SELECT COUNT(*) FROM sales WHERE invoice_number = 'INV-C1-9'")));
+    }
+
+    [Fact]
     public async Task Tills_keep_to_the_seats_the_licence_includes()
     {
         using var shop = TestShop.Create();
@@ -244,6 +264,45 @@ public sealed class MainCounterTests
     {
         using var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
         return ((IPEndPoint)probe.Client.LocalEndPoint!).Port;
+    }
+
+    /// <summary>The shop's network between a till and the main counter, which the test can cut.</summary>
+    private sealed class CuttableLine : IDisposable
+    {
+        private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
+        private readonly List<TcpClient> _open = [];
+
+        public CuttableLine(int mainPort)
+        {
+            _listener.Start();
+            _ = Task.Run(async () =>
+            {
+                while (true)
+                {
+                    TcpClient till;
+                    try { till = await _listener.AcceptTcpClientAsync(); }
+                    catch (Exception ex) when (ex is SocketException or ObjectDisposedException) { return; }
+                    var main = new TcpClient();
+                    await main.ConnectAsync(IPAddress.Loopback, mainPort);
+                    lock (_open) _open.AddRange([till, main]);
+                    _ = till.GetStream().CopyToAsync(main.GetStream()).ContinueWith(_ => main.Dispose());
+                    _ = main.GetStream().CopyToAsync(till.GetStream()).ContinueWith(_ => till.Dispose());
+                }
+            });
+        }
+
+        public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
+
+        public void Cut()
+        {
+            lock (_open) { _open.ForEach(c => c.Dispose()); _open.Clear(); }
+        }
+
+        public void Dispose()
+        {
+            _listener.Stop();
+            Cut();
+        }
     }
 
     /// <summary>The installers on the main counter: one release.</summary>
