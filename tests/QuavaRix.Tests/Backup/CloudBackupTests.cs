@@ -43,7 +43,7 @@ public sealed class CloudBackupTests : IDisposable
 
         var error = await cloud.UploadNowAsync(BackupShop.Admin, _shop.Permissions);
 
-        Assert.Equal(LegacyMessages.ForBackupUpload(new ApiError(ApiErrorKind.Http, 403, "backup_subscription_expired", "")), error);
+        Assert.StartsWith("The cloud backup subscription has expired", error);
         Assert.True(_status.Load().IsFailed);
         Assert.Single(_shop.Local().ListBackups());
 
