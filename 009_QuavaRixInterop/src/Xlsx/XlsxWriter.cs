@@ -19,14 +19,15 @@ public static class XlsxWriter
             foreach (var (row, column, cell) in sheet.Cells)
             {
                 var target = ws.Cell(row + 1, column + 1);
-                // A string is stored as text even when it starts with "="; ClosedXML takes a leading
-                // "'" (SpreadsheetText.Safe) as Excel does: the quote prefix, the rest kept as text.
+                // A string is stored as text, never a formula. ClosedXML takes a leading "'" as Excel
+                // takes typed text: the quote prefix, the rest kept as text. So text that starts like
+                // a formula (SpreadsheetText.Safe), or with an apostrophe of its own, gets one.
                 target.Value = cell.Value switch
                 {
                     long l => l,
                     double d => d,
                     bool b => b,
-                    string s => s,
+                    string s => s.StartsWith('\'') ? "'" + s : SpreadsheetText.Safe(s),
                     _ => Blank.Value,
                 };
                 Apply(target.Style, cell.Style);
