@@ -18,8 +18,6 @@ namespace QuavaRix.Tests.Interop;
 /// <summary>The Excel exports as the export buttons build and save them, read back off disk.</summary>
 public sealed class ExcelExportTests
 {
-    private static readonly PartyActor Actor = new(SellingTests.Admin, Permissions.BuiltIn);
-
     [Fact]
     public void Stock_sales_and_the_daily_register_export_the_days_trade_with_their_totals()
     {
@@ -28,7 +26,7 @@ public sealed class ExcelExportTests
         // A name that starts like a formula must come back as the same text.
         long productId = new ProductService(new ProductRepository(db)).Create(SellingTests.Admin, Permissions.BuiltIn,
             new ProductDraft { Name = "=1+2 Spray", SalePrice = 150m, CreditPrice = 150m, PurchasePrice = 120m, OpeningQuantity = 10m });
-        var customerId = new CustomerRepository(db).Insert(Actor, new CustomerForm("Ghulam Rasool"));
+        var customerId = new CustomerRepository(db).Insert(ExcelImportTests.Actor, new CustomerForm("Ghulam Rasool"));
         // A bill of 450 with 200 paid at the counter: a sale payment in the day's register.
         var till = new PosTill();
         till.Open(null);
@@ -65,9 +63,9 @@ public sealed class ExcelExportTests
     {
         using var shop = TestShop.Create();
         var db = shop.Open();
-        var customerId = new CustomerRepository(db).Insert(Actor, new CustomerForm("Ghulam Rasool", OpeningBalance: 500m));
-        var supplierId = new SupplierRepository(db).Insert(Actor, new SupplierForm("Engro Fertilizers", OpeningBalance: 700m));
-        var shopId = new ShopRepository(db).Insert(Actor, new ShopForm("Madina Traders", OpeningBalance: 300m));
+        var customerId = new CustomerRepository(db).Insert(ExcelImportTests.Actor, new CustomerForm("Ghulam Rasool", OpeningBalance: 500m));
+        var supplierId = new SupplierRepository(db).Insert(ExcelImportTests.Actor, new SupplierForm("Engro Fertilizers", OpeningBalance: 700m));
+        var shopId = new ShopRepository(db).Insert(ExcelImportTests.Actor, new ShopForm("Madina Traders", OpeningBalance: 300m));
         var settings = new SettingsRepository(db).GetAll();
         var now = db.Clock.LocalNow;
 

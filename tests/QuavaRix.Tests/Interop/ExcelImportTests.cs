@@ -13,7 +13,7 @@ namespace QuavaRix.Tests.Interop;
 /// <summary>The Excel import, as ImportViewModel drives it: template out, a workbook in, preview, commit.</summary>
 public sealed class ExcelImportTests
 {
-    private static readonly PartyActor Actor = new(SellingTests.Admin, Permissions.BuiltIn);
+    internal static readonly PartyActor Actor = new(SellingTests.Admin, Permissions.BuiltIn);
 
     [Fact]
     public void The_product_template_is_saved_as_xlsx_and_reads_back_with_its_columns_and_no_rows_to_import()
