@@ -1,6 +1,9 @@
+using QuavaRix.Core;
 using QuavaRix.Data;
 using QuavaRix.Domain.Access;
 using QuavaRix.Domain.Catalog;
+using QuavaRix.Domain.Ledger;
+using QuavaRix.Domain.Parties;
 using QuavaRix.Domain.Sales;
 using QuavaRix.Tests.Data;
 
@@ -10,6 +13,18 @@ public sealed class SellingTests
 {
     /// <summary>The seeded Admin, as the desktop hands a signed-in user to the Domain.</summary>
     internal static readonly UserAccount Admin = new(1, "Admin", "admin", "Admin", true, null, string.Empty);
+
+    internal static long AddProduct(AgroDatabase db, string name, decimal price, decimal quantity) =>
+        new ProductService(new ProductRepository(db)).Create(Admin, Permissions.BuiltIn,
+            new ProductDraft { Name = name, SalePrice = price, PurchasePrice = price - 30m, OpeningQuantity = quantity });
+
+    internal static Customer AddCustomer(AgroDatabase db, string name, decimal creditLimit = 0m)
+    {
+        var repo = new CustomerRepository(db);
+        long id = repo.Insert(new PartyActor(Admin, Permissions.BuiltIn), new CustomerForm(name, CreditLimit: creditLimit),
+            CustomerEntryPoint.SaleScreen);
+        return repo.GetById(id)!;
+    }
 
     [Fact]
     public void A_cash_sale_at_the_till_takes_stock_and_the_next_invoice_number()
@@ -34,5 +49,93 @@ public sealed class SellingTests
         Assert.Equal(7m, new ProductRepository(db).GetById(productId)!.Quantity);
         Assert.NotEqual(before, db.Read(s => InvoiceNumbering.PeekRetail(s).Number));
         Assert.True(till.Cart.State.IsEmpty);
+    }
+
+    [Fact]
+    public void A_credit_sale_of_two_products_goes_on_the_customers_khata()
+    {
+        using var shop = TestShop.Create();
+        AgroDatabase db = shop.Open();
+        long urea = AddProduct(db, "Urea 50kg", 150m, 10m);
+        long dap = AddProduct(db, "DAP 50kg", 200m, 5m);
+        Customer ali = AddCustomer(db, "Ali Raza");
+        var products = new ProductRepository(db);
+
+        var till = new PosTill();
+        till.Open(null);
+        till.SelectCustomer(ali);
+        till.Cart.AddProduct(products.GetById(urea)!, 2m);
+        till.Cart.AddProduct(products.GetById(dap)!, 1m);
+        CheckoutResult first = new SaleService(db).Checkout(Admin, Permissions.BuiltIn, till, CheckoutAnswers.None);
+
+        // The next bill on the same till, cash this time: its number follows the first.
+        till.SwitchSaleType("Cash");
+        till.Cart.AddProduct(products.GetById(dap)!, 1m);
+        CheckoutResult second = new SaleService(db).Checkout(Admin, Permissions.BuiltIn, till, CheckoutAnswers.None);
+
+        Assert.Equal(500m, first.Sale!.Total);
+        Assert.Equal(500m, first.Sale.Balance);
+        Assert.Equal(200m, second.Sale!.PaidAmount);
+        Assert.NotEqual(first.Sale.InvoiceNumber, second.Sale.InvoiceNumber);
+        Assert.Equal(8m, products.GetById(urea)!.Quantity);
+        Assert.Equal(3m, products.GetById(dap)!.Quantity);
+        Assert.Equal(500m, new CustomerRepository(db).GetById(ali.Id)!.Balance);
+        LedgerEntry credit = Assert.Single(db.Read(s => LedgerPosting.Entries(s, "customer", ali.Id)),
+            e => e.ReferenceId == first.Sale.Id);
+        Assert.Equal(500m, credit.BalanceAfter);
+    }
+
+    [Fact]
+    public void A_parked_bill_comes_back_whole_and_leaves_the_held_list()
+    {
+        using var shop = TestShop.Create();
+        AgroDatabase db = shop.Open();
+        long urea = AddProduct(db, "Urea 50kg", 150m, 10m);
+        Customer ali = AddCustomer(db, "Ali Raza");
+        var products = new ProductRepository(db);
+        var store = new ParkedSaleStore(db);
+
+        var till = new PosTill();
+        till.Open(null);
+        till.SelectCustomer(ali);
+        till.Cart.AddProduct(products.GetById(urea)!, 4m);
+        long heldId = store.Park(Admin, Permissions.BuiltIn, till.HoldRequest("Ali's order"));
+        till.AfterHold();
+
+        ParkedSale held = Assert.Single(store.GetAll());
+        Assert.Equal(heldId, held.Id);
+        Assert.Equal(600m, held.Total);
+        Assert.True(till.Cart.State.IsEmpty);
+
+        (int surplus, int dropped) = till.Resume(held, products.GetById);
+        Assert.True(store.Delete(Admin, Permissions.BuiltIn, held.Id, "resumed"));
+        Assert.Equal((0, 0), (surplus, dropped));
+        Assert.Equal(ali.Id, till.CustomerId);
+        Assert.Equal(4m, Assert.Single(till.Cart.State.Items).Quantity);
+        Assert.Equal(0L, store.Count());
+    }
+
+    [Fact]
+    public void An_empty_cart_and_a_credit_sale_over_the_limit_are_refused()
+    {
+        using var shop = TestShop.Create();
+        AgroDatabase db = shop.Open();
+        long urea = AddProduct(db, "Urea 50kg", 150m, 10m);
+        Customer ali = AddCustomer(db, "Ali Raza", creditLimit: 400m);
+        var sales = new SaleService(db);
+
+        var till = new PosTill();
+        till.Open(null);
+        till.SwitchSaleType("Cash");
+        Assert.Equal("cart_empty", Assert.Throws<CheckoutRefusedException>(
+            () => sales.Checkout(Admin, Permissions.BuiltIn, till, CheckoutAnswers.None)).Code);
+
+        till.SwitchSaleType("Credit");
+        till.SelectCustomer(ali);
+        till.Cart.AddProduct(new ProductRepository(db).GetById(urea)!, 3m);
+        Assert.Equal("credit_limit", Assert.Throws<CheckoutRefusedException>(
+            () => sales.Checkout(Admin, Permissions.BuiltIn, till, CheckoutAnswers.None)).Code);
+        Assert.Equal(10m, new ProductRepository(db).GetById(urea)!.Quantity);
+        Assert.Equal(0m, new CustomerRepository(db).GetById(ali.Id)!.Balance);
     }
 }
