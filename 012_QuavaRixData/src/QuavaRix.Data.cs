@@ -32,6 +32,20 @@ namespace QuavaRix.Data
 }
 namespace QuavaRix.Data.Legacy
 {
+#if SECOND_COPY // second copy of LegacyLineage, built from Legacy/LegacyLineages.cs
+    /// <summary>
+    /// Which kind of legacy database a file is.
+    /// </summary>
+    public enum LegacyLineage
+    {
+        /// <summary>A single-till branch.</summary>
+        SingleCounter,
+
+        /// <summary>A multi-counter branch.</summary>
+        MultiCounter
+    }
+#endif
+
     /// <summary>How the legacy-schema upgrade turned out.</summary>
     public enum LegacySchemaOutcome
     {
