@@ -101,6 +101,20 @@ public sealed class ExcelImportTests
         Assert.Equal(2, Events(db, ImportEvents.ImportCompletedEvent).Count);
     }
 
+    [Fact]
+    public void A_file_that_is_not_a_workbook_previews_as_one_file_error_and_cannot_be_committed()
+    {
+        using var shop = TestShop.Create();
+        var import = new ImportService(shop.Open());
+
+        var preview = import.PreviewCustomers("customers.xlsx", "Name,Phone\nAli,0300"u8.ToArray());
+
+        Assert.Equal("This file could not be read as an Excel workbook. Save it as .xlsx and try again.",
+            Assert.Single(preview.FileErrors));
+        Assert.Equal("import_file_errors", Assert.Throws<QuavaRix.Core.DomainException>(() =>
+            import.CommitCustomers(SellingTests.Admin, Permissions.BuiltIn, preview)).Code);
+    }
+
     /// <summary>A workbook made the way a shopkeeper fills one in: a header row, then the rows.</summary>
     internal static byte[] Workbook(TestShop shop, string name, object[] headers, params object[][] rows)
     {
