@@ -11,6 +11,24 @@ public enum CloudPlanBanner
     BackToOffline,
 }
 
+#if SECOND_COPY // second copy of EnrolmentOutcome, built from DeviceEnrolment.cs
+public enum EnrolmentOutcome
+{
+    Enrolled,
+    NotMigrated,
+    NotActivated,
+    LicenceUnknown,
+    LicenceNotValid,
+    MachineNotActivated,
+    LegacyTokenMismatch,
+    LegacyTokenExpired,
+    InvalidRequest,
+    RateLimited,
+    Unavailable,
+    Refused,
+}
+#endif
+
 public enum SubscriptionReadOutcome
 {
     Read,
@@ -58,6 +76,21 @@ public interface ICloudMoveApi
 
     Task<CloudSeatResult<MasterCopy>> DownloadAsync(DeviceCredential credential, CancellationToken ct = default);
 }
+
+#if SECOND_COPY // second copy of IDeviceCredentialStore, built from DeviceCredential.cs
+/// <summary>
+/// Load returns null when no credential is stored; Clear drops it so the device counts as not
+/// enrolled.
+/// </summary>
+public interface IDeviceCredentialStore
+{
+    DeviceCredential? Load();
+
+    void Save(DeviceCredential credential);
+
+    void Clear();
+}
+#endif
 
 public interface IGoingBackHost
 {

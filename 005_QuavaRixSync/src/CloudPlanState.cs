@@ -2,6 +2,17 @@ using System;
 
 namespace QuavaRix.Sync;
 
+#if SECOND_COPY // second copy of CloudPlanBanner, built from CloudContracts.cs
+/// <summary>Selo a mostrar no cabeçalho do programa.</summary>
+public enum CloudPlanBanner
+{
+    None,
+    DueSoon,
+    StoreNumber,
+    CloudOff,
+}
+#endif
+
 /// <summary>Estado da subscrição conhecido do último contacto com a cloud, com os selos para a UI.</summary>
 public sealed record CloudPlanState(
     /// <summary>O PC já ouviu a cloud pelo menos uma vez. Sem isto, nada é afirmado.</summary>
