@@ -1,8 +1,9 @@
 using System;
 using System.Linq;
 using System.Windows.Threading;
+using QuavaRix.Printing.Printers;
+using QuavaRix.Desktop.Services.Cloud;
 using QuavaRix.Data;
-using QuavaRix.Data.Repositories;
 using QuavaRix.Desktop.Services;
 using QuavaRix.Desktop.Startup;
 using QuavaRix.Domain;
@@ -72,8 +73,7 @@ public sealed class SystemModule : IDesktopModule
         // In the sandbox the printer list is a fixed one, so it gives the same answer on every
         // machine; otherwise it comes from the real spooler.
         services.AddSingleton<IPrinterCatalog>(_ => Printing.PrintingModule.UsesSandbox(environment)
-            ? new FixedPrinterCatalog(Printing.SandboxPrinting.Printers
-                .Select((name, i) => new PrinterInfo(name, i == 0, true)).ToList())
+            ? new Printing.SandboxPrinterCatalog(Printing.SandboxPrinting.Printers)
             : new WindowsPrinterCatalog());
     }
 

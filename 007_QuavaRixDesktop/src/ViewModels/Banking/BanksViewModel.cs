@@ -129,6 +129,9 @@ public sealed partial class BanksViewModel : BackOfficePage
         $"Use Money In or Money Out to record what the {(Open?.IsWallet == true ? "wallet app" : "bank")} shows.";
 
     /// <summary>The chosen range, or "All entries" while the range is clear.</summary>
+    /// <summary>True once either end of the range is set.</summary>
+    public bool IsRanged => From is not null || To is not null;
+
     public string RangeLabel => IsRanged
         ? $"{(From is { } f ? Fmt.Date(f) : "…")} — {(To is { } t ? Fmt.Date(t) : "…")}"
         : "All entries";
@@ -541,3 +544,9 @@ public sealed record AccountCard(BankAccount Account, string Icon, string BankNa
 /// again before it acts.</param>
 public sealed record StatementRow(BankTransaction Entry, string Date, string Details, string AmountText,
     string BalanceText, bool IsIn, bool Overdrawn, bool HasSource, bool CanRemove);
+
+/// <summary>
+/// A labelled summary figure for the statement screen; Value arrives already formatted, and Tone
+/// and Glyph are display hints.
+/// </summary>
+public sealed record StatementStat(string Label, string Value, string Tone, string Glyph);

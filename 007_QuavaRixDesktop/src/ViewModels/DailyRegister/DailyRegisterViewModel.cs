@@ -35,7 +35,7 @@ public sealed partial class DailyRegisterViewModel(AppServices app, BackOfficeDa
     /// The position of each tab here is the value of Tab, so this order must match the tab
     /// headings, TabLabels and the IsTab0..IsTab3 flags.
     /// </summary>
-    private static readonly RegisterTab[] TabOrder = [RegisterTab.Receivable, RegisterTab.Payable, RegisterTab.Expense, RegisterTab.Settlement];
+    private static readonly RegisterTab[] TabOrder = [RegisterTab.CreditSales, RegisterTab.Received, RegisterTab.PaidOut, RegisterTab.Settlements];
 
     [ObservableProperty, NotifyPropertyChangedFor(nameof(Subtitle), nameof(IsToday))] private DateOnly _from;
 
@@ -177,23 +177,23 @@ public sealed partial class DailyRegisterViewModel(AppServices app, BackOfficeDa
     public async Task Print()
     {
         // Until a day has loaded there is nothing to print, so this returns quietly.
-        if (!PrintActions.Guard(App) || _day is not { } day) return;
+        if (!PrintActions.Guard(App, "Print") || _day is not { } day) return;
         var tab = CurrentTab;
         await PrintActions.PrintAsync(App, printing, reader =>
         {
             var shop = reader.Shop();
             return ReportPdfs.DailyRegister(tab, day, shop, DocumentLogo.Load(shop.LogoPath), reader.Now);
-        });
+        }, "Print");
     }
 
     [RelayCommand]
     public async Task Excel()
     {
-        if (!PrintActions.Guard(App) || _day is not { } day) return;
+        if (!PrintActions.Guard(App, "Excel") || _day is not { } day) return;
         var tab = CurrentTab;
         await PrintActions.ExportAsync(App, printing, x =>
             Interop.Export.ExcelExports.DailyRegister(DailyRegisterRules.Title(tab), day.From.ToDateTime(default), day.To.ToDateTime(default),
-                day.Entries(tab), day.Cheques, x.Settings, x.Now));
+                day.Entries(tab), day.Cheques, x.Settings, x.Now), "Excel");
     }
 
     private void Present()
@@ -213,7 +213,7 @@ public sealed partial class DailyRegisterViewModel(AppServices app, BackOfficeDa
     private static TabView BuildTab(RegisterDay day, RegisterTab tab, string symbol)
     {
         var entries = day.Entries(tab);
-        var tone = tab switch { RegisterTab.Receivable => "warning", RegisterTab.Payable => "success", RegisterTab.Expense => "danger", _ => "info" };
+        var tone = tab switch { RegisterTab.CreditSales => "warning", RegisterTab.Received => "success", RegisterTab.PaidOut => "danger", _ => "info" };
         var lines = entries.Select(e =>
         {
             var parts = new List<string> { e.At is { } at ? Fmt.Time(at) : string.Empty, $"· {e.Kind}" };
@@ -239,8 +239,8 @@ public sealed partial class DailyRegisterViewModel(AppServices app, BackOfficeDa
         // tones[i] throws.
         string[] tones = tab switch
         {
-            RegisterTab.Receivable => ["warning", "neutral", "neutral", "neutral"],
-            RegisterTab.Settlement => ["info", "success", "success", "neutral"],
+            RegisterTab.CreditSales => ["warning", "neutral", "neutral", "neutral"],
+            RegisterTab.Settlements => ["info", "success", "success", "neutral"],
             _ => ["neutral", "brand", "info", "harvest"],
         };
         var tiles = DailyRegisterRules.Summary(tab, entries)

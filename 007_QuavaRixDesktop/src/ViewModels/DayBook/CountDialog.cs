@@ -45,6 +45,7 @@ public sealed partial class CountDialog : FormDialog
     public string Intro => "Count the notes and coins in the drawer, then enter the total.";
     public string CountedLabel => "Counted Cash (" + _symbol + ")";
     public decimal? Counted => DayBookRules.ParseCounted(CountedText);
+    public bool HasCounted => Counted is not null;
     /// <summary>
     /// Submitting needs a parsable count; a count equal to zero still counts as entered.
     /// </summary>

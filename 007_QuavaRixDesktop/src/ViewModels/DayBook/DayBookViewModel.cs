@@ -46,7 +46,7 @@ public sealed partial class DayBookViewModel : BackOfficePage
     public DayBookViewModel(AppServices app, BackOfficeData data, BranchSession? branches = null) : base(app, data)
     {
         Branches = new(branches ?? new BranchSession(),
-            () => Can(Domain.Branches.BranchRights.Code(Domain.Branches.BranchAction.ViewAcrossShops)));
+            () => Can(Domain.Branches.BranchRights.Code(Domain.Branches.BranchAction.AllBranches)));
         Branches.Picked += (_, _) => LoadAsync();
     }
 
@@ -130,7 +130,7 @@ public sealed partial class DayBookViewModel : BackOfficePage
     public string ExpectedText => Book is not { } d ? string.Empty : Fmt.Money(d.ExpectedCash, _symbol);
     public string HeroCaption => IsClosed ? "Expected in the drawer at close" : "Cash that should be in the drawer right now";
 
-    public bool ShowsCount => Book is { } d && DayBookRules.ShowsCount(d);
+    public bool ShowsCount => Book is { } d && d.CountedCash is not null;
     public string CountedText => Book?.CountedCash is { } counted ? Fmt.Money(counted, _symbol) : string.Empty;
     public string DifferenceLabel => Book is not { } d ? string.Empty : DayBookRules.DifferenceLabel(d);
     public string DifferenceText => Book is not { } d ? string.Empty : Fmt.Money(DayBookRules.DifferenceAmount(d), _symbol);
@@ -266,7 +266,7 @@ public sealed partial class DayBookViewModel : BackOfficePage
         var posts = db.Read<bool>(Domain.Banking.AccountPosting.IsEnabled);
 
         var accountPicker = new AccountChoice(accounts, posts,
-            defaultName: "Bank Transfer", preferred: null, required: false);
+            method: "Bank Transfer", selected: null);
 
         var date = Day;
         var make = (decimal amount, long? accountId) =>

@@ -2,10 +2,8 @@ using QuavaRix.Core;
 using QuavaRix.Desktop.Services;
 using QuavaRix.Desktop.Support;
 using QuavaRix.Desktop.ViewModels.BackOffice;
-using QuavaRix.Desktop.ViewModels.Expenses.Dialogs;
 using QuavaRix.Domain.Access;
 using QuavaRix.Domain.Expenses;
-using QuavaRix.UI.Navigation;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 
@@ -25,6 +23,9 @@ public sealed partial class ExpensesViewModel : BackOfficePage
     public partial DateTime? From { set; get; }
     [ObservableProperty, NotifyPropertyChangedFor(nameof(HasFilters))]
     public partial DateTime? To { set; get; }
+
+    /// <summary>True while a period is set.</summary>
+    public bool HasFilters => From is not null || To is not null;
 
     /// <summary>The expenses on screen — or, with a period set, those in that period.</summary>
     [ObservableProperty] public partial IReadOnlyList<ExpenseRow> Rows { set; get; } = [];

@@ -61,7 +61,7 @@ public sealed partial class ImportRow : ObservableObject
     /// </summary>
     public string Glyph => Status switch
     {
-        RowStatus.Success => "plus",
+        RowStatus.NewRecord => "plus",
         RowStatus.Duplicate => "refresh-cw",
         _ => "triangle-alert",
     };
@@ -71,7 +71,7 @@ public sealed partial class ImportRow : ObservableObject
     /// </summary>
     public string Tone => Status switch
     {
-        RowStatus.Success => "success",
+        RowStatus.NewRecord => "success",
         RowStatus.Duplicate => "warning",
         _ => "danger",
     };

@@ -10,7 +10,6 @@ using QuavaRix.Interop.Xlsx;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Data.Sqlite;
-using Page = QuavaRix.Desktop.ViewModels.PageAttribute;
 
 namespace QuavaRix.Desktop.ViewModels.Import;
 
@@ -52,9 +51,9 @@ public sealed partial class ImportViewModel : SystemPageViewModel
     /// <summary>Which import this page is for, read from <c>entity</c>. An unknown value is an ordinary product import.</summary>
     public ImportEntity Entity => Param(EntityParam) switch
     {
-        "customers" or "customer" => ImportEntity.Customers,
-        "suppliers" or "supplier" => ImportEntity.Suppliers,
-        _ => ImportEntity.Products,
+        "customers" or "customer" => ImportEntity.Customer,
+        "suppliers" or "supplier" => ImportEntity.Supplier,
+        _ => ImportEntity.Product,
     };
 
     public override string Title => ImportTexts.Title(Entity);
@@ -73,8 +72,8 @@ public sealed partial class ImportViewModel : SystemPageViewModel
     /// </summary>
     protected override string? RequiredAction => Entity switch
     {
-        ImportEntity.Customers => "manageCustomers",
-        ImportEntity.Suppliers => "manageSuppliers",
+        ImportEntity.Customer => "manageCustomers",
+        ImportEntity.Supplier => "manageSuppliers",
         _ => "manageProducts",
     };
 
@@ -320,12 +319,12 @@ public sealed partial class ImportViewModel : SystemPageViewModel
             var import = Backend.Import;
             switch (Entity)
             {
-                case ImportEntity.Customers:
+                case ImportEntity.Customer:
                     // read() is called inside Off, so the file bytes are loaded off the UI thread
                     // together with parsing.
                     _customers = await Off(() => import.PreviewCustomers(fileName, read()));
                     break;
-                case ImportEntity.Suppliers:
+                case ImportEntity.Supplier:
                     _suppliers = await Off(() => import.PreviewSuppliers(fileName, read()));
                     break;
                 default:

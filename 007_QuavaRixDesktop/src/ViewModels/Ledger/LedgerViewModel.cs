@@ -6,7 +6,6 @@ using QuavaRix.Domain.Ledger;
 using QuavaRix.Desktop.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using QuavaRix.Desktop.Dialogs;
 using QuavaRix.Desktop.Services;
 using QuavaRix.Desktop.Support;
 using QuavaRix.Domain.Ledger;
@@ -202,7 +201,7 @@ public sealed partial class LedgerViewModel : KhataPage
         if (!await LoadDataAsync(() =>
         {
             var found = Backend.CustomerStatement(customerId);
-            var allLines = found?.Lines.Select(l => new StatementRow(l)).ToList() ?? [];
+            var allLines = found?.Lines.Select(l => new StatementRow(l, false)).ToList() ?? [];
             return (Statement: found, Promise: Backend.OpenPromise(customerId), Today: Backend.Today, Rows: (IReadOnlyList<StatementRow>)allLines);
         }, r => read = r, MainSlot)) return;
 

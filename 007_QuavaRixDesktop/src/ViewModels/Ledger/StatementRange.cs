@@ -12,6 +12,9 @@ public sealed partial class StatementRange : ObservableObject
     [ObservableProperty, NotifyPropertyChangedFor(nameof(IsSet))]
     private DateTime? _to;
 
+    /// <summary>True once either end is set.</summary>
+    public bool IsSet => From is not null || To is not null;
+
     /// <summary>Whether a day falls inside the range. With no range set every line passes; once
     /// one is set, a line without a day does not.</summary>
     public bool Includes(DateOnly? day)

@@ -9,7 +9,7 @@ using QuavaRix.Desktop.ViewModels.Parties;
 using QuavaRix.Desktop.ViewModels.Printing;
 using QuavaRix.Desktop.Support;
 using QuavaRix.Domain.Ledger;
-using QuavaRix.Domain.Purchases.PaymentReceipts;
+using static QuavaRix.Domain.Purchases.PaymentReceipts;
 using QuavaRix.Interop.Export;
 using QuavaRix.Printing.Documents;
 using QuavaRix.Printing.Layout;
@@ -292,7 +292,7 @@ public sealed partial class SupplierLedgerViewModel : KhataPage
                 // Built from the full Statement rather than Rows, so the date range never narrows
                 // the printout.
                 return StatementPdf.Supplier(statement,
-                    data.SupplierItems(statement.Supplier.Id), paymentReceipts: true, shop,
+                    data.SupplierItems(statement.Supplier.Id), withSummary: true, shop,
                     DocumentLogo.Load(shop.LogoPath), data.Now);
             },
             "Print");

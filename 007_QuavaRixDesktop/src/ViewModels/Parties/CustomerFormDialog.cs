@@ -1,6 +1,5 @@
 using QuavaRix.Core;
 using QuavaRix.Desktop.Support;
-using QuavaRix.Desktop.Views.Common;
 using QuavaRix.Desktop.Views.Parties;
 using QuavaRix.Domain.Parties;
 using CommunityToolkit.Mvvm.ComponentModel;

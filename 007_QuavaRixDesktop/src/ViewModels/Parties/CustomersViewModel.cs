@@ -202,8 +202,8 @@ public sealed partial class CustomersViewModel(AppServices app, KhataBackend bac
             var statement = d.CustomerStatement(customerId) ?? throw new InvalidOperationException(
                 "That customer no longer exists.");
             var shop = d.Shop();
-            // fullOutstanding is false for the popup print.
-            return StatementPdf.Customer(statement, fullOutstanding: false, shop,
+            // The summary is left off the popup print.
+            return StatementPdf.Customer(statement, withSummary: false, shop,
                 DocumentLogo.Load(shop.LogoPath), d.Now);
         }, "Print PDF", Printing.PrintMessages.PdfExportFailed);
     }
@@ -231,7 +231,7 @@ public sealed partial class CustomersViewModel(AppServices app, KhataBackend bac
         if (!await App.Dialogs.ConfirmAsync(
                 "Deactivate this customer?",
                 $"{row.Name} will be hidden from the lists and pickers. Their bills and khata stay as they are.",
-                "Deactivate", destructive: true, "Cancel")) return;
+                "Deactivate", danger: true, "Cancel")) return;
         if (Try(() => Backend.DeactivateCustomer(User, row.Customer.Id), "Not deactivated"))
         {
             App.Toasts.Success($"{row.Name} is no longer listed.", "Customer deactivated");

@@ -10,7 +10,7 @@ using QuavaRix.Domain.Ledger;
 using QuavaRix.Domain.Parties;
 using QuavaRix.Domain.Parties.Delete;
 using QuavaRix.Domain.Purchases;
-using QuavaRix.Domain.Purchases.PaymentReceipts;
+using static QuavaRix.Domain.Purchases.PaymentReceipts;
 using QuavaRix.Domain.Recovery;
 using QuavaRix.Domain.Sales;
 using QuavaRix.Domain.Settings;
@@ -233,7 +233,7 @@ public sealed class KhataBackend
     public IReadOnlyList<PromiseRow> Upcoming() => new RecoveryPromiseRepository(Db).Upcoming(60);
 
     /// <summary>Every bank account for the bank combo, inactive ones included.</summary>
-    public IReadOnlyList<BankAccount> Accounts() => new BankRepository(Db).GetAccounts(includeInactive: true);
+    public IReadOnlyList<BankAccount> Accounts() => new BankRepository(Db).GetAccounts(activeOnly: false);
 
     public BankAccount Account(long id) => new BankRepository(Db).GetAccount(id);
 

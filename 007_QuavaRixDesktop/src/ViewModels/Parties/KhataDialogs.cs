@@ -1,4 +1,7 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using System.Windows.Input;
+using QuavaRix.Desktop.Support;
 
 namespace QuavaRix.Desktop.ViewModels.Parties;
 

@@ -1,7 +1,6 @@
 using System.Windows.Input;
 using QuavaRix.Core;
 using QuavaRix.Desktop.Support;
-using QuavaRix.Desktop.ViewModels.Dialogs;
 using QuavaRix.Domain.Ledger;
 using QuavaRix.Domain.Parties;
 using QuavaRix.Domain.Recovery;
@@ -12,7 +11,7 @@ namespace QuavaRix.Desktop.ViewModels.Parties;
 /// <summary>
 /// The pop-up with one customer's whole khata and cheque.
 /// </summary>
-public sealed class KhataPopupDialog : KhataDialog<bool>
+public sealed partial class KhataPopupDialog : KhataDialog<bool>
 {
     private readonly Func<Task> _printPdf;
 
@@ -24,8 +23,8 @@ public sealed class KhataPopupDialog : KhataDialog<bool>
         Customer = customer;
 
         // Chained with the running balance, newest first.
-        Rows = entries.ChainDescending()
-            .Select(c => new KhataRow(c, withPath: false))
+        Rows = LedgerBalance.ChainDescending(entries)
+            .Select(c => new KhataRow(c))
             .ToList();
     }
 

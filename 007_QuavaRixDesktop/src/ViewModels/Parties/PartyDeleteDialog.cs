@@ -1,6 +1,5 @@
 using System.Windows.Input;
 using QuavaRix.Desktop.Support;
-using QuavaRix.Desktop.ViewModels.Dialogs;
 using QuavaRix.Domain.Parties.Delete;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -87,7 +86,7 @@ public sealed partial class PartyDeleteDialog : KhataFormDialog<bool>
 
     public static string StockNote => PartyDeleteRules.StockNote;
 
-    public static string Intro => PartyDeleteRules.Intro;
+    public static string Intro => "Deleting removes this party and everything recorded against it:";
 
     public string ConfirmLabel => PartyDeleteRules.ConfirmLabel(Preview);
 

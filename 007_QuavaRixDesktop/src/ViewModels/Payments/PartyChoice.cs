@@ -1,4 +1,3 @@
-using QuavaRix.Desktop.Operations.Payments;
 using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace QuavaRix.Desktop.ViewModels.Payments;

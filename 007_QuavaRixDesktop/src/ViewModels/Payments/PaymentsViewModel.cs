@@ -1,5 +1,4 @@
 using QuavaRix.Core;
-using QuavaRix.Desktop.Navigation;
 using QuavaRix.Desktop.Services;
 using QuavaRix.Desktop.Support;
 using QuavaRix.Desktop.ViewModels.Parties;
@@ -256,7 +255,7 @@ public sealed partial class PaymentsViewModel : KhataPage
             SyncMethods();
             Rematch();
         },
-        required: MainSlot);
+        slot: MainSlot);
 
     private void RefreshLists()
     {

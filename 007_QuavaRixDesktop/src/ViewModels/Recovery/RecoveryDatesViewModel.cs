@@ -1,11 +1,9 @@
 using System.Diagnostics;
 using System.Text.RegularExpressions;
 using QuavaRix.Desktop.Support;
-using QuavaRix.Domain.Kernel;
 using QuavaRix.Domain.Recovery;
 using QuavaRix.Desktop.Services;
 using QuavaRix.Desktop.ViewModels.Parties;
-using QuavaRix.Infrastructure;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 
@@ -134,6 +132,9 @@ public sealed partial class RecoveryDatesViewModel(AppServices app, KhataBackend
     /// <summary>The latest promised date the filter lets through; null lets every later date through.</summary>
     [ObservableProperty, NotifyPropertyChangedFor(nameof(HasFilter))]
     private DateTime? _to;
+
+    /// <summary>True while a search or a date narrows the list.</summary>
+    public bool HasFilter => !string.IsNullOrWhiteSpace(Search) || From is not null || To is not null;
 
     /// <summary>
     /// Both checks wait on IsLoaded so neither message flashes before the first read finishes;

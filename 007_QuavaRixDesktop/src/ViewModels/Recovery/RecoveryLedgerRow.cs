@@ -63,6 +63,9 @@ public sealed partial class RecoveryLedgerRow : ObservableObject
     /// </summary>
     public bool HasNoItems => Items is { Count: 0 };
 
+    /// <summary>Only a row that points at a sale opens onto its items.</summary>
+    public bool CanExpand => Entry.ReferenceId is not null && Entry.ReferenceType == "sale";
+
     [RelayCommand]
     private void Toggle()
     {

@@ -45,6 +45,9 @@ public sealed partial class RecoveryViewModel(AppServices app, KhataBackend back
     [ObservableProperty, NotifyPropertyChangedFor(nameof(HasLedgerFilter))]
     public partial DateTime? LedgerTo { get; set; }
 
+    /// <summary>True while a search or a range narrows the statement.</summary>
+    public bool HasLedgerFilter => !string.IsNullOrWhiteSpace(LedgerSearch) || LedgerFrom is not null || LedgerTo is not null;
+
     /// <summary>
     /// Any change to search or range re-filters the loaded ledger without a backend query.
     /// </summary>
@@ -466,7 +469,7 @@ public sealed partial class RecoveryViewModel(AppServices app, KhataBackend back
         if (Selected is not { } customer || !CanResetScore) return;
         bool confirmed = await App.Dialogs.ConfirmAsync("Reset credit score?",
             "The score goes back to 10 for this customer. Their promise history is kept — the missed dates stay visible, they simply stop counting against the score from now on.",
-            "Reset to 10", danger: false, secondary: "Cancel");
+            "Reset to 10", danger: false, cancelLabel: "Cancel");
         if (!confirmed) return;
         if (Try(() => Backend.ResetScore(User, customer.Id), "Score not reset"))
         {

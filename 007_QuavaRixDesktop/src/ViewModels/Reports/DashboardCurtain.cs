@@ -66,6 +66,21 @@ public sealed partial class DashboardCurtain
         Changed?.Invoke(this, EventArgs.Empty);
     }
 
+    /// <summary>The choice saved in the file, or <c>null</c> when there is no file or it holds no choice.</summary>
+    private static bool? Read(string? path)
+    {
+        if (path == null || !File.Exists(path)) return null;
+        try
+        {
+            var saved = JsonSerializer.Deserialize<Dictionary<string, bool>>(File.ReadAllText(path));
+            return saved != null && saved.TryGetValue("dashboard_figures_hidden", out var hidden) ? hidden : null;
+        }
+        catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is JsonException)
+        {
+            return null;
+        }
+    }
+
     /// <summary>The legacy preferences' dashboard choice, or <c>null</c> when no legacy
     /// preferences are given.</summary>
     private static bool? ReadLegacy(string? legacyPreferences) =>

@@ -1,5 +1,4 @@
 using System.Windows.Input;
-using QuavaRix.Desktop.Navigation;
 using QuavaRix.Desktop.Services;
 using QuavaRix.Desktop.Support;
 using QuavaRix.Desktop.ViewModels.BackOffice;

@@ -7,7 +7,6 @@ using QuavaRix.Core;
 using QuavaRix.Desktop.Services;
 using QuavaRix.Desktop.ViewModels.BackOffice;
 using QuavaRix.Desktop.ViewModels.Printing;
-using QuavaRix.Desktop.Views.BackOffice;
 using QuavaRix.Domain.Access;
 using QuavaRix.Domain.Reports;
 using QuavaRix.Printing;
@@ -46,7 +45,7 @@ public sealed partial class InspectorViewModel : BackOfficePage
             .Select(card => new InspectorTile(card, Kebab(card.Icon), Tones[card.Index]))
             .ToList();
         QuickActions = ReportPeriods.InspectorQuickActions
-            .Select(q => new ChoiceChip(q.Key, q.Label))
+            .Select(q => new ChoiceChip(q.Id, q.Label))
             .ToList();
     }
 
@@ -216,7 +215,7 @@ public sealed partial class InspectorViewModel : BackOfficePage
                 // The choice set in past visits for this card, if any — so the page
                 // remembers the inspector's filter and column choices between opens.
                 _choices.GetValueOrDefault(card.Index),
-                includeWholesale: card.Index is not 5);
+                asksCompany: card.Index is not 5);
         }
         catch (Exception ex) when (ex is DomainException or InvalidOperationException)
         {

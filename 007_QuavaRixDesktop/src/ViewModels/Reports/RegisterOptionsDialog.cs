@@ -168,7 +168,7 @@ public sealed partial class RegisterOptionsDialog : PageDialog<RegisterChoice>
 
 				if (list.IsOpen)
 				{
-					foreach (var other in (PickList[])[Categories, Companies, ProductTypes]
+					foreach (var other in new PickList[] { Categories, Companies, ProductTypes }
 						.Where(o => !ReferenceEquals(o, list)))
 					{
 						other.IsOpen = false;

@@ -43,10 +43,10 @@ public sealed partial class ReportsViewModel : BackOfficePage
         BranchSession? branches = null) : base(app, data)
     {
         _printing = printing;
-        Branches = new BranchFilter(branches ?? new BranchSession(), () => Can(BranchRights.Code(BranchAction.Seeing)));
+        Branches = new BranchFilter(branches ?? new BranchSession(), () => Can(BranchRights.Code(BranchAction.AllBranches)));
         // Choosing another branch reloads the whole report under the new filter.
         Branches.Picked += (_, _) => LoadAsync();
-        Chips = ReportPeriods.Chips.Select(c => new ChoiceChip(c.Key, c.Label)).ToList();
+        Chips = ReportPeriods.Chips.Select(c => new ChoiceChip(c.Id, c.Label)).ToList();
     }
 
     public BranchFilter Branches { get; }

@@ -1,4 +1,3 @@
-using QuavaRix.Desktop.Dialogs;
 using QuavaRix.Desktop.ViewModels.RoleManagement;
 using QuavaRix.Domain.Access;
 using QuavaRix.Domain.Branches;

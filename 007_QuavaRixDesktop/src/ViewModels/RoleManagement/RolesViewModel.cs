@@ -5,7 +5,6 @@ using QuavaRix.Domain.Access;
 using QuavaRix.Domain.Branches;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using QuavaRix.Desktop.Dialogs;
 
 namespace QuavaRix.Desktop.ViewModels.RoleManagement;
 
@@ -138,7 +137,7 @@ public sealed partial class RolesViewModel : SystemPageViewModel
             return;
         }
         if (!await App.Dialogs.ConfirmAsync("Delete this role?",
-                $"\"{card.Name}\" will be deleted. This cannot be undone.", "Delete", destructive: true))
+                $"\"{card.Name}\" will be deleted. This cannot be undone.", "Delete", danger: true))
             return;
 
         // A DomainException from the backend becomes a toast, and the page is left as loaded.

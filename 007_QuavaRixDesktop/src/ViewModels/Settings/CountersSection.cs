@@ -366,7 +366,7 @@ public sealed partial class CountersSection : ObservableObject, IDisposable
             // The host is told about the licence whatever the outcome, so an offline result still
             // reloads whatever licence is now stored.
             _services.Main.LicenceChanged();
-            if (outcome.Online is not OnlineOutcome.Ok)
+            if (outcome.Online is not (OnlineOutcome.Verified or OnlineOutcome.Reactivated))
                 _page.Toasts.Warning("The licence server could not be reached. The last known number of tills is shown.", "Counters");
             await LoadAsync().ConfigureAwait(true);
         }
@@ -402,7 +402,7 @@ public sealed partial class CountersSection : ObservableObject, IDisposable
         var confirmed = await _page.Dialogs.ConfirmAsync(
                 "Remove this till?",
                 $"{row.Name} stops working at once and its seat is free for another PC. Its bills stay in the shop's data. To use it again, pair it with a new code.",
-                confirmText: "Remove till", destructive: true, cancelText: "Cancel")
+                confirmLabel: "Remove till", danger: true, cancelLabel: "Cancel")
             .ConfigureAwait(true);
         if (!confirmed) return;
 

@@ -3,11 +3,8 @@ using System.ComponentModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using QuavaRix.Desktop.ViewModels.Admin;
-using QuavaRix.Desktop.ViewModels.Sidecar;
 using QuavaRix.Desktop.Services;
-using QuavaRix.Domain.Pos;
 using QuavaRix.Domain.Settings;
-using QuavaRix.Domain.StockLedger;
 
 namespace QuavaRix.Desktop.ViewModels.Settings;
 

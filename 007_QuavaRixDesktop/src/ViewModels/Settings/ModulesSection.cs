@@ -6,16 +6,13 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using QuavaRix.Desktop.Startup;
 using QuavaRix.Desktop.ViewModels.Admin;
-using QuavaRix.Desktop.ViewModels.Sidecar;
 using QuavaRix.Data;
 using QuavaRix.Domain.Banking;
 using QuavaRix.Domain.Bookings;
 using QuavaRix.Domain.Cheques;
 using QuavaRix.Domain.Parties;
-using QuavaRix.Domain.Pos;
 using QuavaRix.Domain.Settings;
 using QuavaRix.Domain.Settlements;
-using QuavaRix.Domain.StockLedger;
 
 namespace QuavaRix.Desktop.ViewModels.Settings;
 
@@ -39,7 +36,7 @@ public sealed partial class ModulesSection : ObservableObject
         Wholesale = new ModuleSwitch(page.Field("wholesale_enabled", "false"),
             ModuleSwitchRules.Wholesale.Title, ModuleSwitchRules.Wholesale.OnText, ModuleSwitchRules.Wholesale.OffText,
             ModuleTexts.Wholesale, AskWholesaleOff,
-            note: new("Set a wholesale rate on each product, and mark the shop customers in the Customers screen. A product with no wholesale rate falls back to its normal price.", "brand", "info"));
+            onNote: new("Set a wholesale rate on each product, and mark the shop customers in the Customers screen. A product with no wholesale rate falls back to its normal price.", "brand", "info"));
 
         Parchoon = new ModuleSwitch(page.Field("parchoon_enabled", "false"),
             ModuleSwitchRules.Parchoon.Title, ModuleSwitchRules.Parchoon.OnText, ModuleSwitchRules.Parchoon.OffText, ModuleTexts.Parchoon,
@@ -59,12 +56,12 @@ public sealed partial class ModulesSection : ObservableObject
         TwoWay = new ModuleSwitch(page.Field("two_way_trading_enabled", "false"),
             ModuleSwitchRules.TwoWay.Title, ModuleSwitchRules.TwoWay.OnText, ModuleSwitchRules.TwoWay.OffText,
             ModuleTexts.TwoWay, AskTwoWayOff,
-            note: new("On the Customers screen, use Link to join a customer and a supplier that are the same business. Sold them 50,000 and bought 200,000 from them shows as one balance: 150,000 you owe — not two figures to reconcile by hand.", "brand", "info"));
+            onNote: new("On the Customers screen, use Link to join a customer and a supplier that are the same business. Sold them 50,000 and bought 200,000 from them shows as one balance: 150,000 you owe — not two figures to reconcile by hand.", "brand", "info"));
 
         Settlements = new ModuleSwitch(page.Field("party_settlements_enabled", "false"),
             ModuleSwitchRules.Settlements.Title, ModuleSwitchRules.Settlements.OnText, ModuleSwitchRules.Settlements.OffText,
             ModuleTexts.Settlement, AskSettlementsOff,
-            note: new("Party Settlement appears under Finance. These settlements never reach the day book, because the money never reaches your drawer.", "brand", "info"));
+            onNote: new("Party Settlement appears under Finance. These settlements never reach the day book, because the money never reaches your drawer.", "brand", "info"));
 
         Cheques = new ModuleSwitch(page.Field("cheque_enabled", "false"),
             ModuleSwitchRules.Cheques.Title, ModuleSwitchRules.Cheques.OnText, ModuleSwitchRules.Cheques.OffText,
@@ -82,19 +79,19 @@ public sealed partial class ModulesSection : ObservableObject
         DeleteSale = new ModuleSwitch(page.Field("delete_sale_enabled", "false"),
             ModuleSwitchRules.DeleteSale.Title, ModuleSwitchRules.DeleteSale.OnText, ModuleSwitchRules.DeleteSale.OffText,
             ModuleTexts.DeleteSale,
-            ask: on => AskRule("delete_sale_enabled", on),
-            note: new("A sale that already has a return against it cannot be deleted — delete the return first. Cashiers do not get this button whatever this setting says.", "warning", "triangle-alert"));
+            mayChange: on => AskRule("delete_sale_enabled", on),
+            onNote: new("A sale that already has a return against it cannot be deleted — delete the return first. Cashiers do not get this button whatever this setting says.", "warning", "triangle-alert"));
 
         PermanentDelete = new ModuleSwitch(page.Field("permanent_delete_enabled", "false"),
             ModuleSwitchRules.PermanentDelete.Title, ModuleSwitchRules.PermanentDelete.OnText, ModuleSwitchRules.PermanentDelete.OffText,
             ModuleTexts.PermanentDelete,
-            ask: on => AskRule("permanent_delete_enabled", on),
-            note: new("This cannot be undone, and no backup is taken for you. Take a backup first if the party has any real history. Only Admin gets this button, whatever this setting says.", "danger", "triangle-alert"));
+            mayChange: on => AskRule("permanent_delete_enabled", on),
+            onNote: new("This cannot be undone, and no backup is taken for you. Take a backup first if the party has any real history. Only Admin gets this button, whatever this setting says.", "danger", "triangle-alert"));
 
         DeleteBankEntry = new ModuleSwitch(page.Field("delete_bank_entry_enabled", "false"),
             ModuleSwitchRules.DeleteBankEntry.Title, ModuleSwitchRules.DeleteBankEntry.OnText, ModuleSwitchRules.DeleteBankEntry.OffText,
             ModuleTexts.DeleteBankEntry,
-            ask: on => AskRule("delete_bank_entry_enabled", on));
+            mayChange: on => AskRule("delete_bank_entry_enabled", on));
     }
 
     public ModuleSwitch Wholesale { get; }

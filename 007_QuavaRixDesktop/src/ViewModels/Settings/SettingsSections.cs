@@ -1,6 +1,7 @@
 using System.IO;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using QuavaRix.Printing.Printers;
 using QuavaRix.Core;
 using QuavaRix.Desktop.Startup;
 using QuavaRix.Desktop.ViewModels.Admin;

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using QuavaRix.Printing.Printers;
 using QuavaRix.Core;
 using QuavaRix.Desktop.Services;
 using QuavaRix.Desktop.Services.AutoUpdate;

@@ -37,11 +37,11 @@ public sealed partial class SettlementDialog : FormDialog
         Customer = new SearchPick(
             "Customer who paid *", "user",
             customers.Select(c => ((object)c, PartySettlementRules.CustomerOption(c), $"{c.Name} {c.Phone ?? ""}")),
-            limit: 8);
+            maxShown: 8);
         Supplier = new SearchPick(
             "Supplier he paid *", "truck",
             suppliers.Select(s => ((object)s, PartySettlementRules.SupplierOption(s), s.CompanyName)),
-            limit: 8);
+            maxShown: 8);
 
         // SearchPick selection changes raise no property change on this dialog, so the Picked
         // handlers re-raise the three derived properties.

@@ -267,8 +267,8 @@ public sealed partial class TransactionsViewModel : BackOfficePage
 
     private MoneyDirection? ChosenDirection => Direction switch
     {
-        "in" => MoneyDirection.MoneyIn,
-        "out" => MoneyDirection.MoneyOut,
+        "in" => MoneyDirection.In,
+        "out" => MoneyDirection.Out,
         "khata" => MoneyDirection.Khata,
         _ => null
     };
@@ -359,8 +359,8 @@ public sealed partial class TransactionsViewModel : BackOfficePage
         // chip.
         if (!(Direction switch
             {
-                "in" => t.Direction == MoneyDirection.MoneyIn,
-                "out" => t.Direction == MoneyDirection.MoneyOut,
+                "in" => t.Direction == MoneyDirection.In,
+                "out" => t.Direction == MoneyDirection.Out,
                 "khata" => t.Direction == MoneyDirection.Khata,
                 _ => true
             }))
@@ -438,8 +438,8 @@ public sealed partial class TransactionsViewModel : BackOfficePage
         // sign of its amount, so the amount is always printed as an absolute value.
         var (sign, signTone) = t.Direction switch
         {
-            MoneyDirection.MoneyIn => ("+ ", "success"),
-            MoneyDirection.MoneyOut => ("− ", "danger"),
+            MoneyDirection.In => ("+ ", "success"),
+            MoneyDirection.Out => ("− ", "danger"),
             // A khata movement can read either way.
             _ => (entry.Amount < 0 ? "− " : string.Empty, "warning")
         };

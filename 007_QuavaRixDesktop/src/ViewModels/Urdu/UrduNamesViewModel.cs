@@ -38,7 +38,7 @@ public sealed partial class UrduNamesViewModel : BackOffice.BackOfficePage
         // The "All" tab comes first and starts selected. After it comes one tab for each kind of
         // name.
         var tabs = new List<ChoiceChip> { new(AllTab, "All") { IsSelected = true } };
-        tabs.AddRange(UrduNameKind.All.Select(k => new ChoiceChip(k.Key, k.Plural)));
+        tabs.AddRange(UrduNameKind.All.Select(k => new ChoiceChip(k.Kind, k.Label)));
         Tabs = [.. tabs];
     }
 
