@@ -161,7 +161,7 @@ public sealed class BarChart : FrameworkElement
             double yPos = Math.Round(plot.Bottom - (plot.Height * i / 5)) + 0.5;
             dc.DrawLine(axisPen, new Point(plot.Left, yPos), new Point(plot.Right, yPos));
             if (HideAmounts) continue;   // shape only, no caption
-            var tick = new FormattedText(Fmt.ShortAmount(v), CultureInfo.InvariantCulture,
+            var tick = new FormattedText(Fmt.ShortAmount((decimal)v), CultureInfo.InvariantCulture,
                 FlowDirection.LeftToRight, typeface, 11, faint, pixelsPerDip);
             dc.DrawText(tick, new Point(plot.Left - 8 - tick.Width, yPos - (tick.Height / 2)));
         }
