@@ -1,0 +1,49 @@
+using QuavaRix.Data;
+using QuavaRix.Domain.Access;
+using QuavaRix.Domain.Catalog;
+using QuavaRix.Domain.Ledger;
+using QuavaRix.Domain.Parties;
+using QuavaRix.Domain.Sales;
+using QuavaRix.Domain.Settings;
+using QuavaRix.Domain.Wholesale;
+using QuavaRix.Tests.Data;
+using static QuavaRix.Tests.Domain.SellingTests;
+
+namespace QuavaRix.Tests.Domain;
+
+public sealed class SellingWholesaleTests
+{
+    [Fact]
+    public void A_wholesale_bill_to_a_shop_goes_on_its_khata_and_its_cancellation_takes_it_off()
+    {
+        using var shop = TestShop.Create();
+        AgroDatabase db = shop.Open();
+        long urea = AddProduct(db, "Urea 50kg", 150m, 20m);
+        var shops = new ShopRepository(db);
+        long shopId = shops.Insert(new PartyActor(Admin, Permissions.BuiltIn), new ShopForm("Kissan Traders"));
+        new SettingsRepository(db).Set("delete_sale_enabled", "true");
+
+        // As WholesaleBackend.Complete: a credit bill of ten bags to the shop.
+        var till = new WholesaleTill();
+        till.Open(null);
+        till.SelectParty(WholesaleParty.FromShop(shops.GetById(shopId)!));
+        till.Cart.AddProduct(new ProductRepository(db).GetById(urea)!, 10m);
+        WholesaleCheckoutResult result = new WholesaleService(db).Complete(Admin, Permissions.BuiltIn, till, CheckoutAnswers.None);
+
+        Sale bill = result.Bill!;
+        Assert.Equal(1500m, bill.Total);
+        Assert.Equal(1500m, shops.GetById(shopId)!.Balance);
+        Assert.Equal(10m, new ProductRepository(db).GetById(urea)!.Quantity);
+        ShopStatement statement = new ShopKhataService(db).Statement(Admin, Permissions.BuiltIn, shopId);
+        Assert.Equal(1500m, Assert.Single(statement.Lines).Balance);
+
+        // As WholesaleBackend.Cancel, from the bills screen's button.
+        Assert.True(new WholesaleService(db).Cancel(Admin, Permissions.BuiltIn, bill.Id, WholesaleCancelEntryPoint.Button));
+        Assert.Equal(0m, shops.GetById(shopId)!.Balance);
+        Assert.Equal(20m, new ProductRepository(db).GetById(urea)!.Quantity);
+        // The statement runs newest first: the cancellation on top, back to nothing owed.
+        statement = new ShopKhataService(db).Statement(Admin, Permissions.BuiltIn, shopId);
+        Assert.Equal(2, statement.Lines.Count);
+        Assert.Equal(0m, statement.Lines[0].Balance);
+    }
+}
