@@ -1,7 +1,9 @@
 using QuavaRix.Data;
 using QuavaRix.Domain.Access;
+using QuavaRix.Domain.Adjustments;
 using QuavaRix.Domain.Catalog;
 using QuavaRix.Domain.OpenReturns;
+using QuavaRix.Domain.Parties;
 using QuavaRix.Domain.Returns;
 using QuavaRix.Domain.Sales;
 using QuavaRix.Tests.Data;
@@ -61,5 +63,39 @@ public sealed class SellingReturnsTests
         Assert.Equal("Cash", recorded.Mode);
         Assert.Equal(12m, new ProductRepository(db).GetById(urea)!.Quantity);
         Assert.Equal(recorded.Uuid, Assert.Single(service.List(Admin, Permissions.BuiltIn)).Uuid);
+    }
+
+    [Fact]
+    public void A_credit_note_on_a_posted_bill_lowers_the_bill_and_the_khata_and_its_cancellation_puts_them_back()
+    {
+        using var shop = TestShop.Create();
+        AgroDatabase db = shop.Open();
+        long urea = AddProduct(db, "Urea 50kg", 150m, 10m);
+        Customer ali = AddCustomer(db, "Ali Raza");
+        var till = new PosTill();
+        till.Open(null);
+        till.SelectCustomer(ali);
+        till.Cart.AddProduct(new ProductRepository(db).GetById(urea)!, 2m);
+        Sale sale = new SaleService(db).Checkout(Admin, Permissions.BuiltIn, till, CheckoutAnswers.None).Sale!;
+
+        // As ReturnsBackend.OpenAdjustment and .RecordAdjustment: the rate cut from 150 to 140.
+        var service = new BillAdjustmentService(db);
+        AdjustableBill bill = service.Open(Admin, Permissions.BuiltIn, sale.Id, false)!;
+        SaleItem item = bill.Bill.Items[0];
+        var draft = new BillAdjustmentDraft(sale.Id,
+            [new AdjustmentLine(item.Id, item.ProductName, item.Quantity, item.UnitType, item.SalePrice, 140m)],
+            0m, BillAdjustmentRules.DefaultMode(bill.Figures), "Rate agreed at 140") { Book = AdjustmentBooks.Retail };
+        BillAdjustment note = service.Record(Admin, Permissions.BuiltIn, draft);
+
+        Assert.Equal(-20m, note.Amount);
+        Assert.Equal("Credit Note", note.Title);
+        Assert.Equal(280m, new CustomerRepository(db).GetById(ali.Id)!.Balance);
+        Assert.Equal(280m, new SaleRepository(db).GetById(sale.Id)!.Balance);
+        Assert.Equal(280m, service.Open(Admin, Permissions.BuiltIn, sale.Id, false)!.Figures.Worth);
+
+        BillAdjustment reverse = service.Cancel(Admin, Permissions.BuiltIn, note.Uuid, "Wrong rate");
+        Assert.Equal(20m, reverse.Amount);
+        Assert.Equal(300m, new CustomerRepository(db).GetById(ali.Id)!.Balance);
+        Assert.Equal(300m, new SaleRepository(db).GetById(sale.Id)!.Balance);
     }
 }
