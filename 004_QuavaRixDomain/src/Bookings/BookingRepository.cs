@@ -342,7 +342,7 @@ public sealed class BookingRepository(AgroDatabase database)
             """,
             new
             {
-                bookingId, posted.SaleId, liftingNumber = liftNumber,
+                bookingId, saleId = posted.SaleId, liftingNumber = liftNumber,
                 liftingDate = LegacyDates.ToIso(saleDate),
                 total = Dec.ToReal(sale.Total), drawn = Dec.ToReal(fromAdvanceUsed),
                 receivedBy, notes, userId, now,
