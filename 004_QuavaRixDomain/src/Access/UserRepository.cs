@@ -531,9 +531,9 @@ public sealed class UserRepository
             {
                 userId,
                 algorithm = "pbkdf2-sha256",
-                digest.Iterations,
-                digest.Salt,
-                digest.Hash,
+                iterations = digest.Iterations,
+                salt = digest.Salt,
+                hash = digest.Hash,
                 legacyDigest,
                 now = Now(s)
             });
