@@ -756,7 +756,7 @@ public partial class App : Application
         // is ignored, so the app carries on with the licence it started with.
         check.ContinueWith(task => Dispatcher.InvokeAsync(async () =>
         {
-            if (!task.IsCompletedSuccessfully || task.Result.Decision != LaunchDecision.LicenceLocked) return;
+            if (!task.IsCompletedSuccessfully || task.Result.Decision != LaunchDecision.Locked) return;
             // Inside the shell, the lock is only logged, so it does not interrupt a sale.
             if (_screen == Screen.Login)
             {

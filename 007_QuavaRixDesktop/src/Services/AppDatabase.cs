@@ -92,7 +92,7 @@ public sealed class AppDatabase
     }
 
     /// <summary>Which engine the open database speaks.</summary>
-    public DbEngineKind Engine => _database?.Engine ?? DbEngineKind.SqliteFile;
+    public DbEngineKind Engine => _database?.Engine ?? DbEngineKind.Sqlite;
 
     /// <summary>A till's network world: the connection to the server is the database.</summary>
     public void OpenRemote(IRemoteDatabase remote, CounterIdentity counter)

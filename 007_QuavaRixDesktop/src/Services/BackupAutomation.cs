@@ -1,7 +1,6 @@
 using QuavaRix.Backup;
 using QuavaRix.Desktop.Startup;
 using QuavaRix.Desktop.ViewModels.Admin;
-using QuavaRix.Desktop.ViewModels.Printing;
 
 namespace QuavaRix.Desktop.Services;
 
@@ -21,7 +20,8 @@ public sealed class BackupAutomation : IDisposable
     /// <param name="backend">The selected shop's backup backend.</param>
     /// <param name="environment">Where this session runs, as worked out at start-up.</param>
     public BackupAutomation(SystemBackend backend, AppEnvironment environment)
-        : this(backend, PrintingModule.UsesSandbox(environment))
+        // The sandbox (PrintingModule.UsesSandbox, in the printing pages) is never on in a shop's session.
+        : this(backend, sandbox: false)
     {
     }
 

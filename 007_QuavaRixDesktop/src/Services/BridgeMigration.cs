@@ -30,13 +30,13 @@ public sealed class BridgeMigration : IMigrationProgress
     private readonly int _baseline;
     private const string LastInvoiceKey = "sales.invoice_number (last by id)";
 
-    public BridgeMigration(LegacyPaths paths, Func<LegacyBridge> newBridge, LegacyLineage lineage = LegacyLineage.FenreliaPos6,
+    public BridgeMigration(LegacyPaths paths, Func<LegacyBridge> newBridge, LegacyLineage lineage = LegacyLineage.Classic,
         PostgreSqlTarget? moveTarget = null) : this(paths, newBridge, () => moveTarget, lineage)
     {
     }
 
     public BridgeMigration(LegacyPaths paths, Func<LegacyBridge> newBridge, Func<PostgreSqlTarget?> moveTarget,
-        LegacyLineage lineage = LegacyLineage.FenreliaPos6)
+        LegacyLineage lineage = LegacyLineage.Classic)
     {
         _paths = paths;
         _newBridge = newBridge;
@@ -105,21 +105,22 @@ public sealed class BridgeMigration : IMigrationProgress
     }
 
     /// <summary>
-    /// Migrated and NothingToDo always succeed with no summary; only Moved compares totals and
+    /// An adoption in place, a fresh install and an earlier run succeed with no summary; only a move into the new database compares totals and
     /// becomes NeedsAttention when any line differs.
     /// </summary>
     internal static MigrationOutcome Map(BridgeOutcome outcome, MigrationStep? failedStep)
     {
         switch (outcome.Kind)
         {
-            case BridgeOutcomeKind.Migrated:
-            case BridgeOutcomeKind.NothingToDo:
+            case BridgeOutcomeKind.Migrated when outcome.Report?.Move is null:
+            case BridgeOutcomeKind.FreshInstall:
+            case BridgeOutcomeKind.AlreadyMigrated:
                 return new MigrationOutcome(MigrationOutcomeKind.Succeeded, Array.Empty<MigrationSummaryLine>());
-            case BridgeOutcomeKind.Moved:
+            case BridgeOutcomeKind.Migrated:
                 var lines = Summary(outcome.Report);
                 return new MigrationOutcome(
                     lines.All(l => l.Matches) ? MigrationOutcomeKind.Succeeded : MigrationOutcomeKind.NeedsAttention,
-                    lines, reportFile: outcome.ReportFile, backupZip: outcome.BackupZip);
+                    lines, ReportPath: outcome.ReportFile, BackupPath: outcome.BackupZip);
             case BridgeOutcomeKind.Blocked:
                 // A block with no reported failed step is attributed to preflight.
                 var blocked = failedStep ?? MigrationStep.M1Preflight;

@@ -196,7 +196,7 @@ public sealed class CloudRestoreFlow
             };
             // On SQLite the table list comes from MirrorRows; on Postgres it comes from every
             // table except the v2_ internal ones.
-            var allTables = db.Engine != DbEngineKind.Postgres
+            var allTables = db.Engine != DbEngineKind.PostgreSql
                 ? MirrorRows.Tables(db.Connection, db.Transaction).Keys
                 : (IEnumerable<string>)db.Tables().Where(t => !t.StartsWith("v2_", StringComparison.Ordinal));
 
@@ -312,14 +312,14 @@ public sealed class CloudRestoreFlow
         var adopter = Adopter;
         var live = _data.Database;
         // The engine decides both how staging works and how the swap is done below.
-        var onServer = live.Engine == DbEngineKind.Postgres;
+        var onServer = live.Engine == DbEngineKind.PostgreSql;
 
         // On the server the live database's carried rows go along with the staged copy.
         var staged = onServer
             ? adopter.Stage(download.DatabasePath, manifest, completion, InstallIdentity.Read(live),
-                RestoredSync.Enrolment(live), carried: CloudRestoreAdopter.ReadCarried(live))
+                RestoredSync.Enrolment(live), carriedRows: CloudRestoreAdopter.ReadCarried(live))
             : adopter.Stage(download.DatabasePath, manifest, completion, InstallIdentity.Read(live.Path),
-                RestoredSync.Enrolment(live), stampLineage: live.Path);
+                RestoredSync.Enrolment(live), currentDatabase: live.Path);
         // The admin password is set on the staged copy, so it is already in place when the swap
         // happens.
         var admin = adopter.SetAdminPassword(staged, password);

@@ -55,7 +55,7 @@ public sealed class CloudSignInFlow : ICloudSignIn
         }
         // Engine first: a PC whose database is not on PostgreSQL cannot join,
         // however little it holds (thread 75).
-        if (_data.Database.Engine != Data.DbEngineKind.Npgsql)
+        if (_data.Database.Engine != Data.DbEngineKind.PostgreSql)
         {
             return "Signing in to QuavaRix Cloud needs this PC's database on PostgreSQL. Update QuavaRix first.";
         }

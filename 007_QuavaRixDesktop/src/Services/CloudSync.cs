@@ -173,7 +173,7 @@ public sealed partial class CloudSync : ObservableObject, ISyncStatus, ILegacyAc
         _options.Enabled = on;
         // Priority, so the engine acts on the new switch at once; without a running worker only
         // the stored switch and _options change.
-        _worker?.TriggerNow(priority: true);
+        _worker?.TriggerNow(force: true);
     }
 
     /// <summary>
@@ -205,12 +205,12 @@ public sealed partial class CloudSync : ObservableObject, ISyncStatus, ILegacyAc
         // Only after the database says the switch changed, so _options never claims a state the
         // stored switch lacks.
         _options.Enabled = true;
-        _worker?.TriggerNow(priority: true);
+        _worker?.TriggerNow(force: true);
         return true;
     }
 
     /// <summary>Ask for an upload now (the status page's "Sync now").</summary>
-    public void SyncNow() => _worker?.TriggerNow(priority: true);
+    public void SyncNow() => _worker?.TriggerNow(force: true);
 
     // ILegacyActivationSource (the registration upgrade).
     QuavaRix.Sync.LegacyActivation? QuavaRix.Sync.ILegacyActivationSource.Current()
@@ -256,7 +256,7 @@ public sealed partial class CloudSync : ObservableObject, ISyncStatus, ILegacyAc
         return status.Phase switch
         {
             SyncPhase.Syncing => (SyncState.Syncing, null),
-            SyncPhase.Offline or SyncPhase.Error => (SyncState.Offline, status.LastError?.Message),
+            SyncPhase.Waiting when status.LastError is not null => (SyncState.Offline, status.LastError?.Message),
             _ when status.LastError is not null => (SyncState.Offline, status.LastError.Message),
             _ when status.QueueLength > 0 => (SyncState.Syncing, null),
             _ => (SyncState.Synced, null),
@@ -318,7 +318,7 @@ public sealed partial class CloudSync : ObservableObject, ISyncStatus, ILegacyAc
     }
 
     private void OnOutboxCommitted(object? sender, EventArgs e)
-        => _worker?.TriggerNow(priority: false);
+        => _worker?.TriggerNow(force: false);
 
     private void OnChanged(object? sender, QuavaRix.Sync.SyncStatus status)
     {

@@ -1,4 +1,3 @@
-using QuavaRix.Desktop.ViewModels.Auth;
 
 namespace QuavaRix.Desktop.Services;
 

@@ -11,6 +11,8 @@ using QuavaRix.Desktop.Startup;
 using QuavaRix.Licensing;
 using QuavaRix.Sync;
 
+using QuavaRix.Desktop.ViewModels;
+
 namespace QuavaRix.Desktop.Services;
 
 /// <summary>
@@ -61,7 +63,7 @@ public sealed class GoingBackFlow(
         DeviceCredential? credential = credentials.Load();
         if (credential is null)
         {
-            return Task.FromResult(new CloudSeatResult<GoingBackState>(null, new ApiError(
+            return Task.FromResult(new CloudSeatResult<GoingBackState>(null, new QuavaRix.Sync.ApiError(
                 "seat.unknown", "This PC has no seat in the shop on QuavaRix Cloud.", null, null), null));
         }
 

@@ -1,3 +1,5 @@
+using MigrationStep = QuavaRix.Migration.Bridge.MigrationStep;
+
 namespace QuavaRix.Desktop.Services;
 
 /// <summary>One progress line from an in-flight migration. Done / Total drive the bar; both null for

@@ -5,7 +5,6 @@ using QuavaRix.Desktop.Services.Counters;
 using QuavaRix.Desktop.Startup;
 using QuavaRix.Desktop.ViewModels.Admin;
 using QuavaRix.Licensing;
-using QuavaRix.Licensing.Activation;
 using QuavaRix.Sync;
 
 namespace QuavaRix.Desktop.Services;
@@ -17,7 +16,7 @@ public sealed class MoveToCloudFlow : IMoveToCloud
 {
     private readonly AppDatabase Data;
     private readonly AppEnvironment Environment_;
-    private readonly global::QuavaRix.Sync.CloudSync Sync;
+    private readonly CloudSync Sync;
     private readonly LicenceGate Gate;
     private readonly ILicenceStore Licences;
     private readonly IDeviceCredentialStore Credentials;
@@ -66,9 +65,9 @@ public sealed class MoveToCloudFlow : IMoveToCloud
     {
         var result = await Sync.Api()
             .SignInForSeatAsync(login, password,
-                deviceName: global::QuavaRix.Licensing.Activation.ActivationService.Models.DefaultDeviceName(),
-                os: global::QuavaRix.Licensing.Activation.ActivationService.Models.CurrentOs(),
-                appVersion: global::QuavaRix.Licensing.Activation.ActivationService.Models.AppVersion(),
+                deviceName: Environment.MachineName,
+                os: System.Runtime.InteropServices.RuntimeInformation.OSDescription,
+                appVersion: Company.Version,
                 ct: ct)
             .ConfigureAwait(false);
 

@@ -1,4 +1,3 @@
-using QuavaRix.Data.Security;
 using QuavaRix.Desktop.Support;
 using CommunityToolkit.Mvvm.ComponentModel;
 

@@ -4,6 +4,7 @@ using QuavaRix.Data.Replication;
 using QuavaRix.Data.Server;
 using QuavaRix.Desktop.Services;
 using QuavaRix.Desktop.Services.AutoUpdate;
+using QuavaRix.Desktop.Services.Cloud;
 using QuavaRix.Desktop.Services.Counters;
 using QuavaRix.Desktop.Services.Database;
 using QuavaRix.Desktop.Services.WhatsApp;
@@ -14,6 +15,7 @@ using QuavaRix.Sync;
 using QuavaRix.Update;
 using QuavaRix.Update.Pipe;
 using Microsoft.Extensions.DependencyInjection;
+using WindowsServiceControl = QuavaRix.Desktop.Services.Database.WindowsServiceControl;
 
 namespace QuavaRix.Desktop.Startup;
 
@@ -262,7 +264,7 @@ public static class AppComposition
                     var onside = sp.GetRequiredService<AppDatabase>();
                     return onside is { IsOpen: true, IsTill: false }
                         && onside.Database.Read(session =>
-                            session.QueryScalar(descends).AsBoolean);
+                            Convert.ToBoolean(session.Scalar(descends) ?? false));
                 },
             };
         });

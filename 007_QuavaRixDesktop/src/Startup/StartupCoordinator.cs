@@ -1,7 +1,8 @@
 using System.Data.Common;
 using QuavaRix.Core;
 using QuavaRix.Data;
-using QuavaRix.Data.Replication.MoveFreeze;
+using QuavaRix.Data.Replication;
+using QuavaRix.Desktop.Services.Cloud;
 using QuavaRix.Data.Server;
 using QuavaRix.Desktop.Services;
 using QuavaRix.Desktop.Services.Counters;
@@ -128,8 +129,8 @@ public sealed class StartupCoordinator : IStartupFlow
                 AppLog.Info($"The QuavaRix database is not ready ({health}); starting it.");
                 // The wait is capped at SplashStartWait (12 seconds), so a service that never
                 // answers still reaches Repair instead of hanging the splash.
-                await _host.Doctor.RetryAloneAsync(_host.MultiCounter, ct: ct, startWaitSeconds: 1,
-                    startWaitMax: SplashStartWait).ConfigureAwait(false);
+                await _host.Doctor.RetryAloneAsync(_host.MultiCounter, null, ct, attempts: 1,
+                    wait: SplashStartWait).ConfigureAwait(false);
                 health = await Task.Run(_host.Check, ct).ConfigureAwait(false);
             }
 

@@ -36,7 +36,7 @@ public sealed record CloudBanner(
                 "Your Cloud plan is due on " + paidUntil + ".",
                 RenewUrl: url),
 
-            CloudPlanBanner.Lapsed => new CloudBanner(
+            CloudPlanBanner.Grace => new CloudBanner(
                 plan.Banner,
                 "danger",
                 "circle-alert",
@@ -48,7 +48,7 @@ public sealed record CloudBanner(
                 },
                 url),
 
-            CloudPlanBanner.Off => new CloudBanner(
+            CloudPlanBanner.BackToOffline => new CloudBanner(
                 plan.Banner,
                 "neutral",
                 "cloud-off",

@@ -102,7 +102,7 @@ public sealed partial class DatabaseRepairViewModel : ObservableObject
     public async Task StartAsync()
     {
         Note = null;
-        if (_health.Problem == ServerProblem.WrongDatabase)
+        if (_health.Problem == ServerProblem.OtherShop)
         {
             // A question, not a failure: never an elevated repair — the page's one button must not
             // start by repairing the wrong data.
@@ -122,7 +122,7 @@ public sealed partial class DatabaseRepairViewModel : ObservableObject
         if (_health.CanRetryAlone)
         {
             Phase = RepairPhase.Retrying;
-            var result = await _doctor.RetryAloneAsync(_multiCounter, new Progress<DoctorStep>(Show));
+            var result = await _doctor.RetryAloneAsync(_multiCounter, new Progress<DoctorStep>(Show), CancellationToken.None);
             _health = result;
             if (_health.IsOk)
             {
@@ -147,7 +147,7 @@ public sealed partial class DatabaseRepairViewModel : ObservableObject
         ProgressText = "Repairing the QuavaRix database";
         AttemptText = "Windows will ask for permission. Choose Yes.";
 
-        var outcome = await _doctor.RepairAsync(_multiCounter, new Progress<DoctorStep>(Show));
+        var outcome = await _doctor.RepairAsync(_multiCounter, new Progress<DoctorStep>(Show), CancellationToken.None);
         _lastRepair = outcome;
         _health = outcome.Health;
         AppLog.Info($"Repair screen: Repair ran ({outcome.Run}); {outcome.Health}; port {outcome.PortBefore} → {outcome.PortAfter}; setup status {outcome.Status}.");
@@ -250,19 +250,19 @@ public sealed partial class DatabaseRepairViewModel : ObservableObject
     /// <summary>The cashier's wording for a failed check — named, with the way out.</summary>
     public static string Explain(ServerHealth health) => health.Problem switch
     {
-        ServerProblem.NotInstalled => "The QuavaRix database was not set up on this PC when QuavaRix was installed.",
-        ServerProblem.HelperFailed => "Setting up the QuavaRix database did not finish: " + health.Detail,
-        ServerProblem.ProgramsMissing => "A file the QuavaRix database needs is missing. An antivirus program may have removed it. Run the QuavaRix setup again, or call Fenrelia support.",
-        ServerProblem.ServiceMissing or ServerProblem.NotAutomatic =>
+        ServerProblem.NotSetUp => "The QuavaRix database was not set up on this PC when QuavaRix was installed.",
+        ServerProblem.SetupFailed => "Setting up the QuavaRix database did not finish: " + health.Detail,
+        ServerProblem.ProgramMissing => "A file the QuavaRix database needs is missing. An antivirus program may have removed it. Run the QuavaRix setup again, or call Fenrelia support.",
+        ServerProblem.ServiceMissing or ServerProblem.ServiceDisabled =>
             "The QuavaRix database is not set to start with Windows.",
-        ServerProblem.NotRunning or ServerProblem.Refuses or ServerProblem.ShelfGone =>
+        ServerProblem.ServiceStopped or ServerProblem.NotAnswering or ServerProblem.ServiceStarting =>
             "The QuavaRix database did not start.",
-        ServerProblem.PortInUse => "Another program is using the QuavaRix database's port.",
-        ServerProblem.LoginRefused => "QuavaRix could not sign in to its database on this PC.",
+        ServerProblem.PortTaken => "Another program is using the QuavaRix database's port.",
+        ServerProblem.SignInRefused => "QuavaRix could not sign in to its database on this PC.",
         // A shelf that started and signed in, but the port's shelf is someone else's — never healthy; the
         // plain wording says only what the cashier can act on (see DESIGN.md §21B).
-        ServerProblem.WrongDatabase => "This PC's QuavaRix database holds the shop of another Windows user. Your own data has not been moved and is safe. Call Fenrelia support.",
-        ServerProblem.OwnDatabaseAbsent => "The QuavaRix database is running, but your shop's data is not in it. Do not reinstall anything: call Fenrelia support.",
+        ServerProblem.OtherShop => "This PC's QuavaRix database holds the shop of another Windows user. Your own data has not been moved and is safe. Call Fenrelia support.",
+        ServerProblem.DatabaseMissing => "The QuavaRix database is running, but your shop's data is not in it. Do not reinstall anything: call Fenrelia support.",
         _ => "The QuavaRix database did not open (" + health.Detail + ").",
     };
 

@@ -49,16 +49,16 @@ namespace QuavaRix.Desktop.ViewModels
             LicenceKey = stored?.LicenceKey ?? string.Empty;
             // The lock text and the Renew and Reopen buttons show only for an OpenLimited verdict.
             // Any other verdict, or a null one, gives the first-run screen.
-            LockMessage = verdict?.Decision == LaunchDecision.OpenLimited
+            LockMessage = verdict?.Decision == LaunchDecision.Locked
                 ? LockText(verdict.Lock, verdict.Message)
                 : null;
             // Renew appears when the lock reason is Lapsed or missing. A trial expiry, suspension
             // or revocation gets its own text without the button.
-            ShowRenew = verdict?.Decision == LaunchDecision.OpenLimited
-                && verdict.Lock is null or LockReason.Lapsed;
+            ShowRenew = verdict?.Decision == LaunchDecision.Locked
+                && verdict.Lock is null or LockReason.LicenceExpired;
             // Reopen needs the stored state to still hold its kept key. Without it there is
             // nothing for the gate to re-check.
-            CanReopen = verdict?.Decision == LaunchDecision.OpenLimited
+            CanReopen = verdict?.Decision == LaunchDecision.Locked
                 && stored is { HasKeptKey: true };
         }
 
@@ -243,9 +243,9 @@ namespace QuavaRix.Desktop.ViewModels
             {
                 LockReason.TrialExpired =>
                     "Your free trial has ended. Buy a licence at pos-portal.example and enter its key below. Your data is safe on this PC.",
-                LockReason.Suspended =>
+                LockReason.LicenceSuspended =>
                     "This licence has been suspended. Please call Fenrelia support. Your data is safe on this PC.",
-                LockReason.Revoked =>
+                LockReason.MachineTransferred =>
                     "This licence was moved to another computer by an approved transfer, so it no longer works on this PC. " +
                     "Your data is safe on this PC. To use " +
                     "QuavaRix here, enter another licence key below or call Fenrelia support.",
@@ -271,10 +271,10 @@ namespace QuavaRix.Desktop.ViewModels
             return result.Outcome switch
             {
                 // The dedicated transfer dialog (IsTransferOpen) opens instead of a red line.
-                ActivationOutcome.Success or ActivationOutcome.NeedsTransferRequest => null,
+                ActivationOutcome.Success or ActivationOutcome.MachineLimitReached => null,
                 ActivationOutcome.InvalidKey => "Invalid license key. Please check and try again.",
-                ActivationOutcome.TrialLimitReached => result.Message ?? "This computer has already used its free trial. Enter the licence key you purchased, or contact Fenrelia.",
-                ActivationOutcome.Offline => "No internet connection. Please connect and try again.",
+                ActivationOutcome.TrialAlreadyUsed => result.Message ?? "This computer has already used its free trial. Enter the licence key you purchased, or contact Fenrelia.",
+                ActivationOutcome.NoInternet => "No internet connection. Please connect and try again.",
                 _ => result.Message ?? "Server error. Please try again."
             };
         }
@@ -310,7 +310,7 @@ namespace QuavaRix.Desktop.ViewModels
                 AppLog.Error("Activation", ex);
                 // An unexpected exception becomes an Error result carrying the exception text, so
                 // ErrorText shows that text in the red line.
-                result = new ActivationResult(ActivationOutcome.Error, ex.Message, null, null, null, null);
+                result = new ActivationResult(ActivationOutcome.ServerError, ex.Message, null, null, null, null);
             }
             finally
             {
@@ -327,7 +327,7 @@ namespace QuavaRix.Desktop.ViewModels
 
             // A transfer request opens its own dialog instead of the red line. ErrorText returns
             // null for this outcome for that reason.
-            if (result.Outcome == ActivationOutcome.NeedsTransferRequest)
+            if (result.Outcome == ActivationOutcome.MachineLimitReached)
             {
                 IsTransferOpen = true;
                 return;

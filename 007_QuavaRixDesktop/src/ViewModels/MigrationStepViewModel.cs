@@ -1,4 +1,5 @@
 using QuavaRix.Desktop.Services;
+using MigrationStep = QuavaRix.Migration.Bridge.MigrationStep;
 using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace QuavaRix.Desktop.ViewModels;

@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Text;
 using QuavaRix.Desktop.Services;
+using MigrationStep = QuavaRix.Migration.Bridge.MigrationStep;
 using QuavaRix.Desktop.Startup;
 using QuavaRix.Desktop.Support;
 using QuavaRix.Domain.Access;

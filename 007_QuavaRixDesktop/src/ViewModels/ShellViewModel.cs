@@ -252,8 +252,8 @@ public sealed partial class ShellViewModel : ObservableObject
             var items = menu[index].Items.Select(e => new NavItemViewModel(e, _pages.IsPorted(e.Route), GoCommand)).ToList();
             Sections.Add(new NavSectionViewModel(
                 menu[index].Label, items, isFirst: index == 0,
-                isOpen: menu[index].Label is { } label && previouslyOpen.Contains(label),
-                onToggled: OnSectionToggled));
+                expanded: menu[index].Label is { } label && previouslyOpen.Contains(label),
+                toggled: OnSectionToggled));
         }
         // Marking has to run after the sections exist, otherwise a rebuild would show no active
         // item until the next navigation.

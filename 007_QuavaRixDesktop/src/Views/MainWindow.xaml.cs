@@ -76,7 +76,7 @@ public sealed class MainWindow : Window
     public FrameworkElement? Current => _screens.Children.Count > 0
         ? _screens.Children[^1] as FrameworkElement : null;
 
-    public void ShowScreen(FrameworkElement screen, double fadeMs)
+    public void ShowScreen(FrameworkElement screen, double fadeMs = 400)
     {
         // Snapshot of the screens on show before the new one is added; only these are removed
         // later.

@@ -107,7 +107,7 @@ public sealed class ShopDatabaseHost
         // Any hosting other than the two named ones falls to the PC's own server.
         var health = Hosting switch
         {
-            DatabaseHosting.SqliteFile => new ServerHealth(ServerProblem.None, "the legacy file is the working database (V2.0 flow)", ServiceState.Unknown),
+            DatabaseHosting.SqliteFile => new ServerHealth(ServerProblem.None, "the legacy file is the working database (V2.0 flow)", ServiceState.Unknown, null),
             DatabaseHosting.Postgres => CheckExplicit(),
             _ => CheckLocalServer(),
         };
@@ -119,7 +119,7 @@ public sealed class ShopDatabaseHost
         {
             // The check stays otherwise as it was, but the problem becomes ForeignDatabase, and
             // the target is dropped so WorkingTarget refuses.
-            health = health with { Problem = ServerProblem.ForeignDatabase, Detail = foreign };
+            health = health with { Problem = ServerProblem.OtherShop, Detail = foreign };
             _target = null;
         }
 
@@ -139,12 +139,12 @@ public sealed class ShopDatabaseHost
         // is created on an explicit server.
         _target = result == ProbeResult.Ok ? _explicit : null;
         if (result == ProbeResult.Ok)
-            return new ServerHealth(ServerProblem.None, "connected", ServiceState.Unknown);
+            return new ServerHealth(ServerProblem.None, "connected", ServiceState.Unknown, null);
         return new ServerHealth(result switch
         {
-            ProbeResult.MissingDatabase => ServerProblem.MissingDatabase,
-            _ => ServerProblem.Unreachable,
-        }, detail, ServiceState.Unknown);
+            ProbeResult.DatabaseMissing => ServerProblem.DatabaseMissing,
+            _ => ServerProblem.NotAnswering,
+        }, detail, ServiceState.Unknown, null);
     }
 
     private ServerHealth CheckLocalServer()
@@ -155,7 +155,7 @@ public sealed class ShopDatabaseHost
 
         // The server answers but the shop's database is missing. Before the first
         // move it is created; after the move it is never replaced by an empty one.
-        if (health.Problem == ServerProblem.MissingDatabase && config is not null && secret is not null)
+        if (health.Problem == ServerProblem.DatabaseMissing && config is not null && secret is not null)
         {
             // Creation needs both the server record and the owner secret; without either, the
             // missing database is only reported.
@@ -229,12 +229,12 @@ public sealed class ShopDatabaseHost
     private sealed class UnavailableServiceControl : IServiceControl
     {
         public ServiceState Query(string service) => ServiceState.Unknown;
-        public ServiceStartResult TryStart(string service) => ServiceStartResult.NotInstalled;
+        public ServiceStartResult TryStart(string service) => ServiceStartResult.Missing;
     }
 
     private sealed class NoElevatedSetup : IElevatedSetup
     {
-        public Task<(ElevatedRunResult Result, int ExitCode)> RunRepairAsync(CancellationToken ct)
+        public Task<(ElevatedRunResult, int)> RunRepairAsync(CancellationToken ct)
             => Task.FromResult((ElevatedRunResult.CouldNotStart, -1));
     }
 }

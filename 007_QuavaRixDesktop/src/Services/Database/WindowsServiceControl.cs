@@ -29,7 +29,7 @@ public sealed partial class WindowsServiceControl : IServiceControl
         catch (InvalidOperationException ex) when (ex.InnerException is System.ComponentModel.Win32Exception { NativeErrorCode: 1060 })
         {
             // 1060: the service is not installed.
-            return ServiceState.NotInstalled;
+            return ServiceState.Missing;
         }
         catch (Exception ex) when (ex is InvalidOperationException or System.ComponentModel.Win32Exception)
         {
@@ -82,7 +82,7 @@ public sealed class ElevatedSetupRunner : IElevatedSetup
         return probed is not null && File.Exists(probed) ? (probed, installDirectory) : (null, installDirectory);
     }
 
-    public async Task<(ElevatedRunResult Result, int ExitCode)> RunRepairAsync(CancellationToken ct)
+    public async Task<(ElevatedRunResult, int)> RunRepairAsync(CancellationToken ct)
     {
         var (script, installDirectory) = Locate();
         if (script is null || installDirectory is null)

@@ -6,6 +6,7 @@ using QuavaRix.Data;
 using QuavaRix.Data.Legacy;
 using QuavaRix.Data.Server;
 using QuavaRix.Desktop.Services;
+using QuavaRix.Desktop.Services.Cloud;
 using QuavaRix.Desktop.Startup;
 using QuavaRix.Domain.Access;
 using QuavaRix.Domain.Maintenance;
@@ -135,7 +136,7 @@ public sealed class SystemBackend
 
     /// <summary>Whether the open data is the office server's PostgreSQL database — the section
     /// switches between the dumps the server runs and the folder on this machine.</summary>
-    public bool OnServer => _database() is { Engine: DbEngineKind.Server };
+    public bool OnServer => _database() is { Engine: DbEngineKind.PostgreSql };
 
     /// <summary>The office's backups in the cloud — null without a licence connection.</summary>
     public CloudBackupService? CloudBackups => BackupServices().Cloud;
@@ -164,14 +165,14 @@ public sealed class SystemBackend
             }
 
             var folders = BackupFolders.UnderDocuments(Paths.Documents);
-            // Any product other than KrishiPro falls back to the Agro lineage.
-            var lineage = Paths.Product == LegacyProduct.KrishiPro
-                ? LegacyLineage.KrishiPro
-                : LegacyLineage.Agro;
+            // The Multi-Counter product keeps the multi-counter file; every other one the single-counter file.
+            var lineage = Paths.Product == LegacyProduct.MultiBranch
+                ? LegacyLineage.MultiCounter
+                : LegacyLineage.SingleCounter;
 
             ILocalBackups local;
             IBackupRestore restore;
-            if (db.Engine == DbEngineKind.Server)
+            if (db.Engine == DbEngineKind.PostgreSql)
             {
                 var role = LocalServerConfig.Read(LocalServerPaths.ForMachine());
                 var pg = PgTools.Find(role);

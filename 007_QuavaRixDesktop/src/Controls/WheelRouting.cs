@@ -1,0 +1,40 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+
+namespace QuavaRix.Desktop.Controls;
+
+/// <summary>
+/// The mouse wheel over a list or box inside a scrolling page: once the inner one can scroll no
+/// further that way (or cannot scroll at all), the wheel scrolls the page around it instead of
+/// being swallowed. Registered once for every <see cref="ScrollViewer"/> in the app.
+/// </summary>
+public static class WheelRouting
+{
+    private static bool _registered;
+
+    public static void Register()
+    {
+        if (_registered) return;
+        _registered = true;
+        EventManager.RegisterClassHandler(typeof(ScrollViewer), UIElement.PreviewMouseWheelEvent,
+            new MouseWheelEventHandler(OnPreviewMouseWheel));
+    }
+
+    private static void OnPreviewMouseWheel(object sender, MouseWheelEventArgs e)
+    {
+        if (e.Handled || sender is not ScrollViewer viewer) return;
+        var up = e.Delta > 0;
+        var canScroll = up ? viewer.VerticalOffset > 0 : viewer.VerticalOffset < viewer.ScrollableHeight;
+        if (canScroll) return;
+
+        // The nearest outer element gets the wheel, as if it had been turned over it.
+        if (System.Windows.Media.VisualTreeHelper.GetParent(viewer) is not UIElement parent) return;
+        e.Handled = true;
+        parent.RaiseEvent(new MouseWheelEventArgs(e.MouseDevice, e.Timestamp, e.Delta)
+        {
+            RoutedEvent = UIElement.MouseWheelEvent,
+            Source = viewer,
+        });
+    }
+}
