@@ -363,7 +363,7 @@ public sealed class PgBackupService : ILocalBackups
                 "--username=" + role,
                 "--dbname=" + PgDatabases.NameOf(target),
                 "--format=custom",
-                "--compress=zstd:3",
+                "--compress=6", // a gzip level: pg_dump 15 (Debian's) knows no zstd
                 "--snapshot=" + snapshotId,
                 "--schema=" + target.Schema,
                 "--no-owner",

@@ -89,6 +89,11 @@ public sealed class PgShopReplacer
     {
         var (user, password) = PgBackupService.Credentials(built);
         var target = PgDatabases.NameOf(built);
+        // The shop's triggers call into the sqlite_compat library, which a dump of the shop's schema
+        // does not hold; the new database's first open installs it, as a move's first open does.
+        var compat = new AgroDatabase(built, _clock);
+        compat.Read(_ => 0);
+        compat.ReleaseFileHandles();
 
         // The list file is named after the dump with a fresh GUID, so two restores of the same
         // dump never share or overwrite one list.

@@ -11,8 +11,11 @@ namespace QuavaRix.Migration.ServerBackup;
 /// </summary>
 public sealed record PgTools(string BinDirectory)
 {
-    public string PgDump => Path.Combine(BinDirectory, "pg_dump.exe");
-    public string PgRestore => Path.Combine(BinDirectory, "pg_restore.exe");
+    public string PgDump => Path.Combine(BinDirectory, "pg_dump" + Exe);
+    public string PgRestore => Path.Combine(BinDirectory, "pg_restore" + Exe);
+
+    /// <summary>The programs' file ending: ".exe" on Windows, none on Linux (Debian's own server tools).</summary>
+    private static string Exe => OperatingSystem.IsWindows() ? ".exe" : string.Empty;
 
     /// <summary>
     /// Finds the bin folder the installation is most likely to have come with,
@@ -25,7 +28,7 @@ public sealed record PgTools(string BinDirectory)
         // A folder counts only when both tools are in it.
         return new[] { config?.BinDirectory, Environment.GetEnvironmentVariable("QUAVARIX_PG_BIN"),
                        @"C:\Program Files\PostgreSQL\18\bin" }
-            .Where(c => !string.IsNullOrWhiteSpace(c) && File.Exists(Path.Combine(c!, "pg_dump.exe")) && File.Exists(Path.Combine(c!, "pg_restore.exe")))
+            .Where(c => !string.IsNullOrWhiteSpace(c) && File.Exists(Path.Combine(c!, "pg_dump" + Exe)) && File.Exists(Path.Combine(c!, "pg_restore" + Exe)))
             .Select(c => new PgTools(c!))
             .FirstOrDefault();
     }

@@ -296,7 +296,8 @@ public static class MoveVerifier
         var version = pg.ExecuteScalar<long?>("SELECT value FROM " + s + ".sqlite_header WHERE field = 'user_version'", transaction: tx);
         if (version != source.UserVersion) yield return $"user_version: {version?.ToString(CultureInfo.InvariantCulture) ?? "none"} in PostgreSQL, {source.UserVersion} in SQLite";
 
-        // A table with a rowid alias carries the rowid triggers, and no table any other trigger of its own.
+        // A table with a rowid alias carries the rowid trigger (sqlite_compat's rowid_next, which also
+        // records the last insert rowid), and no table any other trigger of its own.
         var triggers = pg.Query<(string Rel, string Name)>(
             "SELECT c.relname, t.tgname FROM pg_catalog.pg_trigger t\r\n  JOIN pg_catalog.pg_class c ON c.oid = t.tgrelid JOIN pg_catalog.pg_namespace n ON n.oid = c.relnamespace\r\n WHERE n.nspname = @schema AND NOT t.tgisinternal", new { schema }, transaction: tx, buffered: true)
             .ToLookup(t => t.Rel, t => t.Name, StringComparer.Ordinal);
@@ -304,7 +305,7 @@ public static class MoveVerifier
         {
             // Both lists are sorted before comparing, so the order the catalogue returns the
             // triggers in doesn't matter.
-            var expected = t.RowidAlias is null ? [] : new[] { t.Autoincrement ? "sqlite_autoincrement" : "sqlite_rowid", "sqlite_last_rowid" };
+            var expected = t.RowidAlias is null ? [] : new[] { t.Autoincrement ? "sqlite_autoincrement" : "sqlite_rowid" };
             var names = triggers[t.Name].Order(StringComparer.Ordinal).ToList();
             if (!names.SequenceEqual(expected.Order(StringComparer.Ordinal)))
                 yield return $"{t.Name}: rowid triggers [{string.Join(", ", names)}], expected [{string.Join(", ", expected)}]";
