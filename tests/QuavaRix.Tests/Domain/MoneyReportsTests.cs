@@ -1,9 +1,7 @@
 using QuavaRix.Data;
 using QuavaRix.Domain.Access;
-using QuavaRix.Domain.Catalog;
 using QuavaRix.Domain.Expenses;
 using QuavaRix.Domain.Reports;
-using QuavaRix.Domain.Sales;
 using QuavaRix.Tests.Data;
 
 namespace QuavaRix.Tests.Domain;
@@ -19,14 +17,7 @@ public sealed class MoneyReportsTests
     {
         using var shop = TestShop.Create();
         AgroDatabase db = shop.Open();
-        long productId = new ProductService(new ProductRepository(db)).Create(Admin, Permissions.BuiltIn,
-            new ProductDraft { Name = "Urea 50kg", SalePrice = 150m, PurchasePrice = 120m, OpeningQuantity = 10m });
-        var till = new PosTill();
-        till.Open(null);
-        till.SwitchSaleType("Cash");
-        till.Cart.AddProduct(new ProductRepository(db).GetById(productId)!, 3m);
-        till.TypePaid("450");
-        Assert.True(new SaleService(db).Checkout(Admin, Permissions.BuiltIn, till, CheckoutAnswers.None).Completed);
+        MoneyShopTests.TillSale(db, MoneyShopTests.Urea(db), 3m);
         new ExpenseService(db).Record(Admin, Permissions.BuiltIn,
             new ExpenseInput(ExpenseCategories.Electricity, "Bill", 50m, "Cash", db.Clock.LocalNow), ExpenseEntryPoint.PageAdd);
 

@@ -33,7 +33,8 @@ public sealed class MoneyShopTests
         public bool Verify(string? entered) => entered == "OK-1";
     }
 
-    private static long CashSale(AgroDatabase db, long productId, decimal quantity, Customer? customer = null)
+    /// <summary>A bill at the till (PosBackend.Checkout): cash and paid in full, or on credit to a customer.</summary>
+    internal static long TillSale(AgroDatabase db, long productId, decimal quantity, Customer? customer = null)
     {
         var till = new PosTill();
         till.Open(null);
@@ -44,7 +45,7 @@ public sealed class MoneyShopTests
         return new SaleService(db).Checkout(Admin, Permissions.BuiltIn, till, CheckoutAnswers.None).Sale!.Id;
     }
 
-    private static long Urea(AgroDatabase db) => new ProductService(new ProductRepository(db)).Create(Admin, Permissions.BuiltIn,
+    internal static long Urea(AgroDatabase db) => new ProductService(new ProductRepository(db)).Create(Admin, Permissions.BuiltIn,
         new ProductDraft { Name = "Urea 50kg", SalePrice = 150m, PurchasePrice = 120m, OpeningQuantity = 10m });
 
     [Fact]
@@ -77,7 +78,7 @@ public sealed class MoneyShopTests
         long productId = Urea(db);
         long customerId = new CustomerRepository(db).Insert(new PartyActor(Admin, Permissions.BuiltIn),
             new CustomerForm("Ali Raza", OpeningBalance: 1000m), CustomerEntryPoint.PartiesScreen);
-        CashSale(db, productId, 2m);
+        TillSale(db, productId, 2m);
         new RecoveryService(db).Collect(Admin, Permissions.BuiltIn, new CollectInput(customerId, 400m, "", "Cash"), RecoveryEntryPoint.Khata);
         new SettingsRepository(db).Set("shop_name", "Kissan Traders");
         string backup = Path.Combine(shop.Folder, "before-reset.db");
@@ -104,7 +105,7 @@ public sealed class MoneyShopTests
         new SettingsRepository(db).Set("auto_post_to_accounts", "true");
         long hbl = new BankService(db).CreateAccount(Admin, Permissions.BuiltIn, new BankAccountInput(AccountType.Bank, "HBL", "Kissan Traders", OpeningBalance: 5000m)).Id;
         new CustomerRepository(db).Insert(new PartyActor(Admin, Permissions.BuiltIn), new CustomerForm("Ali Raza", OpeningBalance: 1000m), CustomerEntryPoint.PartiesScreen);
-        CashSale(db, Urea(db), 2m);
+        TillSale(db, Urea(db), 2m);
         new ExpenseService(db).Record(Admin, Permissions.BuiltIn,
             new ExpenseInput(ExpenseCategories.Rent, "Shop rent", 700m, "Bank Transfer", db.Clock.LocalNow, hbl), ExpenseEntryPoint.PageAdd);
 
@@ -137,7 +138,7 @@ public sealed class MoneyShopTests
         var actor = new PartyActor(Admin, Permissions.BuiltIn);
         long customerId = new CustomerRepository(db).Insert(actor, new CustomerForm("Ali Raza", Phone: "0300-1234567"), CustomerEntryPoint.PartiesScreen);
 
-        long saleId = CashSale(db, Urea(db), 2m, new CustomerRepository(db).GetById(customerId));
+        long saleId = TillSale(db, Urea(db), 2m, new CustomerRepository(db).GetById(customerId));
 
         WhatsAppMessage queued = Assert.Single(new WhatsAppOutbox(db).Queued());
         Assert.Equal(("sale", saleId, "Ali Raza", 300m), (queued.Event, queued.DocId!.Value, queued.ToName, queued.Amount!.Value));
