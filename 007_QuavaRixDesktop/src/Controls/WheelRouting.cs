@@ -24,6 +24,9 @@ public static class WheelRouting
     private static void OnPreviewMouseWheel(object sender, MouseWheelEventArgs e)
     {
         if (e.Handled || sender is not ScrollViewer viewer) return;
+        // The wheel tunnels through every scroller from the window down: only the innermost one under
+        // the mouse decides, so an outer page at its end never takes the wheel from a list inside it.
+        if (!ReferenceEquals(NearestScroller(e.OriginalSource as DependencyObject), viewer)) return;
         var up = e.Delta > 0;
         var canScroll = up ? viewer.VerticalOffset > 0 : viewer.VerticalOffset < viewer.ScrollableHeight;
         if (canScroll) return;
@@ -36,5 +39,14 @@ public static class WheelRouting
             RoutedEvent = UIElement.MouseWheelEvent,
             Source = viewer,
         });
+    }
+
+    private static ScrollViewer? NearestScroller(DependencyObject? element)
+    {
+        while (element is not null and not ScrollViewer)
+            element = element is System.Windows.Media.Visual or System.Windows.Media.Media3D.Visual3D
+                ? System.Windows.Media.VisualTreeHelper.GetParent(element)
+                : LogicalTreeHelper.GetParent(element);
+        return element as ScrollViewer;
     }
 }
