@@ -35,6 +35,9 @@ public sealed class PostgresMoveTests
         Assert.False(File.Exists(shop.Paths.DatabaseFile));
         Assert.True(DatabaseRecord.Moved(shop.Paths));
         Assert.Equal(target.ToString(), DatabaseRecord.Read(shop.Paths)!.Database);
+        // Every later start only opens the moved shop: it is never moved again.
+        Assert.Equal(MigrationOutcomeKind.AlreadyMigrated, shop.Bridge(target).Run(new LegacyShop.Steps()).Kind);
+        Assert.Empty(source.DifferencesFrom(FiguresIn(target)));
     }
 
     [Fact]
