@@ -83,7 +83,8 @@ public sealed class MoneyShopTests
         new SettingsRepository(db).Set("shop_name", "Kissan Traders");
         string backup = Path.Combine(shop.Folder, "before-reset.db");
         var reset = new DataResetService(db, new SupportAnswer(),
-            new DelegateResetBackup(() => { File.Copy(shop.DatabasePath, backup); return backup; }), null!);
+            new DelegateResetBackup(() => { File.Copy(shop.DatabasePath, backup); return backup; }),
+            machine: null!); // only a factory reset clears this PC's activation
 
         Assert.Throws<DomainException>(() => reset.Run(Admin, Permissions.BuiltIn, ResetScope.SalesOnly, "OK-1", "Other Shop"));
         ResetOutcome outcome = reset.Run(Admin, Permissions.BuiltIn, ResetScope.SalesOnly, "OK-1", "kissan traders");
