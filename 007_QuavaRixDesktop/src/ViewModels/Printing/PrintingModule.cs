@@ -10,7 +10,6 @@ using QuavaRix.Printing.Files;
 using QuavaRix.Printing.Printers;
 using QuavaRix.Printing.Receipts;
 using QuavaRix.Printing.Render;
-using QuavaRix.Sandbox;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace QuavaRix.Desktop.ViewModels.Printing;

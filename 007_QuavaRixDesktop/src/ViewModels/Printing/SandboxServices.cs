@@ -1,13 +1,9 @@
-using QuavaRix.Desktop.Operations.Sales;
-using QuavaRix.Desktop.ViewModels.Purchases;
 using QuavaRix.Desktop.ViewModels.Reports;
-using QuavaRix.Desktop.ViewModels.Returns;
 using QuavaRix.Desktop.ViewModels.Sales;
 using QuavaRix.Printing.EscPos;
 using QuavaRix.Printing.Files;
 using QuavaRix.Printing.Layout;
 using QuavaRix.Printing.Printers;
-using QuavaRix.Reports.Sales;
 
 namespace QuavaRix.Desktop.ViewModels.Printing;
 
@@ -39,7 +35,7 @@ public sealed class SandboxPrinterCatalog(IReadOnlyList<string> names) : IPrinte
         if (Throw is not null) throw Throw;
         // Position alone decides the default: index 0 is the default printer and every printer
         // reports as online, so an empty list yields no default at all.
-        return names.Select((name, index) => new PrinterInfo(name, index == 0, IsOnline: true)).ToList();
+        return names.Select((name, index) => new PrinterInfo(name, index == 0, IsAvailable: true)).ToList();
     }
 }
 
