@@ -136,18 +136,25 @@ public sealed class PrintingTests
         Assert.Contains("Rs. 400.00", payment);
         Assert.Contains("Rs. 600.00", payment);
 
-        // A booking of five bags and a bill of two going out against it (BookingService.Lift cannot record
-        // a lifting yet, so an ordinary bill stands for it); the gate pass as ReceiptPrint.ForGatePass builds it.
+        // A booking of five bags with 200 paid, three lifted at the till as PosBackend.Lift records it;
+        // the gate pass as ReceiptPrint.ForGatePass builds it.
         new SettingsRepository(db).Set(BookingRepository.EnabledKey, "true");
-        Booking booking = new BookingService(db).Take(Admin, Permissions.BuiltIn,
-            new BookingForm(customerId, [new BookingFormLine(productId, 5m, 140m)], 0m)).Booking;
-        Sale lifted = CashSale(db, productId, 2m);
+        var bookings = new BookingService(db);
+        Booking booking = bookings.Take(Admin, Permissions.BuiltIn,
+            new BookingForm(customerId, [new BookingFormLine(productId, 5m, 140m)], 200m)).Booking;
+        var till = new PosTill();
+        till.Open(null);
+        till.SelectCustomer(new CustomerRepository(db).GetById(customerId)!);
+        BookingRules.Pick(till, new BookingRepository(db).OpenForCustomer(customerId).Single());
+        till.Cart.AddProduct(new ProductRepository(db).GetById(productId)!, 3m);
+        Sale lifted = bookings.Lift(Admin, Permissions.BuiltIn, till, CheckoutAnswers.None).Sale!;
         GatePassData pass = data.GatePass(booking.Id, lifted)!;
         string gatePass = string.Join("\n", BookingSlips.GatePass(
             pass.Booking, pass.LiftingNumber, pass.Date, pass.Lines, pass.ReceivedBy ?? string.Empty, data.Shop()).Describe());
         Assert.Contains("GATE PASS", gatePass);
         Assert.Contains(booking.BookingNumber, gatePass);
-        Assert.Contains("ROW Urea 50kg | 2", gatePass);
+        Assert.Contains("#1", gatePass);
+        Assert.Contains("ROW Urea 50kg | 3 | 2", gatePass);
     }
 
     [Fact]
