@@ -6,9 +6,9 @@ using QuavaRix.Legacy;
 namespace QuavaRix.Desktop.Services;
 
 /// <summary>
-/// The codes a shop reads to Fenrelia support for an emergency: resetting the Admin's forgotten password,
+/// The codes a shop reads to support for an emergency: resetting the Admin's forgotten password,
 /// and wiping the shop's data. The shop's request code is made here from this PC's machine id and the day;
-/// support answers with a code made with Fenrelia's own key, which this build does not hold, so no answer
+/// support answers with a code made with support's own key, which this build does not hold, so no answer
 /// is accepted here: the check stays in force.
 /// </summary>
 public static class SupportCodes

@@ -6,7 +6,7 @@ using QuavaRix.Licensing;
 namespace QuavaRix.Desktop.Services.Database;
 
 /// <summary>
-/// A database that would not open, reported to Fenrelia from the repair screen: the screen's details, this
+/// A database that would not open, reported to support from the repair screen: the screen's details, this
 /// PC's product and machine, and the end of the database setup log, sent through the app's error reports
 /// (<see cref="ErrorReporting"/>) when they are on. The report is always written to the app's log.
 /// </summary>
