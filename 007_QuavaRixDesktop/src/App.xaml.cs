@@ -1136,6 +1136,8 @@ public partial class App : Application
         // Bounded waits: a hung connection must not keep the PC from closing.
         _services?.GetService<MainCounterService>()?.DisposeAsync().AsTask().Wait(TimeSpan.FromSeconds(3));
         _services?.GetService<TillService>()?.DisposeAsync().AsTask().Wait(TimeSpan.FromSeconds(3));
+        // The WhatsApp relay stops sending.
+        _whatsApp?.Stop();
         // The backup on close gets up to ten seconds.
         _services?.GetService<QuavaRix.Desktop.Services.BackupAutomation>()?.RunOnClose(TimeSpan.FromSeconds(10));
 
