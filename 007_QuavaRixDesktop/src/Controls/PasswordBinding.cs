@@ -9,8 +9,9 @@ namespace QuavaRix.Desktop.Controls;
 /// </summary>
 public static class PasswordBinding
 {
+    // The default is null, so the first bound value, even an empty one, counts as a change and hooks the box.
     public static readonly DependencyProperty TextProperty = DependencyProperty.RegisterAttached("Text", typeof(string),
-        typeof(PasswordBinding), new FrameworkPropertyMetadata(string.Empty, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, OnTextChanged));
+        typeof(PasswordBinding), new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, OnTextChanged));
 
     private static readonly DependencyProperty HookedProperty =
         DependencyProperty.RegisterAttached("Hooked", typeof(bool), typeof(PasswordBinding), new PropertyMetadata(false));
