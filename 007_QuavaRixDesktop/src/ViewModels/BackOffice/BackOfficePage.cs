@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using QuavaRix.Core;
-using QuavaRix.Desktop.Navigation;
 using QuavaRix.Desktop.Services;
 using QuavaRix.Domain.Access;
 using CommunityToolkit.Mvvm.ComponentModel;

@@ -27,7 +27,7 @@ public sealed class BookingDetailDialog : PageDialog<bool>
         // Every figure is formatted here, once, so the view only binds strings and never needs the
         // currency symbol.
         Tiles = BookingRules.Tiles(booking)
-            .Select(t => new KeyValuePair<string, string>(t.Label, Fmt.Money(t.Value, symbol))).ToList();
+            .Select(t => new KeyValuePair<string, string>(t.Label, Fmt.Money(t.Amount, symbol))).ToList();
         Items = booking.Items.Select(i => new BookedLine(
             i.ProductName, Fmt.Qty(i.Quantity), Fmt.Qty(i.LiftedQuantity), Fmt.Qty(i.RemainingQuantity),
             Fmt.Money(i.Rate, symbol), i.IsFullyLifted)).ToList();

@@ -47,7 +47,7 @@ public sealed partial class BookingsViewModel : ViewModels.BackOffice.BackOffice
     /// <summary>The empty state for the current filter tells the operator why nothing is there; the
     /// question is whether anything was ever booked at all, a filter with results elsewhere is not that.</summary>
     public string EmptyTitle => BookingRules.Empty(Query.Trim().Length > 0, Status, _anyBookings).Title;
-    public string EmptyBody => BookingRules.Empty(Query.Trim().Length > 0, Status, _anyBookings).Body;
+    public string EmptyBody => BookingRules.Empty(Query.Trim().Length > 0, Status, _anyBookings).Detail;
 
     // ------------------------------------------------ load
     protected override Task OnLoadAsync()
@@ -80,7 +80,7 @@ public sealed partial class BookingsViewModel : ViewModels.BackOffice.BackOffice
             // A chip with a null key gets an empty key; Show maps an empty key back to null, so
             // that chip means no status filter.
             Chips = BookingRules.StatusChips
-                .Select(c => new ViewModels.BackOffice.ChoiceChip(c.Key ?? string.Empty, c.Label) { IsSelected = c.Key == status })
+                .Select(c => new ViewModels.BackOffice.ChoiceChip(c.Status ?? string.Empty, c.Label) { IsSelected = c.Status == status })
                 .ToList();
             Present();
         }, MainSlot);
@@ -98,11 +98,11 @@ public sealed partial class BookingsViewModel : ViewModels.BackOffice.BackOffice
                 Number: b.BookingNumber,
                 Status: b.Status,
                 Tone: b.IsCancelled ? "neutral" : b.IsCompleted ? "success" : "brand",
-                Icon: b.IsCompleted ? "check" : b.IsCancelled ? "x" : "package-open",
-                ItemsLine: BookingRules.ShortChip(b, _symbol),
-                OwnerLine: $"{b.CustomerName ?? "Customer"} · {(b.BookingDateValue is { } date ? Fmt.Date(date) : string.Empty)}{BookingRules.AgeSuffix(b, now)}",
-                ValueText: Fmt.Money(b.TotalValue, _symbol),
-                HeldLine: BookingRules.HeldLine(b, _symbol)))
+                Glyph: b.IsCompleted ? "check" : b.IsCancelled ? "x" : "package-open",
+                ShortChip: BookingRules.ShortChip(b, _symbol),
+                WhoLine: $"{b.CustomerName ?? "Customer"} · {(b.BookingDateValue is { } date ? Fmt.Date(date) : string.Empty)}{BookingRules.AgeSuffix(b, now)}",
+                Value: Fmt.Money(b.TotalValue, _symbol),
+                Held: BookingRules.HeldLine(b, _symbol)))
             .ToList();
         // IsEmpty and the empty texts are computed, so they must be raised by hand whenever the
         // cards change.
@@ -145,7 +145,7 @@ public sealed partial class BookingsViewModel : ViewModels.BackOffice.BackOffice
 
         // The default account for a method is looked up only when the dialog asks for it, each
         // time in its own read.
-        var destinations = new AccountChoice(read.Accounts, read.AutoPost, "Cash", null,
+        var destinations = new ViewModels.BackOffice.AccountChoice(read.Accounts, read.AutoPost, "Cash", null,
             false, method => db.Read(s => AccountPosting.DefaultAccountFor(s, method)));
         var dialog = new NewBookingDialog(
             read.Customers, read.Products, PaymentMethods.Offered(read.Cheques),
@@ -156,7 +156,7 @@ public sealed partial class BookingsViewModel : ViewModels.BackOffice.BackOffice
                 // with nothing saved.
                 foreach (var warning in BookingFormRules.Warnings(lines, form.Advance, _symbol))
                 {
-                    if (!await App.Dialogs.ConfirmAsync(warning.Title, warning.Body, warning.Action, cancellationText: "Go back"))
+                    if (!await App.Dialogs.ConfirmAsync(warning.Title, warning.Body, warning.Action, cancelLabel: "Go back"))
                         return false;
                 }
                 // A DomainException thrown here is not caught in this method.

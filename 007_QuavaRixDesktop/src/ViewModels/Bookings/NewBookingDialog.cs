@@ -216,8 +216,8 @@ public sealed partial class NewBookingDialog : PageDialog<bool>
                 CustomerId: ((Customer)Customer.Selected!).Id,
                 Lines: [.. lines.Select(l => new BookingFormLine(l.Product.Id, l.Quantity, l.Rate, null))],
                 Advance: Advance,
-                Method: Method,
-                AccountId: TakesCheque ? (long?)null : Account.Reported,
+                PaymentMode: Method,
+                ChosenAccountId: TakesCheque ? (long?)null : Account.Reported,
                 Notes: Notes,
                 Cheque: cheque);
 

@@ -114,7 +114,7 @@ public sealed class CatalogBackend
     /// nothing. A parcel leaves by being drawn down, and never returns as itself.
     /// </summary>
     public IReadOnlyList<ProductBatch> Batches(long productId) =>
-        new ProductBatchRepository(Db).GetByProductId(productId, activeOnly: false);
+        new ProductBatchRepository(Db).GetByProductId(productId, withStock: false);
 
     /// <summary>
     /// Every edit to a product's selling rate, newest first, and nothing else — every

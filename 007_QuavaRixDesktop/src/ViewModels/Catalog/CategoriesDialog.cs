@@ -43,7 +43,7 @@ public sealed partial class CategoriesDialog : PageDialog<bool>
     {
         // Archived products count too, so a category held only by archived products still shows as
         // in use and cannot be deleted.
-        var counts = _backend.Products(includeArchived: true)
+        var counts = _backend.Products(includeInactive: true)
             .Where(p => p.CategoryId is not null)
             .GroupBy(p => p.CategoryId!.Value)
             .ToDictionary(g => g.Key, g => g.Count());

@@ -21,7 +21,7 @@ public sealed partial class ProductFormDialog : PageDialog<bool>
     /// editing can change the stored value.
     /// </summary>
     internal static string Prefill(decimal? value, string whenNew) =>
-        value is null ? whenNew : ExactPrefill ? Num.Text(value) : Core.DartText.ToStringAsFixed(Core.Dec.ToReal(value.Value), 0);
+        value is null ? whenNew : ExactPrefill ? Num.Text(value.Value) : Core.DartText.ToStringAsFixed(Core.Dec.ToReal(value.Value), 0);
 
     public ProductFormDialog(Domain.Catalog.Product? product,
         IReadOnlyList<Domain.Catalog.Category> categories, bool wholesaleEnabled, bool parchoonEnabled,
@@ -126,6 +126,7 @@ public sealed partial class ProductFormDialog : PageDialog<bool>
     [ObservableProperty] private string _openingBatchText = "";
 
     [ObservableProperty, NotifyPropertyChangedFor("HasOpeningExpiry")] private DateTime? _openingExpiry;
+    public bool HasOpeningExpiry => OpeningExpiry is not null;
     [ObservableProperty, NotifyPropertyChangedFor(nameof(HasCompliance), nameof(HeaderBadge), nameof(ShowCompliancePrompt),
         nameof(ShowPreview), nameof(PreviewRegistration), nameof(MissingComplianceText), nameof(HasMissingCompliance))]
     private string _registrationNo = "";
@@ -248,13 +249,13 @@ public sealed partial class ProductFormDialog : PageDialog<bool>
     [RelayCommand]
     private void PickProductType() => Picker = new ChoicePicker("Product Type", "layout-grid",
         "Search product type", Domain.Catalog.CatalogReference.ProductTypes, ProductType,
-        describe: null, select: v => { ProductType = v; Picker = null; }, close: () => Picker = null);
+        describe: null, picked: v => { ProductType = v; Picker = null; }, closed: () => Picker = null);
 
     [RelayCommand]
     private void PickFormulation() => Picker = new ChoicePicker("Formulation Type", "flask-conical",
         "Search code or name", Domain.Catalog.CatalogReference.FormulationTypes, FormulationType,
         describe: c => Domain.Catalog.CatalogReference.FormulationName(c),
-        select: v => { FormulationType = v; Picker = null; }, close: () => Picker = null);
+        picked: v => { FormulationType = v; Picker = null; }, closed: () => Picker = null);
 
     [RelayCommand]
     private void ClosePicker() => Picker = null;

@@ -300,7 +300,7 @@ public sealed partial class ProductsViewModel(AppServices app, CatalogBackend ba
             catch (DomainException e) when (e.Code == "product_switch_off_has_stock")
             {
                 // Switching off a product with stock on hand needs the user's confirmation.
-                if (!await App.Dialogs.ConfirmAsync($"Switch off {product.Name}?", e.Message, "Switch off", destructive: true))
+                if (!await App.Dialogs.ConfirmAsync($"Switch off {product.Name}?", e.Message, "Switch off", danger: true))
                 {
                     // Cancelling here lets the form stay open with the draft intact rather than
                     // saving a product that is still switched on.
@@ -368,7 +368,7 @@ public sealed partial class ProductsViewModel(AppServices app, CatalogBackend ba
             return false;
         }
 
-        if (!await App.Dialogs.ConfirmAsync("Delete Product", $"Are you sure you want to delete \"{row.Name}\"?", "Delete", destructive: true))
+        if (!await App.Dialogs.ConfirmAsync("Delete Product", $"Are you sure you want to delete \"{row.Name}\"?", "Delete", danger: true))
         {
             FocusRequested?.Invoke(this, ProductsFocus.Table);
             return false;

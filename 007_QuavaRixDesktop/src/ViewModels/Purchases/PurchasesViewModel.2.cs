@@ -222,7 +222,7 @@ public sealed partial class PurchasesViewModel : DialogPageViewModel
         if (Form is null) { return; }
         if (Form.IsDirty && !await App.Dialogs.ConfirmAsync("Discard this purchase?",
                 "What you entered on this purchase will be lost. Nothing has been saved.",
-                "Discard", destructive: true, cancel: "Keep editing"))
+                "Discard", danger: true, cancelLabel: "Keep editing"))
         {
             return;
         }
@@ -244,7 +244,7 @@ public sealed partial class PurchasesViewModel : DialogPageViewModel
         if (Form is not { IsDirty: true }) { return true; }
         return await App.Dialogs.ConfirmAsync("Leave this purchase?",
             "The purchase you are entering has not been saved. Leaving throws it away.",
-            "Leave", destructive: true, cancel: "Stay");
+            "Leave", danger: true, cancelLabel: "Stay");
     }
 
     // ---- full-purchase actions -----------------------------------------
@@ -344,7 +344,7 @@ public sealed partial class PurchasesViewModel : DialogPageViewModel
         if (!await App.Dialogs.ConfirmAsync("Cancel this return?",
                 $"Return: {ret.ReturnNumber}\nValue: {Fmt.Money(ret.Total)}\n\n" +
                 "The stock is added back, and the supplier payable is restored.",
-                "Cancel Return", destructive: true, cancel: "Keep"))
+                "Cancel Return", danger: true, cancelLabel: "Keep"))
         { return false; }
 
         // A failure shows a toast and reports false, so the history dialog treats it as no change.

@@ -121,7 +121,7 @@ public sealed class ReturnsActions
             if (!await _app.Dialogs.ConfirmAsync("Cancel this return?",
                 $"Return: {item.Number} (no bill)\nValue: {LegacyFormatters.Currency(item.Return.Total)}\n\n" +
                 "The stock it put back comes out again, and the khata credit or the cash refund is reversed.",
-                "Cancel Return", destructive: true, cancelText: "Keep")) return;
+                "Cancel Return", danger: true, cancelLabel: "Keep")) return;
             // Both the row and the whole list are marked busy so no second cancel starts while
             // this one runs.
             item.IsBusy = true; list.IsBusy = true;
@@ -159,7 +159,7 @@ public sealed class ReturnsActions
             var (title, sub) = ReturnService.CancelConfirmLines(item.Row);
             if (!await _app.Dialogs.ConfirmAsync("Cancel this return?",
                 $"{title}\n{sub}\n\nThe stock comes back out, and the refund or credit to the customer is reversed.",
-                "Cancel Return", destructive: true, cancelText: "Keep")) return;
+                "Cancel Return", danger: true, cancelLabel: "Keep")) return;
             item.IsBusy = true; dialog.IsBusy = true;
             // Here success gives no toast; the only sign to the caller is Changed and the reload.
             try { if (_backend.Cancel(User, Entry, wholesale, item.Row.Id)) dialog.Changed = true; }

@@ -1,7 +1,6 @@
 using QuavaRix.Data;
 using QuavaRix.Desktop.Services;
 using QuavaRix.Desktop.ViewModels.Sales;
-using QuavaRix.Desktop.ViewModels.Adjustments;
 using QuavaRix.Domain.Access;
 using QuavaRix.Domain.Adjustments;
 using QuavaRix.Domain.OpenReturns;

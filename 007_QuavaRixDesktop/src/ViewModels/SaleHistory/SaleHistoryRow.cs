@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using QuavaRix.Core;
-using QuavaRix.Desktop.Printing;
 using QuavaRix.Desktop.Support;
 using QuavaRix.Domain.Returns;
 using QuavaRix.Domain.Sales;

@@ -668,7 +668,7 @@ public sealed partial class SaleHistoryViewModel : DialogPageViewModel
             DeleteTitle(row.Sale),
             DeleteMessage(row.Sale, _settings.CurrencySymbol),
             row.Sale.IsWholesale ? "Cancel bill" : "Delete sale",
-            destructive: true,
+            danger: true,
             cancelLabel: "Cancel");
         if (!confirm)
         {

@@ -25,7 +25,7 @@ public sealed partial class BatchPickerDialog : PosDialog<ProductBatch>
         Product = product;
         // Each list numbers its rows from 0, so an expired row can share an Index with an in-stock
         // row; the highlight only walks Rows.
-        Rows = inStock.Select((b, i) => new PosBatchRow(b, product, i)).ToList();
+        Rows = inStock.Select((b, i) => new PosBatchRow(b, product, i, expired: false)).ToList();
         ExpiredRows = expired.Select((b, i) => new PosBatchRow(b, product, i, expired: true)).ToList();
         // The cursor starts on the first in-stock row even when expired rows are shown.
         Highlight(0);

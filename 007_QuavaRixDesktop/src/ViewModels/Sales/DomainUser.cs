@@ -14,8 +14,8 @@ public static class DomainUser
         ArgumentNullException.ThrowIfNull(user);
 
         var account = new UserAccount(
-            user.Id, user.Name, user.Username, user.Role, Active: true,
-            AdminPinHash: null, string.Empty);
+            user.Id, user.Name, user.Username, user.Role, IsActive: true,
+            LastLogin: null, string.Empty);
 
         var granted = new HashSet<AppAction>();
         foreach (var code in user.Permissions)

@@ -34,7 +34,7 @@ public sealed partial class GatePassDialog : PosDialog<bool>
         Pending = pending;
         // A sale with no lifting has no split to restate, so the text is empty rather than null.
         Split = lifting is null ? string.Empty : BookingRules.LiftingSplit(lifting, symbol);
-        AdvanceLeft = BookingRules.Active(booking, symbol).AdvanceLeft;
+        AdvanceLeft = BookingRules.Active(booking, symbol).Advance;
     }
 
     public Sale Sale { get; }

@@ -1,4 +1,5 @@
 using QuavaRix.Data;
+using QuavaRix.Desktop.Services;
 using QuavaRix.Domain.Access;
 using QuavaRix.Domain.Banking;
 using QuavaRix.Domain.Bookings;
@@ -119,7 +120,7 @@ public sealed class PosBackend
 
     // ---------------------------------------------------------------- banking
 
-    public IReadOnlyList<BankAccount> Accounts() => new BankRepository(Db).GetAccounts(includeDormant: true);
+    public IReadOnlyList<BankAccount> Accounts() => new BankRepository(Db).GetAccounts(activeOnly: false);
 
     public BankAccount? Account(long id) => new BankRepository(Db).GetAccount(id);
 

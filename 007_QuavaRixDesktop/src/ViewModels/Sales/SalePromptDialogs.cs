@@ -119,8 +119,8 @@ public sealed partial class ChequeDialog : PosDialog<ChequeDetails>
         Complete(new ChequeDetails(
             Number: Number.Trim(),
             Bank: Bank.Trim(),
-            Date: DateOnly.FromDateTime(ChequeDate ?? Today.ToDateTime(TimeOnly.MinValue)),
-            Note: Num.Blank(Note)));
+            ChequeDate: DateOnly.FromDateTime(ChequeDate ?? Today.ToDateTime(TimeOnly.MinValue)),
+            Notes: Num.Blank(Note)));
     }
 
     public override bool HandleKey(Key key, ModifierKeys modifiers, bool inText)

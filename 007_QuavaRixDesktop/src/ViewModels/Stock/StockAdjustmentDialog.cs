@@ -122,6 +122,8 @@ class StockAdjustmentDialog : PageDialog<bool>
     [NotifyPropertyChangedFor(nameof(HasExpiry))]
     private DateTime? _expiry;
 
+    public bool HasExpiry => Expiry is not null;
+
     [ObservableProperty] private string _batchText = string.Empty;
     [ObservableProperty] private string _sizeText = string.Empty;
 

@@ -104,10 +104,10 @@ public sealed partial class TransfersViewModel : BackOfficePage
     };
 
     /// <summary>True when this user may send a transfer from the active branch.</summary>
-    public bool CanSendTransfers => Can(BranchRights.Code(BranchAction.Send));
+    public bool CanSendTransfers => Can(BranchRights.Code(BranchAction.SendTransfers));
 
     /// <summary>True when this user may receive one from the active branch.</summary>
-    public bool CanReceiveTransfers => Can(BranchRights.Code(BranchAction.Receive));
+    public bool CanReceiveTransfers => Can(BranchRights.Code(BranchAction.ReceiveTransfers));
 
     protected override Task OnLoadAsync()
     {
@@ -258,7 +258,7 @@ public sealed partial class TransfersViewModel : BackOfficePage
     {
         if (!CanSendTransfers)
         {
-            App.Toasts.Warning(BranchRights.DenialReason(BranchAction.Send), "Heads up");
+            App.Toasts.Warning(BranchRights.DenialReason(BranchAction.SendTransfers), "Heads up");
             return;
         }
         var (account, _) = DomainUser;
@@ -336,7 +336,7 @@ public sealed partial class TransfersViewModel : BackOfficePage
             "Discard this draft?",
             "Nothing has moved yet. The draft stays in the list as cancelled.",
             confirmLabel: "Discard",
-            destructive: true))
+            danger: true))
         {
             return;
         }

@@ -1174,7 +1174,7 @@ public sealed partial class WholesaleBillingViewModel : DialogPageViewModel
         return await App.Dialogs.ConfirmAsync(
             "Leave with a bill open?",
             $"The wholesale bill ({items}, {Fmt.Money(Cart.GrandTotal)}) is not saved and will be lost.",
-            "Discard the bill", destructive: true, cancelLabel: "Stay");
+            "Discard the bill", danger: true, cancelLabel: "Stay");
     }
 
     private BankAccount? SafeAccount(long id)
