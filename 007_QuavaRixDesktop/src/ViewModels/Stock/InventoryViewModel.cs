@@ -35,7 +35,7 @@ public sealed partial class InventoryViewModel : DialogPageViewModel
         _printing = printing;
         Branches = new BranchFilter(
             branches ?? new BranchSession(),
-            () => App.Shell.Can(BranchRights.Code(BranchAction.SwitchWork)));
+            () => App.Shell.Can(BranchRights.Code(BranchAction.AllBranches)));
         // Every branch pick triggers a full reload, because the stashed lists belong to the
         // previous branch scope.
         Branches.Picked += (_, _) => LoadAsync();
@@ -248,7 +248,7 @@ public sealed partial class InventoryViewModel : DialogPageViewModel
             if (view.Expanded.Contains(productId))
             {
                 row.IsExpanded = true;
-                foreach (var b in batches) rows.Add(InventoryRow.Batch(b, indented: true, now, masked, data.ExpiryDays, data.Reorder(productId)));
+                foreach (var b in batches) rows.Add(InventoryRow.Batch(b, child: true, now, masked, data.ExpiryDays, data.Reorder(productId)));
             }
         }
 
@@ -325,7 +325,7 @@ public sealed partial class InventoryViewModel : DialogPageViewModel
             // Children go directly below their group in batch order, which matches what Build
             // emits for an expanded group.
             for (int i = 0; i < row.Batches.Count; i++)
-                Rows.Insert(index + 1 + i, InventoryRow.Batch(row.Batches[i], indented: true, now, MaskValues, _expiryDays,
+                Rows.Insert(index + 1 + i, InventoryRow.Batch(row.Batches[i], child: true, now, MaskValues, _expiryDays,
                     StockAlerts.ReorderLevel(_products.TryGetValue(row.ProductId, out var p) ? p : null, _lowThreshold)));
         }
         else

@@ -176,12 +176,12 @@ class StockAdjustmentDialog : PageDialog<bool>
         var request = new StockAdjustmentRequest(
             ProductId: product.Id,
             Type: AdjustType,
-            Quantity: LegacyInput.TryParse(QtyText)!.Value,
+            Qty: LegacyInput.TryParse(QtyText)!.Value,
             Notes: LegacyInput.Blank(NotesText),
-            BatchLabel: IsInward ? LegacyInput.Blank(BatchText) : null,
-            Expiry: IsInward && Expiry is { } date ? DateOnly.FromDateTime(date) : null,
+            BatchNumber: IsInward ? LegacyInput.Blank(BatchText) : null,
+            ExpiryDate: IsInward && Expiry is { } date ? DateOnly.FromDateTime(date) : null,
             PackSize: IsInward && SizeText.Trim() is { Length: > 0 } size ? $"{size} {SizeUnit}" : null,
-            FirstCost: !IsInward
+            PurchasePrice: !IsInward
                 ? null
                 : LegacyInput.TryParse(CostText));
 

@@ -46,7 +46,7 @@ public sealed class StockBackend
     public ShopSettings Settings() => new SettingsRepository(Db).Load();
 
     /// <summary>Every batch that still holds stock.</summary>
-    public IReadOnlyList<ProductBatch> InStockBatches() => new ProductBatchRepository(Db).GetAll(inStockOnly: true);
+    public IReadOnlyList<ProductBatch> InStockBatches() => new ProductBatchRepository(Db).GetAll(activeOnly: true);
 
     public IReadOnlyList<ProductBatch> ExpiringBatches(int days) => new ProductBatchRepository(Db).GetExpiring(days);
 
