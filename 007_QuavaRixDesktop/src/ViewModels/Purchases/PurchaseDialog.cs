@@ -29,13 +29,13 @@ public sealed partial class PurchaseDetailDialog : PageDialog<DetailAction>
         // items are not reflected.
         Items = purchase.Items
             .Select(i => new DetailItem(
-                ProductName: i.ProductName ?? "—",
-                BatchText: i.BatchNumber is { } b ? "Batch: " + b : null,
-                ExpiryText: i.ExpiryDate is { } d ? $"Exp: {d.Month}/{d.Year}" : null,
-                QtyText: Fmt.Qty(i.Quantity)
+                Name: i.ProductName ?? "—",
+                Batch: i.BatchNumber is { } b ? "Batch: " + b : null,
+                Expiry: i.ExpiryDate is { } d ? $"Exp: {d.Month}/{d.Year}" : null,
+                Qty: Fmt.Qty(i.Quantity)
                     + " " + (string.IsNullOrWhiteSpace(i.UnitType) ? "units" : i.UnitType),
-                PriceText: Fmt.Money(i.PurchasePrice),
-                AmountText: Fmt.Money(i.Total)))
+                UnitPrice: Fmt.Money(i.PurchasePrice),
+                Total: Fmt.Money(i.Total)))
             .ToList();
     }
 

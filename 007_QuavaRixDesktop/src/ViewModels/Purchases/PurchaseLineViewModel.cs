@@ -179,16 +179,19 @@ public sealed partial class PurchaseLineViewModel : ObservableObject
             ? $"Eff: {Fmt.CurrencySymbol}{DartText.ToStringAsFixed(Cost.EffectivePricePerUnit, 2)}/unit  ·  Line {Rs.Tight(Cost.EffectiveLineTotal)}"
             : null;
 
+    /// <summary>Something has been picked or typed on this line.</summary>
+    public bool IsTouched => HasProduct || !DartText.IsBlank(SearchText);
+
     public PurchaseFormLine ToFormLine() => new(
         ProductId: Product?.Id,
         ProductName: Product?.Name,
-        TypedName: SearchText,
+        SearchText: SearchText,
         BatchNumber: BatchText,
         ExpiryDate: ExpiryDate is { } d ? DateOnly.FromDateTime(d) : null,
         Quantity: _qty,
         UnitType: UnitType,
         PackSize: PackSize,
-        PurchasePrice: _price,
+        Price: _price,
         Discount: _discount,
         DiscountIsPercent: DiscountIsPercent,
         SaleTax: _saleTax,

@@ -154,6 +154,7 @@ public sealed partial class PurchasesViewModel : DialogPageViewModel
 
     public bool IsEmpty => IsLoaded && Rows.Count == 0;
     public string EmptyMessage => PurchaseQueries.EmptyMessage(StatusFilter);
+    public bool HasDateFilter => FromDate is not null || ToDate is not null;
     public bool HasFilters => SearchText.Length > 0 || HasDateFilter;
     /// <summary>
     /// All list summaries are derived from Rows, so each one is re-announced when Rows is replaced.

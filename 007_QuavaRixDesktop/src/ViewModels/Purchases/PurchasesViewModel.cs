@@ -78,10 +78,10 @@ public sealed class PurchaseRow
     };
 
     /// <summary>Whether the row's "Mark delivered" action is on offer — the rule lives in the model.</summary>
-    public bool CanConfirm => PurchaseQueries.RowActions(Purchase).CanConfirm;
+    public bool CanConfirm => PurchaseQueries.RowActions(Purchase).CanComplete;
 
     /// <summary>Whether the row's "Return" action is on offer — the rule lives in the model.</summary>
-    public bool CanReturn => PurchaseQueries.RowActions(Purchase).CanReturn;
+    public bool CanReturn => PurchaseQueries.RowActions(Purchase).CanPayBalance;
 
     /// <summary>
     /// Decided by whoever builds the row and passed in, unlike confirm and return, which the model
@@ -110,9 +110,9 @@ public sealed partial class StatusChip : CommunityToolkit.Mvvm.ComponentModel.Ob
     /// </summary>
     public string Tone => Label switch
     {
-        PurchaseQueries.FilterOrdered => "info",
-        PurchaseQueries.FilterPartial => "warning",
-        PurchaseQueries.FilterCompleted => "success",
+        PurchaseListFilter.Ordered => "info",
+        "Partial" => "warning",
+        PurchaseListFilter.Completed => "success",
         _ => "brand",
     };
 }
@@ -163,7 +163,7 @@ public sealed class PurchasesBackend
 
     /// <summary>Every purchase — optionally between two dates.</summary>
     public IReadOnlyList<Purchase> Purchases(DateTime? from = null, DateTime? to = null) =>
-        new PurchaseRepository(Db).GetAll(partyId: null, from, to);
+        new PurchaseRepository(Db).GetAll(supplierId: null, from, to);
 
     /// <summary>
     /// Each call builds a fresh repository or service over the current database, so nothing is

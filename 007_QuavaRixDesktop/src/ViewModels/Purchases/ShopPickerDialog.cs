@@ -91,7 +91,7 @@ public sealed partial class ShopOption(Shop shop, int index) : ObservableObject
     {
         DartText.IsBlank(Shop.ProprietorName) ? null : Shop.ProprietorName,
         DartText.IsBlank(Shop.Area) ? null : Shop.Area,
-        Shop.IsTwoWay ? "already linked" : null,
+        Shop.LinkedSupplierId is > 0 ? "already linked" : null,
     }.OfType<string>());
 
     [ObservableProperty]

@@ -46,12 +46,14 @@ public sealed partial class SupplierPaymentDialog : PageDialog<decimal>
     [ObservableProperty] private bool _isEditingDate;
     /// <summary>"Paid today" until the date is changed — moves with the clock, not with opening.</summary>
     public string DateText => PaidOn is { } d ? $"Paid on {Fmt.Date(d)}" : $"Paid today — {Fmt.Date(_now())}";
+    /// <summary>A date before today has been picked.</summary>
+    public bool IsBackDated => PaidOn is { } d && d.Date < _now().Date;
     /// <summary>
     /// Both bounds are recomputed from the current clock on every read, so the allowed window moves
     /// if the dialog stays open across midnight.
     /// </summary>
-    public DateTime DateFirst => SupplierPaymentService.DateRange(DateOnly.FromDateTime(_now())).First.ToDateTime(TimeOnly.MinValue);
-    public DateTime DateLast => SupplierPaymentService.DateRange(DateOnly.FromDateTime(_now())).Last.ToDateTime(TimeOnly.MinValue);
+    public DateTime DateFirst => SupplierPaymentService.DateRange(DateOnly.FromDateTime(_now())).Earliest.ToDateTime(TimeOnly.MinValue);
+    public DateTime DateLast => SupplierPaymentService.DateRange(DateOnly.FromDateTime(_now())).Latest.ToDateTime(TimeOnly.MinValue);
     public DateTime? PickedDate
     {
         // With no date chosen, the picker shows today's date at midnight.
