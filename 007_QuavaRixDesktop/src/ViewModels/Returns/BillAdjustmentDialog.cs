@@ -89,6 +89,9 @@ public sealed partial class BillAdjustmentDialog : PosDialog<BillAdjustment>
 
     public bool IsCash => Mode == "Cash";
 
+    /// <summary>The bill was made out to a customer, so there is a khata to adjust.</summary>
+    public bool HasCustomer => Bill.Bill.CustomerId is not null;
+
     public bool KhataEnabled => HasCustomer;
 
     /// <summary>
@@ -155,7 +158,7 @@ public sealed partial class BillAdjustmentDialog : PosDialog<BillAdjustment>
     /// Zero is shown unsigned; any other amount is shown with its sign.
     /// </summary>
     public string TotalText => Draft.Amount == 0
-        ? Fmt.Money(0)
+        ? Fmt.Money(0m)
         : AdjustLineRow.Signed(Draft.Amount);
 
     /// <summary>

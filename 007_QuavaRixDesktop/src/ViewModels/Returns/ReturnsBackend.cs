@@ -123,7 +123,7 @@ public sealed class ReturnsBackend
                 : Service().Customers(account, permissions, q).Select(OpenReturnParty.From).ToList(),
             Products: q => Service().Products(account, permissions, q),
             Product: (p, product) => Service().Product(account, permissions, p, product),
-            Rate: (p, product) => Service().RateFor(p, product),
+            RateFor: (p, product) => Service().RateFor(p, product),
             Record: draft => Service().Record(account, permissions, draft),
             book_);
     }

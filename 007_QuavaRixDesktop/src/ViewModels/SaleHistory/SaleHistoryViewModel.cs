@@ -171,8 +171,8 @@ public sealed partial class SaleHistoryViewModel : DialogPageViewModel
         if (_from == default)
         {
             var f = SaleHistoryFilters.Range("Today", _backend.Now);
-            _from = f.From;
-            _to = f.To;
+            _from = f.Start;
+            _to = f.End;
         }
         return Reload(throwOnError: true, firstLoad: true);
     }
@@ -645,8 +645,8 @@ public sealed partial class SaleHistoryViewModel : DialogPageViewModel
             App.Toasts.Error("This invoice could not be loaded.", "Reprint");
             return;
         }
-        var receipt = ReceiptPrint.ForSale(_printing, App.Toasts, bill, balances, reprint: true,
-            billReturns: billReturns);
+        var receipt = ReceiptPrint.ForSale(_printing, App.Toasts, bill, balances, isReprint: true,
+            returns: billReturns);
         var dialog = new ReceiptDialog(bill, balances, reprint: true, _settings, receipt);
         // Fire-and-forget warm-up, so the dialog is not held back by the printer load.
         _ = receipt.OpenAsync();
