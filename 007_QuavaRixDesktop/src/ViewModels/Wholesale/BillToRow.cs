@@ -32,9 +32,9 @@ public sealed partial class BillToRow : ObservableObject
     /// </summary>
     public string Tone => Domain.Wholesale.BillToPicker.LabelTone(Party) switch
     {
-        Domain.Wholesale.BillToPicker.RowTone.Credit => "success",
-        Domain.Wholesale.BillToPicker.RowTone.Overdue => "danger",
-        Domain.Wholesale.BillToPicker.RowTone.Settled => "warning",
+        Domain.Wholesale.BillToPicker.RowTone.Advance => "success",
+        Domain.Wholesale.BillToPicker.RowTone.Warning => "danger",
+        Domain.Wholesale.BillToPicker.RowTone.Clear => "warning",
         _ => "info"
     };
 

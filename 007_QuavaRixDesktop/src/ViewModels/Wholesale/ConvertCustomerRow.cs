@@ -23,7 +23,7 @@ public sealed partial class ConvertCustomerRow(Customer customer, int index) : O
     public string Subtitle => string.Join("  ·  ", new[]
     {
         Customer.Village,
-        Math.Abs(Customer.Balance) < 0.005m ? null : WholesaleTill.BalanceLabel(Customer.Balance),
+        Math.Abs(Customer.Balance) < 0.005m ? null : WholesaleTill.BalanceLabel(Customer.Balance, "Khata clear"),
     }.Where(part => !string.IsNullOrWhiteSpace(part)));
 
     [ObservableProperty] private bool _isHighlighted;

@@ -70,7 +70,7 @@ public sealed partial class ShopFormDialog : PosDialog<Shop>
     public string? ConvertNote => Converting is { } from
         ? Math.Abs(from.Balance) < 0.005m
             ? "Their khata is clear and moves across with them."
-            : $"Their khata of {WholesaleTill.BalanceLabel(from.Balance)} moves across. " +
+            : $"Their khata of {WholesaleTill.BalanceLabel(from.Balance, "Khata clear")} moves across. " +
               "Earlier bills stay on the customer record."
         : null;
     public string OpeningHelp => IsConverting ? "Comes from the customer" : "What they already owe you";

@@ -13,7 +13,7 @@ internal static class ShopForms {
     /// <summary>Shows the shop form and returns the shop if it was saved. Choosing a customer to
     /// convert opens a second dialog over it.</summary>
     public static async Task<Shop?> ShowAsync(DialogPageViewModel page,
-        AppServices app, WholesaleBackend backend, Shop shop) {
+        AppServices app, WholesaleBackend backend, Shop? shop = null) {
         // The user is captured once, so every save from this form runs as whoever was signed in
         // when it opened.
         SignedInUser user = app.Shell.User ?? throw new InvalidOperationException("Sign in first.");

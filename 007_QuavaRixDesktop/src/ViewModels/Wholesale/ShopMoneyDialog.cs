@@ -53,7 +53,7 @@ public sealed partial class ShopMoneyDialog : PosDialog<bool>
         // The account choice is built with the starting method and is kept in step by
         // OnMethodChanged afterwards.
         Account = new AccountChoice(_options.Accounts, _options.AutoPost, _method,
-            DefaultFor: _options.DefaultFor);
+            shownDefault: _options.DefaultFor);
     }
 
     public IReadOnlyList<MethodChip> Methods { get; }

@@ -135,6 +135,8 @@ public sealed partial class WholesaleBillingViewModel : DialogPageViewModel
     public DateTime Now => _backend.IsOpen ? _backend.Now : DateTime.Now;
     public string TodayText => $"Today  ·  {Fmt.Date(Now)}";
 
+    /// <summary>The bill is dated on an earlier day.</summary>
+    public bool IsBackDated => Cart.BackDate is not null;
     public string BackDateText => Cart.BackDate is { } back ? $"Old sale — {Fmt.Date(back)}" : string.Empty;
     /// <summary>How far back the picker reaches: five years.</summary>
     public DateTime BackDateFirst => new DateTime(Now.Year - 5, 1, 1);
@@ -269,10 +271,10 @@ public sealed partial class WholesaleBillingViewModel : DialogPageViewModel
     public string KhataAfterText => Till.KhataAfter is { } after ? Fmt.Money(after) : string.Empty;
 
     public string CompleteLabel => IsProcessing
-        ? WholesaleTill.CompleteLabel(inFlight: true)
+        ? WholesaleTill.CompleteLabel(processing: true)
         : Cart.IsEmpty ? "Add products to bill"
         : Till.Party is null ? "Select shop or supplier (F3)"
-        : $"{WholesaleTill.CompleteLabel(inFlight: false)} — {Fmt.Money(Cart.GrandTotal)}";
+        : $"{WholesaleTill.CompleteLabel(processing: false)} — {Fmt.Money(Cart.GrandTotal)}";
 
     public bool CanComplete => Till.CanComplete(IsProcessing);
 
@@ -984,8 +986,8 @@ public sealed partial class WholesaleBillingViewModel : DialogPageViewModel
         SelectedLine = null;
         AfterCartChange();
 
-        ReceiptPrint print = ReceiptPrint.ForSale(_printing, App.Toasts, sale, result.Receipt);
-        ReceiptDialog dialog = new(sale, result.Receipt, isVoided: false, _settings, print);
+        ReceiptPrint print = ReceiptPrint.ForSale(_printing, App.Toasts, sale, result.Receipt, isReprint: false);
+        ReceiptDialog dialog = new(sale, result.Receipt, reprint: false, _settings, print);
         // Printing is started before the receipt dialog is awaited, so the printing does not wait
         // for the dialog to close.
         print.OpenAsync();
@@ -1001,7 +1003,7 @@ public sealed partial class WholesaleBillingViewModel : DialogPageViewModel
         Zone: zone,
         ResultsOpen: ResultsOpen && SearchText.Trim().Length > 0,
         SearchHasText: SearchText.Length > 0,
-        CartHasLines: Lines.Count > 0,
+        HasLines: Lines.Count > 0,
         HasSelectedLine: SelectedLine is not null,
         DialogOpen: Dialog is not null);
 

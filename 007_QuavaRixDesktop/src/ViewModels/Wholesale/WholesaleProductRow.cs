@@ -1,3 +1,4 @@
+using QuavaRix.Desktop.Support;
 using QuavaRix.Domain.Catalog;
 using QuavaRix.Domain.Stock;
 using QuavaRix.Domain.Wholesale;
