@@ -23,4 +23,22 @@ public static class Table
         }
         return grid.Focus();
     }
+
+    /// <summary>Every element of type <typeparamref name="T"/> under <paramref name="root"/> in the
+    /// visual tree, nearest first.</summary>
+    public static IEnumerable<T> Descendants<T>(System.Windows.DependencyObject root) where T : System.Windows.DependencyObject
+    {
+        var queue = new Queue<System.Windows.DependencyObject>();
+        queue.Enqueue(root);
+        while (queue.Count > 0)
+        {
+            var node = queue.Dequeue();
+            for (var i = 0; i < System.Windows.Media.VisualTreeHelper.GetChildrenCount(node); i++)
+            {
+                var child = System.Windows.Media.VisualTreeHelper.GetChild(node, i);
+                if (child is T found) yield return found;
+                queue.Enqueue(child);
+            }
+        }
+    }
 }
