@@ -144,6 +144,10 @@ public sealed class WholesaleBackend
     }
 
     /// <summary>A bill by id.</summary>
+    /// <summary>The latest wholesale bills, those matching <paramref name="query"/> when one is typed.</summary>
+    public IReadOnlyList<Sale> Bills(string? query) =>
+        new WholesaleSaleRepository(Db).GetAll(query: string.IsNullOrWhiteSpace(query) ? null : query.Trim());
+
     public Sale? Bill(long id) => new WholesaleSaleRepository(Db).GetById(id);
 
     /// <summary>The balances a wholesale print shows for this bill.</summary>
