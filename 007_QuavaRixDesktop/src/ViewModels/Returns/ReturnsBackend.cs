@@ -1,7 +1,6 @@
 using QuavaRix.Data;
 using QuavaRix.Desktop.Services;
 using QuavaRix.Desktop.ViewModels.Sales;
-using QuavaRix.Desktop.ViewModels.Adjustments;
 using QuavaRix.Domain.Access;
 using QuavaRix.Domain.Adjustments;
 using QuavaRix.Domain.OpenReturns;
@@ -124,7 +123,7 @@ public sealed class ReturnsBackend
                 : Service().Customers(account, permissions, q).Select(OpenReturnParty.From).ToList(),
             Products: q => Service().Products(account, permissions, q),
             Product: (p, product) => Service().Product(account, permissions, p, product),
-            Rate: (p, product) => Service().RateFor(p, product),
+            RateFor: (p, product) => Service().RateFor(p, product),
             Record: draft => Service().Record(account, permissions, draft),
             book_);
     }
