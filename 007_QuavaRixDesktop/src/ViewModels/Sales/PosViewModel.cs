@@ -1,0 +1,877 @@
+using System.Collections.ObjectModel;
+using System.ComponentModel;
+using System.Windows.Input;
+using QuavaRix.Core;
+using QuavaRix.Desktop.Services;
+using QuavaRix.Desktop.Startup;
+using QuavaRix.Desktop.Support;
+using QuavaRix.Desktop.ViewModels.Printing;
+using QuavaRix.Desktop.ViewModels.Returns;
+using QuavaRix.Desktop.ViewModels.SaleHistory;
+using QuavaRix.Domain.Banking;
+using QuavaRix.Domain.Catalog;
+using QuavaRix.Domain.Parties;
+using QuavaRix.Domain.Payments;
+using QuavaRix.Domain.Recovery;
+using QuavaRix.Domain.Sales;
+using QuavaRix.Domain.Settings;
+using QuavaRix.Domain.Stock;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using Microsoft.Data.Sqlite;
+
+namespace QuavaRix.Desktop.ViewModels.Sales;
+
+/// <summary>
+/// POS Billing: the retail till. One bill is open in <see cref="Till"/>; products are scanned
+/// or picked into it, the customer and the tender are chosen, and F12 hands it to
+/// <see cref="PosBackend.Checkout"/>. A bill can be held (parked) and resumed later.
+/// </summary>
+[Page("pos")]
+public sealed partial class PosViewModel : DialogPageViewModel
+{
+    private readonly PosBackend _backend;
+    private readonly PrintServices _printing;
+
+    /// <summary>The till: the cart, customer and tender of the open bill.</summary>
+    public PosTill Till { get; private set; } = new();
+    private CartState Cart => Till.Cart.State;
+
+    public ObservableCollection<PosLineViewModel> Lines { get; } = new();
+
+    private ShopSettings _settings = new(new Dictionary<string, string>());
+    private string? _taxSetting;
+    private bool _opened;
+    private int _resultIndex = -1;
+    private IReadOnlyList<MethodChip> _methods = [];
+
+    [ObservableProperty] private PosLineViewModel? _selectedLine;
+    [ObservableProperty] private bool _isProcessing;
+    [ObservableProperty] private string? _refusal;
+    [ObservableProperty] private long _heldCount;
+
+    /// <summary>How many lines a page key moves; the view counts it from the list's viewport.</summary>
+    public int LinesPerPage { get; set; } = 8;
+
+    public PosViewModel(AppServices app, PosBackend backend, PrintServices printing) : base(app)
+    {
+        _backend = backend;
+        _printing = printing;
+    }
+
+    /// <summary>Some other part of the screen should take the keyboard.</summary>
+    public event EventHandler<PosFocusTarget>? FocusRequested;
+
+    public override string Title => "POS Billing";
+    public override string Subtitle => "F2 scan · F3 customer · F8 hold · F9 held bills · F12 confirm";
+    public override string Icon => "store";
+    public override bool FullBleed => true;
+
+    /// <summary>Kept alive so the open bill survives leaving the screen.</summary>
+    public override bool KeepAlive => true;
+
+    private SignedInUser User => App.Shell.User ?? throw new InvalidOperationException("Sign in to use the till.");
+
+    public bool CanGiveDiscount => App.Shell.Can("giveDiscount");
+
+    /// <summary>A line on a booking may have its booked rate typed back in without the discount permission.</summary>
+    public bool CanTypeBookedRate(CartLine line) => Till.HasBookedRate(line);
+
+    public bool IsCartEmpty => Cart.IsEmpty;
+    public override bool HasUnsavedWork => !Cart.IsEmpty;
+    public string ItemCountText => Cart.ItemCount == 1 ? "1 item" : $"{Cart.ItemCount} items";
+
+    // ---- Customer ---------------------------------------------------------
+
+    public bool HasCustomer => Till.CustomerId is not null;
+    public string CustomerTitle => Till.CustomerTitle;
+    public string? CustomerHint => Till.CustomerHint;
+
+    public string WalkInName
+    {
+        get => Till.CustomerId is null ? Till.CustomerName : string.Empty;
+        set { Till.SetWalkInName(value); AfterCartChange(); }
+    }
+
+    // ---- Sale type, dates -------------------------------------------------
+
+    public string SaleType => Till.SaleType;
+    public bool IsCredit => Till.SaleType == "Credit";
+    public bool IsPartial => Till.SaleType == "Partial";
+    public bool IsCash => Till.SaleType == "Cash";
+
+    public DateTime Now => _backend.IsOpen ? _backend.Now : DateTime.Now;
+    public bool IsBackDated => Cart.BackDate is not null;
+    public DateTime BackDateFirst => new DateTime(Now.Year - 5, 1, 1);
+    public DateTime BackDateLast => Now.Date;
+
+    public DateTime? BackDate
+    {
+        get => Cart.BackDate?.Date;
+        set
+        {
+            try { Till.PickBackDate(value is { } d ? DateOnly.FromDateTime(d) : null, Now); }
+            catch (DomainException domain) { App.Toasts.Warning(domain.Message, "Sale date"); }
+            AfterCartChange();
+        }
+    }
+
+    public bool ShowsDueDate => Till.ShowsDueDate;
+
+    public DateTime? DueDate
+    {
+        get => Till.DueDate?.ToDateTime(TimeOnly.MinValue);
+        set => SetDue(value is { } d ? DateOnly.FromDateTime(d) : null);
+    }
+
+    private void SetDue(DateOnly? date)
+    {
+        try { Till.SetDueDate(date, DateOnly.FromDateTime(Now)); }
+        catch (DomainException domain) { App.Toasts.Warning(domain.Message, "Payment date"); }
+        OnPropertyChanged(nameof(DueDate));
+    }
+
+    // ---- Discount and tender ----------------------------------------------
+
+    public string DiscountText
+    {
+        get => Till.DiscountText;
+        set { Till.TypeDiscount(value, CanGiveDiscount); AfterCartChange(); }
+    }
+
+    public bool DiscountIsPercent
+    {
+        get => Till.DiscountIsPercent;
+        set { Till.SetDiscountMode(value, CanGiveDiscount); AfterCartChange(); }
+    }
+
+    public string? DiscountPreview => Till.DiscountPreview(Fmt.CurrencySymbol);
+
+    /// <summary>Credit takes no money now; Partial and Cash type what was paid.</summary>
+    public bool ShowsPaid => Till.SaleType != "Credit";
+
+    public string PaidText
+    {
+        get => Num.Text(Cart.PaidAmount);
+        set { Till.TypePaid(value); AfterCartChange(); }
+    }
+
+    public bool ShowsPaymentMethod => Till.ShowsPaymentMethod;
+
+    public IReadOnlyList<MethodChip> Methods
+    {
+        get
+        {
+            IReadOnlyList<string> offered = PaymentMethods.Offered(_settings.ChequeEnabled);
+            if (!_methods.Select(m => m.Method).SequenceEqual(offered))
+                _methods = offered.Select((m, i) => new MethodChip(m, i)).ToList();
+            foreach (MethodChip chip in _methods) chip.IsSelected = chip.Method == Cart.PaymentMode;
+            return _methods;
+        }
+    }
+
+    public bool ShowsReceivedBy => Till.ShowsReceivedBy;
+
+    public string ReceivedByText
+    {
+        get => Cart.Notes is { } notes && notes.StartsWith("Received by: ", StringComparison.Ordinal) ? notes["Received by: ".Length..] : string.Empty;
+        set { Till.TypeReceivedBy(value); OnPropertyChanged(nameof(ReceivedByText)); }
+    }
+
+    public string SubtotalText => Fmt.Money(Cart.Subtotal);
+    public string BillDiscountText => $"−{Fmt.Money(Cart.Discount)}";
+    public bool HasTax => Cart.Tax > 0;
+    public string TaxText => Fmt.Money(Cart.TotalTax);
+    public string GrandTotalText => Fmt.Money(Cart.GrandTotal);
+    public string BalanceText => Fmt.Money(Cart.Balance);
+
+    public string ConfirmLabel => Till.ConfirmLabel(Fmt.CurrencySymbol, IsProcessing);
+    public bool CanConfirm => Till.CanConfirm(IsProcessing);
+
+    public bool HasSelectedLine => SelectedLine is not null;
+
+    // ---- Loading ------------------------------------------------------------
+
+    protected override Task OnLoadAsync()
+    {
+        _ = User;
+        try { _settings = _backend.Settings(); }
+        catch (SqliteException ex) { throw new InvalidOperationException(ex.Message, ex); }
+
+        string? tax = _settings.Get("tax_percent", "");
+        if (!_opened)
+        {
+            _taxSetting = tax;
+            Till = new PosTill();
+            Till.Open(tax);
+            _opened = true;
+        }
+        else if (tax != _taxSetting)
+        {
+            _taxSetting = tax;
+            Till.ApplyTaxSetting(tax);
+        }
+
+        Refusal = null;
+        ReadHeldCount();
+        AfterCartChange();
+        RequestFocus(PosFocusTarget.Search);
+        return Task.CompletedTask;
+    }
+
+    public override void OnLeave()
+    {
+        CommitEdits();
+        ResultsOpen = false;
+        base.OnLeave();
+    }
+
+    private void ReadHeldCount()
+    {
+        try { HeldCount = _backend.HeldCount(); }
+        catch (Exception ex) when (ex is SqliteException or InvalidOperationException) { AppLog.Error("Counting the held bills", ex); }
+    }
+
+    private void AfterCartChange()
+    {
+        if (Till.ShowsPaymentMethod && _backend.IsOpen)
+        {
+            try { Till.ReportPaymentFieldAccount(_backend.DefaultAccountFor(Cart.PaymentMode)); }
+            catch (Exception ex) when (ex is SqliteException or InvalidOperationException) { AppLog.Error("Reading the default account", ex); }
+        }
+        Refresh();
+    }
+
+    public void Refresh()
+    {
+        IReadOnlyList<CartLine> cart = Cart.Items;
+        if (Lines.Select(l => l.Key).ToList().SequenceEqual(cart.Select(PosLineViewModel.KeyOf)))
+        {
+            for (int i = 0; i < cart.Count; i++) Lines[i].Load(cart[i]);
+        }
+        else
+        {
+            Dictionary<(long, long?, bool), PosLineViewModel> old =
+                Lines.GroupBy(l => l.Key).ToDictionary(g => g.Key, g => g.First());
+            List<PosLineViewModel> rows = cart.Select(line =>
+            {
+                if (old.Remove(PosLineViewModel.KeyOf(line), out PosLineViewModel? kept))
+                {
+                    kept.Load(line);
+                    return kept;
+                }
+                return new PosLineViewModel(this, line);
+            }).ToList();
+            Lines.Clear();
+            foreach (PosLineViewModel line in rows) Lines.Add(line);
+        }
+
+        if (SelectedLine != null && !Lines.Contains(SelectedLine)) SelectedLine = Lines.LastOrDefault();
+        foreach (PosLineViewModel line in Lines) line.IsSelected = ReferenceEquals(line, SelectedLine);
+        OnPropertyChanged(string.Empty);
+    }
+
+    public void CommitEdits()
+    {
+        foreach (PosLineViewModel line in Lines.ToList()) line.CommitAll();
+    }
+
+    private void RequestFocus(PosFocusTarget target) => FocusRequested?.Invoke(this, target);
+
+    partial void OnSelectedLineChanged(PosLineViewModel? value)
+    {
+        foreach (PosLineViewModel line in Lines) line.IsSelected = ReferenceEquals(line, value);
+    }
+
+    partial void OnIsProcessingChanged(bool value)
+    {
+        OnPropertyChanged(nameof(ConfirmLabel));
+        OnPropertyChanged(nameof(CanConfirm));
+    }
+
+    // ---- Search ---------------------------------------------------------
+
+    [ObservableProperty] private string _searchText = string.Empty;
+    [ObservableProperty] private bool _resultsOpen;
+    [ObservableProperty] private IReadOnlyList<PosProductRow> _results = [];
+    [ObservableProperty] private string? _searchMessage;
+
+    private int _searchSequence;
+    private string _searchedFor = string.Empty;
+
+    partial void OnSearchTextChanged(string value)
+    {
+        SearchMessage = null;
+        if (value.Trim().Length == 0)
+        {
+            Results = [];
+            ResultsOpen = false;
+            _searchedFor = string.Empty;
+            return;
+        }
+
+        int mine = ++_searchSequence;
+        _ = Debounce();
+
+        async Task Debounce()
+        {
+            await Task.Delay(120);
+            if (mine != _searchSequence || SearchText != value) return;
+            RunSearch();
+        }
+    }
+
+    public void RunSearch()
+    {
+        string text = SearchText.Trim();
+        _searchSequence++;
+        _searchedFor = text;
+        if (text.Length == 0)
+        {
+            Results = [];
+            ResultsOpen = false;
+            return;
+        }
+
+        try
+        {
+            Results = _backend.SearchProducts(text).Select((p, i) => new PosProductRow(p, Till.SaleType, i)).ToList();
+            SearchMessage = Results.Count == 0 ? $"No product matches “{text}”" : null;
+        }
+        catch (Exception ex) when (ex is SqliteException or InvalidOperationException)
+        {
+            Results = [];
+            SearchMessage = $"Could not search the products: {ex.Message}";
+        }
+
+        ResultsOpen = true;
+        HighlightResult(Results.Count > 0 ? 0 : -1);
+    }
+
+    public PosProductRow? HighlightedResult => _resultIndex < 0 || _resultIndex >= Results.Count ? null : Results[_resultIndex];
+
+    private void HighlightResult(int index)
+    {
+        _resultIndex = index;
+        foreach (PosProductRow row in Results) row.IsHighlighted = row.Index == index;
+        OnPropertyChanged(nameof(HighlightedResult));
+    }
+
+    /// <summary>Enter in the search box: the bar code first, then the highlighted result.</summary>
+    public async Task SubmitSearchAsync(bool scannerBurst = false)
+    {
+        string text = SearchText.Trim();
+        if (text.Length == 0) return;
+
+        Product? product;
+        try { product = _backend.ByBarcode(text); }
+        catch (Exception ex) when (ex is SqliteException or InvalidOperationException)
+        {
+            SearchMessage = $"Could not search the products: {ex.Message}";
+            return;
+        }
+
+        // A scanner burst never falls back to the highlighted search result.
+        if (product is null && !scannerBurst)
+        {
+            if (_searchedFor != text) RunSearch();
+            product = HighlightedResult?.Product;
+        }
+
+        if (product is null)
+        {
+            App.Toasts.Warning(scannerBurst ? "Product not found" : $"No product matches “{text}”", scannerBurst ? "Scan" : "Search");
+            if (scannerBurst) SearchText = string.Empty;
+            RequestFocus(PosFocusTarget.Search);
+            return;
+        }
+
+        SearchText = string.Empty;
+        await AddProductAsync(product);
+    }
+
+    [RelayCommand]
+    private Task AddResult(PosProductRow? row)
+    {
+        if (row is null) return Task.CompletedTask;
+        SearchText = string.Empty;
+        return AddProductAsync(row.Product);
+    }
+
+    /// <summary>Puts the product on the bill: batch picking and the loose question as the till's stock rules ask.</summary>
+    public async Task AddProductAsync(Product product)
+    {
+        ResultsOpen = false;
+
+        DateOnly today = _backend.Today;
+        IReadOnlyList<ProductBatch> allBatches = _backend.BatchesWithStock(product.Id);
+
+        AddToCartPlan plan = TillStock.Plan(product, allBatches, today);
+        if (plan.Refusal is { } rule)
+        {
+            App.Toasts.Error(rule, "Cannot add");
+            RequestFocus(PosFocusTarget.Search);
+            return;
+        }
+
+        ProductBatch? batch = plan.AutoPicked;
+        if (plan.NeedsPicker)
+        {
+            List<ProductBatch> expired = allBatches.Where(b => b.Quantity > 0 && b.IsExpired(today)).ToList();
+            batch = await ShowAsync<ProductBatch?>(new BatchPickerDialog(product, plan.InStock, expired));
+        }
+        if (batch is null) { RequestFocus(PosFocusTarget.Search); return; }
+
+        decimal? looseKg = null;
+        LooseOffer loose = TillStock.Loose(product, batch, _settings.ParchoonEnabled);
+        if (loose.Offered && loose.KgPerBag is { } kgPerBag)
+        {
+            ParchoonChoice choice = await ShowAsync<ParchoonChoice>(new ParchoonPickerDialog(
+                product, batch, kgPerBag, PosCart.ListPriceFor(product, Till.SaleType, CartScope.Retail)));
+            if (choice == ParchoonChoice.Cancelled) { RequestFocus(PosFocusTarget.Search); return; }
+            if (choice == ParchoonChoice.Loose)
+            {
+                looseKg = await ShowAsync<decimal?>(new KgEntryDialog(product, batch, kgPerBag));
+                if (looseKg is null) { RequestFocus(PosFocusTarget.Search); return; }
+            }
+        }
+
+        TillStock.Place(Till.Cart, product, batch, plan.Sellable, looseKg, looseKg is not null ? loose.KgPerBag : null);
+        Refusal = null;
+        AfterCartChange();
+
+        SelectedLine = Lines.FirstOrDefault(l => l.Key == (product.Id, batch.Id, looseKg is not null))
+                       ?? Lines.LastOrDefault();
+        RequestFocus(PosFocusTarget.Search);
+    }
+
+    // ---- Line edits -----------------------------------------------------
+
+    internal string? TypeQuantity(PosLineViewModel line, string text)
+    {
+        string? warning = Till.TypeQuantity(line.Line, text);
+        AfterCartChange();
+        if (warning is not null) App.Toasts.Warning(warning, "Stock");
+        return warning;
+    }
+
+    internal void TypePrice(PosLineViewModel line, string text)
+    {
+        if (!line.CanEditPrice) { line.Load(line.Line); return; }
+        Till.TypePrice(line.Line, text, CanGiveDiscount);
+        AfterCartChange();
+    }
+
+    internal void TypeLineDiscount(PosLineViewModel line, string text, bool percent)
+    {
+        if (!CanGiveDiscount) { line.Load(line.Line); return; }
+        Till.TypeItemDiscount(line.Line, text, percent, CanGiveDiscount);
+        AfterCartChange();
+    }
+
+    private void StepBy(PosLineViewModel? line, int direction)
+    {
+        if (line is null) return;
+        line.CommitAll();
+        CartLine current = Cart.Items.FirstOrDefault(i => PosLineViewModel.KeyOf(i) == line.Key) ?? line.Line;
+        line.Note = null;
+        Till.StepQuantity(current, direction);
+        SelectedLine = line;
+        AfterCartChange();
+    }
+
+    [RelayCommand]
+    public void RemoveLine(PosLineViewModel? line)
+    {
+        if (line is null) return;
+        int index = Lines.IndexOf(line);
+        Till.Cart.RemoveItem(line.Line.ProductId, line.Line.BatchId);
+        AfterCartChange();
+        SelectedLine = Lines.Count == 0 ? null : Lines[Math.Clamp(index, 0, Lines.Count - 1)];
+        RequestFocus(PosFocusTarget.Search);
+    }
+
+    private void MoveSelection(int delta)
+    {
+        if (Lines.Count == 0) return;
+        CommitEdits();
+        int index = SelectedLine == null
+            ? (delta > 0 ? 0 : Lines.Count - 1)
+            : Lines.IndexOf(SelectedLine) + delta;
+        SelectedLine = Lines[Math.Clamp(index, 0, Lines.Count - 1)];
+    }
+
+    // ---- Customer -------------------------------------------------------
+
+    [RelayCommand]
+    public async Task ChooseCustomer()
+    {
+        CommitEdits();
+        CustomerPickerDialog picker = new(_backend);
+        picker.NewCustomerRequested += async (_, name) =>
+        {
+            Customer? added = await ShowAsync<Customer?>(new QuickAddCustomerDialog(name ?? string.Empty, form => _backend.AddCustomer(User, form)));
+            if (added is not null) picker.Pick(new PosCustomerRow(added, 0));
+        };
+        Customer? customer = await ShowAsync<Customer?>(picker);
+        if (customer is not null) await SelectCustomerAsync(customer);
+        RequestFocus(PosFocusTarget.Search);
+    }
+
+    [RelayCommand]
+    public async Task QuickAddCustomer()
+    {
+        CommitEdits();
+        Customer? added = await ShowAsync<Customer?>(new QuickAddCustomerDialog(string.Empty, form => _backend.AddCustomer(User, form)));
+        if (added is not null) await SelectCustomerAsync(added);
+        RequestFocus(PosFocusTarget.Search);
+    }
+
+    private async Task SelectCustomerAsync(Customer customer)
+    {
+        Till.SelectCustomer(customer);
+        Refusal = null;
+        AfterCartChange();
+        HighRiskWarning? warning = null;
+        try { warning = _backend.HighRisk(customer); }
+        catch (Exception ex) when (ex is SqliteException or InvalidOperationException) { AppLog.Error("Reading the customer's promises", ex); }
+        if (warning is not null) await ShowAsync<bool>(new HighRiskDialog(warning));
+    }
+
+    [RelayCommand]
+    public void WalkIn()
+    {
+        Till.ClearCustomer();
+        AfterCartChange();
+        RequestFocus(PosFocusTarget.Search);
+    }
+
+    // ---- Tender ---------------------------------------------------------
+
+    [RelayCommand]
+    public void SelectSaleType(string? type) => SwitchSaleType(type, fromKeyboard: false);
+
+    private void SwitchSaleType(string? type, bool fromKeyboard)
+    {
+        if (type != "Credit" && type != "Partial" && type != "Cash") return;
+        CommitEdits();
+        Till.SwitchSaleType(type);
+        Refusal = null;
+        AfterCartChange();
+        if (fromKeyboard && type == "Partial") RequestFocus(PosFocusTarget.Paid);
+    }
+
+    [RelayCommand]
+    public void PickMethod(string? method)
+    {
+        if (method is null) return;
+        Till.PickPaymentMethod(method);
+        AfterCartChange();
+    }
+
+    [RelayCommand]
+    public void ToggleBillPercent() => DiscountIsPercent = !DiscountIsPercent;
+
+    // ---- Hold and resume ------------------------------------------------
+
+    [RelayCommand]
+    public async Task Hold()
+    {
+        CommitEdits();
+        if (Cart.IsEmpty) { App.Toasts.Info("There is nothing on the bill to hold.", "Hold"); return; }
+        string? label = await ShowAsync<string?>(new HoldBillDialog(Till.CustomerName));
+        if (label is null) { RequestFocus(PosFocusTarget.Search); return; }
+        try
+        {
+            _backend.Park(User, Till.HoldRequest(label));
+            Till.AfterHold();
+            SelectedLine = null;
+            App.Toasts.Success("The bill is held. F9 brings it back.", "Held");
+        }
+        catch (Exception ex) when (ex is DomainException or SqliteException or InvalidOperationException)
+        {
+            App.Toasts.Error(ex.Message, "Bill not held");
+        }
+        ReadHeldCount();
+        AfterCartChange();
+        RequestFocus(PosFocusTarget.Search);
+    }
+
+    [RelayCommand]
+    public async Task HeldBills()
+    {
+        CommitEdits();
+        HeldBillsDialog dialog = new(_backend.HeldBills, () => Now);
+        ParkedSale? parked = await ShowAsync<ParkedSale?>(dialog);
+        if (parked is not null)
+        {
+            try
+            {
+                var (surplus, dropped) = Till.Resume(parked, _backend.Product);
+                _backend.RemoveHeld(User, parked.Id, "Resumed");
+                if (PosTill.ResumeNotice(dropped, surplus) is { } notice) App.Toasts.Warning(notice, "Resumed");
+            }
+            catch (Exception ex) when (ex is DomainException or SqliteException or InvalidOperationException)
+            {
+                App.Toasts.Error(ex.Message, "Cannot resume");
+            }
+            AfterCartChange();
+            SelectedLine = Lines.LastOrDefault();
+        }
+        ReadHeldCount();
+        RequestFocus(PosFocusTarget.Search);
+    }
+
+    [RelayCommand]
+    public void ClearBill()
+    {
+        CommitEdits();
+        if (IsProcessing) return;
+        Till.Open(_taxSetting);
+        Refusal = null;
+        SelectedLine = null;
+        AfterCartChange();
+        RequestFocus(PosFocusTarget.Search);
+    }
+
+    // ---- Confirm ----------------------------------------------------------
+
+    [RelayCommand]
+    public Task Confirm() => ConfirmAsync();
+
+    public async Task ConfirmAsync()
+    {
+        if (IsProcessing || Dialog is not null) return;
+        CommitEdits();
+        Refusal = null;
+        if (Cart.IsEmpty) return;
+        if (Till.NeedsCustomer) { await ChooseCustomer(); return; }
+
+        CheckoutAnswers answers = CheckoutAnswers.None;
+        while (true)
+        {
+            CheckoutResult result;
+            IsProcessing = true;
+            try { result = _backend.Checkout(User, Till, answers); }
+            catch (Exception ex) when (ex is DomainException or SqliteException or InvalidOperationException)
+            {
+                IsProcessing = false;
+                Refusal = ex.Message;
+                App.Toasts.Error(ex.Message, "Sale not saved");
+                AfterCartChange();
+                RequestFocus(ShowsPaid ? PosFocusTarget.Paid : PosFocusTarget.Search);
+                return;
+            }
+            finally { IsProcessing = false; }
+
+            if (result.Sale is { } sale)
+            {
+                await CompletedAsync(result, sale);
+                return;
+            }
+
+            AfterCartChange();
+            switch (result.Decision)
+            {
+                case CheckoutDecision.ConfirmAdvance:
+                    if (!await App.Dialogs.ConfirmAsync("Keep the extra as advance?",
+                            "More was paid than the bill. The extra is kept on the customer's account as an advance.",
+                            "Keep as advance", danger: false, cancelLabel: "Change the amount"))
+                    {
+                        RequestFocus(PosFocusTarget.Paid);
+                        return;
+                    }
+                    answers = answers with { KeepAsAdvance = true };
+                    continue;
+
+                case CheckoutDecision.AskCheque ask:
+                    ChequeDetails? cheque = await ShowAsync<ChequeDetails?>(new ChequeDialog(ask, _backend.Today));
+                    if (cheque is null) { RequestFocus(PosFocusTarget.Paid); return; }
+                    answers = answers with { Cheque = cheque };
+                    continue;
+
+                default:
+                    return;
+            }
+        }
+    }
+
+    private async Task CompletedAsync(CheckoutResult result, Sale sale)
+    {
+        Till.AfterSale();
+        SelectedLine = null;
+        AfterCartChange();
+
+        ReceiptBalances? balances = null;
+        if (sale.CustomerId is { } customerId)
+        {
+            try { balances = _backend.ReceiptBalances(customerId, sale.Id); }
+            catch (Exception ex) when (ex is SqliteException or InvalidOperationException) { AppLog.Error("Reading the receipt balances", ex); }
+        }
+
+        ReceiptPrint print = ReceiptPrint.ForSale(_printing, App.Toasts, sale, balances, isReprint: false);
+        ReceiptDialog dialog = new(sale, balances!, reprint: false, _settings, print);
+        print.OpenAsync();
+        await ShowAsync<bool>(dialog);
+
+        RequestFocus(PosFocusTarget.Search);
+    }
+
+    // ---- The keyboard ----------------------------------------------------
+
+    /// <summary>The state the key map needs to route a key.</summary>
+    public PosKeyContext KeyContext(PosFocusZone zone) => new(
+        Zone: zone,
+        ResultsOpen: ResultsOpen && SearchText.Trim().Length > 0,
+        SearchHasText: SearchText.Length > 0,
+        HasLines: Lines.Count > 0,
+        HasSelectedLine: SelectedLine is not null,
+        DialogOpen: Dialog is not null);
+
+    /// <summary>One key, after <see cref="PosKeyMap.Resolve"/> has routed it.</summary>
+    public async Task ExecuteAsync(PosKeyAction action, PosFocusZone zone = PosFocusZone.Search, bool scannerBurst = false)
+    {
+        switch (action)
+        {
+            case PosKeyAction.FocusSearch:
+                CommitEdits();
+                RequestFocus(PosFocusTarget.Search);
+                break;
+            case PosKeyAction.SubmitSearch:
+                await SubmitSearchAsync(scannerBurst);
+                break;
+            case PosKeyAction.ClearSearch:
+                SearchText = string.Empty;
+                break;
+            case PosKeyAction.CloseResults:
+                ResultsOpen = false;
+                break;
+            case PosKeyAction.ResultUp:
+            case PosKeyAction.ResultDown:
+                HighlightResult(Math.Clamp(_resultIndex + (action == PosKeyAction.ResultUp ? -1 : 1), 0, Math.Max(0, Results.Count - 1)));
+                break;
+            case PosKeyAction.LineUp:
+            case PosKeyAction.LineDown:
+            case PosKeyAction.LinePageUp:
+            case PosKeyAction.LinePageDown:
+            case PosKeyAction.LineFirst:
+            case PosKeyAction.LineLast:
+                MoveSelection(action switch
+                {
+                    PosKeyAction.LineUp => -1,
+                    PosKeyAction.LineDown => 1,
+                    PosKeyAction.LinePageUp => -LinesPerPage,
+                    PosKeyAction.LinePageDown => LinesPerPage,
+                    PosKeyAction.LineFirst => -Lines.Count,
+                    _ => Lines.Count,
+                });
+                if (zone is PosFocusZone.LineQty or PosFocusZone.LinePrice or PosFocusZone.LineDiscount)
+                {
+                    RequestFocus(zone == PosFocusZone.LineQty ? PosFocusTarget.LineQty
+                        : zone == PosFocusZone.LinePrice ? PosFocusTarget.LinePrice
+                        : PosFocusTarget.LineDiscount);
+                }
+                break;
+            case PosKeyAction.LineQty:
+            case PosKeyAction.LinePrice:
+            case PosKeyAction.LineDiscount:
+                CommitEdits();
+                if (Lines.Count == 0) { App.Toasts.Info("Add a product first (F2).", "Bill"); break; }
+                SelectedLine ??= Lines.Last();
+                RequestFocus(action switch
+                {
+                    PosKeyAction.LineQty => PosFocusTarget.LineQty,
+                    PosKeyAction.LinePrice => PosFocusTarget.LinePrice,
+                    _ => PosFocusTarget.LineDiscount,
+                });
+                break;
+            case PosKeyAction.QtyPlus:
+                StepBy(SelectedLine, 1);
+                break;
+            case PosKeyAction.QtyMinus:
+                StepBy(SelectedLine, -1);
+                break;
+            case PosKeyAction.RemoveLine:
+                RemoveLine(SelectedLine);
+                break;
+            case PosKeyAction.ToggleDiscountMode:
+                if (zone == PosFocusZone.LineDiscount) SelectedLine?.ToggleDiscountMode();
+                else ToggleBillPercent();
+                break;
+            case PosKeyAction.BillDiscount:
+                RequestFocus(PosFocusTarget.BillDiscount);
+                break;
+            case PosKeyAction.Customer:
+                await ChooseCustomer();
+                break;
+            case PosKeyAction.QuickAddCustomer:
+                await QuickAddCustomer();
+                break;
+            case PosKeyAction.WalkIn:
+                WalkIn();
+                break;
+            case PosKeyAction.Hold:
+                await Hold();
+                break;
+            case PosKeyAction.HeldBills:
+                await HeldBills();
+                break;
+            case PosKeyAction.ClearBill:
+                ClearBill();
+                break;
+            case PosKeyAction.SaleDate:
+                RequestFocus(PosFocusTarget.SaleDate);
+                break;
+            case PosKeyAction.BackToToday:
+                BackDate = null;
+                RequestFocus(PosFocusTarget.Search);
+                break;
+            case PosKeyAction.DueDate:
+                RequestFocus(PosFocusTarget.DueDate);
+                break;
+            case PosKeyAction.DuePlusDay:
+            case PosKeyAction.DuePlusWeek:
+                SetDue((Till.DueDate ?? DateOnly.FromDateTime(Now)).AddDays(action == PosKeyAction.DuePlusDay ? 1 : 7));
+                break;
+            case PosKeyAction.ReceivedBy:
+                RequestFocus(PosFocusTarget.ReceivedBy);
+                break;
+            case PosKeyAction.PaymentMethod:
+                RequestFocus(PosFocusTarget.PaymentMethod);
+                break;
+            case >= PosKeyAction.PickMethod1 and <= PosKeyAction.PickMethod6:
+                int index = action - PosKeyAction.PickMethod1;
+                if (index < Methods.Count)
+                {
+                    PickMethod(Methods[index].Method);
+                    RequestFocus(PosFocusTarget.PaymentMethod);
+                }
+                break;
+            case PosKeyAction.Credit:
+                SwitchSaleType("Credit", fromKeyboard: true);
+                break;
+            case PosKeyAction.Partial:
+                SwitchSaleType("Partial", fromKeyboard: true);
+                break;
+            case PosKeyAction.Cash:
+                SwitchSaleType("Cash", fromKeyboard: true);
+                break;
+            case PosKeyAction.Paid:
+                RequestFocus(PosFocusTarget.Paid);
+                break;
+            case PosKeyAction.LeaveField:
+                CommitEdits();
+                RequestFocus(PosFocusTarget.Search);
+                break;
+            case PosKeyAction.Confirm:
+                await ConfirmAsync();
+                break;
+        }
+    }
+
+    protected override void OnPropertyChanged(PropertyChangedEventArgs e)
+    {
+        base.OnPropertyChanged(e);
+        if (e.PropertyName == nameof(SelectedLine)) base.OnPropertyChanged(new PropertyChangedEventArgs(nameof(HasSelectedLine)));
+    }
+}
