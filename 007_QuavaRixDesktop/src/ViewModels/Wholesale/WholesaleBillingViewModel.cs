@@ -561,51 +561,14 @@ public sealed partial class WholesaleBillingViewModel : DialogPageViewModel
     {
         ResultsOpen = false;
 
-        DateOnly today = _backend.Today;
-        IReadOnlyList<ProductBatch> allBatches = _backend.BatchesWithStock(product.Id);
-
-        // POS Billing's rule, same function, one place. Candidate selection (and the warned
-        // stale batch) stay here, where the backend is in reach.
-        AddToCartPlan plan = TillStock.Plan(product, allBatches, today);
-        if (plan.Refusal is { } rule)
-        {
-            App.Toasts.Error(rule, "Cannot add");
-            RequestFocus(PosFocusTarget.Search);
-            return;
-        }
-
-        ProductBatch? batch = plan.AutoPicked;
-        if (plan.NeedsPicker)
-        {
-            List<ProductBatch> expired = allBatches.Where(b => b.Quantity > 0 && b.IsExpired(today)).ToList();
-            // Expired batches that still hold stock are passed to the picker along with the ones
-            // in stock.
-            batch = await ShowAsync<ProductBatch?>(new BatchPickerDialog(product, plan.InStock, expired));
-        }
-        // Closing the picker, or a plan with no batch, adds nothing.
-        if (batch is null) { RequestFocus(PosFocusTarget.Search); return; }
-
-        decimal? looseKg = null;
-        LooseOffer loose = TillStock.Loose(product, batch, _settings.ParchoonEnabled);
-        if (loose.Offered && loose.KgPerBag is { } kgPerBag)
-        {
-            ParchoonChoice choice = await ShowAsync<ParchoonChoice>(new ParchoonPickerDialog(
-                product, batch, kgPerBag, PosCart.ListPriceFor(product, Till.SaleType, CartScope.Wholesale)));
-            if (choice == ParchoonChoice.Cancelled) { RequestFocus(PosFocusTarget.Search); return; }
-            if (choice == ParchoonChoice.Loose)
-            {
-                looseKg = await ShowAsync<decimal?>(new KgEntryDialog(product, batch, kgPerBag));
-                if (looseKg is null) { RequestFocus(PosFocusTarget.Search); return; }
-            }
-        }
-
-        // Kilograms per bag go to the cart only for a loose sale.
-        TillStock.Place(Till.Cart, product, batch, plan.Sellable, looseKg, looseKg is not null ? loose.KgPerBag : null);
+        (long BatchId, bool IsLoose)? placed = await TillAdd.PlaceAsync(this, App.Toasts, Till.Cart, product,
+            _backend.BatchesWithStock(product.Id), _backend.Today, _settings.ParchoonEnabled, Till.SaleType, CartScope.Wholesale);
+        if (placed is not { } key) { RequestFocus(PosFocusTarget.Search); return; }
         Refusal = null;
         AfterCartChange();
 
         // Land the eye on the line that was just added.
-        SelectedLine = Lines.FirstOrDefault(l => l.Key == (product.Id, batch.Id, looseKg is not null))
+        SelectedLine = Lines.FirstOrDefault(l => l.Key == (product.Id, key.BatchId, key.IsLoose))
                        ?? Lines.LastOrDefault();
         RequestFocus(PosFocusTarget.Search);
     }
