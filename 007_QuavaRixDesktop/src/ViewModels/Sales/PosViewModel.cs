@@ -244,27 +244,7 @@ public sealed partial class PosViewModel : DialogPageViewModel
 
     public void Refresh()
     {
-        IReadOnlyList<CartLine> cart = Cart.Items;
-        if (Lines.Select(l => l.Key).ToList().SequenceEqual(cart.Select(PosLineViewModel.KeyOf)))
-        {
-            for (int i = 0; i < cart.Count; i++) Lines[i].Load(cart[i]);
-        }
-        else
-        {
-            Dictionary<(long, long?, bool), PosLineViewModel> old =
-                Lines.GroupBy(l => l.Key).ToDictionary(g => g.Key, g => g.First());
-            List<PosLineViewModel> rows = cart.Select(line =>
-            {
-                if (old.Remove(PosLineViewModel.KeyOf(line), out PosLineViewModel? kept))
-                {
-                    kept.Load(line);
-                    return kept;
-                }
-                return new PosLineViewModel(this, line);
-            }).ToList();
-            Lines.Clear();
-            foreach (PosLineViewModel line in rows) Lines.Add(line);
-        }
+        TillRows.Sync(Lines, Cart.Items, l => l.Key, (l, line) => l.Load(line), line => new PosLineViewModel(this, line));
 
         if (SelectedLine != null && !Lines.Contains(SelectedLine)) SelectedLine = Lines.LastOrDefault();
         foreach (PosLineViewModel line in Lines) line.IsSelected = ReferenceEquals(line, SelectedLine);

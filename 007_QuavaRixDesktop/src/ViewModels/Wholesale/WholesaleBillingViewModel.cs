@@ -370,31 +370,7 @@ public sealed partial class WholesaleBillingViewModel : DialogPageViewModel
 
     public void Refresh()
     {
-        IReadOnlyList<CartLine> cart = Cart.Items;
-        // The key is (product, batch, loose). A batch-less line or a loose line of the same
-        // product makes a different key.
-        if (Lines.Select(l => l.Key).ToList().SequenceEqual(cart.Select(WholesaleLineViewModel.KeyOf)))
-        {
-            for (int i = 0; i < cart.Count; i++) Lines[i].Load(cart[i]);
-        }
-        else
-        {
-            // Duplicate keys fold to the first row. A second line with the same key then gets a
-            // new row, because Remove hands out each kept row only once.
-            Dictionary<(long, long?, bool), WholesaleLineViewModel> old =
-                Lines.GroupBy(l => l.Key).ToDictionary(g => g.Key, g => g.First());
-            List<WholesaleLineViewModel> rows = cart.Select(line =>
-            {
-                if (old.Remove(WholesaleLineViewModel.KeyOf(line), out WholesaleLineViewModel? kept))
-                {
-                    kept.Load(line);
-                    return kept;
-                }
-                return new WholesaleLineViewModel(this, line);
-            }).ToList();
-            Lines.Clear();
-            foreach (WholesaleLineViewModel line in rows) Lines.Add(line);
-        }
+        TillRows.Sync(Lines, Cart.Items, l => l.Key, (l, line) => l.Load(line), line => new WholesaleLineViewModel(this, line));
 
         // If the selected row was dropped, the selection moves to the last row, or stays null when
         // the bill is empty.
