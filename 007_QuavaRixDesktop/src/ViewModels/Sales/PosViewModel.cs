@@ -7,9 +7,9 @@ using QuavaRix.Desktop.Startup;
 using QuavaRix.Desktop.Support;
 using QuavaRix.Desktop.ViewModels.Printing;
 using QuavaRix.Desktop.ViewModels.Returns;
-using QuavaRix.Desktop.ViewModels.SaleHistory;
 using QuavaRix.Domain.Banking;
 using QuavaRix.Domain.Catalog;
+using QuavaRix.Domain.Parchoon;
 using QuavaRix.Domain.Parties;
 using QuavaRix.Domain.Payments;
 using QuavaRix.Domain.Recovery;
@@ -424,6 +424,13 @@ public sealed partial class PosViewModel : DialogPageViewModel
         if (line is null) return;
         line.CommitAll();
         CartLine current = Cart.Items.FirstOrDefault(i => PosLineViewModel.KeyOf(i) == line.Key) ?? line.Line;
+        // Stepping down never takes the line off; that is Remove's job.
+        decimal step = current.IsLoose ? ParchoonMath.KgToBags(1, current.LooseKgPerBag!.Value) : 1m;
+        if (direction < 0 && current.Quantity - step <= 0)
+        {
+            line.Note = "Use Remove (Ctrl+Delete) to take a line off the bill.";
+            return;
+        }
         line.Note = null;
         Till.StepQuantity(current, direction);
         SelectedLine = line;
@@ -623,10 +630,8 @@ public sealed partial class PosViewModel : DialogPageViewModel
             AfterCartChange();
             switch (result.Decision)
             {
-                case CheckoutDecision.ConfirmAdvance:
-                    if (!await App.Dialogs.ConfirmAsync("Keep the extra as advance?",
-                            "More was paid than the bill. The extra is kept on the customer's account as an advance.",
-                            "Keep as advance", danger: false, cancelLabel: "Change the amount"))
+                case CheckoutDecision.ConfirmAdvance advance:
+                    if (!await ShowAsync<bool>(new AdvanceDialog(advance)))
                     {
                         RequestFocus(PosFocusTarget.Paid);
                         return;
@@ -659,8 +664,23 @@ public sealed partial class PosViewModel : DialogPageViewModel
             catch (Exception ex) when (ex is SqliteException or InvalidOperationException) { AppLog.Error("Reading the receipt balances", ex); }
         }
 
+        // What the checkout left to file: the promise for what is still owed, and the cheque.
+        List<string> followUps = [];
+        List<string> pending = [];
+        if (result.Promise is { } promise)
+        {
+            try { _backend.FilePromise(User, promise); followUps.Add($"Promise of {Fmt.Money(promise.Amount)} filed for {Fmt.Date(promise.DueDate)}"); }
+            catch (Exception ex) when (ex is DomainException or SqliteException or InvalidOperationException) { pending.Add($"The promise was not filed: {ex.Message}"); }
+        }
+        if (result.Cheque is { } cheque)
+        {
+            try { _backend.FileCheque(User, cheque); followUps.Add($"Cheque {cheque.ChequeNumber} for {Fmt.Money(cheque.Amount)} filed in the Cheque Register"); }
+            catch (Exception ex) when (ex is DomainException or SqliteException or InvalidOperationException) { pending.Add($"The cheque was not filed: {ex.Message}"); }
+        }
+
         ReceiptPrint print = ReceiptPrint.ForSale(_printing, App.Toasts, sale, balances, isReprint: false);
-        ReceiptDialog dialog = new(sale, balances!, reprint: false, _settings, print);
+        CompletedSaleDialog dialog = new(sale, balances, followUps, pending, print);
+        // Printing is started before the dialog is awaited, so it does not wait for the dialog to close.
         print.OpenAsync();
         await ShowAsync<bool>(dialog);
 
@@ -815,6 +835,9 @@ public sealed partial class PosViewModel : DialogPageViewModel
                 break;
             case PosKeyAction.Confirm:
                 await ConfirmAsync();
+                break;
+            case PosKeyAction.Help:
+                await ShowAsync<bool>(new ShortcutHelpDialog());
                 break;
         }
     }
