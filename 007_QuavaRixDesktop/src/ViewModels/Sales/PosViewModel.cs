@@ -559,6 +559,13 @@ public sealed partial class PosViewModel : DialogPageViewModel
     {
         CommitEdits();
         HeldBillsDialog dialog = new(_backend.HeldBills, () => Now);
+        dialog.DiscardRequested += (_, bill) =>
+        {
+            try { _backend.RemoveHeld(User, bill.Id, "Discarded from the held bills"); }
+            catch (Exception ex) when (ex is DomainException or SqliteException or InvalidOperationException) { App.Toasts.Error(ex.Message, "Not discarded"); }
+            dialog.Reload();
+            ReadHeldCount();
+        };
         ParkedSale? parked = await ShowAsync<ParkedSale?>(dialog);
         if (parked is not null)
         {
