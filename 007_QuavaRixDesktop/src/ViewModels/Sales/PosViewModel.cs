@@ -341,33 +341,14 @@ public sealed partial class PosViewModel : DialogPageViewModel
     public async Task SubmitSearchAsync(bool scannerBurst = false)
     {
         string text = SearchText.Trim();
-        if (text.Length == 0) return;
-
-        Product? product;
-        try { product = _backend.ByBarcode(text); }
-        catch (Exception ex) when (ex is SqliteException or InvalidOperationException)
-        {
-            SearchMessage = $"Could not search the products: {ex.Message}";
-            return;
-        }
-
-        // A scanner burst never falls back to the highlighted search result.
-        if (product is null && !scannerBurst)
-        {
-            if (_searchedFor != text) RunSearch();
-            product = HighlightedResult?.Product;
-        }
-
-        if (product is null)
-        {
-            App.Toasts.Warning(scannerBurst ? "Product not found" : $"No product matches “{text}”", scannerBurst ? "Scan" : "Search");
-            if (scannerBurst) SearchText = string.Empty;
-            RequestFocus(PosFocusTarget.Search);
-            return;
-        }
-
-        SearchText = string.Empty;
-        await AddProductAsync(product);
+        await TillSearch.SubmitAsync(text, scannerBurst, App.Toasts, _backend.ByBarcode,
+            message => SearchMessage = message,
+            () =>
+            {
+                if (_searchedFor != text) RunSearch();
+                return HighlightedResult?.Product;
+            },
+            () => SearchText = string.Empty, () => RequestFocus(PosFocusTarget.Search), AddProductAsync);
     }
 
     [RelayCommand]

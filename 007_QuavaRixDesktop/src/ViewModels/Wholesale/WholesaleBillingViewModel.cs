@@ -487,37 +487,16 @@ public sealed partial class WholesaleBillingViewModel : DialogPageViewModel
     public async Task SubmitSearchAsync(bool scannerBurst = false)
     {
         string text = SearchText.Trim();
-        if (text.Length == 0) return;
-
-        Product? product;
-        try { product = _backend.ByBarcode(text); }
-        catch (Exception ex) when (ex is SqliteException or InvalidOperationException)
-        {
-            SearchError = $"Could not search the products: {ex.Message}";
-            return;
-        }
-
-        // A scanner burst never falls back to the text search. A code the scanner sent that
-        // matches no bar code is reported as not found and wiped, rather than adding whatever
-        // happens to be highlighted.
-        if (product is null && !scannerBurst)
-        {
-            // The search runs again only when the shown results are for different text. Otherwise
-            // the result the cashier highlighted with the arrows would be reset to the first row.
-            if (_searchedFor != text) RunSearch();
-            product = HighlightedResult?.Product;
-        }
-
-        if (product is null)
-        {
-            App.Toasts.Warning(scannerBurst ? "Product not found" : $"No product matches “{text}”", scannerBurst ? "Scan" : "Search");
-            if (scannerBurst) SearchText = string.Empty;
-            RequestFocus(PosFocusTarget.Search);
-            return;
-        }
-
-        SearchText = string.Empty;
-        await AddProductAsync(product);
+        await TillSearch.SubmitAsync(text, scannerBurst, App.Toasts, _backend.ByBarcode,
+            message => SearchError = message,
+            () =>
+            {
+                // The search runs again only when the shown results are for different text. Otherwise
+                // the result the cashier highlighted with the arrows would be reset to the first row.
+                if (_searchedFor != text) RunSearch();
+                return HighlightedResult?.Product;
+            },
+            () => SearchText = string.Empty, () => RequestFocus(PosFocusTarget.Search), AddProductAsync);
     }
 
     [RelayCommand]
