@@ -404,18 +404,11 @@ public sealed partial class PosViewModel : DialogPageViewModel
     {
         if (line is null) return;
         line.CommitAll();
-        CartLine current = Cart.Items.FirstOrDefault(i => PosLineViewModel.KeyOf(i) == line.Key) ?? line.Line;
-        // Stepping down never takes the line off; that is Remove's job.
-        decimal step = current.IsLoose ? ParchoonMath.KgToBags(1, current.LooseKgPerBag!.Value) : 1m;
-        if (direction < 0 && current.Quantity - step <= 0)
+        TillStep.StepBy(line.Line, line.Key, Cart.Items, direction, note => line.Note = note, Till.StepQuantity, () =>
         {
-            line.Note = "Use Remove (Ctrl+Delete) to take a line off the bill.";
-            return;
-        }
-        line.Note = null;
-        Till.StepQuantity(current, direction);
-        SelectedLine = line;
-        AfterCartChange();
+            SelectedLine = line;
+            AfterCartChange();
+        });
     }
 
     [RelayCommand]

@@ -565,23 +565,11 @@ public sealed partial class WholesaleBillingViewModel : DialogPageViewModel
     {
         if (line is null) return;
         line.CommitAll();
-        // The line's own snapshot may be stale after CommitAll. The current cart line with the
-        // same key is used when there is one.
-        CartLine current = Cart.Items.FirstOrDefault(i => WholesaleLineViewModel.KeyOf(i) == line.Key) ?? line.Line;
-        // A loose line counts its quantity in bags, so one step is one kilogram expressed in bags.
-        // For example, with 50 kg to the bag, a step is 0.02.
-        decimal step = current.IsLoose ? ParchoonMath.KgToBags(1, current.LooseKgPerBag!.Value) : 1m;
-        // Stepping down never reaches zero or below. Taking a line off goes through RemoveLine,
-        // which offers undo.
-        if (direction < 0 && current.Quantity - step <= 0)
+        TillStep.StepBy(line.Line, line.Key, Cart.Items, direction, note => line.Note = note, Till.StepQuantity, () =>
         {
-            line.Note = "Use Remove (Ctrl+Delete) to take a line off the bill.";
-            return;
-        }
-        line.Note = null;
-        Till.StepQuantity(current, direction);
-        SelectedLine = line;
-        AfterCartChange();
+            SelectedLine = line;
+            AfterCartChange();
+        });
     }
 
     [RelayCommand]
