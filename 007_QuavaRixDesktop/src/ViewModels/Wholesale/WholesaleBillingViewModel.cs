@@ -1054,10 +1054,10 @@ public sealed partial class WholesaleBillingViewModel : DialogPageViewModel
             default:
                 // Six method keys map in order onto the offered chips. A key past the last offered
                 // chip does nothing.
-                if (action >= PosKeyAction.MethodFirst && action <= PosKeyAction.MethodFirst + 5)
+                if (action >= PosKeyAction.PickMethod1 && action <= PosKeyAction.PickMethod6)
                 {
                     IReadOnlyList<MethodChip> all = Methods;
-                    int index = action - PosKeyAction.MethodFirst;
+                    int index = action - PosKeyAction.PickMethod1;
                     if (index < all.Count)
                     {
                         PickMethod(all[index].Method);
