@@ -2,11 +2,14 @@ using Microsoft.Data.Sqlite;
 using QuavaRix.Core;
 using QuavaRix.Desktop.Services;
 using QuavaRix.Desktop.Support;
+using QuavaRix.Desktop.ViewModels.Ledger;
+using QuavaRix.Desktop.ViewModels.Printing;
 using QuavaRix.Desktop.ViewModels.Returns;
 using QuavaRix.Domain.Cheques;
 using QuavaRix.Domain.Ledger;
 using QuavaRix.Domain.Parties;
 using QuavaRix.Domain.Wholesale;
+using QuavaRix.Interop.Export;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 
@@ -20,9 +23,14 @@ namespace QuavaRix.Desktop.ViewModels.Wholesale;
 public sealed partial class ShopKhataViewModel : DialogPageViewModel
 {
     private readonly WholesaleBackend _backend;
+    private readonly PrintServices _printing;
     private IReadOnlyList<Shop> _all = [];
 
-    public ShopKhataViewModel(AppServices app, WholesaleBackend backend) : base(app) => _backend = backend;
+    public ShopKhataViewModel(AppServices app, WholesaleBackend backend, PrintServices printing) : base(app)
+    {
+        _backend = backend;
+        _printing = printing;
+    }
 
     public override string Title => "Shop Khata";
     public override string Icon => "book-open";
@@ -70,6 +78,15 @@ public sealed partial class ShopKhataViewModel : DialogPageViewModel
     [RelayCommand]
     private void Pick(Shop? shop) => SelectedShop = shop;
 
+    /// <summary>Exports the chosen shop's whole statement as a worksheet.</summary>
+    [RelayCommand]
+    public async Task Excel()
+    {
+        if (Statement is not { } statement || !PrintActions.Guard(App, "Excel")) return;
+        await PrintActions.ExportAsync(App, _printing, x => ExcelExports.ShopKhata(
+            statement.Shop, StatementExports.Entries(statement.Lines), x.Settings, x.Now), "Excel");
+    }
+
     /// <summary>Money received from the shop: cash or a bank method onto its khata, or a cheque filed.</summary>
     [RelayCommand]
     private Task Receive() => RecordAsync(receive: true);
@@ -93,7 +110,7 @@ public sealed partial class ShopKhataViewModel : DialogPageViewModel
 
         var dialog = new ShopMoneyDialog(shop, receive, d =>
         {
-            var on = d.Date;
+            var on = d.When(_backend.Now);
             var note = Num.Blank(d.Note);
             if (!receive)
                 _backend.Pay(user, shop.Id, d.Value, note, d.Method, d.AccountId, on);
