@@ -106,7 +106,7 @@ public static partial class ExcelExports
                 date.HasValue ? Time(date.Value) : string.Empty,
                 sale.CustomerName ?? "Walk-in",
                 sale.SaleType,
-                (long)sale.Items.Count,
+                sale.ItemCount,
                 Real(sale.Subtotal),
                 Real(sale.Discount),
                 Real(sale.Tax),

@@ -46,7 +46,7 @@ public sealed class ExcelExportTests
 
         var sales = new SaleRepository(db).GetAll(today.ToDateTime(default), now, null, null, SaleScope.Both);
         var salesSheet = SaveAndRead(shop, ExcelExports.Sales(sales, today.ToDateTime(default), now));
-        Assert.Equal(["1", "Ghulam Rasool", "Partial", "450", "200", "250"], Texts(salesSheet.Rows[1], 0, 4, 5, 10, 11, 12));
+        Assert.Equal(["1", "Ghulam Rasool", "Partial", "1", "450", "200", "250"], Texts(salesSheet.Rows[1], 0, 4, 5, 6, 10, 11, 12));
         Assert.Equal(["TOTAL", "1 sales", "450", "200", "250"], Texts(salesSheet.Rows[2], 0, 4, 10, 11, 12));
 
         var day = new DailyRegisterService(db).Load(SellingTests.Admin, Permissions.BuiltIn, today, today);
