@@ -1,6 +1,7 @@
 using QuavaRix.Core;
 using QuavaRix.Data;
 using QuavaRix.Domain.Access;
+using QuavaRix.Domain.Expenses;
 using QuavaRix.Domain.Ledger;
 using QuavaRix.Domain.Parties;
 using QuavaRix.Domain.Parties.Delete;
@@ -64,5 +65,16 @@ public sealed class MoneyPartiesTests
         Assert.Equal([3000m, 5000m], supplier.Lines.Select(l => l.Balance));
         Assert.Equal(3000m, supplier.Payable);
         Assert.Equal("Payment made", supplier.Lines[0].Entry.Description);
+    }
+
+    [Fact]
+    public void An_expense_from_the_Payments_screen_takes_a_free_text_category()
+    {
+        using var shop = TestShop.Create();
+        AgroDatabase db = shop.Open();
+        // KhataBackend.RecordExpense, from the Payments screen's "What for?" box with no note.
+        Expense written = new ExpenseService(db).Record(SellingTests.Admin, Permissions.BuiltIn,
+            new ExpenseInput("  Tea for the labourers ", "", 150m, "Cash", db.Clock.LocalNow), ExpenseEntryPoint.PaymentsScreen);
+        Assert.Equal(("Tea for the labourers", "Tea for the labourers", 150m), (written.Category, written.Description, written.Amount));
     }
 }

@@ -271,7 +271,7 @@ public sealed class KhataBackend
     public Expense RecordExpense(SignedInUser user, ExpenseInput input)
     {
         var (account, permissions) = Who(user);
-        return new ExpenseService(Db).Record(account, permissions, input, ExpenseEntryPoint.ExpensesScreen);
+        return new ExpenseService(Db).Record(account, permissions, input, ExpenseEntryPoint.PaymentsScreen);
     }
 
     /// <summary>Takes a cheque from the Payments screen's Cheque tile.</summary>
