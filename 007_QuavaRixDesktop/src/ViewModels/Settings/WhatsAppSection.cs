@@ -30,8 +30,8 @@ public sealed partial class WhatsAppFieldChoice : ObservableObject
 
 /// <summary>
 /// Settings → WhatsApp: the agent on this PC (off, starting, waiting for the phone to scan the
-/// code, linked), the switch that turns it on or off through the background service, and the
-/// shop's sending rules. A till has no agent of its own: the shop's WhatsApp is on the main counter.
+/// code, linked), the switch that turns it on or off through the background service and in the
+/// shop's own rules (what queues and sends its messages), and the shop's sending rules. A till has no agent of its own: the shop's WhatsApp is on the main counter.
 /// </summary>
 public sealed partial class WhatsAppSection : ObservableObject
 {
@@ -128,6 +128,7 @@ public sealed partial class WhatsAppSection : ObservableObject
         {
             if (await _link!.EnableAsync(_page.UserName ?? "admin") is null)
                 _page.Toasts.Warning("The QuavaRix background service did not answer.", "WhatsApp");
+            await _page.SetWhatsAppEnabledAsync(true);
             await RefreshAsync(default);
         }
         finally { Busy = false; }
@@ -141,6 +142,7 @@ public sealed partial class WhatsAppSection : ObservableObject
         {
             if (await _link!.DisableAsync() is null)
                 _page.Toasts.Warning("The QuavaRix background service did not answer.", "WhatsApp");
+            await _page.SetWhatsAppEnabledAsync(false);
             await RefreshAsync(default);
         }
         finally { Busy = false; }
