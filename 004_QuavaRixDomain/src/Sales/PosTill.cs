@@ -435,7 +435,7 @@ public sealed class PosTill
     }
 
     /// <summary>A resume a bill already moved: rows re-felt, the dresser's clock restarts.</summary>
-    public (int surplus, int dropped) Resume(ParkedSale parked, Func<long, Product?> products)
+    public (int dropped, int trimmed) Resume(ParkedSale parked, Func<long, Product?> products)
     {
         ArgumentNullException.ThrowIfNull(parked);
         // A resume only lands on an empty cart, so a live bill is never overwritten.

@@ -107,9 +107,9 @@ public sealed class SellingTests
         Assert.Equal(600m, held.Total);
         Assert.True(till.Cart.State.IsEmpty);
 
-        (int surplus, int dropped) = till.Resume(held, products.GetById);
+        (int dropped, int trimmed) = till.Resume(held, products.GetById);
         Assert.True(store.Delete(Admin, Permissions.BuiltIn, held.Id, "resumed"));
-        Assert.Equal((0, 0), (surplus, dropped));
+        Assert.Equal((0, 0), (dropped, trimmed));
         Assert.Equal(ali.Id, till.CustomerId);
         Assert.Equal(4m, Assert.Single(till.Cart.State.Items).Quantity);
         Assert.Equal(0L, store.Count());

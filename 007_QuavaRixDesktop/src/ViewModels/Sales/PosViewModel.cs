@@ -2,12 +2,14 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Windows.Input;
 using QuavaRix.Core;
+using QuavaRix.Data;
 using QuavaRix.Desktop.Services;
 using QuavaRix.Desktop.Startup;
 using QuavaRix.Desktop.Support;
 using QuavaRix.Desktop.ViewModels.Printing;
 using QuavaRix.Desktop.ViewModels.Returns;
 using QuavaRix.Domain.Banking;
+using QuavaRix.Domain.Bookings;
 using QuavaRix.Domain.Catalog;
 using QuavaRix.Domain.Parchoon;
 using QuavaRix.Domain.Parties;
@@ -16,6 +18,7 @@ using QuavaRix.Domain.Recovery;
 using QuavaRix.Domain.Sales;
 using QuavaRix.Domain.Settings;
 using QuavaRix.Domain.Stock;
+using QuavaRix.Printing.Data;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Data.Sqlite;
@@ -32,6 +35,7 @@ public sealed partial class PosViewModel : DialogPageViewModel
 {
     private readonly PosBackend _backend;
     private readonly PrintServices _printing;
+    private readonly PosFollowUps _followUps;
 
     /// <summary>The till: the cart, customer and tender of the open bill.</summary>
     public PosTill Till { get; private set; } = new();
@@ -45,19 +49,36 @@ public sealed partial class PosViewModel : DialogPageViewModel
     private int _resultIndex = -1;
     private IReadOnlyList<MethodChip> _methods = [];
 
+    /// <summary>How long a removed line or a cleared bill can be taken back, as on the wholesale till.</summary>
+    public const double UndoMs = 8000;
+    private PosTill? _undoTill;
+    private Toast? _undoToast;
+
+    /// <summary>The booking the bill is lifting from, as it was picked (Ctrl+B).</summary>
+    private Booking? _booking;
+
+    /// <summary>The transaction of a checkout whose commit went unanswered; asked about before the sale is tried again.</summary>
+    private (string Xid, PosTill Till)? _uncertainCommit;
+
     [ObservableProperty] private PosLineViewModel? _selectedLine;
     [ObservableProperty] private bool _isProcessing;
     [ObservableProperty] private string? _refusal;
     [ObservableProperty] private long _heldCount;
+    [ObservableProperty] private string? _nextInvoiceNumber;
+    [ObservableProperty] private string? _bookingOffer;
 
     /// <summary>How many lines a page key moves; the view counts it from the list's viewport.</summary>
     public int LinesPerPage { get; set; } = 8;
 
-    public PosViewModel(AppServices app, PosBackend backend, PrintServices printing) : base(app)
+    public PosViewModel(AppServices app, PosBackend backend, PrintServices printing, PosFollowUps followUps) : base(app)
     {
         _backend = backend;
         _printing = printing;
+        _followUps = followUps;
     }
+
+    /// <summary>The cheques and payment dates this PC still has to file.</summary>
+    public PosFollowUps ToFile => _followUps;
 
     /// <summary>Some other part of the screen should take the keyboard.</summary>
     public event EventHandler<PosFocusTarget>? FocusRequested;
@@ -86,6 +107,19 @@ public sealed partial class PosViewModel : DialogPageViewModel
     public bool HasCustomer => Till.CustomerId is not null;
     public string CustomerTitle => Till.CustomerTitle;
     public string? CustomerHint => Till.CustomerHint;
+
+    // ---- Booking ----------------------------------------------------------
+
+    /// <summary>The booking the open bill lifts from, while the cart is still on it.</summary>
+    private Booking? ActiveBooking => _booking is { } b && Cart.BookingId == b.Id ? b : null;
+    public bool IsLifting => ActiveBooking is not null;
+    public string? BookingTitle => ActiveBooking is { } b ? BookingRules.Active(b, Fmt.CurrencySymbol).Number : null;
+    public string? BookingAdvance => ActiveBooking is { } b ? BookingRules.Active(b, Fmt.CurrencySymbol).Advance : null;
+    public string? BookingNote => ActiveBooking is { } b ? BookingRules.Active(b, Fmt.CurrencySymbol).Note : null;
+
+    public IReadOnlyList<PosBookingLine> BookingLines => ActiveBooking is { } b
+        ? BookingRules.Active(b, Fmt.CurrencySymbol).Lines.Select(l => new PosBookingLine(l.Product, l.Left)).ToList()
+        : [];
 
     public string WalkInName
     {
@@ -214,6 +248,7 @@ public sealed partial class PosViewModel : DialogPageViewModel
 
         Refusal = null;
         ReadHeldCount();
+        ReadNextInvoice();
         AfterCartChange();
         RequestFocus(PosFocusTarget.Search);
         return Task.CompletedTask;
@@ -230,6 +265,13 @@ public sealed partial class PosViewModel : DialogPageViewModel
     {
         try { HeldCount = _backend.HeldCount(); }
         catch (Exception ex) when (ex is SqliteException or InvalidOperationException) { AppLog.Error("Counting the held bills", ex); }
+    }
+
+    /// <summary>The invoice number the next checkout will take, shown on the sale screen.</summary>
+    private void ReadNextInvoice()
+    {
+        try { NextInvoiceNumber = _backend.NextInvoiceNumber(); }
+        catch (Exception ex) when (ex is SqliteException or InvalidOperationException) { AppLog.Error("Reading the next invoice number", ex); }
     }
 
     private void AfterCartChange()
@@ -415,11 +457,34 @@ public sealed partial class PosViewModel : DialogPageViewModel
     public void RemoveLine(PosLineViewModel? line)
     {
         if (line is null) return;
+        // The cart state from before the removal is kept for the toast's Undo (Ctrl+Z).
+        CartState before = Cart;
         int index = Lines.IndexOf(line);
         Till.Cart.RemoveItem(line.Line.ProductId, line.Line.BatchId);
         AfterCartChange();
         SelectedLine = Lines.Count == 0 ? null : Lines[Math.Clamp(index, 0, Lines.Count - 1)];
+
+        CartState after = Cart;
+        _undoToast = App.Toasts.Show("info", "Line removed", line.Name, "Undo", () =>
+        {
+            // Undo applies only while the cart is still the very state left by the removal.
+            if (!ReferenceEquals(Cart, after))
+            {
+                App.Toasts.Warning("The bill has changed since. Add the item again.", "Undo");
+                return;
+            }
+            Till.Cart.Load(before);
+            AfterCartChange();
+            RequestFocus(PosFocusTarget.Search);
+        }, UndoMs);
         RequestFocus(PosFocusTarget.Search);
+    }
+
+    /// <summary>Ctrl+Z: the Undo of the removed line's or the cleared bill's toast, while it is on screen.</summary>
+    public void Undo()
+    {
+        if (_undoToast is { } toast && App.Toasts.Items.Contains(toast)) App.Toasts.RunActionCommand.Execute(toast);
+        _undoToast = null;
     }
 
     private void MoveSelection(int delta)
@@ -460,8 +525,19 @@ public sealed partial class PosViewModel : DialogPageViewModel
 
     private async Task SelectCustomerAsync(Customer customer)
     {
+        // A booking belongs to its customer: another customer takes the bill out of it.
+        if (ActiveBooking is { } booking && booking.CustomerId != customer.Id) BookingRules.Leave(Till);
         Till.SelectCustomer(customer);
         Refusal = null;
+        BookingOffer = null;
+        IReadOnlyList<Booking> open = [];
+        try { open = _backend.OpenBookings(customer.Id); }
+        catch (Exception ex) when (ex is SqliteException or InvalidOperationException) { AppLog.Error("Reading the customer's bookings", ex); }
+        if (BookingRules.BarShown(_settings.BookingsEnabled, customer.Id, open))
+        {
+            var (message, detail, action) = BookingRules.Offer(open, Fmt.CurrencySymbol);
+            BookingOffer = $"{message} · {detail} · {action} (Ctrl+B)";
+        }
         AfterCartChange();
         HighRiskWarning? warning = null;
         try { warning = _backend.HighRisk(customer); }
@@ -472,7 +548,46 @@ public sealed partial class PosViewModel : DialogPageViewModel
     [RelayCommand]
     public void WalkIn()
     {
+        if (ActiveBooking is not null) BookingRules.Leave(Till);
+        BookingOffer = null;
         Till.ClearCustomer();
+        AfterCartChange();
+        RequestFocus(PosFocusTarget.Search);
+    }
+
+    /// <summary>Ctrl+B: the customer's open bookings, the chooser when there are several, and the bill on the picked one.</summary>
+    [RelayCommand]
+    public async Task LiftFromBooking()
+    {
+        CommitEdits();
+        if (Till.CustomerId is not { } customerId) { App.Toasts.Info("Choose the customer first (F3).", "Booking"); return; }
+        IReadOnlyList<Booking> open;
+        try { open = _backend.OpenBookings(customerId); }
+        catch (Exception ex) when (ex is SqliteException or InvalidOperationException) { App.Toasts.Error(ex.Message, "Bookings"); return; }
+        if (!BookingRules.BarShown(_settings.BookingsEnabled, customerId, open))
+        {
+            App.Toasts.Info("This customer has no open booking.", "Booking");
+            return;
+        }
+        Booking? booking = BookingRules.NeedsChooser(open)
+            ? await ShowAsync<Booking?>(new BookingChooserDialog(open, Fmt.CurrencySymbol))
+            : open[0];
+        if (booking is not null)
+        {
+            BookingRules.Pick(Till, booking);
+            _booking = booking;
+            Refusal = null;
+            AfterCartChange();
+        }
+        RequestFocus(PosFocusTarget.Search);
+    }
+
+    /// <summary>Takes the bill out of the booking; its lines go back to the list rates.</summary>
+    [RelayCommand]
+    public void LeaveBooking()
+    {
+        if (ActiveBooking is null) return;
+        BookingRules.Leave(Till);
         AfterCartChange();
         RequestFocus(PosFocusTarget.Search);
     }
@@ -516,6 +631,8 @@ public sealed partial class PosViewModel : DialogPageViewModel
         {
             _backend.Park(User, Till.HoldRequest(label));
             Till.AfterHold();
+            BookingOffer = null;
+            _uncertainCommit = null;   // the held bill is another's now; the till starts a new one
             SelectedLine = null;
             App.Toasts.Success("The bill is held. F9 brings it back.", "Held");
         }
@@ -545,9 +662,13 @@ public sealed partial class PosViewModel : DialogPageViewModel
         {
             try
             {
-                var (surplus, dropped) = Till.Resume(parked, _backend.Product);
+                var (dropped, trimmed) = Till.Resume(parked, _backend.Product);
                 _backend.RemoveHeld(User, parked.Id, "Resumed");
-                if (PosTill.ResumeNotice(dropped, surplus) is { } notice) App.Toasts.Warning(notice, "Resumed");
+                if (PosTill.ResumeNotice(dropped, trimmed) is { } notice) App.Toasts.Warning(notice, "Resumed");
+                // The held bill names only the customer's id: it is looked up as picking one does,
+                // so its balance and credit limit are checked again at checkout.
+                if (Till.CustomerId is { } customerId && _backend.Customer(customerId) is { } customer)
+                    await SelectCustomerAsync(customer);
             }
             catch (Exception ex) when (ex is DomainException or SqliteException or InvalidOperationException)
             {
@@ -560,15 +681,48 @@ public sealed partial class PosViewModel : DialogPageViewModel
         RequestFocus(PosFocusTarget.Search);
     }
 
+    /// <summary>Esc, and the Clear bill button. The cleared bill can be taken back from the toast (Ctrl+Z).</summary>
     [RelayCommand]
     public void ClearBill()
     {
         CommitEdits();
         if (IsProcessing) return;
+        // An empty bill with no customer and no back date has nothing to take back, so no undo toast
+        // is shown.
+        bool nothing = Cart.IsEmpty && Till.CustomerId is null && Cart.BackDate is null;
+        int count = Cart.ItemCount;
+        // The whole till is kept, with its lines, customer, sale type and date, so Undo can put it back.
+        if (!nothing) _undoTill = Till;
+        Till = new PosTill();
         Till.Open(_taxSetting);
         Refusal = null;
+        BookingOffer = null;
         SelectedLine = null;
         AfterCartChange();
+        if (!nothing)
+        {
+            _undoToast = App.Toasts.Show("info", "Bill cleared",
+                count == 0 ? "The customer and settings were reset."
+                : $"{(count == 1 ? "1 line" : $"{count} lines")} and the customer were cleared.",
+                "Undo", UndoClear, UndoMs);
+        }
+        RequestFocus(PosFocusTarget.Search);
+    }
+
+    /// <summary>Restores the bill <see cref="ClearBill"/> replaced. Called from the toast's Undo.</summary>
+    public void UndoClear()
+    {
+        if (_undoTill is null) return;
+        // Undo never overwrites a bill the cashier has started since the clear.
+        if (!Cart.IsEmpty || Till.CustomerId is not null)
+        {
+            App.Toasts.Warning("Finish or clear the current bill first.", "Undo");
+            return;
+        }
+        Till = _undoTill;
+        _undoTill = null;
+        AfterCartChange();
+        SelectedLine = Lines.LastOrDefault();
         RequestFocus(PosFocusTarget.Search);
     }
 
@@ -584,17 +738,36 @@ public sealed partial class PosViewModel : DialogPageViewModel
         Refusal = null;
         if (Cart.IsEmpty) return;
         if (Till.NeedsCustomer) { await ChooseCustomer(); return; }
+        if (!SettleUncertainCommit()) return;
 
         CheckoutAnswers answers = CheckoutAnswers.None;
         while (true)
         {
             CheckoutResult result;
+            LiftResult? lift = null;
             IsProcessing = true;
-            try { result = _backend.Checkout(User, Till, answers); }
+            try
+            {
+                // A bill on a booking is a lifting: the ordinary checkout refuses it.
+                if (Cart.BookingId is not null)
+                {
+                    lift = _backend.Lift(User, Till, answers);
+                    result = new CheckoutResult(lift.Decision, lift.Sale, lift.Promise, lift.Cheque);
+                }
+                else result = _backend.Checkout(User, Till, answers);
+            }
             catch (Exception ex) when (ex is DomainException or SqliteException or InvalidOperationException)
             {
                 IsProcessing = false;
                 Refusal = ex.Message;
+                // The commit went out and no answer came back: the sale may be saved, so it is asked
+                // about before it can be tried again.
+                if (DbErrors.UncertainCommit(ex) is { } xid)
+                {
+                    _uncertainCommit = (xid, Till);
+                    Refusal = "The connection dropped while the sale was being saved, so it may already be saved. "
+                        + "F12 asks first before it is tried again.";
+                }
                 App.Toasts.Error(ex.Message, "Sale not saved");
                 AfterCartChange();
                 RequestFocus(ShowsPaid ? PosFocusTarget.Paid : PosFocusTarget.Search);
@@ -604,7 +777,7 @@ public sealed partial class PosViewModel : DialogPageViewModel
 
             if (result.Sale is { } sale)
             {
-                await CompletedAsync(result, sale);
+                await CompletedAsync(result, sale, lift);
                 return;
             }
 
@@ -632,11 +805,34 @@ public sealed partial class PosViewModel : DialogPageViewModel
         }
     }
 
-    private async Task CompletedAsync(CheckoutResult result, Sale sale)
+    /// <summary>
+    /// Before this bill is saved again after a commit that went unanswered: asks whether that commit
+    /// went through. False stops the checkout.
+    /// </summary>
+    private bool SettleUncertainCommit()
+    {
+        if (_uncertainCommit is not { } uncertain || !ReferenceEquals(uncertain.Till, Till)) return true;
+        bool? saved = _backend.IsOpen ? _backend.SaveOutcome(uncertain.Xid) : null;
+        if (saved is null)
+        {
+            Refusal = "Whether the last try was saved cannot be told yet. Try again once the connection is back.";
+            return false;
+        }
+        _uncertainCommit = null;
+        if (saved == false) return true;
+        Refusal = "This bill was saved before the connection dropped: it is in the sales history. Clear it (Esc) rather than save it twice.";
+        App.Toasts.Warning(Refusal, "Already saved");
+        ReadNextInvoice();
+        return false;
+    }
+
+    private async Task CompletedAsync(CheckoutResult result, Sale sale, LiftResult? lift)
     {
         Till.AfterSale();
         SelectedLine = null;
+        BookingOffer = null;
         AfterCartChange();
+        ReadNextInvoice();
 
         ReceiptBalances? balances = null;
         if (sale.CustomerId is { } customerId)
@@ -645,26 +841,78 @@ public sealed partial class PosViewModel : DialogPageViewModel
             catch (Exception ex) when (ex is SqliteException or InvalidOperationException) { AppLog.Error("Reading the receipt balances", ex); }
         }
 
-        // What the checkout left to file: the promise for what is still owed, and the cheque.
+        // What the checkout left to file: the promise for what is still owed, and the cheque. What
+        // could not be filed is kept on the follow-up list to be tried again.
         List<string> followUps = [];
         List<string> pending = [];
         if (result.Promise is { } promise)
         {
             try { _backend.FilePromise(User, promise); followUps.Add($"Promise of {Fmt.Money(promise.Amount)} filed for {Fmt.Date(promise.DueDate)}"); }
-            catch (Exception ex) when (ex is DomainException or SqliteException or InvalidOperationException) { pending.Add($"The promise was not filed: {ex.Message}"); }
+            catch (Exception ex) when (ex is DomainException or SqliteException or InvalidOperationException)
+            {
+                pending.Add($"The promise was not filed: {ex.Message}");
+                _followUps.Add(PosFollowUps.ForPromise(sale, promise, sale.CustomerName ?? string.Empty, ex.Message, Now));
+            }
         }
         if (result.Cheque is { } cheque)
         {
             try { _backend.FileCheque(User, cheque); followUps.Add($"Cheque {cheque.ChequeNumber} for {Fmt.Money(cheque.Amount)} filed in the Cheque Register"); }
-            catch (Exception ex) when (ex is DomainException or SqliteException or InvalidOperationException) { pending.Add($"The cheque was not filed: {ex.Message}"); }
+            catch (Exception ex) when (ex is DomainException or SqliteException or InvalidOperationException)
+            {
+                pending.Add($"The cheque was not filed: {ex.Message}");
+                _followUps.Add(PosFollowUps.ForCheque(sale, cheque, ex.Message, Now));
+            }
         }
 
-        ReceiptPrint print = ReceiptPrint.ForSale(_printing, App.Toasts, sale, balances, isReprint: false);
-        CompletedSaleDialog dialog = new(sale, balances, followUps, pending, print);
+        PosDialog<bool> dialog;
+        ReceiptPrint print;
+        if (lift is { Booking: { } booking })
+        {
+            // A lifting ends on the gate pass, printed from what the booking has left after it.
+            GatePassData? pass = null;
+            try { pass = _printing.Data().GatePass(booking.Id, sale); }
+            catch (Exception ex) when (ex is SqliteException or InvalidOperationException) { AppLog.Error("Reading the gate pass", ex); }
+            print = pass is not null
+                ? ReceiptPrint.ForGatePass(_printing, App.Toasts, pass)
+                : ReceiptPrint.ForSale(_printing, App.Toasts, sale, balances, isReprint: false);
+            dialog = new GatePassDialog(sale, lift.Lifting, booking, followUps, pending, print, Fmt.CurrencySymbol);
+        }
+        else
+        {
+            print = ReceiptPrint.ForSale(_printing, App.Toasts, sale, balances, isReprint: false);
+            dialog = new CompletedSaleDialog(sale, balances, followUps, pending, print);
+        }
         // Printing is started before the dialog is awaited, so it does not wait for the dialog to close.
         print.OpenAsync();
         await ShowAsync<bool>(dialog);
 
+        RequestFocus(PosFocusTarget.Search);
+    }
+
+    // ---- Follow-ups -------------------------------------------------------
+
+    /// <summary>The cheques and payment dates still to file: Try again files through the backend, Remove takes it off.</summary>
+    [RelayCommand]
+    public async Task ShowFollowUps()
+    {
+        CommitEdits();
+        FollowUpsDialog dialog = new(_followUps);
+        dialog.RetryRequested += (_, item) =>
+        {
+            try
+            {
+                if (item.Cheque is { } cheque) _backend.FileCheque(User, cheque);
+                else if (item.Promise is { } promise) _backend.FilePromise(User, promise);
+                _followUps.Remove(item);
+                App.Toasts.Success(item.Title, "Filed");
+            }
+            catch (Exception ex) when (ex is DomainException or SqliteException or InvalidOperationException)
+            {
+                App.Toasts.Error(ex.Message, "Not filed");
+            }
+        };
+        dialog.RemoveRequested += (_, item) => _followUps.Remove(item);
+        await ShowAsync<bool>(dialog);
         RequestFocus(PosFocusTarget.Search);
     }
 
@@ -769,6 +1017,12 @@ public sealed partial class PosViewModel : DialogPageViewModel
                 break;
             case PosKeyAction.ClearBill:
                 ClearBill();
+                break;
+            case PosKeyAction.Undo:
+                Undo();
+                break;
+            case PosKeyAction.LiftFromBooking:
+                await LiftFromBooking();
                 break;
             case PosKeyAction.SaleDate:
                 RequestFocus(PosFocusTarget.SaleDate);
