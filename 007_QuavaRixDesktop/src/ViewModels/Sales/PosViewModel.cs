@@ -570,7 +570,7 @@ public sealed partial class PosViewModel : DialogPageViewModel
             return;
         }
         Booking? booking = BookingRules.NeedsChooser(open)
-            ? await ShowAsync<Booking?>(new BookingChooserDialog(open, Fmt.CurrencySymbol))
+            ? await ShowAsync(new BookingChooserDialog(open, Fmt.CurrencySymbol))
             : open[0];
         if (booking is not null)
         {
@@ -762,13 +762,14 @@ public sealed partial class PosViewModel : DialogPageViewModel
                 Refusal = ex.Message;
                 // The commit went out and no answer came back: the sale may be saved, so it is asked
                 // about before it can be tried again.
-                if (DbErrors.UncertainCommit(ex) is { } xid)
+                string? xid = DbErrors.UncertainCommit(ex);
+                if (xid is not null)
                 {
                     _uncertainCommit = (xid, Till);
                     Refusal = "The connection dropped while the sale was being saved, so it may already be saved. "
                         + "F12 asks first before it is tried again.";
                 }
-                App.Toasts.Error(ex.Message, "Sale not saved");
+                App.Toasts.Error(ex.Message, xid is null ? "Sale not saved" : "Sale may be saved");
                 AfterCartChange();
                 RequestFocus(ShowsPaid ? PosFocusTarget.Paid : PosFocusTarget.Search);
                 return;
