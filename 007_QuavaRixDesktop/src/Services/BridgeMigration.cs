@@ -105,17 +105,19 @@ public sealed class BridgeMigration : IMigrationProgress
     }
 
     /// <summary>
-    /// An adoption in place, a fresh install and an earlier run succeed with no summary; only a move into the new database compares totals and
-    /// becomes NeedsAttention when any line differs.
+    /// An adoption in place succeeds with no summary; a fresh install and an earlier run become NoLegacy and AlreadyMigrated, the kinds the
+    /// start-up goes on to the licence with; only a move into the new database compares totals and becomes NeedsAttention when any line differs.
     /// </summary>
     internal static MigrationOutcome Map(BridgeOutcome outcome, MigrationStep? failedStep)
     {
         switch (outcome.Kind)
         {
             case BridgeOutcomeKind.Migrated when outcome.Report?.Move is null:
-            case BridgeOutcomeKind.FreshInstall:
-            case BridgeOutcomeKind.AlreadyMigrated:
                 return new MigrationOutcome(MigrationOutcomeKind.Succeeded, Array.Empty<MigrationSummaryLine>());
+            case BridgeOutcomeKind.FreshInstall:
+                return new MigrationOutcome(MigrationOutcomeKind.NoLegacy, Array.Empty<MigrationSummaryLine>());
+            case BridgeOutcomeKind.AlreadyMigrated:
+                return new MigrationOutcome(MigrationOutcomeKind.AlreadyMigrated, Array.Empty<MigrationSummaryLine>());
             case BridgeOutcomeKind.Migrated:
                 var lines = Summary(outcome.Report);
                 return new MigrationOutcome(

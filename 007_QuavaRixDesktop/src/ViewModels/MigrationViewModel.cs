@@ -193,7 +193,7 @@ public sealed partial class MigrationViewModel : ObservableObject
 
         Phase = outcome.Kind switch
         {
-            MigrationOutcomeKind.Succeeded => MigrationPhase.Succeeded,
+            MigrationOutcomeKind.Succeeded or MigrationOutcomeKind.AlreadyMigrated or MigrationOutcomeKind.NoLegacy => MigrationPhase.Succeeded,
             MigrationOutcomeKind.NeedsAttention => MigrationPhase.NeedsAttention,
             MigrationOutcomeKind.Blocked => MigrationPhase.Blocked,
             _ => MigrationPhase.Failed,
