@@ -41,7 +41,7 @@ public sealed class CloudStandIn : IAsyncDisposable
     /// <summary>The root address, e.g. <c>http://127.0.0.1:40123</c>.</summary>
     public string BaseUrl { get; private set; } = string.Empty;
 
-    /// <summary>What <c>SyncOptions.BaseUrl</c> (or <c>QUAVARIX_CLOUD_URL</c> + /api/v2) points at.</summary>
+    /// <summary>What <c>SyncOptions.BaseUrl</c> (or a build's <c>QuavaRixCloudUrl</c> + /api/v2) points at.</summary>
     public string ApiV2 => BaseUrl + "/api/v2";
 
     /// <summary>The chunk size handed out for a mirror snapshot.</summary>
@@ -434,19 +434,20 @@ public sealed class CloudStandIn : IAsyncDisposable
     private Answer RestoreOffer(Device device)
     {
         var source = device.Tenant.RestoreSource;
+        var held = source is null ? default : Describe(source);
         return Ok(new JsonObject
         {
             ["available"] = source is not null,
             ["shop"] = new JsonObject { ["name"] = device.Tenant.Name },
-            ["mirror"] = new JsonObject { ["status"] = source is null ? "empty" : "live", ["rows"] = 0, ["tables"] = 0 },
+            ["mirror"] = new JsonObject { ["status"] = source is null ? "empty" : "live", ["rows"] = held.Rows, ["tables"] = held.Tables?.Count ?? 0 },
+            ["user_version"] = source is null ? null : held.UserVersion,
             ["this_device_is_followed"] = false,
         });
     }
 
-    private Answer BuildRestore(Device device)
+    /// <summary>What a held copy of the shop is: its data version, each table's rows and digest, and its figures.</summary>
+    private static (int UserVersion, JsonObject Tables, long Rows, JsonObject Figures) Describe(byte[] source)
     {
-        if (device.Tenant.RestoreSource is not { } source)
-            return Error(409, "restore.mirror_empty", "QuavaRix Cloud has no copy of this shop yet.");
         var temp = Path.Combine(Path.GetTempPath(), "quavarix-cloud-" + Guid.NewGuid().ToString("N") + ".db");
         File.WriteAllBytes(temp, source);
         var tables = new JsonObject();
@@ -476,6 +477,14 @@ public sealed class CloudStandIn : IAsyncDisposable
             SqliteConnection.ClearAllPools();
             File.Delete(temp);
         }
+        return (userVersion, tables, rows, figures);
+    }
+
+    private Answer BuildRestore(Device device)
+    {
+        if (device.Tenant.RestoreSource is not { } source)
+            return Error(409, "restore.mirror_empty", "QuavaRix Cloud has no copy of this shop yet.");
+        var (userVersion, tables, rows, figures) = Describe(source);
 
         using var packed = new MemoryStream();
         using (var gzip = new GZipStream(packed, CompressionLevel.Optimal, leaveOpen: true)) gzip.Write(source);

@@ -147,7 +147,9 @@ public sealed class CloudSyncTests : IAsyncLifetime
         var enrolled = await new DeviceEnrolment(pc.Db, pc.Api, pc.Credentials).EnrolAsync(pc.Activation.Current()!);
         Assert.True(enrolled.IsEnrolled);
         var client = new CloudRestoreClient(pc.Api, pc.Credentials);
-        Assert.True((await client.CheckAsync()).Available);
+        var offer = await client.CheckAsync();
+        Assert.True(offer.Available && offer.Rows > 0);
+        Assert.Equal(QuavaRix.Data.Legacy.LegacyLineages.BaselineVersion(QuavaRix.Data.Legacy.LegacyLineage.SingleCounter), offer.UserVersion);
 
         var manifest = await client.WaitUntilBuiltAsync(await client.RequestAsync());
         var download = await client.DownloadAsync(manifest, Path.Combine(pc.Folder, "restore"));
