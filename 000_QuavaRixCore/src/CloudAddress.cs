@@ -1,19 +1,20 @@
+using System.Reflection;
+
 namespace QuavaRix.Core;
 
 /// <summary>
-/// Where the cloud lives. The base address is read once from the QUAVARIX_CLOUD_URL environment
-/// variable, so a run or a test can point every client at this machine; without it the
-/// production address is used.
+/// Where the cloud lives, chosen when QuavaRix.Core is built: the MSBuild property
+/// QuavaRixCloudUrl (<c>-p:QuavaRixCloudUrl=http://127.0.0.1:47700</c>) is compiled in; without it
+/// the production address is used. No setting changes it at run time.
 /// </summary>
 public static class CloudAddress
 {
-    public const string Setting = "QUAVARIX_CLOUD_URL";
-
     public const string Production = "https://pos-cloud.example";
 
     /// <summary>The site's root address, without a trailing slash.</summary>
     public static readonly string Base =
-        (Environment.GetEnvironmentVariable(Setting) is { Length: > 0 } url ? url.Trim() : Production).TrimEnd('/');
+        (typeof(CloudAddress).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
+            .FirstOrDefault(a => a.Key == "QuavaRixCloudUrl")?.Value is { Length: > 0 } url ? url.Trim() : Production).TrimEnd('/');
 
     /// <summary>The licence/activation API.</summary>
     public static string ApiV1 => Base + "/api/v1";

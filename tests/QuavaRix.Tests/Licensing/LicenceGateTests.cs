@@ -140,6 +140,20 @@ public sealed class LicenceGateTests : IDisposable
         Assert.Equal(403, result.Error.StatusCode);
     }
 
+    [Fact]
+    public void TheLicenceServerIsTheBuildsAndNoSettingMovesIt()
+    {
+        Environment.SetEnvironmentVariable("QUAVARIX_CLOUD_URL", StandInApi);
+        try
+        {
+            Assert.Equal(CloudAddress.Production + "/api/v1", new LicenceServerOptions().BaseUrl);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("QUAVARIX_CLOUD_URL", null);
+        }
+    }
+
     private static int ClosedPort()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
