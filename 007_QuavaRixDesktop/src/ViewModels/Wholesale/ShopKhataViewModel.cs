@@ -38,10 +38,13 @@ public sealed partial class ShopKhataViewModel : DialogPageViewModel
     [ObservableProperty] private string _shopQuery = string.Empty;
     [ObservableProperty] private IReadOnlyList<Shop> _shops = [];
     [ObservableProperty, NotifyPropertyChangedFor(nameof(HasShop))] private Shop? _selectedShop;
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(BalanceText))] private ShopStatement? _statement;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(BalanceText), nameof(Lines))] private ShopStatement? _statement;
 
     public bool HasShop => SelectedShop is not null;
     public string BalanceText => Statement is null ? string.Empty : ShopKhataView.BalanceTile(Statement);
+
+    /// <summary>The statement's rows as the khata grid shows them.</summary>
+    public IReadOnlyList<KhataLine> Lines => Statement?.Lines.Select(l => new KhataLine(l)).ToList() ?? [];
 
     private SignedInUser User => App.Shell.User ?? throw new InvalidOperationException("Sign in to see the shop khata.");
 
