@@ -147,6 +147,11 @@ public sealed class LicenceGateTests : IDisposable
         try
         {
             Assert.Equal(CloudAddress.Production + "/api/v1", new LicenceServerOptions().BaseUrl);
+            // A fresh load of QuavaRix.Core, as at a new start, reads its address anew.
+            var start = new System.Runtime.Loader.AssemblyLoadContext("start", isCollectible: true);
+            var address = start.LoadFromAssemblyPath(typeof(CloudAddress).Assembly.Location).GetType(typeof(CloudAddress).FullName!)!;
+            Assert.Equal(CloudAddress.ApiV1, address.GetProperty(nameof(CloudAddress.ApiV1))!.GetValue(null));
+            start.Unload();
         }
         finally
         {
