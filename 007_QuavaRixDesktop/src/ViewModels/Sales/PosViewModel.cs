@@ -113,13 +113,14 @@ public sealed partial class PosViewModel : DialogPageViewModel
     /// <summary>The booking the open bill lifts from, while the cart is still on it.</summary>
     private Booking? ActiveBooking => _booking is { } b && Cart.BookingId == b.Id ? b : null;
     public bool IsLifting => ActiveBooking is not null;
-    public string? BookingTitle => ActiveBooking is { } b ? BookingRules.Active(b, Fmt.CurrencySymbol).Number : null;
-    public string? BookingAdvance => ActiveBooking is { } b ? BookingRules.Active(b, Fmt.CurrencySymbol).Advance : null;
-    public string? BookingNote => ActiveBooking is { } b ? BookingRules.Active(b, Fmt.CurrencySymbol).Note : null;
+    private (string Number, string Advance, string Note, IReadOnlyList<(string Product, string Left)> Lines)? ActiveText =>
+        ActiveBooking is { } b ? BookingRules.Active(b, Fmt.CurrencySymbol) : null;
+    public string? BookingTitle => ActiveText?.Number;
+    public string? BookingAdvance => ActiveText?.Advance;
+    public string? BookingNote => ActiveText?.Note;
 
-    public IReadOnlyList<PosBookingLine> BookingLines => ActiveBooking is { } b
-        ? BookingRules.Active(b, Fmt.CurrencySymbol).Lines.Select(l => new PosBookingLine(l.Product, l.Left)).ToList()
-        : [];
+    public IReadOnlyList<PosBookingLine> BookingLines =>
+        ActiveText?.Lines.Select(l => new PosBookingLine(l.Product, l.Left)).ToList() ?? [];
 
     public string WalkInName
     {
