@@ -134,11 +134,11 @@ internal sealed partial class V2Listener : IAsyncDisposable
                 "query" => StatementAsync(txn, root, static (s, st) => WireValues.Rows(StatementRunner.Query(s, st))),
                 "scalar" => StatementAsync(txn, root, static (s, st) => new JsonObject { ["value"] = WireValues.ToNode(StatementRunner.Scalar(s, st)) }),
                 "schema" => StatementAsync(txn, root, (s, _) => CatalogAnswer(s, root), statement: false),
-                "execute" => WriteAsync(txn, root, insert: false),
-                "insert" => WriteAsync(txn, root, insert: true),
+                "execute" => WriteAsync(OwnTxn(link, txn), root, insert: false),
+                "insert" => WriteAsync(OwnTxn(link, txn), root, insert: true),
                 "begin" => BeginAsync(link),
                 "commit" => CommitAsync(link, txn, root),
-                "rollback" => RollbackAsync(txn),
+                "rollback" => RollbackAsync(OwnTxn(link, txn)),
                 _ => throw new MainCounterRefusedException("unknown_op", $"Unknown operation: {op}"),
             };
         }
@@ -573,6 +573,14 @@ internal sealed partial class V2Listener : IAsyncDisposable
 
     /// <summary>Whether this commit key was committed earlier.</summary>
     private bool WasCommitted(string key) => _hub.Database.Read(s => CounterRegistry.WasCommitted(s, key));
+
+    /// <summary>Passes the handle on only if the transaction is this till's own.</summary>
+    private string? OwnTxn(V2Link link, string? txnId)
+    {
+        if (txnId is not null && _hub.Transaction(txnId) is { } txn && txn.CounterId != link.Counter!.CounterId)
+            throw new MainCounterRefusedException("bad_request", "This transaction belongs to another till.");
+        return txnId;
+    }
 
     private async Task<JsonNode> RollbackAsync(string? txnId)
     {
