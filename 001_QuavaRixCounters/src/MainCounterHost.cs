@@ -82,8 +82,16 @@ public sealed class MainCounterHost : IAsyncDisposable
         var host = new MainCounterHost(hub, v2, options);
         // The hub starts only after v2 has bound, and before the legacy listener and beacon that
         // hand it work.
-        hub.Start();
-        if (options.Legacy) host.SetLegacy(true);
+        try
+        {
+            hub.Start();
+            if (options.Legacy) host.SetLegacy(true);
+        }
+        catch
+        {
+            host.DisposeAsync().AsTask().GetAwaiter().GetResult();
+            throw;
+        }
         if (options.Beacon)
             host._beacon = new DiscoveryBeacon(
                 () => Discovery.Payload(hub.Licence().ShopName, host.Port, host.Fingerprint, LanProtocol.LegacyPort),
