@@ -81,6 +81,11 @@ internal sealed class TillChannel : IAsyncDisposable
             throw new MainCounterUnavailableException(
                 "Timed out reaching the main counter.", null);
         }
+        catch
+        {
+            client.Dispose();
+            throw;
+        }
 
         var channel = new TillChannel(client, stream, seen!,
             onPush ?? (_ => { }), onClosed ?? ((_, _) => { }));
