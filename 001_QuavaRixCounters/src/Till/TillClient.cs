@@ -237,8 +237,7 @@ public sealed class TillClient : IRemoteDatabase
                 self.StopRetry();
                 self.Reconnected?.Invoke(self, EventArgs.Empty);
             }
-            catch (Exception ex) when (ex is MainCounterUnavailableException
-                or MainCounterRefusedException or ObjectDisposedException)
+            catch (Exception ex) when (ex is not OutOfMemoryException)
             {
                 // not back yet — retry later
             }
