@@ -59,7 +59,13 @@ public static class PipeClientRules
             // The BOM is trimmed because a file saved with one would otherwise never match; a
             // missing or unreadable file is taken as null and refused.
             var text = readFile(Path.Combine(folder, "forward-to"))?.Trim().Trim('\uFEFF');
-            return !string.IsNullOrEmpty(text)
+            // The forwarder must itself sit in the install root or a folder beneath it; each
+            // ancestor is compared whole, never by string prefix.
+            string? under = folder;
+            while (under is not null && !under.Equals(root, StringComparison.OrdinalIgnoreCase))
+                under = Path.GetDirectoryName(under);
+            return under is not null
+                && !string.IsNullOrEmpty(text)
                 && Path.TrimEndingDirectorySeparator(text).Equals(root, StringComparison.OrdinalIgnoreCase);
         }
         return false;
