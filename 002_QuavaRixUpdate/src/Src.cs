@@ -59,7 +59,7 @@ namespace QuavaRix.Update
                 return WindowsIsElevated();
 
             // POSIX: UID 0 means root/sudo
-            try { return System.Diagnostics.Process.GetCurrentProcess().StartInfo is not null && getuid() == 0; }
+            try { return getuid() == 0; }
             catch { return false; }
         }
 
