@@ -128,10 +128,10 @@ public sealed class WhatsAppQueue
     public (IReadOnlyList<WhatsAppResult> Results, long Last) Results(long after)
     {
         var file = Snapshot();
-        // At most 200 results per call; LastSeq is still the newest, so a caller paging with it
-        // can skip rows past the first 200.
+        // At most 200 results per call; a full page answers the Seq of its last row, so a caller
+        // paging with it picks up the rest next time.
         var fresh = file.Results.Where(r => r.Seq > after).Take(200).ToList();
-        return (fresh, file.LastSeq);
+        return (fresh, fresh.Count == 200 ? fresh[^1].Seq : file.LastSeq);
     }
 
     /// <doc>Finish a row: log the terminal state, forget the file, forget what is done.</doc>
@@ -173,9 +173,9 @@ public sealed class WhatsAppQueue
                 ? JsonSerializer.Deserialize(System.IO.File.ReadAllText(path), UpdateJson.Default.WhatsAppQueueFile) ?? new()
                 : new();
         }
-        catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException)
+        catch (Exception ex) when (ex is JsonException)
         {
-            // An unreadable file is replaced by an empty queue, and the next Save writes that over
+            // A file that does not parse is replaced by an empty queue, and the next Save writes that over
             // it.
             _file = new(); // a queue that will not read is one queue, not a crashed app
         }
