@@ -45,8 +45,8 @@ public sealed class SignInService(UserRepository users, AgroDatabase database, I
     {
         lock (_lock)
         {
-            // The throttle is checked under the lock but released before verifying, so two
-            // concurrent attempts can both get through.
+            // The throttle is checked and the attempt verified under one lock, so concurrent
+            // attempts are counted one at a time.
             if (_failures.TryGetValue(username, out var record) && record.Count >= MaxFailures)
             {
                 // Measured from the latest failure: with five failures and the last one at
@@ -54,32 +54,29 @@ public sealed class SignInService(UserRepository users, AgroDatabase database, I
                 var wait = record.Started + Backoff - clock.Now;
                 if (wait > TimeSpan.Zero) return new SignInResult.Throttled(wait);
             }
-        }
 
-        var result = users.VerifyAndStamp(username, password,
-            (s, user) => CounterSignIn.Refusal(s, user) ?? BranchSignIn.Refusal(s, user));
-        // Checked only after a failure, so a shop with no active account gets a way forward
-        // instead of a misleading password error.
-        if (result is null && !users.HasActiveUser()) return new SignInResult.NoAccounts(NoAccountsMessage);
-        if (result is null)
-        {
-            lock (_lock)
+            var result = users.VerifyAndStamp(username, password,
+                (s, user) => CounterSignIn.Refusal(s, user) ?? BranchSignIn.Refusal(s, user));
+            // Checked only after a failure, so a shop with no active account gets a way forward
+            // instead of a misleading password error.
+            if (result is null && !users.HasActiveUser()) return new SignInResult.NoAccounts(NoAccountsMessage);
+            if (result is null)
             {
-                var count = _failures.TryGetValue(username, out var record) ? record.Count + 1 : 1;
+                var count = _failures.TryGetValue(username, out var failed) ? failed.Count + 1 : 1;
                 // Each failure resets the start time, so continued attempts keep pushing the
                 // window back.
                 _failures[username] = (count, clock.Now);
+                return new SignInResult.Failed(InvalidCredentialsMessage);
             }
-            return new SignInResult.Failed(InvalidCredentialsMessage);
+
+            // A correct password clears the counter even when the counter or branch then refuses the
+            // account.
+            _failures.Remove(username);
+
+            if (result.Refusal is { } why) return new SignInResult.WrongCounter(why);
+            // A forced password change is asked only of an admin still on the default password.
+            return new SignInResult.Success(result.User, LoadPermissions(), result.UsesDefaultPassword && result.User.IsAdmin);
         }
-
-        // A correct password clears the counter even when the counter or branch then refuses the
-        // account.
-        lock (_lock) _failures.Remove(username);
-
-        if (result.Refusal is { } why) return new SignInResult.WrongCounter(why);
-        // A forced password change is asked only of an admin still on the default password.
-        return new SignInResult.Success(result.User, LoadPermissions(), result.UsesDefaultPassword && result.User.IsAdmin);
     }
 
     /// <summary>
@@ -101,7 +98,7 @@ public sealed class SignInService(UserRepository users, AgroDatabase database, I
                 database.Write(s => { seed(s); TopUpBuiltinRoles(s); });
             return Permissions.Loaded(database.Read(RoleReader.PermissionMap));
         }
-        catch (Exception e) when (e is SqliteException or InvalidOperationException)
+        catch (Exception e) when (e is SqliteException or PostgresException or InvalidOperationException)
         {
             return Permissions.BuiltIn;
         }
