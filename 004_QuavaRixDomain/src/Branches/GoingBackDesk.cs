@@ -19,8 +19,8 @@ public sealed record GoingBackPc(
 /// </remarks>
 public sealed record GoingBackStatus(GoingBackPlan Plan, IReadOnlyList<GoingBackPc> Pcs)
 {
-    /// <summary>True when no PC that is not removed has changes that did not come back (the main counter may leave).</summary>
-    public bool Ready => Pcs.Where(p => p.Role != GoingBackRole.Removed).All(p => p.Drained);
+    /// <summary>True when no PC other than the main counter has changes that did not come back (the main counter may leave).</summary>
+    public bool Ready => Pcs.Where(p => p.Writer != Plan.MainWriter).All(p => p.Drained);
 }
 
 /// <summary>
@@ -146,8 +146,8 @@ public static class GoingBackDesk
             return plan;
         }
         var status = Status(master);
-        // Ready ignores removed PCs, so only the changes of PCs that are not removed hold the main
-        // counter back.
+        // Ready ignores the main counter's own drain, so only the changes of the other PCs hold the
+        // main counter back.
         if (status is not null && !status.Ready)
         {
             throw new DomainException("back.not_ready", "Some PCs still have changes to send. The main counter leaves once they have.");
