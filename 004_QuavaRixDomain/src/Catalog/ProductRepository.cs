@@ -502,7 +502,7 @@ ORDER BY p.name, p.id";
         // unit_type is taken only from full-unit lines.
         string sql = """
             SELECT si.product_id,
-                   si.product_name,
+                   MAX(si.product_name) as product_name,
                    SUM(si.quantity) - COALESCE(MAX(rt.qty), 0) as total_qty,
                    SUM(si.total) - COALESCE(MAX(rt.total), 0) as total_amount,
                    SUM(CASE WHEN si.loose_kg_per_bag > 0 THEN 0 ELSE si.quantity END) - COALESCE(MAX(rt.full_qty), 0) as full_qty,
@@ -531,8 +531,8 @@ ORDER BY p.name, p.id";
               GROUP BY r.product_id
             ) rt ON rt.product_id = si.product_id
             WHERE s.sale_date BETWEEN @fromStr AND @toStr AND s.status = 'Completed'{{BRANCH}}
-            GROUP BY si.product_id, si.product_name
-            ORDER BY total_qty DESC NULLS LAST, si.product_id, si.product_name NULLS FIRST
+            GROUP BY si.product_id
+            ORDER BY total_qty DESC NULLS LAST, si.product_id
             LIMIT @limit
             """;
         return _database.Read(
