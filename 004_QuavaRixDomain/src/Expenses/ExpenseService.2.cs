@@ -47,11 +47,8 @@ public sealed class ExpenseService
     public Expense Record(UserAccount user, Permissions permissions, ExpenseInput input, ExpenseEntryPoint via = ExpenseEntryPoint.ExpensesScreen)
     {
         ArgumentNullException.ThrowIfNull(input);
-        // Payments-screen entries need RecordExpense, other entries need ManageExpenses. The next
-        // check then asks for ManageExpenses in every case, so a payments-screen user needs both
-        // actions.
+        // Payments-screen entries need RecordExpense, other entries need ManageExpenses.
         Require(user, permissions, via == ExpenseEntryPoint.PaymentsScreen ? AppAction.RecordExpense : AppAction.ManageExpenses);
-        Require(user, permissions, AppAction.ManageExpenses);
         string category;
         string description;
         long? createdBy;
