@@ -165,8 +165,8 @@ public sealed class PurchaseReturnRepository
             {
                 throw new InvalidOperationException("Null check operator used on a null value");
             }
-            // Stock is taken from the resolved batch's id. The movement and the return line record
-            // item.BatchId, which can be null or differ from it.
+            // Stock is taken from the resolved batch's id. The movement records item.BatchId, which
+            // can be null or differ from it; the return line records the resolved batch's id.
             var batchIdForMovement = target.Long("id", 0L);
             StockAllocator.AddToActiveBatch(session, batchIdForMovement, -item.Quantity, now);
 
@@ -186,7 +186,7 @@ public sealed class PurchaseReturnRepository
                     returnId,
                     item.PurchaseItemId,
                     item.ProductId,
-                    item.BatchId,
+                    BatchId = batchIdForMovement,
                     item.BatchNumber,
                     quantity = Dec.ToReal(item.Quantity),
                     item.UnitType,
