@@ -242,7 +242,7 @@ public sealed partial class ReturnDialog
 
         // The cash cap is checked over the total, not per line, so the cashier must switch the
         // refund mode to balance for the excess.
-        if (dialogChecks && RefundMode == RefundModes.Cash && TotalRefund > CashRefundable + 0.001m)
+        if (dialogChecks && RefundMode == RefundModes.Cash && Lines.Sum(l => Math.Max(l.Typed, 0m) * l.UnitRefund) > CashRefundable + 0.001m)
         {
             throw new DomainException(
                 "return_cash_above_paid",
