@@ -132,7 +132,7 @@ public static class CheckoutGate
         {
             // A non-null result is the refusal message itself, and it is shown to the cashier as
             // given.
-            if (CreditLimits.RetailSale(customer, before.Balance) is { } limit)
+            if (CreditLimits.RetailSale(customer, cart.State.Balance) is { } limit)
             {
                 throw new CheckoutRefusedException("credit_limit", limit);
             }
