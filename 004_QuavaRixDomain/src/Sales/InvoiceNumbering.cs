@@ -144,7 +144,8 @@ public static class InvoiceNumbering
             // counters at 40 and 57 and a shared counter at 12, seq becomes 57.
             seq = Math.Max(seq, TillSeriesFloor(session));
         }
-        var underPrefix = UnderPrefix(prefix + "-");
+        // Numbers of a nested till series ("INV-T2-00001") carry a further '-' and are left out.
+        var underPrefix = UnderPrefix(prefix + "-") + " AND INSTR(SUBSTR(invoice_number, LENGTH(@head) + 1), '-') = 0";
 
         // Ordering by length first makes "INV-100000" outrank "INV-99999", which a plain text sort
         // would put below it; NULLS LAST keeps a blank number from being picked.
