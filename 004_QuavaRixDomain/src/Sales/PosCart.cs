@@ -148,11 +148,10 @@ public sealed class PosCart
 
         if (index >= 0)
         {
-            var cap = stock <= 0 ? qty : stock;
+            var cap = stock <= 0 ? decimal.MaxValue : stock;
             // Merging into an existing line keeps that line's stored price and only moves the
             // quantity; unitPrice is used only for a new line. When stock is zero or negative the
-            // cap becomes qty itself, so the merged quantity is clamped to the amount being added,
-            // not left uncapped.
+            // merged quantity is left uncapped.
             items[index] = items[index] with
             {
                 Quantity = Clamp(items[index].Quantity + qty, 0m, cap),
@@ -179,7 +178,9 @@ public sealed class PosCart
     {
         var bags = QuavaRix.Domain.Parchoon.ParchoonMath.KgToBags(kg, kgPerBag);
         AddProduct(product, bags, batchId, batchNumber, packSize, unitType, availableStock,
-            kgPerBag, product.ParchoonPrice);
+            kgPerBag, product.ParchoonPrice > 0
+                ? product.ParchoonPrice
+                : PerKgOfBag(PriceFor(product, State.SaleType, Scope), kgPerBag));
     }
 
     /// <summary>Lines re-price with the cash/credit mode; booked lines keep
@@ -208,9 +209,9 @@ public sealed class PosCart
                 return item with { SalePrice = PriceFor(item.Product, saleType, Scope) };
             })
             .ToList();
-        // This does not raise LinesChanged, unlike the other line mutations, so views bound to it
-        // see the new prices only on a later change.
+        // This raises LinesChanged like the other line mutations, so bound views see the new prices.
         State = State with { Items = items, SaleType = saleType };
+        Changed();
     }
 
     /// <summary>The per-kg list rate derived from a bag's price, rounded
