@@ -432,6 +432,7 @@ public sealed class PosTill
         Cart.Clear();
         CustomerId = null; CustomerName = string.Empty; Customer = null;
         DiscountText = "0"; DiscountIsPercent = false;
+        DueDate = null;
     }
 
     /// <summary>A resume a bill already moved: rows re-felt, the dresser's clock restarts.</summary>
