@@ -312,7 +312,7 @@ public sealed class SaleRepository
                                 ELSE 0 END), 0) as cash_sales,
               COALESCE(SUM(CASE WHEN sale_type IN ('Credit','Partial','Wholesale') AND total - {paidWithBill} > 0
                                 THEN total - {paidWithBill} ELSE 0 END), 0) as credit_sales,
-              COALESCE(SUM(CASE WHEN payment_mode != 'Advance'
+              COALESCE(SUM(CASE WHEN COALESCE(payment_mode, '') != 'Advance'
                                 THEN CASE WHEN EXISTS (
                                             SELECT 1 FROM ledgers lx
                                              WHERE lx.reference_type = 'sale'
