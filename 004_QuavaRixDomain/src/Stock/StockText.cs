@@ -100,8 +100,8 @@ public static class StockText
 
     public static bool IsSplittableUnit(string? unitType)
     {
-        // A null unit type throws here.
-        string u = unitType!.Trim().ToLowerInvariant();
+        // A null unit type is not splittable.
+        string? u = unitType?.Trim().ToLowerInvariant();
         return u is "bag" or "bags" or "bora" or "boras";
     }
 }
