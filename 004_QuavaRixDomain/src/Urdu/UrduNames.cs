@@ -84,8 +84,8 @@ public static class UrduNames
         // so coverage is not ready with no labels at all.
         var labels = names.Where(n => n.Kind == "label" && !UrduLabels.NotRequired.Contains(n.English)).ToList();
         var shop = Clean(shopName);
-        // With no shop name set there is nothing to translate, so the shop name counts as done.
-        var shopDone = shop.Length == 0 || names.Any(n => n.Kind == "shop_info" && n.English == shop && n.HasUrdu);
+        // With no shop name set, or one too long to keep, there is nothing to translate, so the shop name counts as done.
+        var shopDone = shop.Length == 0 || shop.Length > MaxLength || names.Any(n => n.Kind == "shop_info" && n.English == shop && n.HasUrdu);
         // Total counts kept translations for retired names too, so Missing can include names no
         // longer in use.
         return new UrduCoverage(names.Count, names.Count(n => n.HasUrdu), labels.Count > 0 && labels.All(n => n.HasUrdu), shopDone);
@@ -202,7 +202,7 @@ public static class UrduNames
         foreach (var setting in new[] { "shop_name", "shop_address", "invoice_footer" })
         {
             var value = Clean(Setting(session, setting));
-            if (value is { Length: > 0 }) yield return ("shop_info", value);
+            if (value is { Length: > 0 } && value.Length <= MaxLength) yield return ("shop_info", value);
         }
 
         // Distinct up front - a product on thirty sales is one row here, not thirty.
