@@ -65,6 +65,11 @@ public sealed class WholesaleTill
     public void ReturnToScreen(string? taxSetting)
     {
         ResetScreen();
+        // The kept basket follows the reset fields: no shop, Credit pricing, no discount, nothing paid.
+        Cart.SetCustomer(null, null);
+        Cart.ApplyPricingMode(SaleType);
+        Cart.SetDiscount(0m);
+        Cart.SetPaidAmount(0m);
         // The tax setting is re-applied after ResetScreen so a change made in Settings while away
         // is picked up.
         _counter.ApplyTaxSetting(taxSetting);
