@@ -92,7 +92,7 @@ public sealed class CloudBackClient : ICloudBackApi
             back.GetProperty("branch").GetInt64(),
             back.TryGetProperty("ready", out JsonElement r) && r.ValueKind == JsonValueKind.True,
             back.TryGetProperty("finished_at", out JsonElement fi) && fi.ValueKind == JsonValueKind.String,
-            back.TryGetProperty("head", out JsonElement hd) && hd.TryGetInt64(out long head) ? head : 0,
+            back.TryGetProperty("head", out JsonElement hd) && hd.ValueKind == JsonValueKind.Number && hd.TryGetInt64(out long head) ? head : 0,
             pcs);
     }
 }
