@@ -72,6 +72,8 @@ public sealed class Doorbell
                 if (response.StatusCode == HttpStatusCode.Unauthorized)
                 {
                     await puller.PullAsync(ct).ConfigureAwait(false);
+                    if (puller.Doorbell is null || puller.Doorbell.Ticket == bell.Ticket)
+                        await Task.Delay(Delay(++failures), ct).ConfigureAwait(false);
                     continue;
                 }
 
