@@ -297,9 +297,8 @@ public sealed class BridgeMigration : IMigrationProgress
                 _ when value.Done is not null && value.Total is not null && value.Total > 0 => value.Detail,
                 _ => null,
             };
-            // Assumes a non-null target; a null progress passed to RunAsync throws here on the
-            // first report.
-            _target!.Report(new MigrationStepReport(step, state, detail, value.Done, value.Total));
+            // A null progress passed to RunAsync means reports are not passed on.
+            _target?.Report(new MigrationStepReport(step, state, detail, value.Done, value.Total));
         }
     }
 }
