@@ -95,6 +95,9 @@ public sealed partial class BranchFilter : ObservableObject
                 .Where(b => b.Id != _branches.Home?.Id)
                 .Select(b => new ChoiceChip(b.Id.ToString(CultureInfo.InvariantCulture), b.IsActive ? b.Display : $"{b.Display} (closed)", null)));
         }
+        // A branch picked before the permission was lost falls back to this branch. Picked is not
+        // raised: Refresh runs at the start of each load, which already reads the new choice.
+        if (!_canSeeAll()) Selected = Home;
 
         // Selection is re-marked from Selected on every rebuild, so chips built afresh never lose
         // the current choice.
