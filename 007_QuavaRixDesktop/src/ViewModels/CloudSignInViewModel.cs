@@ -230,9 +230,15 @@ public sealed partial class CloudSignInViewModel : ObservableObject
     {
         Error = null;
         // Reserving before JoinAsync means a full shop or a refused seat returns here without this
-        // PC being joined; _answer is set by a successful SignInAsync before any path that reaches
-        // this call.
-        CloudSeatResult<SeatGrant> reserved = await _cloud.ReserveAsync(_answer!.Token, branch);
+        // PC being joined; _answer is set by a successful SignInAsync, and without it the
+        // credentials step is shown again.
+        if (_answer is null)
+        {
+            Error = "Sign in to QuavaRix Cloud first.";
+            Phase = CloudSignInPhase.Credentials;
+            return;
+        }
+        CloudSeatResult<SeatGrant> reserved = await _cloud.ReserveAsync(_answer.Token, branch);
         // A full shop is checked before Ok, so the seat list is shown instead of an error message.
         if (reserved.Full is { } full)
         {
