@@ -16,7 +16,7 @@ public sealed class ErrorBag : ObservableObject
             if (!key.EndsWith('*')) return _errors.GetValueOrDefault(key);
             // For "Lines.*" the prefix is "Lines", matching "Lines" itself and "Lines.0.Qty", but
             // not "LinesTotal".
-            var prefix = key[..^1];
+            var prefix = key.EndsWith(".*", StringComparison.Ordinal) ? key[..^2] : key[..^1];
             return _errors
                 .FirstOrDefault(kv => kv.Key == prefix || kv.Key.StartsWith(prefix + ".", StringComparison.Ordinal))
                 .Value;
