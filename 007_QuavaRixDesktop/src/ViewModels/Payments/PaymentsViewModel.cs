@@ -242,6 +242,14 @@ public sealed partial class PaymentsViewModel : KhataPage
             // cheques are switched off, so it falls back to Cash.
             if (!PaymentMethods.Offered(_chequeModule).Contains(Method))
                 Method = "Cash";
+            OnPropertyChanged(nameof(ShowsAccount));
+            OnPropertyChanged(nameof(ShownAccount));
+            OnPropertyChanged(nameof(AccountText));
+            OnPropertyChanged(nameof(AccountIcon));
+            OnPropertyChanged(nameof(AccountMissing));
+            OnPropertyChanged(nameof(NoAccounts));
+            OnPropertyChanged(nameof(MethodNote));
+            OnPropertyChanged(nameof(TakesCheque));
 
             // The date defaults to the shop's today.
             Date ??= read.Today.ToDateTime(TimeOnly.MinValue);
