@@ -233,10 +233,26 @@ public sealed partial class PosLineViewModel : ObservableObject
         if (!CanEditPrice) return;
 
         DiscountIsPercent = !DiscountIsPercent;
-        // An empty box commits nothing, so switching the mode with nothing typed leaves the line's
-        // discount as it is.
-        _discountDirty = DiscountText.Trim().Length > 0;
-        CommitDiscount();
+        // What the cashier typed is committed in the new mode, so "10" then % gives ten percent;
+        // an empty box commits nothing.
+        if (_discountDirty)
+        {
+            _discountDirty = DiscountText.Trim().Length > 0;
+            CommitDiscount();
+        }
+        // A box that only shows the cart's figure is re-read in the new mode instead: a flat
+        // amount comes off the cart, and a percent box starts empty, which commits nothing and
+        // leaves the line's discount as it is.
+        else if (DiscountIsPercent)
+        {
+            _writing = true;
+            DiscountText = string.Empty;
+            _writing = false;
+        }
+        else
+        {
+            Load(Line);
+        }
     }
 
     partial void OnQtyTextChanged(string value) { if (!_writing) _qtyDirty = true; }
