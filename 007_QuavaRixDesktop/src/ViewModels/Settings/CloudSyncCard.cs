@@ -101,7 +101,7 @@ public sealed partial class CloudSyncCard : ObservableObject
     /// <summary>True when this machine syncs. Before sync has started here, the status decides.</summary>
     public bool IsOn => _sync is { IsStarted: true }
         ? _sync.IsEnabled
-        : _status.State is not (SyncState.Working or SyncState.NeedsAttention);
+        : _status.State is not (SyncState.Off or SyncState.Working or SyncState.NeedsAttention);
 
     public string StateText => SyncChip.For(_status, DateTimeOffset.Now).Text;
 
