@@ -143,6 +143,11 @@ public sealed partial class MobileAppCard : ObservableObject
             // expired on the next tick.
             Show(result.Value.Code, result.Value.ExpiresAtOr(_page.Backend.Clock.Now));
         }
+        catch (Exception error) when (error is HttpRequestException or IOException or InvalidOperationException)
+        {
+            AppLog.Warn($"Pairing code could not be fetched ({error.GetType().Name}).");
+            Error = "The QR code could not be fetched. Check the internet connection and try again.";
+        }
         finally
         {
             LoadingCode = false;
