@@ -105,9 +105,9 @@ public sealed partial class WhatsAppRulesCard : ObservableObject
     public async Task LoadAsync()
     {
         // Without a database the card keeps the default rules set in the constructor.
-        if (_database is null)
-            return;
         var db = _database();
+        if (db is null)
+            return;
         Apply(await Task.Run(() => WhatsAppRules.Read(db)));
     }
 
@@ -215,13 +215,13 @@ public sealed partial class WhatsAppRulesCard : ObservableObject
             return;
         }
         // Checked after validation, so input errors still show when there is no database.
-        if (_database is null)
+        var db = _database();
+        if (db is null)
             return;
 
         Saving = true;
         try
         {
-            var db = _database();
             // The master on/off switch is re-read from the database inside the same background
             // task and kept as stored, so saving this card never turns sending on or off.
             await Task.Run(() =>
