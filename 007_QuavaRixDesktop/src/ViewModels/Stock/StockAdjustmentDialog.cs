@@ -209,10 +209,10 @@ class StockAdjustmentDialog : PageDialog<bool>
         // Ctrl+Enter or Ctrl+S applies the adjustment from anywhere in the dialog.
         if (modifiers == ModifierKeys.Control && key is Key.Enter or Key.S)
         {
-            // The call is not awaited, so the key is reported as handled before saving finishes.
-            // The guard, CanApply and IsSaving checks inside Apply decide whether anything
-            // happens.
-            Apply();
+            // The command is not awaited, so the key is reported as handled before saving finishes.
+            // CanApply and the guard inside Apply decide whether anything happens.
+            if (ApplyCommand.CanExecute(null))
+                ApplyCommand.Execute(null);
             return true;
         }
 
