@@ -73,9 +73,9 @@ public sealed partial class TransfersViewModel : BackOfficePage
             : reported;
     }
 
-    /// <summary>True when two-way replication is on and sync is neither offline nor in error.</summary>
+    /// <summary>True when two-way replication is on and sync is offline or in error.</summary>
     private bool WaitsForCloud()
-        => _sync?.State is not (SyncState.Offline or SyncState.Error) && Data.Db.Read(TwoWayState.IsOn);
+        => _sync?.State is (SyncState.Offline or SyncState.Error) && Data.Db.Read(TwoWayState.IsOn);
 
     public override string Title => "Stock Transfers";
 
