@@ -248,6 +248,13 @@ public sealed partial class UrduNamesViewModel : BackOffice.BackOfficePage
     private async Task Translate()
     {
         if (!CanTranslate) return;
+        // Urdu typed but not saved yet is saved first, so its names are not sent and the reload
+        // after the run keeps it. A save that fails leaves the edits on screen and sends nothing.
+        if (HasChanges)
+        {
+            await Save();
+            if (HasChanges) return;
+        }
 
         var (account, permissions) = DomainUser;
         var actor = new PartyActor(account, permissions);
