@@ -156,11 +156,12 @@ public sealed class XlsxSheet
     }
 
     /// <summary>
-    /// An int becomes a long here, so DefaultFor and readers only ever see long, double, bool or
-    /// string.
+    /// An int becomes a long here, so DefaultFor and readers only ever see long, double, bool,
+    /// string or null.
     /// </summary>
     private static object? Normalise(object? value) => value switch
     {
+        null => null,
         int i => (long)i,
         long or double or bool or string => value,
         decimal d => throw new ArgumentException($"Convert decimals with Dec.ToReal before writing ({d})."),
