@@ -238,7 +238,8 @@ public sealed class PgShopReplacer
                         new { id = identity.InstallId, machine = identity.MachineId, created = identity.CreatedAt, version = identity.AppVersion });
                     // Sync keys belong to the device they were made on, so they go with the
                     // backup's device.
-                    session.Execute("DELETE FROM v2_sync_state WHERE key LIKE 'sync.%'");
+                    if (session.TableExists("v2_sync_state"))
+                        session.Execute("DELETE FROM v2_sync_state WHERE key LIKE 'sync.%'");
                 }
                 if (session.TableExists("v2_sync_state"))
                 {
