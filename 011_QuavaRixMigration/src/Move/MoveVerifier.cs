@@ -222,7 +222,7 @@ public static class MoveVerifier
                 // The longest, and where lengths are equal the greatest of those, so each engine takes the
                 // same row rather than whichever one it reached first.
                 result[$"{table.Name}.{column.Name} (longest, greatest)"] = Text(scalar(
-                    $"SELECT {col} FROM {from} WHERE {col} IS NOT NULL ORDER BY LENGTH({col}) DESC, {col} DESC LIMIT 1"));
+                    $"SELECT {col} FROM {from} WHERE {col} IS NOT NULL ORDER BY LENGTH(CAST({col} AS TEXT)) DESC, {col} DESC LIMIT 1"));
             }
         return result;
     }
