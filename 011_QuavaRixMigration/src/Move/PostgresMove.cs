@@ -4,6 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Runtime.ExceptionServices;
 using System.Text;
+using System.Text.RegularExpressions;
 using QuavaRix.Core;
 using QuavaRix.Data;
 using Microsoft.Data.Sqlite;
@@ -481,6 +482,25 @@ public sealed class PostgresMove(string sourcePath, PostgreSqlTarget target)
         using var transaction = pg.BeginTransaction();
         var byName = plans.ToDictionary(p => p.Table.Name, StringComparer.Ordinal);
 
+        // Every index is built before any foreign key, so a key may rest on a unique index of
+        // any table.
+        foreach (var plan in plans)
+        {
+            foreach (var index in plan.Table.Indexes.Where(i => i.Origin == "c"))
+            {
+                var where = string.Empty;
+                if (index.Partial)
+                {
+                    // The filter is taken from the last WHERE keyword set off by whitespace in the
+                    // stored index SQL and appended as is.
+                    var split = Regex.Match(index.Sql, @"\sWHERE\s", RegexOptions.IgnoreCase | RegexOptions.RightToLeft).Index;
+                    where = index.Sql[split..];
+                }
+                Exec(pg, transaction,
+                    $"CREATE {(index.Unique ? "UNIQUE " : string.Empty)}INDEX {Q(index.Name)} ON {Table(plan.Table.Name)} ({string.Join(", ", index.Columns.Select(Q))}){where}");
+            }
+        }
+
         foreach (var plan in plans)
         {
             var serial = 0;
@@ -521,19 +541,6 @@ public sealed class PostgresMove(string sourcePath, PostgreSqlTarget target)
                     Exec(pg, transaction, "ROLLBACK TO SAVEPOINT fk");
                     findings.Add($"{plan.Table.Name}: foreign key to {foreign.Parent}({string.Join(",", parentColumns)}) not created: the parent columns are not unique.");
                 }
-            }
-            foreach (var index in plan.Table.Indexes.Where(i => i.Origin == "c"))
-            {
-                var where = string.Empty;
-                if (index.Partial)
-                {
-                    // The filter is taken from the last " WHERE " in the stored index SQL and
-                    // appended as is.
-                    var split = index.Sql.LastIndexOf(" WHERE ", StringComparison.OrdinalIgnoreCase);
-                    where = index.Sql[split..];
-                }
-                Exec(pg, transaction,
-                    $"CREATE {(index.Unique ? "UNIQUE " : string.Empty)}INDEX {Q(index.Name)} ON {Table(plan.Table.Name)} ({string.Join(", ", index.Columns.Select(Q))}){where}");
             }
             // Rowid identity where a column aliases the rowid, then fresh
             // statistics for the copied table.
