@@ -91,6 +91,7 @@ public static class LegacyRoleSeeding
                 new("is_system", 0L), new("created_at", LegacySql.Now(session)),
             ]);
             WriteActions(session, id, DefaultCashierActions);
+            have.Add(key);
         }
     }
 
