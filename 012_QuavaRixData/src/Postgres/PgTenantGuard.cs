@@ -19,10 +19,10 @@ public static partial class PgTenantGuard
   /// </summary>
   public static void Check(string sql)
   {
-    // This cheap substring test skips the regex work for SQL that mentions none of the three
+    // This cheap substring test skips the regex work for SQL that mentions none of the four
     // words.
     if (!(sql.Contains("role", StringComparison.OrdinalIgnoreCase) || sql.Contains("search_path", StringComparison.OrdinalIgnoreCase)
-      || sql.Contains("authorization", StringComparison.OrdinalIgnoreCase)))
+      || sql.Contains("authorization", StringComparison.OrdinalIgnoreCase) || sql.Contains("schema", StringComparison.OrdinalIgnoreCase)))
       return;
     if (SetCommand().IsMatch(sql) || SetConfig().IsMatch(sql))
       throw new InvalidOperationException($"A shop's session may not change its role or search path: the engine sets them for each transaction.");
@@ -32,7 +32,7 @@ public static partial class PgTenantGuard
   /// A SET counts only at the start, after a semicolon, after a block keyword or after $$, so a
   /// column named role in a SELECT does not match.
   /// </summary>
-  [GeneratedRegex(@"(?:^|;|\b(?:BEGIN|THEN|ELSE|LOOP|DO)\b|\$\$)\s*(?:SET|RESET)\s+(?:(?:SESSION|LOCAL)\s+)?(?:ROLE|SESSION\s+AUTHORIZATION|SEARCH_PATH)\b", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant | RegexOptions.Singleline)]
+  [GeneratedRegex(@"(?:^|;|\b(?:BEGIN|THEN|ELSE|LOOP|DO)\b|\$\$)(?:\s|--[^\n]*|/\*.*?\*/)*(?:SET|RESET)\s+(?:(?:SESSION|LOCAL)\s+)?(?:ROLE|SESSION\s+AUTHORIZATION|SEARCH_PATH|SCHEMA)\b", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant | RegexOptions.Singleline)]
   private static partial Regex SetCommand();
 
   /// <summary>
