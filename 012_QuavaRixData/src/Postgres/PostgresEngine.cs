@@ -332,14 +332,14 @@ sealed partial class PostgresEngine : DbEngine
         {
             if (!_xidRead)
             {
-                // The XID is read at most once and cached, including a null result. Commit reuses
-                // it for the journal row and for the error.
+                // The XID is cached once the server has assigned one; a null result is asked again,
+                // since a later write assigns it. Commit reuses it for the journal row and for the error.
                 _xid = _backend.Run("pg_current_xact_id_if_assigned", () =>
                 {
                     using var command = new NpgsqlCommand("SELECT pg_current_xact_id_if_assigned()::text", _connection, _transaction);
                     return command.ExecuteScalar() as string;
                 });
-                _xidRead = true;
+                _xidRead = _xid is not null;
             }
             return _xid;
         }
