@@ -107,7 +107,7 @@ public static class MasterRelay
         try
         {
             using var doc = JsonDocument.Parse(json);
-            return doc.RootElement.TryGetProperty("format", out var v) && v.ValueKind == JsonValueKind.Number && v.GetInt32() == 2;
+            return doc.RootElement.TryGetProperty("format", out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt32(out var f) && f == 2;
         }
         catch (JsonException) { return false; }
     }
