@@ -87,6 +87,8 @@ public static class EscPosEncoder
                 case '‘' or '’': sb.Append('\''); break;
                 case '“' or '”': sb.Append('"'); break;
                 case '\t': sb.Append(' '); break;
+                case '\n': sb.Append('\n'); break;
+                case '\r': if (i + 1 >= source.Length || source[i + 1] != '\n') sb.Append('\n'); break;
                 default: sb.Append('?'); break;
             }
         }
@@ -134,8 +136,9 @@ public static class EscPosEncoder
         }
 
         // The label and value share one line only when they fit with at least one space between
-        // them. Otherwise the label wraps on the left and the value wraps on the right.
-        if (label.Length + 1 + value.Length <= cols)
+        // them and neither holds a line break. Otherwise the label wraps on the left and the value
+        // wraps on the right.
+        if (label.Length + 1 + value.Length <= cols && !label.Contains('\n') && !value.Contains('\n'))
         {
             yield return new EscPosLine(ReceiptAlign.Left, tall,
             [
