@@ -108,12 +108,13 @@ public static class SaleReceipt
         // A bill whose numbers are wide must not squeeze the names below their floor: the AMOUNT
         // column gives up the overflow.
         double over = qty + rate + amount + MinNameWidthFloor - ContentWidth;
-        // Only AMOUNT shrinks, and with no lower bound, so very wide figures can push it below its
-        // own figures or heading.
-        if (over > 0) amount -= over;
+        // Only AMOUNT shrinks, and never below its own figures, so very wide figures can still
+        // leave the names under their floor.
+        double amountFloor = Widest(figures.Select(f => f.Amount), 10) + Gutter;
+        if (over > 0) amount = Math.Max(amount - over, amountFloor);
 
         // The name column gets the remainder, which is at least MinNameWidthFloor whenever the
-        // shrink applied.
+        // shrink applied and AMOUNT stayed above its figures' width.
         return new ItemColumns(qty, rate, amount, ContentWidth - (qty + rate + amount));
     }
 
