@@ -81,8 +81,9 @@ public static class PdfRenderer
                     ? new XPen(Color(stroke), e.StrokeWidth)
                     : null;
                 var fillBrush = e.Fill is { } fill ? new XSolidBrush(Color(fill)) : null;
-                // Both pen and brush may be null.
-                gfx.DrawEllipse(strokePen, fillBrush, e.X, e.Y, e.W, e.H);
+                // Both pen and brush may be null; then nothing is drawn.
+                if (strokePen is not null || fillBrush is not null)
+                    gfx.DrawEllipse(strokePen, fillBrush, e.X, e.Y, e.W, e.H);
                 break;
             case LineOp l:
                 gfx.DrawLine(new XPen(Color(l.Color), l.Width), l.X1, l.Y1, l.X2, l.Y2);
