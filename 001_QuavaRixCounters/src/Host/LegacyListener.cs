@@ -240,7 +240,8 @@ internal sealed class LegacyListener : IAsyncDisposable
             case "txnCommit":
             case "txnRollback":
                 if (txnId is null) throw new DomainException("txn_gone", "No transaction handle given.");
-                var tx = _hub.Transaction(txnId) ?? throw HostTransaction.Gone();
+                // Another till's handle is answered as gone: a till completes only its own transaction.
+                var tx = _hub.Transaction(txnId) is { } own && own.CounterId == link.Counter.CounterId ? own : throw HostTransaction.Gone();
                 // Completion under its own lock (APP-0719): a commit reaching the worker seconds
                 // late has already rolled the transaction back, and the award must not be repeated.
                 await (op == "txnCommit" ? tx.CommitAsync() : tx.RollbackAsync()).ConfigureAwait(false);
@@ -266,7 +267,8 @@ internal sealed class LegacyListener : IAsyncDisposable
         var isQuery = op is "rawQuery" or "query";
         if (txnId is not null)
         {
-            var txn = _hub.Transaction(txnId) ?? throw HostTransaction.Gone();
+            // A till writes only inside its own transaction.
+            var txn = _hub.Transaction(txnId) is { } open && (isQuery || open.CounterId == counterId) ? open : throw HostTransaction.Gone();
             return (Func<Utf8JsonWriter, bool>?)await txn.RunAsync(s => run(s, txn.Origins)).ConfigureAwait(false);
         }
 
