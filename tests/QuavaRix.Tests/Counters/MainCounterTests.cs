@@ -221,11 +221,50 @@ public sealed class MainCounterTests
         Assert.Equal(LanErrors.MainCounterOnly, refused.Code);
     }
 
+    [Fact]
+    public async Task A_start_refused_on_a_busy_legacy_port_frees_the_counter_port()
+    {
+        using var shop = TestShop.Create();
+        var database = shop.Open();
+        using var busy = new TcpListener(IPAddress.Loopback, 0);
+        busy.Start();
+        var port = FreeTcpPort();
+
+        Assert.Throws<SocketException>(() => Start(database,
+            o => o with { Port = port, Legacy = true, LegacyPort = ((IPEndPoint)busy.LocalEndpoint).Port }));
+        await using var host = Start(database, o => o with { Port = port });
+
+        Assert.Equal(port, host.Port);
+    }
+
+    [Fact]
+    public async Task A_till_rides_out_a_main_counter_restart_and_reconnects()
+    {
+        using var shop = TestShop.Create();
+        var database = shop.Open();
+        var certificate = Certificate();
+        var host = Start(database, certificate: certificate);
+        var port = host.Port;
+        await using var till = new TillClient(await Paired(host, "m-1"),
+            new TillClientOptions { ReconnectInterval = TimeSpan.FromMilliseconds(50) });
+        var reconnected = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        till.Reconnected += (_, _) => reconnected.TrySetResult();
+        await till.ConnectAsync();
+
+        await host.DisposeAsync();
+        // Several reconnect attempts meet the closed port while the main counter is down.
+        await Task.Delay(TimeSpan.FromMilliseconds(500));
+        await using var restarted = Start(database, o => o with { Port = port }, certificate: certificate);
+
+        await reconnected.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.True(till.IsConnected);
+    }
+
     // ------------------------------------------------------------------ the rig
 
     private static MainCounterHost Start(AgroDatabase database,
         Func<MainCounterHostOptions, MainCounterHostOptions>? adjust = null, IMainCounterUpdates? updates = null,
-        Func<CounterHostLicence?>? licence = null)
+        Func<CounterHostLicence?>? licence = null, X509Certificate2? certificate = null)
     {
         var options = new MainCounterHostOptions
         {
@@ -235,7 +274,7 @@ public sealed class MainCounterTests
             LegacyPort = 0,
             Beacon = false,
         };
-        return MainCounterHost.Start(database, Certificate(), adjust?.Invoke(options) ?? options,
+        return MainCounterHost.Start(database, certificate ?? Certificate(), adjust?.Invoke(options) ?? options,
             licence ?? (() => new CounterHostLicence("Test Shop", true, "quavarix", 5)));
     }
 
@@ -258,6 +297,13 @@ public sealed class MainCounterTests
         var (code, _) = host.Hub.Pairing.Open(host.Hub.Now);
         var paired = await Pair(host, code, machineId);
         return new TillConnection("127.0.0.1", host.Port, paired.Fingerprint, paired.Token, machineId, Version, V2Schema.CompatLevel);
+    }
+
+    private static int FreeTcpPort()
+    {
+        using var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        return ((IPEndPoint)probe.LocalEndpoint).Port;
     }
 
     private static int FreeUdpPort()
