@@ -4,15 +4,15 @@ using QuavaRix.Data;
 
 namespace QuavaRix.Counters.Host;
 
-/// <summary>A link to one connected counter. The protocol — <c>hub.*</c> frames (docs/counter-net-design.md
-/// §4.4) and replies — is identical over both transports and is carried by
+/// <summary>A link to one connected counter. The protocol — <c>hub.*</c> frames
+/// and replies — is identical over both transports and is carried by
 /// <see cref="HostRuntime"/>; only <see cref="PushChanged"/>/<see cref="OnClose"/> differ. That is
 /// what keeps the two from drifting apart: there is no second copy of the protocol to diverge.</summary>
 internal abstract class HubLink
 {
     /// <summary>The only thing about a legacy v1 counter: it has no durable push inbox and cannot
     /// answer <c>hostTxn.*</c>, so the hub holds no attached transaction for it and the host runs its
-    /// transactions on the same guarded path as the main counter. Surfaced in the SX072 status block.</summary>
+    /// transactions on the same guarded path as the main counter. Surfaced in the status block.</summary>
     public abstract bool IsLegacy { get; }
 
     /// <summary>Deliver (or queue, for reconnect-order-independent transports) a <c>hub.changed</c>
@@ -33,7 +33,7 @@ internal abstract class HubLink
     }
 
     /// <summary>Internal connection id (not the counter id). Keys each transport's send lock and
-    /// this link's key range of the hub's a2h ack block (docs/counter-net-design.md §2.2.1).</summary>
+    /// this link's key range of the hub's a2h ack block.</summary>
     public string Id { get; }
     /// <summary>"host:port" of the peer, for the status page.</summary>
     public string Address { get; }

@@ -4,7 +4,7 @@ using QuavaRix.Data;
 
 namespace QuavaRix.Counters.Host;
 
-/// <summary>An open host-hosted till transaction (docs/counter-net-design.md §5): one
+/// <summary>An open host-hosted till transaction: one
 /// <c>BeginWrite</c> transaction on a dedicated thread, held across its statements, ended by commit.
 /// Single-flight is enforced by the hub (one per till), so there is no transaction queue to age.</summary>
 internal sealed class HostTransaction
@@ -14,10 +14,10 @@ internal sealed class HostTransaction
     private readonly TaskCompletionSource _finished = new(TaskCreationOptions.RunContinuationsAsynchronously);
     private readonly Func<DateTimeOffset> _now;
 
-    /// <summary>Sync-origin coverage the counter declared it holds (design §3.3), recorded with the
+    /// <summary>Sync-origin coverage the counter declared it holds, recorded with the
     /// commit into <c>tillsync</c> so the reconnect refed-backfill is exact.</summary>
     public List<(string Origin, long Counter)> Origins { get; } = [];
-    /// <summary>Idempotency results keyed for reuse (design §5.2): a duplicate CommitPayment's second
+    /// <summary>Idempotency results keyed for reuse: a duplicate CommitPayment's second
     /// apply and the CompleteSale-then-CommitPayment combo replay the first result without
     /// re-running. Key = the caller's key.</summary>
     public ConcurrentDictionary<string, object?> KeyedResults { get; } = new(StringComparer.Ordinal);
@@ -27,13 +27,13 @@ internal sealed class HostTransaction
     public string CounterId { get; }
     private long _lastActivityTicks;
     public DateTimeOffset LastActivity => new(Interlocked.Read(ref _lastActivityTicks), TimeSpan.Zero);
-    /// <summary>True while a statement is executing or marshalling a reply — never snatch (§5.2).</summary>
+    /// <summary>True while a statement is executing or marshalling a reply — never snatch.</summary>
     public bool IsBusy => Volatile.Read(ref _busy) > 0 || _queue.Count > 0;
     public bool IsFinished => _finished.Task.IsCompleted;
     /// <summary>Completed when the transaction thread has fully ended (committed, rolled back, or
     /// snatched). <see cref="CommitAsync"/>'s reply can arrive before the thread finishes the rest
     /// of its holds and its <c>Pop</c>; anything gating on the till's monitor being free again —
-    /// SX041's <c>ExportToBackupAsync</c> — must wait on this, not on the reply.</summary>
+    /// <c>ExportToBackupAsync</c> — must wait on this, not on the reply.</summary>
     public Task Finished => _finished.Task;
     private int _busy;
     private volatile bool _abandoned;
@@ -65,9 +65,7 @@ internal sealed class HostTransaction
         return txn;
     }
 
-    /// <summary>Runs one statement in the transaction on its thread (docs/counter-net-design.md §5.1):
-    /// the statement closure shape is exactly <c>counter-till-domain-src.md</c> §5 (SX020 will ship it
-    /// as <c>till-domain.js</c>); the host stub and the JS environment share it unchanged.</summary>
+    /// <summary>Runs one statement in the transaction on its thread.</summary>
     public Task<object?> RunAsync(Func<DbSession, object?> statement)
         => Enqueue(new Statement(statement));
 
@@ -75,7 +73,7 @@ internal sealed class HostTransaction
         => Enqueue(new Commit(appendedOutbox, key, beforeCommit));
     public Task<object?> RollbackAsync() => Enqueue(new Rollback());
 
-    /// <summary>Snatch or shutdown (§5.2): stop accepting work, roll back whatever is queued, and
+    /// <summary>Snatch or shutdown: stop accepting work, roll back whatever is queued, and
     /// let the thread end with the transaction never committed.</summary>
     public void Abandon()
     {
@@ -109,7 +107,7 @@ internal sealed class HostTransaction
         {
             database.Write(session =>
             {
-                // Staged into tillsync by the shared commit path once the env exists (design §4.4).
+                // Staged into tillsync by the shared commit path once the env exists.
                 session.CommitOrigin = CounterId;
                 session.ChangedTables = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 prepare?.Invoke(session);
@@ -140,7 +138,7 @@ internal sealed class HostTransaction
                                 commit = commit1;
                                 // The JS envelope turns a recoverable sqlite failure into a thrown
                                 // DomainException, which the shared path surfaces as {refused} with the
-                                // staging undone (counter-till-core-src.md §3.2). Here an abort is the
+                                // staging undone. Here an abort is the
                                 // host's narrow counterpart: the dedup rehearsal raced a peer commit — the
                                 // counter retries under a fresh transaction and sees that peer's dedup row.
                                 if (session.IsAborted) return;
@@ -200,7 +198,7 @@ internal sealed class HostTransaction
         }
     }
 
-    /// <summary>Recoverable by retrying fresh (design §5.3). Errors.html maps the kind — never render
+    /// <summary>Recoverable by retrying fresh. Errors.html maps the kind — never render
     /// either sentence; it names actions a till can do.</summary>
     internal static DomainException Gone() => new(
         "txn_gone",

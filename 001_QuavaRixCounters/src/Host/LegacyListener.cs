@@ -130,7 +130,7 @@ internal sealed class LegacyListener : IAsyncDisposable
         var id = root.TryGetProperty("id", out var idEl) && idEl.ValueKind == JsonValueKind.String ? idEl.GetString()! : "";
         var op = root.TryGetProperty("op", out var opEl) && opEl.ValueKind == JsonValueKind.String ? opEl.GetString()! : "";
 
-        // A counter that never heard a reply retries, once (APP-0703). A retry decided a second
+        // A counter that never heard a reply retries, once. A retry decided a second
         // time races its own first answer and frees the slot twice — two withdrawals from a till
         // that was charged once.
         var key = ReplayKey(link, op, root);
@@ -185,7 +185,7 @@ internal sealed class LegacyListener : IAsyncDisposable
     /// <summary>What a lost reply is answered with, for an answer the worker already recorded.</summary>
     /// <remarks>
     /// Only the writes and their transaction commit. A transaction's own statements carry their
-    /// handle and answer only the transaction they are in (APP-0719).
+    /// handle and answer only the transaction they are in.
     /// </remarks>
     private static string? ReplayKey(LegacyLink link, string op, JsonElement req)
     {
@@ -211,7 +211,7 @@ internal sealed class LegacyListener : IAsyncDisposable
                 }
                 catch (DomainException ex)
                 {
-                    // A till signing in with a stale token is telemetry, not a fault (APP-0631).
+                    // A till signing in with a stale token is telemetry, not a fault.
                     var token = req.TryGetProperty("token", out var tk) && tk.ValueKind == JsonValueKind.String
                         ? tk.GetString() : null;
                     var name = _hub.FindByToken(token)?.Name
@@ -242,7 +242,7 @@ internal sealed class LegacyListener : IAsyncDisposable
                 if (txnId is null) throw new DomainException("txn_gone", "No transaction handle given.");
                 // Another till's handle is answered as gone: a till completes only its own transaction.
                 var tx = _hub.Transaction(txnId) is { } own && own.CounterId == link.Counter.CounterId ? own : throw HostTransaction.Gone();
-                // Completion under its own lock (APP-0719): a commit reaching the worker seconds
+                // Completion under its own lock: a commit reaching the worker seconds
                 // late has already rolled the transaction back, and the award must not be repeated.
                 await (op == "txnCommit" ? tx.CommitAsync() : tx.RollbackAsync()).ConfigureAwait(false);
                 return Null;
@@ -277,9 +277,9 @@ internal sealed class LegacyListener : IAsyncDisposable
             : _hub.Database.Write(s =>
             {
                 // History is for the counter that acted, never for the main counter that merely
-                // holds the database (APP-0659).
+                // holds the database.
                 s.CommitOrigin = counterId;
-                // One operation, one table list: the writer's change log compares them (APP-0719).
+                // One operation, one table list: the writer's change log compares them.
                 s.ChangedTables = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 var origins = new List<(string, long)>();
                 var result = run(s, origins);
@@ -373,7 +373,7 @@ internal sealed class LegacyListener : IAsyncDisposable
         var changes = (long)StatementRunner.Scalar(session.Connection, session.Transaction, SqlStatement.Plain("SELECT changes()"))!;
         var id = (long)StatementRunner.Scalar(session.Connection, session.Transaction, SqlStatement.Plain("SELECT last_insert_rowid()"))!;
         if (table is not null) session.ChangedTables?.Add(table);
-        // AUTOINCREMENT keys only — the business-table test (APP-0692).
+        // AUTOINCREMENT keys only — the business-table test.
         if (kind == SqlTargets.Kind.Insert && changes == 1 && SqlTargets.IsBusiness(table))
             origins.Add((table!, id));
         return insertId ? (changes == 0 ? 0 : id) : changes;
