@@ -34,6 +34,48 @@ public sealed class WhatsAppHandOverTests
         Assert.Equal("cancelled", after.Single(x => x.Id == "sale-2").State);
     }
 
+    [Fact]
+    public void Results_past_the_first_200_come_on_the_next_page()
+    {
+        var root = Path.Combine(Path.GetTempPath(), "qx-whatsapp-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            var queue = new WhatsAppQueue(new WhatsAppPaths(root));
+            var now = DateTimeOffset.Now;
+            for (var i = 1; i <= 250; i++)
+            {
+                Assert.Null(queue.Accept(new WhatsAppHandOver { Id = "sale-" + i, To = "923001112233", Text = "Your bill: Rs 1,250" }, now));
+                Assert.True(queue.Cancel("sale-" + i, now));
+            }
+
+            var first = queue.Results(0);
+            var next = queue.Results(first.Last);
+            Assert.Equal(250, first.Results.Count + next.Results.Count);
+        }
+        finally { Directory.Delete(root, recursive: true); }
+    }
+
+    [Fact]
+    public void A_queue_file_locked_at_first_load_keeps_its_messages()
+    {
+        var root = Path.Combine(Path.GetTempPath(), "qx-whatsapp-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            var paths = new WhatsAppPaths(root);
+            var bill = new WhatsAppHandOver { Id = "sale-1", To = "923001112233", Text = "Your bill: Rs 1,250" };
+            Assert.Null(new WhatsAppQueue(paths).Accept(bill, DateTimeOffset.Now));
+
+            // The service starts again while another program holds the file.
+            var queue = new WhatsAppQueue(paths);
+            using (new FileStream(queue.File, FileMode.Open, FileAccess.Read, FileShare.None))
+                Record.Exception(() => queue.Snapshot());
+
+            Assert.Null(queue.Accept(bill with { Id = "sale-2" }, DateTimeOffset.Now));
+            Assert.Equal(["sale-1", "sale-2"], queue.Snapshot().Items.Select(i => i.Id));
+        }
+        finally { Directory.Delete(root, recursive: true); }
+    }
+
     /// <summary>Starts the agent stand-in in this process, with what the service hands the agent.</summary>
     private static IAgentProcess StartStandIn(AgentStart start)
     {
