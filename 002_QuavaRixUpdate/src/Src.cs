@@ -1,11 +1,9 @@
 using System.Diagnostics;
 using System.IO.Compression;
 using System.IO.Pipes;
-using System.IO.Pipes;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Net.Sockets;
-using System.Security.Cryptography;
 using System.Security.Cryptography;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
