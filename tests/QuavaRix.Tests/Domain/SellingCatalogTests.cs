@@ -3,6 +3,7 @@ using QuavaRix.Domain.Access;
 using QuavaRix.Domain.Audit;
 using QuavaRix.Domain.Catalog;
 using QuavaRix.Domain.Parchoon;
+using QuavaRix.Domain.Returns;
 using QuavaRix.Domain.Sales;
 using QuavaRix.Domain.Stock;
 using QuavaRix.Tests.Data;
@@ -101,5 +102,28 @@ public sealed class SellingCatalogTests
         Product pending = Assert.Single(new ProductRepository(db).GetAwaitingPurchase());
         Assert.Equal("Old DAP", pending.Name);
         Assert.True(PendingStock.HasNoMargin(pending));
+    }
+
+    [Fact]
+    public void A_product_renamed_between_sales_is_one_top_seller_with_its_return_taken_off_once()
+    {
+        using var shop = TestShop.Create();
+        AgroDatabase db = shop.Open();
+        var service = new ProductService(new ProductRepository(db));
+        var draft = new ProductDraft { Name = "Urea 50kg", SalePrice = 150m, PurchasePrice = 120m, OpeningQuantity = 10m };
+        long urea = service.Create(Admin, Permissions.BuiltIn, draft);
+        SellingReturnsTests.CashSale(db, urea, 2m);
+        service.Update(Admin, Permissions.BuiltIn, urea, draft with { Name = "Urea (Sona) 50kg" });
+        Sale renamed = SellingReturnsTests.CashSale(db, urea, 3m);
+        var returns = new ReturnService(db);
+        ReturnDialog dialog = returns.OpenDialog(Admin, Permissions.BuiltIn, ReturnEntryPoint.SaleHistory, ReturnBook.Retail, renamed.Id)!;
+        dialog.TypeQuantity(dialog.Lines[0].Item.Id, "1");
+        dialog.SelectRefundMode(RefundModes.Cash);
+        returns.Record(Admin, Permissions.BuiltIn, ReturnEntryPoint.SaleHistory, dialog, null, true);
+
+        // As the dashboard and the reports read it: 2 + 3 sold, 1 back.
+        DateTime now = db.Clock.LocalNow;
+        TopSellingProduct top = Assert.Single(new ProductRepository(db).GetTopSelling(10, now.AddDays(-1), now.AddDays(1)));
+        Assert.Equal((urea, 4m, 600m), (top.ProductId, top.TotalQty, top.TotalAmount));
     }
 }
