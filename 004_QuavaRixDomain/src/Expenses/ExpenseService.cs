@@ -8,16 +8,16 @@ using QuavaRix.Domain.Payments;
 namespace QuavaRix.Domain.Expenses;
 
 /// <summary>
-/// Service for manual and opening-balance expenses. Every database change runs inside one fmi.Write
+/// Service for manual and opening-balance expenses. Every database change runs inside one _database.Write
 /// session, so validation, posting and the event log commit or fail together.
 /// </summary>
 public sealed class ExpenseService
 {
-    private readonly AgroDatabase fmi;
+    private readonly AgroDatabase _database;
 
     public ExpenseService(AgroDatabase database)
     {
-        fmi = database;
+        _database = database;
     }
 
     public static readonly DateOnly FirstPickableDate = new DateOnly(2020, 1, 1);
@@ -104,7 +104,7 @@ public sealed class ExpenseService
             throw new DomainException("method_not_offered", "Choose a payment method from the list.", "paymentMode");
         }
 
-        return fmi.Write(delegate(DbSession s)
+        return _database.Write(delegate(DbSession s)
         {
             // The date is checked inside the write session against the database clock, so "today"
             // comes from the session rather than the caller. Both ends are inclusive: 2020-01-01
@@ -132,7 +132,7 @@ public sealed class ExpenseService
             throw new DomainException("amount_invalid", "Enter the total amount", "amount");
         }
 
-        return fmi.Write(delegate(DbSession s)
+        return _database.Write(delegate(DbSession s)
         {
             DateOnly today = DateOnly.FromDateTime(s.Database.Clock.LocalNow);
             // The allowed window starts on 1 January ten years back. For example, if today is
@@ -157,7 +157,7 @@ public sealed class ExpenseService
     {
         ArgumentNullException.ThrowIfNull(changes);
         Require(user, permissions, AppAction.ManageExpenses);
-        return fmi.Write(delegate(DbSession s)
+        return _database.Write(delegate(DbSession s)
         {
             Expense expense = ExpenseRepository.Get(s, expenseId) ?? throw new DomainException("expense_missing", "This expense no longer exists.");
             // The snapshot is taken before the update so the event can hold both the old and the
@@ -188,7 +188,7 @@ public sealed class ExpenseService
     {
         Require(user, permissions, AppAction.ManageExpenses);
         Require(user, permissions, AppAction.CloseDay);
-        return fmi.Write(delegate(DbSession s)
+        return _database.Write(delegate(DbSession s)
         {
             // A missing expense returns false instead of throwing, so deleting the same expense
             // twice is harmless.
