@@ -26,9 +26,9 @@ public sealed class BankService
     /// Every read and write in this service goes through this database's Write scope, so each
     /// command's rows and its outbox entry commit or fail together.
     /// </summary>
-    private readonly AgroDatabase gjl;
+    private readonly AgroDatabase _database;
 
-    public BankService(AgroDatabase database) => gjl = database;
+    public BankService(AgroDatabase database) => _database = database;
 
     /// <summary>
     /// Open an account. The account's balance starts from its opening balance.
@@ -39,7 +39,7 @@ public sealed class BankService
         // Account type comes from the input here because there is no stored account yet; an update
         // uses the stored type instead.
         var (name, title, number, branch, notes) = Clean(input.Type, input);
-        return gjl.Write(s =>
+        return _database.Write(s =>
         {
             var id = BankRepository.InsertAccount(s, new BankAccount(
                 0, input.Type, name, title, number, branch, input.OpeningBalance,
@@ -54,7 +54,7 @@ public sealed class BankService
     public BankAccount UpdateAccount(UserAccount user, Permissions permissions, long accountId, BankAccountInput input)
     {
         Require(user, permissions, AppAction.ManageBankAccounts);
-        return gjl.Write(s =>
+        return _database.Write(s =>
         {
             var account = BankRepository.GetAccount(s, accountId)
                           ?? throw new DomainException("bank_account_missing", AccountMissing);
@@ -81,7 +81,7 @@ public sealed class BankService
             throw new DomainException("permission_denied", NoPermissionToCloseAccount);
         }
 
-        return gjl.Write(s =>
+        return _database.Write(s =>
         {
             if (BankRepository.GetAccount(s, accountId) is null)
             {
@@ -112,7 +112,7 @@ public sealed class BankService
         Require(user, permissions, AppAction.ManageBankAccounts);
         ValidateEntry(input.Direction, input.Amount, input.TxnDate, input.Category);
 
-        return gjl.Write(s =>
+        return _database.Write(s =>
         {
             if (BankRepository.GetAccount(s, input.AccountId) is null)
             {
@@ -140,7 +140,7 @@ public sealed class BankService
         ValidateEntry("out", input.Amount, input.TxnDate, input.Category);
         ValidateEntry("in", input.Amount, input.TxnDate, input.Category);
 
-        return gjl.Write(s =>
+        return _database.Write(s =>
         {
             // Both accounts are checked before either side is written, so a missing account never
             // leaves half a transfer behind.
@@ -170,7 +170,7 @@ public sealed class BankService
     public bool DeleteEntry(UserAccount user, Permissions permissions, long entryId)
     {
         Require(user, permissions, AppAction.ManageBankAccounts);
-        return gjl.Write(s =>
+        return _database.Write(s =>
         {
             // The owner's switch is read inside the write, so it reflects the stored settings at
             // the moment of removal rather than whatever the screen saw.
@@ -238,7 +238,7 @@ public sealed class BankService
 
         // The range is measured against the database clock's local date, not the machine's, so
         // tests and the till agree on "today".
-        var today = gjl.Clock.LocalNow.Date;
+        var today = _database.Clock.LocalNow.Date;
         // The lower bound is 1 January of the year ten years back, not ten years to the day; in
         // 2030 it would be 1 January 2020.
         if (date.Date > today || date < new DateTime(today.Year - 10, 1, 1))

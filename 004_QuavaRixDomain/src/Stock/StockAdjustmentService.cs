@@ -15,11 +15,11 @@ public sealed class StockAdjustmentService
     /// </summary>
     public const string AdjustedEvent = "stock.adjusted";
 
-    private readonly AgroDatabase del;
+    private readonly AgroDatabase _database;
 
     public StockAdjustmentService(AgroDatabase database)
     {
-        del = database;
+        _database = database;
     }
 
     /// <summary>
@@ -40,7 +40,7 @@ public sealed class StockAdjustmentService
     /// </summary>
     public StockAdjustmentResult Adjust(StockAdjustmentRequest request, long userId)
     {
-        return del.Write(
+        return _database.Write(
             s =>
             {
                 StockAdjustmentResult result = StockAdjustments.Adjust(s, request, userId);
