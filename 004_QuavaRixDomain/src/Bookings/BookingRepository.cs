@@ -454,7 +454,7 @@ public sealed class BookingRepository(AgroDatabase database)
         // A booking that no longer exists is treated like a cancelled one. No quantities, advance
         // or status are restored.
         string status = booking?.Text("status") ?? "Cancelled";
-        decimal held = 0m;
+        decimal advanceBack = 0m;
         if (booking is not null)
         {
             List<BookingItem> lines = session.Query(
@@ -484,7 +484,7 @@ public sealed class BookingRepository(AgroDatabase database)
             {
                 // The amount drawn goes back onto whatever the booking holds now. 100 held plus
                 // 200 drawn restores 300.
-                held = advanceUsed;
+                advanceBack = advanceUsed;
                 // The status is recomputed with the same tolerance as the lifting, so a partly
                 // handed-over booking reopens.
                 status = session.Query(
@@ -531,7 +531,7 @@ public sealed class BookingRepository(AgroDatabase database)
 
         // The lifting row goes with the sale it recorded.
         session.Execute("DELETE FROM booking_liftings WHERE id = @liftingId", new { liftingId });
-        return new(id, bookingNumber, sheet, handed, held, status, refund);
+        return new(id, bookingNumber, sheet, handed, advanceBack, status, refund);
     }
 
     /// <summary>
