@@ -3,8 +3,10 @@ using QuavaRix.Data;
 using QuavaRix.Domain.Access;
 using QuavaRix.Domain.Catalog;
 using QuavaRix.Domain.Ledger;
+using QuavaRix.Domain.Parchoon;
 using QuavaRix.Domain.Parties;
 using QuavaRix.Domain.Sales;
+using QuavaRix.Domain.Stock;
 using QuavaRix.Tests.Data;
 
 namespace QuavaRix.Tests.Domain;
@@ -137,5 +139,49 @@ public sealed class SellingTests
             () => sales.Checkout(Admin, Permissions.BuiltIn, till, CheckoutAnswers.None)).Code);
         Assert.Equal(10m, new ProductRepository(db).GetById(urea)!.Quantity);
         Assert.Equal(0m, new CustomerRepository(db).GetById(ali.Id)!.Balance);
+    }
+
+    [Fact]
+    public void A_cash_sale_with_nothing_typed_paid_is_not_held_against_the_customers_credit_limit()
+    {
+        using var shop = TestShop.Create();
+        AgroDatabase db = shop.Open();
+        long urea = AddProduct(db, "Urea 50kg", 150m, 10m);
+        Customer ali = AddCustomer(db, "Ali Raza", creditLimit: 400m);
+
+        // A cash bill of 450 for a customer with a 400 limit, the paid box left empty: paid in full.
+        var till = new PosTill();
+        till.Open(null);
+        till.SwitchSaleType("Cash");
+        till.SelectCustomer(ali);
+        till.Cart.AddProduct(new ProductRepository(db).GetById(urea)!, 3m);
+        till.TypePaid("");
+        CheckoutResult result = new SaleService(db).Checkout(Admin, Permissions.BuiltIn, till, CheckoutAnswers.None);
+
+        Assert.Equal(450m, result.Sale!.PaidAmount);
+        Assert.Equal(0m, new CustomerRepository(db).GetById(ali.Id)!.Balance);
+    }
+
+    [Fact]
+    public void Loose_kilos_of_a_product_without_a_loose_price_sell_at_the_bags_rate_per_kilo()
+    {
+        using var shop = TestShop.Create();
+        AgroDatabase db = shop.Open();
+        long urea = new ProductService(new ProductRepository(db)).Create(Admin, Permissions.BuiltIn, new ProductDraft
+        {
+            Name = "Urea 50kg", UnitType = "Bag", SalePrice = 150m, PurchasePrice = 120m,
+            BagWeightKg = 50m, OpeningQuantity = 10m,
+        });
+        Product product = new ProductRepository(db).GetById(urea)!;
+        ProductBatch batch = new ProductBatchRepository(db).GetByProductId(urea, true).Single();
+        decimal kgPerBag = ParchoonPolicy.ResolveKgPerBag(product.BagWeightKg, batch.PackSize)!.Value;
+
+        var till = new PosTill();
+        till.Open(null);
+        till.SwitchSaleType("Cash");
+        till.Cart.AddLoose(product, 25m, kgPerBag, batch.Id, batch.BatchNumber, batch.PackSize, batch.UnitType, batch.Quantity);
+        Sale sale = new SaleService(db).Checkout(Admin, Permissions.BuiltIn, till, CheckoutAnswers.None).Sale!;
+
+        Assert.Equal(75m, sale.Total);
     }
 }
