@@ -46,4 +46,63 @@ public sealed class SellingWholesaleTests
         Assert.Equal(2, statement.Lines.Count);
         Assert.Equal(0m, statement.Lines[0].Balance);
     }
+
+    [Fact]
+    public void A_bill_finished_after_leaving_the_tab_is_posted_as_the_reset_screen_shows()
+    {
+        using var shop = TestShop.Create();
+        AgroDatabase db = shop.Open();
+        long urea = AddProduct(db, "Urea 50kg", 150m, 20m);
+        var shops = new ShopRepository(db);
+        long shopId = shops.Insert(new PartyActor(Admin, Permissions.BuiltIn), new ShopForm("Kissan Traders"));
+
+        // Cash picked with the shop, then the tab left and come back to: the screen is Credit again.
+        var till = new WholesaleTill();
+        till.Open(null);
+        till.SelectParty(WholesaleParty.FromShop(shops.GetById(shopId)!));
+        till.Cart.AddProduct(new ProductRepository(db).GetById(urea)!, 10m);
+        till.SwitchSaleType("Cash");
+        till.ReturnToScreen(null);
+        till.SelectParty(WholesaleParty.FromShop(shops.GetById(shopId)!));
+        Sale bill = new WholesaleService(db).Complete(Admin, Permissions.BuiltIn, till, CheckoutAnswers.None).Bill!;
+
+        Assert.Equal(("Credit", 0m), (till.SaleType, bill.PaidAmount));
+        Assert.Equal(1500m, shops.GetById(shopId)!.Balance);
+    }
+
+    [Fact]
+    public void A_wholesale_bill_on_postgres_passes_the_retail_numbers_beside_a_tills_series()
+    {
+        using var file = TestShop.Create();
+        using var hosted = TestPostgresShop.MoveFrom(file);
+        AgroDatabase db = hosted.Open();
+        long urea = AddProduct(db, "Urea 50kg", 150m, 20m);
+        var shops = new ShopRepository(db);
+        long shopId = shops.Insert(new PartyActor(Admin, Permissions.BuiltIn), new ShopForm("Kissan Traders"));
+        var products = new ProductRepository(db);
+        string[] numbers = Enumerable.Range(0, 3).Select(_ =>
+        {
+            var retail = new PosTill();
+            retail.Open(null);
+            retail.SwitchSaleType("Cash");
+            retail.Cart.AddProduct(products.GetById(urea)!, 1m);
+            return new SaleService(db).Checkout(Admin, Permissions.BuiltIn, retail, CheckoutAnswers.None).Sale!.InvoiceNumber;
+        }).ToArray();
+        Assert.Equal(["INV-00001", "INV-00002", "INV-00003"], numbers);
+        // The last bill is one a till of counter T2 numbered in its own series, and the shared
+        // counter is behind, as an older backup leaves it.
+        db.Write(s =>
+        {
+            s.Execute("UPDATE sales SET invoice_number = 'INV-T2-00001' WHERE invoice_number = 'INV-00003'");
+            SettingsRepository.Set(s, "invoice_next_seq", "2");
+        });
+
+        var till = new WholesaleTill();
+        till.Open(null);
+        till.SelectParty(WholesaleParty.FromShop(shops.GetById(shopId)!));
+        till.Cart.AddProduct(products.GetById(urea)!, 2m);
+        Sale bill = new WholesaleService(db).Complete(Admin, Permissions.BuiltIn, till, CheckoutAnswers.None).Bill!;
+
+        Assert.Equal("INV-00003", bill.InvoiceNumber);
+    }
 }
