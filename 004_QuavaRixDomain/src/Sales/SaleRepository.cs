@@ -19,7 +19,7 @@ using QuavaRix.Domain.Stock;
 /// </summary>
 public sealed class SaleRepository
 {
-    private readonly AgroDatabase dri;
+    private readonly AgroDatabase _database;
 
     /// <summary>
     /// {CASHBACK} is replaced with a SQL expression before use, so this text is never valid SQL on
@@ -34,14 +34,14 @@ public sealed class SaleRepository
               ELSE COALESCE(paid_amount, 0) + {CASHBACK} END)
         """;
 
-    public SaleRepository(AgroDatabase database) => dri = database;
+    public SaleRepository(AgroDatabase database) => _database = database;
 
     // ----- Reads (plain loading) ---------------------------------------
 
     public IReadOnlyList<Sale> GetAll(DateTime? from = default, DateTime? to = default,
         string? saleType = null, string? query = null,
         SaleScope scope = SaleScope.Retail) =>
-        dri.Read(s => GetAll(s, from, to, saleType, query, scope));
+        _database.Read(s => GetAll(s, from, to, saleType, query, scope));
 
     /// <summary>The bill-list read over a session that is already open.</summary>
     public static IReadOnlyList<Sale> GetAll(DbSession session,
@@ -164,7 +164,7 @@ public sealed class SaleRepository
     public IReadOnlyList<Sale> GetAllWithItems(DateTime? from = default, DateTime? to = default,
         string? saleType = null, string? query = null,
         SaleScope scope = SaleScope.Retail) =>
-        dri.Read(s =>
+        _database.Read(s =>
         {
             var sales = GetAll(s, from, to, saleType, query, scope);
             // Returning early skips the items queries, which would otherwise run with an empty IN
@@ -202,7 +202,7 @@ public sealed class SaleRepository
                 .ToList();
         });
 
-    public Sale? GetById(long id) => dri.Read(s => GetById(s, id));
+    public Sale? GetById(long id) => _database.Read(s => GetById(s, id));
 
     public static Sale? GetById(DbSession session, long id)
     {
@@ -221,7 +221,7 @@ public sealed class SaleRepository
         return Sale.FromRow(row, items);
     }
 
-    public Sale? GetByInvoice(string invoice) => dri.Read(s =>
+    public Sale? GetByInvoice(string invoice) => _database.Read(s =>
     {
         // Any id that does not come back as a long, including no row at all, is treated as not
         // found.
@@ -254,7 +254,7 @@ public sealed class SaleRepository
         return Sale.FromRow(row, items);
     }
 
-    public DailySaleStats GetDailyStats(DateOnly date) => dri.Read(s => GetDailyStats(s, date));
+    public DailySaleStats GetDailyStats(DateOnly date) => _database.Read(s => GetDailyStats(s, date));
 
     /// <summary>
     /// What each retail bill paid on its own day, net of the cash handed back
@@ -346,7 +346,7 @@ public sealed class SaleRepository
                               row.Dec("credit_sales"), row.Dec("total_paid"), row.Dec("total_pending"), returned);
     }
 
-    public IReadOnlyList<(string Month, decimal Total)> GetMonthlySales(int year) => dri.Read(s =>
+    public IReadOnlyList<(string Month, decimal Total)> GetMonthlySales(int year) => _database.Read(s =>
         s.Query("SELECT strftime('%m', sale_date) as month,\n" +
                 "       COALESCE(SUM(total), 0) as total\n" +
                 "FROM sales\n" +
@@ -368,7 +368,7 @@ public sealed class SaleRepository
     /// nothing.
     /// </summary>
     public ReceiptBalances? GetReceiptBalances(long customerId, long saleId) =>
-        dri.Read(s => GetReceiptBalances(s, customerId, saleId));
+        _database.Read(s => GetReceiptBalances(s, customerId, saleId));
 
     public static ReceiptBalances? GetReceiptBalances(DbSession session, long customerId, long saleId) =>
         FromBillRows(session.Query(
