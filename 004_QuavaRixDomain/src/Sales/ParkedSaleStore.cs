@@ -56,7 +56,7 @@ public sealed class ParkedSaleStore
     /// tax as a percentage. Missing quantities, prices and discounts count as zero.</summary>
     public static decimal TotalOf(IEnumerable<ParkedLine> lines, decimal discount, decimal tax)
     {
-        decimal subRow = 0m;
+        decimal subtotal = 0m;
         foreach (var line in lines)
         {
             var quantity = line.Quantity ?? 0m;
@@ -64,12 +64,12 @@ public sealed class ParkedSaleStore
             // net 40 per kg come to 2 * 25 * 40 = 2000. A bag kg of zero, negative or missing
             // bills per pack.
             var units = line.LooseKgPerBag is > 0m ? quantity * line.LooseKgPerBag.Value : quantity;
-            subRow += units * ((line.SalePrice ?? 0m) - (line.Discount ?? 0m));
+            subtotal += units * ((line.SalePrice ?? 0m) - (line.Discount ?? 0m));
         }
         // The discount comes off the summed lines before tax, and the floor stops a discount
         // larger than the lines from yielding a negative bill. Example: lines of 1000, discount
         // 100, tax 5 give (1000 - 100) * 1.05 = 945.
-        return Math.Max(0m, subRow - discount) * (1m + tax / 100m);
+        return Math.Max(0m, subtotal - discount) * (1m + tax / 100m);
     }
 
     /// <summary>Park a cart under a label, only for a user allowed to sell (<c>AppAction.Sell</c>) — the
