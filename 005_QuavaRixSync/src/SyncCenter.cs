@@ -200,7 +200,7 @@ public sealed class SyncCenter
                 code = json.TryGetProperty("code", out JsonElement c) ? c.GetString() ?? code : code;
                 reason = json.TryGetProperty("reason", out JsonElement m) ? m.GetString() ?? reason : reason;
                 source = json.TryGetProperty("source", out JsonElement so) ? so.GetString() ?? source : source;
-                seq = json.TryGetProperty("seq", out JsonElement sq) && sq.TryGetInt64(out long v) ? v : null;
+                seq = json.TryGetProperty("seq", out JsonElement sq) && sq.ValueKind == JsonValueKind.Number && sq.TryGetInt64(out long v) ? v : null;
                 at = json.TryGetProperty("at", out JsonElement at0) ? SyncState.ParseTime(at0.GetString()) : null;
             }
             catch (JsonException)
