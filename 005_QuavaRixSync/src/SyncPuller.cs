@@ -299,7 +299,7 @@ public sealed class SyncPuller
             var more = body.TryGetProperty("more", out var moreEl) && moreEl.ValueKind == JsonValueKind.True;
             // A retry hint that is missing or not a 32-bit integer is left null, and the caller
             // then waits 1 s.
-            int? retry = body.TryGetProperty("retry_after_ms", out var hint) && hint.TryGetInt32(out var ms) ? ms : (int?)null;
+            int? retry = body.TryGetProperty("retry_after_ms", out var hint) && hint.ValueKind == JsonValueKind.Number && hint.TryGetInt32(out var ms) ? ms : (int?)null;
 
             var events = new List<PulledEvent>(raw.GetArrayLength());
             foreach (var el in raw.EnumerateArray())
