@@ -129,7 +129,7 @@ public sealed class FeedPuller
 
             page = new FeedPage(
                 entries.EnumerateArray().Select(FeedEntry.Parse).ToList(),
-                body.TryGetProperty("head", out var head) && head.TryGetInt64(out var h)
+                body.TryGetProperty("head", out var head) && head.ValueKind == JsonValueKind.Number && head.TryGetInt64(out var h)
                     ? h : 0,
                 body.TryGetProperty("more", out var more) &&
                     more.ValueKind == JsonValueKind.True,
