@@ -201,6 +201,49 @@ public sealed class CloudSyncTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task A_doorbell_ticket_the_cloud_keeps_refusing_is_tried_again_only_after_a_wait()
+    {
+        _cloud.SetSubscription(CloudShop.LicenceKey, DateTimeOffset.UtcNow.AddDays(30));
+        using var shop = CloudShop.Open(_cloud, "machine-1");
+        await new DeviceEnrolment(shop.Db, shop.Api, shop.Credentials).EnrolAsync(shop.Activation.Current()!);
+        var feed = new FeedPuller(shop.Db, new CloudFeedSource(shop.Api, shop.Credentials));
+        var refusing = new RefusingHandler();
+        using var http = new HttpClient(refusing);
+        using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(1.5));
+
+        await new Doorbell(http, feed, shop.Db).RunAsync(stop.Token);
+
+        Assert.NotNull(feed.Doorbell);
+        Assert.InRange(refusing.Requests, 1, 3);
+    }
+
+    [Fact]
+    public async Task An_event_rejected_on_this_pc_is_listed_in_the_sync_status()
+    {
+        _cloud.SetSubscription(CloudShop.LicenceKey, DateTimeOffset.UtcNow.AddDays(30));
+        using var shop = CloudShop.Open(_cloud, "machine-1");
+        SyncSwitch.Set(shop.Db, true);
+        shop.Sell("S-1", 10m);
+        shop.Db.Write(s => s.Execute("UPDATE v2_sync_outbox SET payload = 'not json'"));
+        var worker = shop.Worker();
+        await RoundsUntil(worker, r => r.Push?.Outcome is PushOutcome.Idle or PushOutcome.Drained);
+
+        var status = worker.Center.Refresh();
+
+        Assert.NotEqual("sync.unexpected", status.LastError?.Code);
+        Assert.NotEmpty(status.Rejected);
+        Assert.All(status.Rejected, r => Assert.Equal(("client.payload_invalid", (long?)null), (r.Code, r.Seq)));
+    }
+
+    [Fact]
+    public void A_going_back_state_whose_head_is_null_reads_head_0()
+    {
+        using var back = System.Text.Json.JsonDocument.Parse("""{ "main_writer": 1, "branch": 1, "head": null }""");
+
+        Assert.Equal(0L, CloudBackClient.State(back.RootElement).Head);
+    }
+
+    [Fact]
     public async Task An_error_report_is_sent_without_the_withheld_fields()
     {
         using var shop = CloudShop.Open(_cloud, "machine-1");
@@ -226,5 +269,16 @@ public sealed class CloudSyncTests : IAsyncLifetime
         Assert.False(run.IsOk);
         Assert.False(run.IsTransient);
         Assert.Equal("translation.key_invalid", run.Error.Code);
+    }
+
+    private sealed class RefusingHandler : HttpMessageHandler
+    {
+        public int Requests;
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            Interlocked.Increment(ref Requests);
+            return Task.FromResult(new HttpResponseMessage(System.Net.HttpStatusCode.Unauthorized));
+        }
     }
 }
