@@ -4,7 +4,7 @@ using QuavaRix.Sync;
 
 namespace QuavaRix.Tests.Sync;
 
-/// <summary>The sync jobs of issue 11, through the 005 classes as the desktop calls them, against the cloud stand-in.</summary>
+/// <summary>The sync jobs, through the 005 classes as the desktop calls them, against the cloud stand-in.</summary>
 public sealed class CloudSyncTests : IAsyncLifetime
 {
     private CloudStandIn _cloud = null!;
