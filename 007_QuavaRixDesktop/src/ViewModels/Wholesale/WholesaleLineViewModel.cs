@@ -215,7 +215,7 @@ public sealed partial class WholesaleLineViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Flips the cell between amount off and percent off, and re-applies a discount already in the
+    /// Flips the cell between amount off and percent off, and re-applies a discount typed into the
     /// box in the new mode.
     /// </summary>
     public void ToggleDiscountMode()
@@ -227,9 +227,24 @@ public sealed partial class WholesaleLineViewModel : ObservableObject
 
         DiscountIsPercent = !DiscountIsPercent;
 
-        // A box that already holds a value is committed again so the bill follows the new mode.
-        _discountDirty = DiscountText.Trim().Length > 0;
-        CommitDiscount();
+        // A value typed into the box is committed again so the bill follows the new mode.
+        if (_discountDirty)
+        {
+            _discountDirty = DiscountText.Trim().Length > 0;
+            CommitDiscount();
+        }
+        // A box that only shows the line's own amount is re-read instead, so that amount is not
+        // taken as a percentage: a percent box starts empty and commits nothing.
+        else if (DiscountIsPercent)
+        {
+            _writing = true;
+            DiscountText = string.Empty;
+            _writing = false;
+        }
+        else
+        {
+            Load(Line);
+        }
     }
 
     partial void OnQtyTextChanged(string value)
