@@ -7,7 +7,7 @@ namespace QuavaRix.Desktop.Services;
 
 /// <summary>
 /// The real <see cref="ICloudSignIn"/>: the seat API on the hosted server
-/// (issue #6 §16) → the licence gate → the cloud initial download, in that order.
+/// → the licence gate → the cloud initial download, in that order.
 /// </summary>
 /// <remarks>
 /// The seat is reserved before the licence is adopted, so a refusal from the seat cloud
@@ -44,7 +44,7 @@ public sealed class CloudSignInFlow : ICloudSignIn
     /// </summary>
     private CloudSeatClient Client() => new(_sync.Api());
 
-    /// <summary>Why this PC cannot be signed in to a cloud shop (issue #29), else null.</summary>
+    /// <summary>Why this PC cannot be signed in to a cloud shop, else null.</summary>
     public string? CannotSignIn()
     {
         // Checked before the engine test, because _data.Database is only read once the database is

@@ -62,7 +62,7 @@ public sealed partial class CloudSync : ObservableObject, ISyncStatus, ILegacyAc
     public QuavaRix.Sync.SyncApiClient Api() => new(_http(), _options);
 
     /// <summary>
-    /// The seat the connected cloud reserved for this PC changed (issue #29 thread 66),
+    /// The seat the connected cloud reserved for this PC changed,
     /// raised on the UI thread when there is one.
     /// </summary>
     public event Action<Data.Replication.PcSeatInfo>? SeatChanged;
@@ -151,7 +151,7 @@ public sealed partial class CloudSync : ObservableObject, ISyncStatus, ILegacyAc
     /// toggle) and tell the engine to act on it at once. The PC's data-side switch — the
     /// same one the Backup window's Cloud sign-in turns on — so one choice holds everywhere.
     /// </summary>
-    /// <param name="byOwner">True when the shop's owner chose this (issue #29).</param>
+    /// <param name="byOwner">True when the shop's owner chose this.</param>
     public void SetEnabled(bool on, bool byOwner = false)
     {
         // Keyed on _db rather than IsOpen: the switch can only be written while the engine is
@@ -178,7 +178,7 @@ public sealed partial class CloudSync : ObservableObject, ISyncStatus, ILegacyAc
 
     /// <summary>
     /// Whether this PC's synchronisation may be turned on because the shop's plan
-    /// includes the cloud (issue #29 thread 61): the database is open, the switch is
+    /// includes the cloud: the database is open, the switch is
     /// off, and the data-side switch allows it. See <see cref="TurnOnForPlan"/>.
     /// </summary>
     public bool MayTurnOnForPlan()
@@ -265,7 +265,7 @@ public sealed partial class CloudSync : ObservableObject, ISyncStatus, ILegacyAc
 
     /// <summary>
     /// The "uploading the shop" sentence the dashboard tile shows while the first
-    /// upload is in progress (issue #27) — null once it is over.
+    /// upload is in progress — null once it is over.
     /// </summary>
     internal static string? UploadText(QuavaRix.Sync.SnapshotProgress? progress)
     {
@@ -360,11 +360,11 @@ public sealed partial class CloudSync : ObservableObject, ISyncStatus, ILegacyAc
     [ObservableProperty] private DateTimeOffset? _lastSynced;
     [ObservableProperty] private string? _detail;
 
-    /// <summary>The record upload's progress line (issue #27), or null when none is running.</summary>
+    /// <summary>The record upload's progress line, or null when none is running.</summary>
     [ObservableProperty] private string? _upload;
 
     /// <summary>
-    /// Why the cloud refuses this PC's own data (#90), or null. Published only while the
+    /// Why the cloud refuses this PC's own data, or null. Published only while the
     /// synchronisation is off.
     /// </summary>
     [ObservableProperty] private string? _cloudCopyRefused;

@@ -7,8 +7,7 @@ namespace QuavaRix.Desktop.Services;
 
 /// <summary>
 /// Turns this counter's own synchronisation on from the subscription it is signed in
-/// on — the one way that may change the setting without the shop's own decision
-/// (issue #29 thread 61).
+/// on — the one way that may change the setting without the shop's own decision.
 /// </summary>
 /// <remarks>
 /// It acts on the plan's word (<see cref="CloudPlanState"/>), never on a till, and only
@@ -73,7 +72,7 @@ public sealed class CloudSyncAutoSwitch
             }
 
             // Two counters over one copy of the shop is refused before this setting
-            // is switched on (#90).
+            // is switched on.
             if (_checkCloudCopy is not null)
             {
                 // This check goes to the cloud and may be slow, which is why it runs only after
