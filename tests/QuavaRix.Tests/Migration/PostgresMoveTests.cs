@@ -4,6 +4,7 @@ using QuavaRix.Data;
 using QuavaRix.Migration.Bridge;
 using QuavaRix.Migration.Move;
 using QuavaRix.Migration.Reconciliation;
+using QuavaRix.Tests.Data;
 
 namespace QuavaRix.Tests.Migration;
 
@@ -86,5 +87,47 @@ public sealed class PostgresMoveTests
         }
 
         Assert.Empty(source.DifferencesFrom(FinancialSnapshot.Of(into)));
+    }
+
+    [Fact]
+    public void A_partial_index_whose_filter_starts_on_a_new_line_moves_with_its_filter()
+    {
+        using var shop = TestShop.Create();
+        AddToFile(shop, "CREATE INDEX sales_owing ON sales (customer_id)\nWHERE balance > 0");
+
+        using var hosted = TestPostgresShop.MoveFrom(shop);
+
+        Assert.Contains("WHERE (balance > ", (string?)Scalar(hosted.Target, "SELECT indexdef FROM pg_indexes WHERE indexname = 'sales_owing'"));
+    }
+
+    [Fact]
+    public void A_foreign_key_resting_on_a_unique_index_of_its_own_table_is_created()
+    {
+        using var shop = TestShop.Create();
+        AddToFile(shop,
+            "CREATE TABLE bag_sizes (id INTEGER PRIMARY KEY, code TEXT NOT NULL, parent_code TEXT REFERENCES bag_sizes (code))",
+            "CREATE UNIQUE INDEX bag_sizes_code ON bag_sizes (code)");
+
+        using var hosted = TestPostgresShop.MoveFrom(shop);
+
+        Assert.Equal(1L, Scalar(hosted.Target, "SELECT COUNT(*) FROM pg_constraint WHERE conrelid = 'bag_sizes'::regclass AND contype = 'f'"));
+    }
+
+    private static void AddToFile(TestShop shop, params string[] statements)
+    {
+        var database = shop.Open();
+        database.Write(session =>
+        {
+            foreach (var sql in statements) session.Execute(sql);
+        });
+        database.ReleaseFileHandles();
+    }
+
+    private static object? Scalar(PostgreSqlTarget target, string sql)
+    {
+        using var pg = new NpgsqlConnection(target.ConnectionString);
+        pg.Open();
+        using var command = new NpgsqlCommand(sql, pg);
+        return command.ExecuteScalar();
     }
 }
