@@ -99,3 +99,24 @@ public sealed class SavepointTests
         Assert.Equal("Still saved", database.Read(session => session.Scalar("SELECT value FROM settings WHERE key = 'shop_name'")));
     }
 }
+
+public sealed class RoleSeedingTests
+{
+    [Fact]
+    public void On_PostgreSQL_user_roles_differing_only_in_case_or_spaces_are_seeded_as_one_role()
+    {
+        using var shop = TestShop.Create();
+        using var hosted = TestPostgresShop.MoveFrom(shop);
+        var database = hosted.Open();
+
+        database.Write(session =>
+        {
+            session.Execute(
+                "INSERT INTO users (name, username, password, role, created_at) VALUES " +
+                "('Nadeem', 'nadeem', 'x', 'Supervisor', '2026-03-14 12:00:00'), ('Sajid', 'sajid', 'x', 'supervisor ', '2026-03-14 12:00:00')");
+            LegacyRoleSeeding.SeedIfEmpty(session);
+        });
+
+        Assert.Equal(1L, Convert.ToInt64(database.Read(session => session.Scalar("SELECT COUNT(*) FROM roles WHERE LOWER(name) = 'supervisor'"))));
+    }
+}
