@@ -168,10 +168,10 @@ public static partial class PgDdl
             .Any(i => (string)i["name"]! == name && (long)i["unique"]! == 1);
 
         string condition = string.Empty;
-        // The last " WHERE " is taken, so a WHERE in an earlier quoted string or name does not cut
-        // the clause short.
-        int where = sql.LastIndexOf(" WHERE ", StringComparison.OrdinalIgnoreCase);
-        if (where >= 0) condition = sql[where..];
+        // The last WHERE set off by whitespace is taken, so a WHERE in an earlier quoted string or
+        // name does not cut the clause short.
+        Match where = LastWhere().Match(sql);
+        if (where.Success) condition = sql[where.Index..];
 
         return $"CREATE {(unique ? "UNIQUE " : string.Empty)}INDEX {TableDigest.Quote(name)} ON {TableDigest.Quote(table)} " +
             $"({string.Join(", ", IndexColumns(memory, name).Select(TableDigest.Quote))}){condition}";
@@ -238,6 +238,7 @@ public static partial class PgDdl
     }
 
     [GeneratedRegex(@"\bAUTOINCREMENT\b", RegexOptions.IgnoreCase)] private static partial Regex Autoincrement();
+    [GeneratedRegex(@"\sWHERE\s", RegexOptions.IgnoreCase | RegexOptions.RightToLeft)] private static partial Regex LastWhere();
     [GeneratedRegex(@"\bWITHOUT\s+ROWID\b", RegexOptions.IgnoreCase)] private static partial Regex WithoutRowid();
     [GeneratedRegex(@"\bCHECK\s*\(|\bCOLLATE\s+\w+|\bGENERATED\s+ALWAYS\b|\bAS\s*\(", RegexOptions.IgnoreCase)] private static partial Regex Unsupported();
     [GeneratedRegex(@"^'([^']|'')*'$")] private static partial Regex QuotedLiteral();
