@@ -114,17 +114,17 @@ public static class ExportBack
                     // next comes from this new table.
                     Run(file, tx, m.Sql!);
 
-                    var pg1 = SchemaInfo.Columns(file, m.Name, tx).Select(c => c.Name).ToList();
+                    var fileColumns = SchemaInfo.Columns(file, m.Name, tx).Select(c => c.Name).ToList();
 
                     // A table whose columns no longer match fails the export, unless it is a
                     // 2.0 table, which 1.x does not read and which is dropped.
-                    if (!pg1.Order(StringComparer.Ordinal).SequenceEqual(pgColumns[m.Name].Order(StringComparer.Ordinal), StringComparer.Ordinal))
+                    if (!fileColumns.Order(StringComparer.Ordinal).SequenceEqual(pgColumns[m.Name].Order(StringComparer.Ordinal), StringComparer.Ordinal))
                     {
                         if (!m.Name.StartsWith("v2_", StringComparison.Ordinal))
                         {
                             throw new InvalidOperationException(
                                 $"{m.Name}: its columns in PostgreSQL ({string.Join(", ", pgColumns[m.Name])}) "
-                                + $"are not the ones 1.x created ({string.Join(", ", pg1)}).");
+                                + $"are not the ones 1.x created ({string.Join(", ", fileColumns)}).");
                         }
 
                         Run(file, tx, "DROP TABLE " + TableDigest.Quote(m.Name));
