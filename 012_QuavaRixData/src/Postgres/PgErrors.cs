@@ -69,9 +69,9 @@ internal static partial class PgErrors
         // error.
         if (sqlState is not null)
         {
-            e.Data["QuavaRix.SqlState"] = sqlState;
+            e.Data[DbErrors.SqlStateKey] = sqlState;
         }
-        e.Data["QuavaRix.EngineError"] = cause;
+        e.Data[DbErrors.CauseKey] = cause;
         return e;
     }
 

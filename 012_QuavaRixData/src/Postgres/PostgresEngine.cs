@@ -380,7 +380,7 @@ sealed partial class PostgresEngine : DbEngine
                         || pe.SqlState.StartsWith("08", StringComparison.Ordinal)
                         || pe.SqlState is "57P01" or "57P02" or "57P03"))
                 {
-                    mapped.Data["QuavaRix.CommitXid"] = xid;
+                    mapped.Data[DbErrors.CommitXidKey] = xid;
                 }
                 throw mapped;
             }
