@@ -93,7 +93,8 @@ public sealed class ServerHealthCheck
                     "the Windows service " + config.Service + " is stopping", service, config.Port);
         }
 
-        // The service is running (or unreadable); a failed setup step then is the thing to say.
+        // The service is running or unreadable; a failed setup step is the thing to say only while
+        // it is unreadable, since a running service is judged by the probe below.
         if (status is { IsFailed: true } && service != ServiceState.Running)
         {
             return new ServerHealth(ServerProblem.SetupFailed,
