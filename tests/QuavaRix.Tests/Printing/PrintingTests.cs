@@ -92,6 +92,51 @@ public sealed class PrintingTests
     }
 
     [Fact]
+    public void Addresses_typed_on_two_lines_print_on_two_lines_in_EscPos()
+    {
+        var (shop, db, productId) = NewShop();
+        using var _ = shop;
+        new SettingsRepository(db).Set("shop_address", "Main Bazar\r\nOkara");
+        long customerId = new CustomerRepository(db).Insert(Actor,
+            new CustomerForm("Ali Raza", Address: "House 5\nChak 12"), CustomerEntryPoint.PartiesScreen);
+        var till = new PosTill();
+        till.Open(null);
+        till.SwitchSaleType("Cash");
+        till.SelectCustomer(new CustomerRepository(db).GetById(customerId)!);
+        till.Cart.AddProduct(new ProductRepository(db).GetById(productId)!, 3m);
+        till.TypePaid("450");
+        Sale sale = new SaleService(db).Checkout(Admin, Permissions.BuiltIn, till, CheckoutAnswers.None).Sale!;
+
+        // DocumentPrinter.TryDirect in ESC/POS mode: each address line on a line of its own.
+        List<string> lines = EscPosEncoder.Layout(Receipt(new PrintDataReader(db), sale), 48).Select(l => l.Text.Trim()).ToList();
+        Assert.Contains("Main Bazar", lines);
+        Assert.Contains("Okara", lines);
+        Assert.Contains("House 5", lines);
+        Assert.Contains("Chak 12", lines);
+        Assert.DoesNotContain(lines, l => l.Contains('?') || l.Contains('\n'));
+    }
+
+    [Fact]
+    public void A_bill_of_wide_figures_keeps_its_AMOUNT_column_as_wide_as_its_amounts()
+    {
+        var (shop, db, _) = NewShop();
+        using var __ = shop;
+        long productId = new ProductService(new ProductRepository(db)).Create(Admin, Permissions.BuiltIn,
+            new ProductDraft { Name = "DAP 50kg", UnitType = "Bags", SalePrice = 12500m, PurchasePrice = 12000m, OpeningQuantity = 40m });
+        var till = new PosTill();
+        till.Open(null);
+        till.SwitchSaleType("Cash");
+        till.Cart.AddProduct(new ProductRepository(db).GetById(productId)!, 25m);
+        till.TypePaid("312500");
+        Sale sale = new SaleService(db).Checkout(Admin, Permissions.BuiltIn, till, CheckoutAnswers.None).Sale!;
+
+        // "312500.00" at the AMOUNT cells' type size 10, each character at least a digit wide.
+        TableBlock items = Receipt(new PrintDataReader(db), sale).Blocks.OfType<TableBlock>().First();
+        double amount = items.Columns.Single(c => c.Header == "AMOUNT").Width!.Value;
+        Assert.True(amount >= "312500.00".Length * SaleReceipt.DigitEm * 10, $"AMOUNT is {amount:0.##} pt wide");
+    }
+
+    [Fact]
     public void A_shop_that_chose_Urdu_gets_its_slip_in_Urdu_right_to_left()
     {
         var (shop, db, productId) = NewShop();
