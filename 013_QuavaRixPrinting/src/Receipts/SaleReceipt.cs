@@ -14,7 +14,7 @@ public static class SaleReceipt
     public const double MinNameWidth = 68;
     public const double MinNameWidthFloor = 56;
 
-    /// <summary>The digit advance-to-size ratio the wrapper measures by (see <see cref="ht"/>).</summary>
+    /// <summary>The digit advance-to-size ratio the wrapper measures by (see <see cref="RelativeWidth"/>).</summary>
     public const double DigitEm = 0.556;
     public const double HeadingEm = 0.667;
     public const double LetterEm = 0.6;
@@ -77,7 +77,7 @@ public static class SaleReceipt
     /// The width of a string relative to its type size: digits, dashes and points at
     /// <see cref="DigitEm"/>, every other character at <see cref="LetterEm"/>.
     /// </summary>
-    internal static double ht(string v) => v.Sum(c => char.IsDigit(c) || c == '-' || c == '.'
+    internal static double RelativeWidth(string v) => v.Sum(c => char.IsDigit(c) || c == '-' || c == '.'
         ? DigitEm
         : LetterEm);
 
@@ -92,7 +92,7 @@ public static class SaleReceipt
         // Width is the widest value's relative width times its type size; an empty column measures
         // zero and falls back to its heading.
         double Widest(IEnumerable<string> values, double size) =>
-            values.Aggregate(0d, (w, v) => Math.Max(w, ht(v) * size));
+            values.Aggregate(0d, (w, v) => Math.Max(w, RelativeWidth(v) * size));
         double Heading(string text, double size) => text.Length * HeadingEm * size;
 
         // The heading has to read on its own — an empty column in a report is worse than a wide
