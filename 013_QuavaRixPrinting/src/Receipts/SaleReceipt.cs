@@ -99,7 +99,7 @@ public static class SaleReceipt
         // one — and because the names take the <i>remainder</i>, a heading that is not counted
         // here is one each column steals from. So the measurement is max(figures, heading) + 2×3.
         double Column(IEnumerable<string> values, double size, string heading) =>
-            Math.Max(Widest(values, size), Heading(heading, 9.0)) + 6;
+            Math.Max(Widest(values, size), Heading(heading, 9.0)) + Gutter;
 
         double qty = Column(figures.Select(f => f.Qty), 9.5, "QTY");
         double rate = Column(figures.Select(f => f.Rate), 9.5, "RATE");
