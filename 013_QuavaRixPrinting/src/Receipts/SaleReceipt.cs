@@ -373,58 +373,58 @@ public static class SaleReceipt
     private static List<ReceiptBlock> AfterTotals(Sale sale, ReceiptBalances? balances,
         ShopProfile shop, Func<decimal, string> Money)
     {
-        var out_ = new List<ReceiptBlock>
+        var blocks = new List<ReceiptBlock>
         {
             Kv("Amount Paid", Money(sale.PaidAmount), true, 10.5),
         };
         // Balance is shown only when positive; an overpaid bill shows change further down instead.
-        if (sale.Balance > 0) out_.Add(Kv("This Bill Balance", Money(sale.Balance), true, 11));
+        if (sale.Balance > 0) blocks.Add(Kv("This Bill Balance", Money(sale.Balance), true, 11));
 
         // The supplier flag picks the statement form; any other balances print the customer's
         // pending form.
         if (balances is not null && balances.ForSupplier)
         {
-            out_.Add(new SpaceBlock(4));
-            out_.Add(new BannerBlock("ACCOUNT SUMMARY", 8.5, true, 1, false));
-            out_.Add(new SpaceBlock(2));
+            blocks.Add(new SpaceBlock(4));
+            blocks.Add(new BannerBlock("ACCOUNT SUMMARY", 8.5, true, 1, false));
+            blocks.Add(new SpaceBlock(2));
             foreach ((string label, string value) in SupplierSummary(sale, balances, Money))
-                out_.Add(Kv(label, value, size: 10));
-            out_.Add(Line());
-            out_.Add(Big("NEW BALANCE", 10, Money(balances.Current), 12));
-            out_.Add(new TextBlock(SupplierStanding(balances.Current, Money), 9, false));
+                blocks.Add(Kv(label, value, size: 10));
+            blocks.Add(Line());
+            blocks.Add(Big("NEW BALANCE", 10, Money(balances.Current), 12));
+            blocks.Add(new TextBlock(SupplierStanding(balances.Current, Money), 9, false));
         }
         else if (balances is not null)
         {
-            out_.Add(new SpaceBlock(4));
-            out_.Add(new BannerBlock("ACCOUNT SUMMARY", 8.5, true, 1, false));
-            out_.Add(new SpaceBlock(2));
-            out_.Add(Kv("Previous Balance", Money(balances.Previous), size: 10));
+            blocks.Add(new SpaceBlock(4));
+            blocks.Add(new BannerBlock("ACCOUNT SUMMARY", 8.5, true, 1, false));
+            blocks.Add(new SpaceBlock(2));
+            blocks.Add(Kv("Previous Balance", Money(balances.Previous), size: 10));
             // The customer form adds this bill's unpaid balance as credit, where the supplier form
             // subtracts the bill total.
-            out_.Add(Kv("This Bill Credit", Money(sale.Balance), size: 10));
-            out_.Add(Line());
-            out_.Add(Big("TOTAL PENDING", 10, Money(balances.Current), 12));
+            blocks.Add(Kv("This Bill Credit", Money(sale.Balance), size: 10));
+            blocks.Add(Line());
+            blocks.Add(Big("TOTAL PENDING", 10, Money(balances.Current), 12));
         }
 
         // Change is only shown on a positive total, so a zero or negative bill never prints the
         // full payment as change.
         if (sale.PaidAmount > sale.Total && sale.Total > 0)
-            out_.Add(Kv("Change", Money(sale.PaidAmount - sale.Total), true, 10.5));
+            blocks.Add(Kv("Change", Money(sale.PaidAmount - sale.Total), true, 10.5));
         if (!string.IsNullOrEmpty(sale.Notes))
         {
-            out_.Add(Line());
-            out_.Add(new TextBlock("Note: " + sale.Notes, 9, false, ReceiptAlign.Left));
+            blocks.Add(Line());
+            blocks.Add(new TextBlock("Note: " + sale.Notes, 9, false, ReceiptAlign.Left));
         }
 
-        out_.Add(Line(heavy: true));
-        out_.Add(new SpaceBlock(2));
-        out_.Add(new TextBlock(shop.Footer, 9, true));
+        blocks.Add(Line(heavy: true));
+        blocks.Add(new SpaceBlock(2));
+        blocks.Add(new TextBlock(shop.Footer, 9, true));
 
         // The supplier's line — small and muted.
-        out_.Add(new SpaceBlock(3));
-        out_.Add(new TextBlock("QuavaRix · till-vendor.example", 7, false));
+        blocks.Add(new SpaceBlock(3));
+        blocks.Add(new TextBlock("QuavaRix · till-vendor.example", 7, false));
 
-        out_.Add(new SpaceBlock(8));
-        return out_;
+        blocks.Add(new SpaceBlock(8));
+        return blocks;
     }
 }
