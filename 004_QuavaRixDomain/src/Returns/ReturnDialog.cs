@@ -240,9 +240,9 @@ public sealed partial class ReturnDialog
             throw new DomainException("return_nothing_entered", NothingEntered, null);
         }
 
-        // The cash cap is checked over the total, not per line, so the cashier must switch the
-        // refund mode to balance for the excess.
-        if (dialogChecks && RefundMode == RefundModes.Cash && Lines.Sum(l => Math.Max(l.Typed, 0m) * l.UnitRefund) > CashRefundable + 0.001m)
+        // The cash cap is checked over the draft's lines, not per line, so the cashier must switch
+        // the refund mode to balance for the excess.
+        if (dialogChecks && RefundMode == RefundModes.Cash && lines.Sum(l => l.Total) > CashRefundable + 0.001m)
         {
             throw new DomainException(
                 "return_cash_above_paid",
