@@ -211,8 +211,8 @@ public static class WpfRenderer
             return (cached, face);
         }
 
-        // The file path is tried first, then a fresh copy of the face; a NullReferenceException
-        // from either moves on to the next source.
+        // The file path is tried first, then a fresh copy of the face; a missing, unreadable or
+        // malformed file (or a NullReferenceException) from either moves on to the next source.
         foreach (Func<string> uri in new Func<string>[] { () => PrintFonts.FilePath(face), () => PrintFonts.FreshCopy(face) })
         {
             try
@@ -222,7 +222,7 @@ public static class WpfRenderer
                 // once.
                 return (Typefaces.GetOrAdd(face, typeface), face);
             }
-            catch (NullReferenceException)
+            catch (Exception ex) when (ex is NullReferenceException or IOException or UnauthorizedAccessException or FormatException)
             {
                 // Try the next source for the face.
             }
