@@ -158,7 +158,7 @@ public sealed class ProductBatchRepository
         => InventoryView.Group(GetAll(true));
 
     /// <summary>
-    /// Every <b>active</b> batch — zero-qty included, inactive excluded —
+    /// Every <b>active</b> batch of an active product — zero-qty included, inactive excluded —
     /// optionally one category, name then expiry-asc nulls-first FIFO order.
     /// </summary>
     public IReadOnlyList<ProductBatch> GetStockRegister(long? categoryId = null)
@@ -166,7 +166,7 @@ public sealed class ProductBatchRepository
         var catFilter = categoryId is null ? string.Empty : "AND p.category_id = @categoryId";
         return database.Read(session => session.Query($"""
                 {JoinQuery}
-                WHERE pb.is_active = 1 {catFilter}{BranchStock.Filter(session, idColumn: "pb.id")}
+                WHERE pb.is_active = 1 {ActiveProduct} {catFilter}{BranchStock.Filter(session, idColumn: "pb.id")}
                 ORDER BY p.name, pb.expiry_date ASC NULLS FIRST, pb.id
                 """, new { categoryId })
             .Select(ProductBatch.FromRow)

@@ -105,6 +105,22 @@ public sealed class SellingCatalogTests
     }
 
     [Fact]
+    public void A_product_switched_off_with_stock_leaves_the_batch_stock_register()
+    {
+        using var shop = TestShop.Create();
+        AgroDatabase db = shop.Open();
+        var service = new ProductService(new ProductRepository(db));
+        var draft = new ProductDraft { Name = "Spray 1L", SalePrice = 900m, PurchasePrice = 700m, OpeningQuantity = 3m };
+        long spray = service.Create(Admin, Permissions.BuiltIn, draft);
+        long seed = service.Create(Admin, Permissions.BuiltIn,
+            new ProductDraft { Name = "Seed 10kg", SalePrice = 500m, PurchasePrice = 400m, OpeningQuantity = 4m });
+
+        service.Update(Admin, Permissions.BuiltIn, spray, draft with { IsActive = false, ConfirmSwitchOff = true });
+
+        Assert.Equal(seed, Assert.Single(new ProductBatchRepository(db).GetStockRegister()).ProductId);
+    }
+
+    [Fact]
     public void A_product_renamed_between_sales_is_one_top_seller_with_its_return_taken_off_once()
     {
         using var shop = TestShop.Create();
