@@ -472,9 +472,16 @@ public sealed class BookingRepository(AgroDatabase database)
             }
             foreach (KeyValuePair<long, decimal> pair in handed)
             {
-                // The full sale quantity is taken back even where the lifting capped it, so the
-                // result is floored at 0.
-                decimal back = lines.Single(i => i.Id == pair.Key).LiftedQuantity - pair.Value;
+                // The lifting capped the line at its booked quantity without recording the cap, so
+                // the line keeps at least what the booking's other liftings handed over (capped the
+                // same way). With 10 booked, 7 lifted before and a sale of 5, 10 goes back to 7.
+                // The result is floored at 0.
+                BookingItem item = lines.Single(i => i.Id == pair.Key);
+                decimal others = Dec.FromDbOrZero(session.Scalar(
+                    "SELECT COALESCE(SUM(si.quantity),0) as q FROM sale_items si JOIN booking_liftings l ON l.sale_id = si.sale_id " +
+                    "WHERE l.booking_id = @bookingId AND l.id <> @liftingId AND si.product_id = @productId",
+                    new { bookingId = id, liftingId, productId = item.ProductId }));
+                decimal back = decimal.Max(item.LiftedQuantity - pair.Value, decimal.Min(item.Quantity, others));
                 session.Execute("UPDATE booking_items SET lifted_quantity = @lifted WHERE id = @itemId",
                     new { lifted = Dec.ToReal(decimal.Max(0m, back)), itemId = pair.Key });
             }

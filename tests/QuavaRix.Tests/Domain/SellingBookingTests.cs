@@ -46,4 +46,37 @@ public sealed class SellingBookingTests
         Assert.True(bookings.Cancel(Admin, Permissions.BuiltIn, other.Booking.Id));
         Assert.Equal("Cancelled", new BookingRepository(db).GetById(other.Booking.Id)!.Status);
     }
+    [Fact]
+    public void Deleting_a_lifting_sale_the_booking_capped_puts_back_only_what_it_handed_over()
+    {
+        using var shop = TestShop.Create();
+        AgroDatabase db = shop.Open();
+        long urea = AddProduct(db, "Urea 50kg", 150m, 10m);
+        Customer ali = AddCustomer(db, "Ali Raza");
+        var settings = new SettingsRepository(db);
+        settings.Set(SettingKeys.BookingsEnabled, "true");
+        settings.Set("delete_sale_enabled", "true");
+        var bookings = new BookingService(db);
+        BookingTaken taken = bookings.Take(Admin, Permissions.BuiltIn,
+            new BookingForm(ali.Id, [new BookingFormLine(urea, 5m, 140m)], 0m));
+
+        // Three bags lifted, then four more: the booking counts only the two it still owed.
+        Sale Lift(decimal bags)
+        {
+            var till = new PosTill();
+            till.Open(null);
+            till.SelectCustomer(new CustomerRepository(db).GetById(ali.Id)!);
+            BookingRules.Pick(till, new BookingRepository(db).GetById(taken.Booking.Id)!);
+            till.Cart.AddProduct(new ProductRepository(db).GetById(urea)!, bags);
+            return bookings.Lift(Admin, Permissions.BuiltIn, till, CheckoutAnswers.None).Sale!;
+        }
+        Lift(3m);
+        Sale second = Lift(4m);
+        Assert.Equal(5m, new BookingRepository(db).GetById(taken.Booking.Id)!.Items.Single().LiftedQuantity);
+
+        Assert.True(new SaleService(db).Delete(Admin, Permissions.BuiltIn, second.Id));
+
+        Booking after = new BookingRepository(db).GetById(taken.Booking.Id)!;
+        Assert.Equal((3m, "Open"), (after.Items.Single().LiftedQuantity, after.Status));
+    }
 }
