@@ -249,21 +249,23 @@ public sealed class PosCart
         Changed();
     }
 
-    public void RemoveItem(long productId, long? batchId = null)
+    // Lines are keyed as AddProduct keys them: product, batch and whether the line is loose, so an
+    // edit to a loose line leaves the bagged line of the same product and batch alone.
+    public void RemoveItem(long productId, long? batchId = null, bool loose = false)
     {
-        State = State with { Items = State.Items.Where(i => !(i.Product.Id == productId && i.BatchId == batchId)).ToList() };
+        State = State with { Items = State.Items.Where(i => !(i.Product.Id == productId && i.BatchId == batchId && i.IsLoose == loose)).ToList() };
         ReclampDiscount();
         Changed();
     }
 
-    public void UpdateQuantity(long productId, decimal qty, long? batchId = null)
+    public void UpdateQuantity(long productId, decimal qty, long? batchId = null, bool loose = false)
     {
         var safe = TillNumbers.Sanitize(qty);
         // A zero or negative quantity removes the line rather than storing it.
-        if (safe <= 0) { RemoveItem(productId, batchId); return; }
+        if (safe <= 0) { RemoveItem(productId, batchId, loose); return; }
         State = State with
         {
-            Items = State.Items.Select(i => i.Product.Id == productId && i.BatchId == batchId
+            Items = State.Items.Select(i => i.Product.Id == productId && i.BatchId == batchId && i.IsLoose == loose
                 ? i with { Quantity = i.AvailableStock > 0 ? Clamp(safe, 0m, i.AvailableStock) : safe }
                 : i).ToList(),
         };
@@ -274,18 +276,18 @@ public sealed class PosCart
     /// <summary>True when <paramref name="qty"/> exceeds the line's recorded
     /// available stock; false for a missing line. A query the dialog checks
     /// before calling <see cref="UpdateQuantity"/>.</summary>
-    public bool WouldExceedStock(long productId, decimal qty, long? batchId = null)
+    public bool WouldExceedStock(long productId, decimal qty, long? batchId = null, bool loose = false)
     {
-        var line = State.Items.FirstOrDefault(i => i.Product.Id == productId && i.BatchId == batchId);
+        var line = State.Items.FirstOrDefault(i => i.Product.Id == productId && i.BatchId == batchId && i.IsLoose == loose);
         return line is not null && line.AvailableStock > 0 && qty > line.AvailableStock;
     }
 
-    public void UpdatePrice(long productId, decimal price, long? batchId = null)
+    public void UpdatePrice(long productId, decimal price, long? batchId = null, bool loose = false)
     {
         var safe = TillNumbers.Sanitize(price);
         State = State with
         {
-            Items = State.Items.Select(i => i.Product.Id == productId && i.BatchId == batchId
+            Items = State.Items.Select(i => i.Product.Id == productId && i.BatchId == batchId && i.IsLoose == loose
                 ? i with
                 {
                     SalePrice = safe,
@@ -297,11 +299,11 @@ public sealed class PosCart
         Changed();
     }
 
-    public void UpdateItemDiscount(long productId, decimal discount, long? batchId = null)
+    public void UpdateItemDiscount(long productId, decimal discount, long? batchId = null, bool loose = false)
     {
         State = State with
         {
-            Items = State.Items.Select(i => i.Product.Id == productId && i.BatchId == batchId
+            Items = State.Items.Select(i => i.Product.Id == productId && i.BatchId == batchId && i.IsLoose == loose
                 ? i with { Discount = Clamp(TillNumbers.Sanitize(discount), 0m, i.SalePrice) }
                 : i).ToList(),
         };
@@ -313,13 +315,13 @@ public sealed class PosCart
     /// amount. The line carries no percent, so a later price edit neither
     /// inflates nor moves the discount: the percent is consumed into the
     /// amount once, here.</summary>
-    public void UpdateItemDiscountPercent(long productId, decimal percent, long? batchId = null)
+    public void UpdateItemDiscountPercent(long productId, decimal percent, long? batchId = null, bool loose = false)
     {
         State = State with
         {
             Items = State.Items.Select(i =>
             {
-                if (i.Product.Id != productId || i.BatchId != batchId) return i;
+                if (i.Product.Id != productId || i.BatchId != batchId || i.IsLoose != loose) return i;
                 // The percent is clamped to 0 to 100, so for example 150 gives a discount equal to
                 // the full sale price. At 12.5% on 800 the stored amount is 100.
                 var safe = Clamp(TillNumbers.Sanitize(percent), 0m, 100m);

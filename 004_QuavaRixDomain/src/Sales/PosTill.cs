@@ -314,7 +314,7 @@ public sealed class PosTill
                 : StockText.Stock(line.AvailableStock, line.UnitType, line.PackSize)) + " in stock";
         // The quantity is written even when it exceeds stock. The note only informs the user; it
         // never clamps the quantity.
-        Cart.UpdateQuantity(line.ProductId, typed, line.BatchId);
+        Cart.UpdateQuantity(line.ProductId, typed, line.BatchId, line.IsLoose);
         return surplus;
     }
 
@@ -328,7 +328,7 @@ public sealed class PosTill
         // The + step stops once stock is reached, but only when stock is known to be positive. The
         // − step has no floor here.
         if (direction > 0 && line.AvailableStock > 0 && line.Quantity >= line.AvailableStock) return;
-        Cart.UpdateQuantity(line.ProductId, line.Quantity + (direction > 0 ? step : -step), line.BatchId);
+        Cart.UpdateQuantity(line.ProductId, line.Quantity + (direction > 0 ? step : -step), line.BatchId, line.IsLoose);
     }
 
     /// <summary>Typing a price into a row — gated by permission, EXCEPT the booking-price rule.</summary>
@@ -340,7 +340,7 @@ public sealed class PosTill
         // Without permission, a price is still taken when it matches the booking price within
         // 0.009. Retyping a booked rate needs no discount right.
         if (!mayGiveDiscount && IsBookedRate(line, price) is false) return; // retyping your own booking price is not a discount
-        Cart.UpdatePrice(line.ProductId, price, line.BatchId);
+        Cart.UpdatePrice(line.ProductId, price, line.BatchId, line.IsLoose);
     }
 
     /// <summary>Whether a typed price is this open cart's booking price — loose lines never are.</summary>
@@ -365,8 +365,8 @@ public sealed class PosTill
         ArgumentNullException.ThrowIfNull(line);
         if (!mayGiveDiscount) return;
         var amount = TillNumbers.Sanitize(TillNumbers.TryParseDouble(text) ?? 0);
-        if (percent) Cart.UpdateItemDiscountPercent(line.ProductId, amount, line.BatchId);
-        else Cart.UpdateItemDiscount(line.ProductId, amount, line.BatchId);
+        if (percent) Cart.UpdateItemDiscountPercent(line.ProductId, amount, line.BatchId, line.IsLoose);
+        else Cart.UpdateItemDiscount(line.ProductId, amount, line.BatchId, line.IsLoose);
     }
 
     /// <summary>

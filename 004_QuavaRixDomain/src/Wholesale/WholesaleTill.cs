@@ -320,7 +320,7 @@ public sealed class WholesaleTill
     public void RemoveLine(CartLine line)
     {
         ArgumentNullException.ThrowIfNull(line);
-        Cart.RemoveItem(line.ProductId, line.BatchId);
+        Cart.RemoveItem(line.ProductId, line.BatchId, line.IsLoose);
     }
 
     // ---------------------------------------------------------- the footer

@@ -184,4 +184,33 @@ public sealed class SellingTests
 
         Assert.Equal(75m, sale.Total);
     }
+    [Fact]
+    public void Removing_or_retyping_the_loose_line_leaves_the_bagged_line_of_the_same_batch_alone()
+    {
+        using var shop = TestShop.Create();
+        AgroDatabase db = shop.Open();
+        long urea = new ProductService(new ProductRepository(db)).Create(Admin, Permissions.BuiltIn, new ProductDraft
+        {
+            Name = "Urea 50kg", UnitType = "Bag", SalePrice = 150m, PurchasePrice = 120m,
+            BagWeightKg = 50m, OpeningQuantity = 10m,
+        });
+        Product product = new ProductRepository(db).GetById(urea)!;
+        ProductBatch batch = new ProductBatchRepository(db).GetByProductId(urea, true).Single();
+
+        // As TillAdd places them: one full bag, then 25 kg loose from the same batch.
+        var till = new PosTill();
+        till.Open(null);
+        TillStock.Place(till.Cart, product, batch, batch.Quantity);
+        TillStock.Place(till.Cart, product, batch, batch.Quantity, 25m, 50m);
+        CartLine Loose() => till.Cart.State.Items.Single(i => i.IsLoose);
+        CartLine Bag() => till.Cart.State.Items.Single(i => !i.IsLoose);
+
+        // The kg typed on the loose line, as the row's field takes it.
+        till.TypeQuantity(Loose(), "10");
+        Assert.Equal((1m, 0.2m), (Bag().Quantity, Loose().Quantity));
+
+        // As PosViewModel.RemoveLine takes the loose line off.
+        till.Cart.RemoveItem(Loose().ProductId, Loose().BatchId, Loose().IsLoose);
+        Assert.Equal(1m, Assert.Single(till.Cart.State.Items).Quantity);
+    }
 }

@@ -5,6 +5,7 @@ using QuavaRix.Domain.Ledger;
 using QuavaRix.Domain.Parties;
 using QuavaRix.Domain.Sales;
 using QuavaRix.Domain.Settings;
+using QuavaRix.Domain.Stock;
 using QuavaRix.Domain.Wholesale;
 using QuavaRix.Tests.Data;
 using static QuavaRix.Tests.Domain.SellingTests;
@@ -104,5 +105,29 @@ public sealed class SellingWholesaleTests
         Sale bill = new WholesaleService(db).Complete(Admin, Permissions.BuiltIn, till, CheckoutAnswers.None).Bill!;
 
         Assert.Equal("INV-00003", bill.InvoiceNumber);
+    }
+    [Fact]
+    public void Removing_the_loose_line_of_a_wholesale_bill_keeps_its_bagged_line()
+    {
+        using var shop = TestShop.Create();
+        AgroDatabase db = shop.Open();
+        long urea = new ProductService(new ProductRepository(db)).Create(Admin, Permissions.BuiltIn, new ProductDraft
+        {
+            Name = "Urea 50kg", UnitType = "Bag", SalePrice = 150m, PurchasePrice = 120m,
+            BagWeightKg = 50m, OpeningQuantity = 10m,
+        });
+        Product product = new ProductRepository(db).GetById(urea)!;
+        ProductBatch batch = new ProductBatchRepository(db).GetByProductId(urea, true).Single();
+
+        // As TillAdd places them on the wholesale cart: one full bag, then 25 kg loose.
+        var till = new WholesaleTill();
+        till.Open(null);
+        TillStock.Place(till.Cart, product, batch, batch.Quantity);
+        TillStock.Place(till.Cart, product, batch, batch.Quantity, 25m, 50m);
+
+        till.RemoveLine(till.Cart.State.Items.Single(i => i.IsLoose));
+
+        CartLine left = Assert.Single(till.Cart.State.Items);
+        Assert.Equal((false, 1m), (left.IsLoose, left.Quantity));
     }
 }

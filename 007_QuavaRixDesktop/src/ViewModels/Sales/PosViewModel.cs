@@ -461,7 +461,7 @@ public sealed partial class PosViewModel : DialogPageViewModel
         // The cart state from before the removal is kept for the toast's Undo (Ctrl+Z).
         CartState before = Cart;
         int index = Lines.IndexOf(line);
-        Till.Cart.RemoveItem(line.Line.ProductId, line.Line.BatchId);
+        Till.Cart.RemoveItem(line.Line.ProductId, line.Line.BatchId, line.Line.IsLoose);
         AfterCartChange();
         SelectedLine = Lines.Count == 0 ? null : Lines[Math.Clamp(index, 0, Lines.Count - 1)];
 
