@@ -20,6 +20,17 @@ public sealed class SellingTests
         new ProductService(new ProductRepository(db)).Create(Admin, Permissions.BuiltIn,
             new ProductDraft { Name = name, SalePrice = price, PurchasePrice = price - 30m, OpeningQuantity = quantity });
 
+    // Ten 50 kg bags of urea at 150, in one batch that can be sold by the bag or loose by the kg.
+    internal static (Product Product, ProductBatch Batch) AddUreaBags(AgroDatabase db)
+    {
+        long urea = new ProductService(new ProductRepository(db)).Create(Admin, Permissions.BuiltIn, new ProductDraft
+        {
+            Name = "Urea 50kg", UnitType = "Bag", SalePrice = 150m, PurchasePrice = 120m,
+            BagWeightKg = 50m, OpeningQuantity = 10m,
+        });
+        return (new ProductRepository(db).GetById(urea)!, new ProductBatchRepository(db).GetByProductId(urea, true).Single());
+    }
+
     internal static Customer AddCustomer(AgroDatabase db, string name, decimal creditLimit = 0m)
     {
         var repo = new CustomerRepository(db);
@@ -167,13 +178,7 @@ public sealed class SellingTests
     {
         using var shop = TestShop.Create();
         AgroDatabase db = shop.Open();
-        long urea = new ProductService(new ProductRepository(db)).Create(Admin, Permissions.BuiltIn, new ProductDraft
-        {
-            Name = "Urea 50kg", UnitType = "Bag", SalePrice = 150m, PurchasePrice = 120m,
-            BagWeightKg = 50m, OpeningQuantity = 10m,
-        });
-        Product product = new ProductRepository(db).GetById(urea)!;
-        ProductBatch batch = new ProductBatchRepository(db).GetByProductId(urea, true).Single();
+        (Product product, ProductBatch batch) = AddUreaBags(db);
         decimal kgPerBag = ParchoonPolicy.ResolveKgPerBag(product.BagWeightKg, batch.PackSize)!.Value;
 
         var till = new PosTill();
@@ -189,13 +194,7 @@ public sealed class SellingTests
     {
         using var shop = TestShop.Create();
         AgroDatabase db = shop.Open();
-        long urea = new ProductService(new ProductRepository(db)).Create(Admin, Permissions.BuiltIn, new ProductDraft
-        {
-            Name = "Urea 50kg", UnitType = "Bag", SalePrice = 150m, PurchasePrice = 120m,
-            BagWeightKg = 50m, OpeningQuantity = 10m,
-        });
-        Product product = new ProductRepository(db).GetById(urea)!;
-        ProductBatch batch = new ProductBatchRepository(db).GetByProductId(urea, true).Single();
+        (Product product, ProductBatch batch) = AddUreaBags(db);
 
         // As TillAdd places them: one full bag, then 25 kg loose from the same batch.
         var till = new PosTill();

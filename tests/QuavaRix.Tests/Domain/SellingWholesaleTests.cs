@@ -111,13 +111,7 @@ public sealed class SellingWholesaleTests
     {
         using var shop = TestShop.Create();
         AgroDatabase db = shop.Open();
-        long urea = new ProductService(new ProductRepository(db)).Create(Admin, Permissions.BuiltIn, new ProductDraft
-        {
-            Name = "Urea 50kg", UnitType = "Bag", SalePrice = 150m, PurchasePrice = 120m,
-            BagWeightKg = 50m, OpeningQuantity = 10m,
-        });
-        Product product = new ProductRepository(db).GetById(urea)!;
-        ProductBatch batch = new ProductBatchRepository(db).GetByProductId(urea, true).Single();
+        (Product product, ProductBatch batch) = AddUreaBags(db);
 
         // As TillAdd places them on the wholesale cart: one full bag, then 25 kg loose.
         var till = new WholesaleTill();
